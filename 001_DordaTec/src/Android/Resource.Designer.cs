@@ -1,0 +1,10 @@
+namespace DordaTec.Android {
+
+
+    public class Resource : _Microsoft.Android.Resource.Designer.Resource {
+
+        public Resource() : base() {
+        }
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace Cytebex.Platform.IMD.Workflow.Commands;
+
+/// <summary>
+/// Marker command with no data; its type alone carries the meaning.
+/// </summary>
+public class WorkflowSuccessCmd : BaseCmd
+{
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Cytebex.Platform.IMD.Workflow.Exceptions
+{
+    /// <summary>
+    /// Raised while loading a script, for example when an instruction has an unknown command type.
+    /// </summary>
+    public class ScriptLoadingException : Exception
+    {
+        public ScriptLoadingException(string message) : base(message)
+        {
+        }
+
+        public ScriptLoadingException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

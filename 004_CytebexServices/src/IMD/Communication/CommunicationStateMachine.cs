@@ -1,0 +1,956 @@
+namespace Cytebex.Services.IMD.Communication
+{
+    using Cytebex.Services.IMD.Data;
+    using Cytebex.Services.Platform.Background;
+    using Cytebex.Services.Platform.Common.Extensions;
+    using Cytebex.Services.Platform.Event;
+    using Cytebex.Services.Platform.Logging;
+    using DordaTec;
+    using System;
+    using System.Globalization;
+    using System.Text;
+    using Org.BouncyCastle.X509;
+    using Org.BouncyCastle.Crypto.Parameters;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Cytebex.Services.Workflow.Exceptions;
+    using Platform.Common.Events;
+    using Platform.Common.ServiceLocator;
+    using Platform.Common.StateMachine;
+    using Platform.Configuration;
+    using Platform.Permissions;
+    using Workflow.Communication;
+
+    public partial class CommunicationStateMachine : BaseStateMachine, ISocket, ICommunicationStateMachine
+    {
+        /// <summary>
+        /// Every IO callback from the library runs in order through this one queue, so IOHandler
+        /// sees events one at a time.
+        /// </summary>
+        private readonly ISerializedTaskQueue ioQueue = new SerializedTaskQueue("IoQueue"); // IO-related events from SDK need to be extracted from threads in SDK to avoid any cases of SDK hanging
+        public event EventHandler ReconnectingEvent;
+        public event EventHandler ReconnectedEvent;
+        public event EventHandler DisconnectedEvent;
+
+        private volatile IOHandler ioHandler;
+        private volatile BleConfigParams bleConfigParams;
+        private volatile DeviceEntry deviceEntry;
+        private volatile TaskCompletionSource<bool> disconnectBackgroundSafeTaskCompletionSource = null;
+        private readonly object stopFindDevicesLock = new object();
+        /// <summary>
+        /// Protects the reconnecting and disconnected flags, which are read from other threads as
+        /// well as the state machine's.
+        /// </summary>
+        private readonly object stateLock = new object();
+        private readonly IDevice deviceServices = ServiceUtil.Get<IDevice>();
+        private readonly IEvent eventServices = ServiceUtil.Get<IEvent>();
+        private bool _isReconnecting = false;
+        private bool _isDisconnected = false;
+        private volatile PerformanceMonitor monitor = new PerformanceMonitor();
+        private volatile AdvertisedDeviceData secureAdvertisedDeviceData;
+        private volatile bool _inService = false;
+        public bool IsReconnecting
+        {
+            get
+            {
+                lock (stateLock)
+                {
+                    return _isReconnecting;
+                }
+            }
+            private set
+            {
+                lock (stateLock)
+                {
+                    _isReconnecting = value;
+                }
+            }
+        }
+        public bool IsDisconnected
+        {
+            get
+            {
+                lock (stateLock)
+                {
+                    return _isDisconnected;
+                }
+            }
+            private set
+            {
+                lock (stateLock)
+                {
+                    _isDisconnected = value;
+                }
+            }
+        }
+
+        private readonly State S_Idle;
+        private readonly State S_StartSession;
+        private readonly State S_DiscoverDevice;
+        private readonly State S_Connect;
+        private readonly State S_SecureConnected;
+        private readonly State S_ReadyForCommands;
+        private readonly State S_Reconnect;
+        private readonly State S_Disconnect;
+        private readonly State S_Disconnected;
+
+        private const string E_Idle = nameof(E_Idle);
+        private const string E_StartSession = nameof(E_StartSession);
+        private const string E_DiscoverDevice = nameof(E_DiscoverDevice);
+        private const string E_Connect = nameof(E_Connect);
+        private const string E_SecureConnected = nameof(E_SecureConnected);
+        private const string E_ReadyForCommands = nameof(E_ReadyForCommands);
+        private const string E_Reconnect = nameof(E_Reconnect);
+        private const string E_Disconnect = nameof(E_Disconnect);
+        private const string E_Disconnected = nameof(E_Disconnected);
+
+        public CommunicationStateMachine(string caPublicKeyPem, BleConfigParams bleConfigParams)
+        {
+            Log.Info(LogEnum.BLE_Comm, null, nameof(CommunicationStateMachine), __FILE__, __LINE__);
+
+            S_Idle = new State(nameof(S_Idle), StateAction_Idle);
+            S_StartSession = new State(nameof(S_StartSession), StateAction_StartSession);
+            S_DiscoverDevice = new State(nameof(S_DiscoverDevice), StateAction_DiscoverDevice);
+            S_Connect = new State(nameof(S_Connect), StateAction_Connect);
+            S_SecureConnected = new State(nameof(S_SecureConnected), StateAction_SecureConnected);
+            S_ReadyForCommands = new State(nameof(S_ReadyForCommands), StateAction_ReadyForCommands);
+            S_Reconnect = new State(nameof(S_Reconnect), StateAction_Reconnect);
+            S_Disconnect = new State(nameof(S_Disconnect), StateAction_Disconnect);
+            S_Disconnected = new State(nameof(S_Disconnected), StateAction_Disconnected);
+
+            // Channel, the configuration and the CA key are set before the Bluetooth subscription,
+            // so a Bluetooth event that arrives early finds them ready.
+            Channel = new Channel(this);
+            this.bleConfigParams = bleConfigParams;
+            UpdateCaPublicKey(caPublicKeyPem);
+
+            eventServices.Subscribe<BluetoothStateChangedEvent, bool>(OnBluetoothStatusChangedEvent);
+        }
+
+        protected override State InitialState => S_Idle;
+        #region Transitions
+
+        /// <summary>
+        /// Any event that has no transition listed from the current state is left to
+        /// BaseStateMachine. S_Disconnect always goes to S_Disconnected, which either restarts
+        /// discovery or goes back to idle.
+        /// </summary>
+        protected override void AddTransitions()
+        {
+            AddTransition(S_Idle, E_StartSession, S_StartSession);
+            AddTransition(S_Disconnected, E_StartSession, S_StartSession);
+            AddTransition(S_StartSession, E_DiscoverDevice, S_DiscoverDevice);
+            AddTransition(S_StartSession, E_Disconnect, S_Disconnect);
+            AddTransition(S_DiscoverDevice, E_Disconnect, S_Disconnect);
+            AddTransition(S_DiscoverDevice, E_Connect, S_Connect);
+            AddTransition(S_Connect, E_SecureConnected, S_SecureConnected);
+            AddTransition(S_Connect, E_Disconnect, S_Disconnect);
+            AddTransition(S_Reconnect, E_SecureConnected, S_SecureConnected);
+            AddTransition(S_SecureConnected, E_ReadyForCommands, S_ReadyForCommands);
+            AddTransition(S_SecureConnected, E_Disconnect, S_Disconnect);
+            AddTransition(S_ReadyForCommands, E_Reconnect, S_Reconnect);
+            AddTransition(S_ReadyForCommands, E_Disconnect, S_Disconnect);
+            AddTransition(S_Reconnect, E_Disconnect, S_Disconnect);
+            AddTransition(S_Disconnect, E_Disconnected, S_Disconnected);
+            AddTransition(S_Disconnected, E_DiscoverDevice, S_DiscoverDevice);
+            AddTransition(S_Disconnected, E_Idle, S_Idle);
+        }
+
+        #endregion
+
+        void ICommunicationStateMachine.Execute(object data = null) => base.Execute(data);
+
+        #region IChannel
+
+        public IChannel Channel { get; }
+
+        #endregion
+
+        #region IDevice
+
+        /// <summary>
+        /// Writes, reads and aborts are only allowed in S_ReadyForCommands; in any other state they
+        /// throw so the caller fails at once instead of waiting on a dead link.
+        /// </summary>
+        public void Write(byte[] data, bool forced)
+        {
+            var currentState = CurrentState;
+            if (currentState == S_ReadyForCommands)
+            {
+                ioHandler.Write(deviceEntry, data);
+            }
+            else
+            {
+                throw new WriteFailureException($"Cannot write in current state: {currentState}");
+            }
+        }
+
+        public ReadResult Read(int timeout)
+        {
+            var currentState = CurrentState;
+            if (currentState == S_ReadyForCommands)
+            {
+                return ioHandler.Read(timeout);
+            }
+            else
+                throw new ReadFailureException($"Cannot read in current state: {currentState}");
+        }
+
+        public ReadResult AbortLastCommand(byte[] abortCommand)
+        {
+            var currentState = CurrentState;
+            if (currentState == S_ReadyForCommands)
+            {
+                return ioHandler.AbortLastCommand(deviceEntry, abortCommand);
+            }
+            else
+                throw new AbortLastCommandException($"Cannot abort last command in current state: {currentState}");
+        }
+
+        public PerformanceData PerformanceData => monitor?.PerformanceData;
+        public string Name => "DimSocket";
+
+        #endregion
+
+        #region IConnection
+
+        public bool InService
+        {
+            get => _inService;
+            set => _inService = value;
+        }
+
+        public void StartSession(string caPublicKeyPem, BleConfigParams bleConfigParams)
+        {
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StartSession), __FILE__, __LINE__, bleConfigParams);
+            this.bleConfigParams = bleConfigParams;
+            UpdateCaPublicKey(caPublicKeyPem);
+            OnEvent(E_StartSession);
+        }
+
+        public void StartWorkflowSession()
+        {
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(StartWorkflowSession), __FILE__, __LINE__);
+            monitor = new PerformanceMonitor();
+        }
+
+        /// <summary>
+        /// Discovery is stopped first, which can block for up to 2 seconds, so the connect does not
+        /// race an active scan.
+        /// </summary>
+        public void ConnectToDevice(ConnectionConfiguration connectionConfiguration)
+        {
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice), __FILE__, __LINE__);
+            // Stop finding device if we are currently in-process of discovery
+            if (DeviceManager.Instance.State == DeviceManagerState.DISCOVERING)
+            {
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice), __FILE__, __LINE__);
+                StopFindDevices();
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice), __FILE__, __LINE__);
+            }
+            OnEvent(E_Connect, connectionConfiguration);
+        }
+        /// <summary>
+        /// When the library holds a live or pending connection, only the library is asked to
+        /// disconnect and this method returns; the state machine then moves on when the
+        /// Disconnected callback arrives. In every other case E_Disconnect is raised here directly.
+        /// </summary>
+        public void Disconnect(DisconnectReason disconnectReason)
+        {
+            var deviceManagerState = DeviceManager.Instance.State;
+
+            Log.Info(LogEnum.BLE_Comm, null, nameof(Disconnect), __FILE__, __LINE__, disconnectReason, deviceManagerState);
+
+            switch (deviceManagerState)
+            {
+                // We are not sure what state CytebexBleSdk is actually in
+                case DeviceManagerState.UNINITIALIZED:
+                    break;
+                // No point is calling into the deviceEntry
+                case DeviceManagerState.IDLE:
+                case DeviceManagerState.OFF:
+                    break;
+                case DeviceManagerState.DISCOVERING:
+                    StopFindDevices();
+                    break;
+
+                case DeviceManagerState.IMMEDIATE_REQUEST:
+                case DeviceManagerState.AGENT:
+                case DeviceManagerState.PROXY:
+                case DeviceManagerState.SCANNER:
+                    if (deviceEntry != null)
+                    {
+                        Log.Debug(LogEnum.BLE_Comm, null, nameof(Disconnect), __FILE__, __LINE__, deviceEntry.ConnectionState);
+                        if (deviceEntry.ConnectionState is DeviceConnectionState.CONNECTED or DeviceConnectionState.CONNECTING or DeviceConnectionState.DISCONNECTING or DeviceConnectionState.RECONNECTING)
+                        {
+                            var disconnectionStatus = deviceEntry.Disconnect();
+                            Log.Info(LogEnum.BLE_Comm, null, nameof(Disconnect), __FILE__, __LINE__, disconnectionStatus);
+                            CommProxyStatusLogger.LogCommProxyStatus(disconnectionStatus);
+                            return;
+                        }
+                        else
+                        {
+                            break;
+                        }
+                    }
+                    break;
+                case DeviceManagerState.DEMO_AGENT:
+                    break;
+            }
+
+            OnEvent(E_Disconnect, disconnectReason);
+        }
+
+        #endregion
+
+        #region StateAction
+
+        /// <summary>
+        /// Entered with a DisconnectReason after a disconnect, where it stays idle. Entered without
+        /// data, it starts a new session at once.
+        /// </summary>
+        private void StateAction_Idle(Context context)
+        {
+            InService = false;
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Idle), __FILE__, __LINE__);
+            if (context.Data is DisconnectReason disconnectReason)
+            {
+                Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Idle), __FILE__, __LINE__, disconnectReason, deviceServices.Bonded);
+            }
+            else
+            {
+                OnEvent(E_StartSession);
+            }
+        }
+
+        private void StateAction_StartSession(Context context)
+        {
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_StartSession), __FILE__, __LINE__);
+
+            // The delegate must be set before the session starts so the first library callbacks
+            // reach this class.
+            InitializeDeviceManager();
+
+            var status = StartBluetoothSession();
+            CommProxyStatusLogger.LogCommProxyStatus(status);
+            switch (status)
+            {
+                case CommProxyStatus.SUCCESS:
+                    OnEvent(E_DiscoverDevice);
+                    break;
+
+                case CommProxyStatus.BLE_NOT_AVAILABLE:
+                    OnEvent(E_Disconnect, DisconnectReason.BlePoweredOff);
+                    break;
+                case CommProxyStatus.LOCATION_PERMISSION_REQUIRED:
+                    OnEvent(E_Disconnect, DisconnectReason.LocationPermissionRequired);
+                    break;
+                case CommProxyStatus.LOCATION_SERVICES_DISABLED:
+                    OnEvent(E_Disconnect, DisconnectReason.LocationServicesDisabled);
+                    break;
+                case CommProxyStatus.BLUETOOTH_CONNECT_PERMISSION_REQUIRED:
+                    OnEvent(E_Disconnect, DisconnectReason.NearbyPermissionRequired);
+                    break;
+                case CommProxyStatus.BLUETOOTH_SCAN_PERMISSION_REQUIRED:
+                    OnEvent(E_Disconnect, DisconnectReason.NearbyPermissionRequired);
+                    break;
+                default:
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(StateAction_StartSession), __FILE__, __LINE__, status);
+                    OnEvent(E_Disconnect, DisconnectReason.CouldNotStartSession);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Does nothing when a scan is already running, so reentering this state does not start a
+        /// second scan. The scan has no timeout.
+        /// </summary>
+        private void StateAction_DiscoverDevice(Context context)
+        {
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__);
+            if (DeviceManager.Instance.State != DeviceManagerState.DISCOVERING)
+            {
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__, deviceServices.SerialNumber, deviceServices.ModelNumber, deviceServices.BleIdentifier);
+                // The model number narrows the scan only once the device is bonded.
+                var findDevicesSetup = new FindDevicesSetup(ConnectionSetup.NO_TIMEOUT, deviceServices.SerialNumber, deviceServices.Bonded ? deviceServices.ModelNumber : null, deviceServices.BleIdentifier);
+                var status = DeviceManager.Instance.FindDevices(findDevicesSetup);
+                Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__, status, DeviceManager.Instance.State);
+                CommProxyStatusLogger.LogCommProxyStatus(status);
+
+                if (status == CommProxyStatus.SUCCESS)
+                {
+                    InService = true;
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__, status);
+                    OnEvent(E_Disconnect, DisconnectReason.FindDeviceFailed);
+                }
+            }
+            else
+            {
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__);
+            }
+        }
+
+        private void StateAction_Connect(Context context)
+        {
+            var connectionConfiguration = context.Data as ConnectionConfiguration;
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Connect), __FILE__, __LINE__, connectionConfiguration);
+            // A null or invalid configuration, or a failed library connect, ends in E_Disconnect
+            // with ConnectFailed.
+            if (connectionConfiguration.IsValidConfiguration() && Connect(connectionConfiguration))
+            {
+                monitor.OnConnect();
+            }
+            else
+            {
+                OnEvent(E_Disconnect, DisconnectReason.ConnectFailed);
+            }
+        }
+
+        private void StateAction_SecureConnected(Context context)
+        {
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_SecureConnected), __FILE__, __LINE__);
+            // A reconnect skips OnConnected so the performance monitor does not count two
+            // connections.
+            var isReconnecting = PreviousState == S_Reconnect;
+            if (!isReconnecting) // A Connected event is not triggered after reconnection, otherwise we get two Connected events
+            {
+                monitor.OnConnected();
+            }
+            // Clears the abort set by the Disconnected callback or a reconnect, so IO can run
+            // again before commands are accepted.
+            SetAbortRequested(false);
+            eventServices.Publish<SecureConnectedEvent>();
+            OnEvent(E_ReadyForCommands);
+        }
+
+        /// <summary>
+        /// Reconnected events are raised only when a reconnect was in progress. Both flags are
+        /// cleared on every path.
+        /// </summary>
+        private void StateAction_ReadyForCommands(Context context)
+        {
+            if (IsReconnecting)
+            {
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_ReadyForCommands), __FILE__, __LINE__);
+                SetAbortRequested(false);
+                IsReconnecting = false;
+                IsDisconnected = false;
+                ReconnectedEvent?.SafeInvoke(this);
+                eventServices.Publish<ReconnectedEvent>();
+            }
+            else
+            {
+                IsReconnecting = false;
+                IsDisconnected = false;
+            }
+
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_ReadyForCommands), __FILE__, __LINE__);
+            eventServices.Publish<ReadyForCommandsEvent, AdvertisedDeviceData>(secureAdvertisedDeviceData);
+        }
+
+        private void StateAction_Reconnect(Context context)
+        {
+
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_Reconnect), __FILE__, __LINE__);
+            monitor.OnReconnecting();
+            // Pending IO is aborted while the link is being restored.
+            SetAbortRequested(true);
+            ReconnectingEvent?.SafeInvoke(this);
+            eventServices.Publish<ReconnectingEvent>();
+        }
+
+        /// <summary>
+        /// Sets the flags before the Disconnected event handlers run, then passes the original data
+        /// on so S_Disconnected sees the same reason.
+        /// </summary>
+        private void StateAction_Disconnect(Context context)
+        {
+            var reason = DisconnectReason.Unknown;
+            if (context.Data is DisconnectReason reason2)
+                reason = reason2;
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Disconnect), __FILE__, __LINE__, reason);
+            IsReconnecting = false;
+            IsDisconnected = true;
+            DisconnectedEvent.SafeInvoke(this);
+            OnEvent(E_Disconnected, context.Data);
+        }
+
+        /// <summary>
+        /// Rescans only when bonded, Bluetooth is on, the reason is not BlePoweredOff, and the
+        /// needed permission (Android 12 and later) or location services (earlier versions) are
+        /// available. Otherwise it ends the session and goes idle with the reason.
+        /// </summary>
+        private void StateAction_Disconnected(Context context)
+        {
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Disconnected), __FILE__, __LINE__);
+
+            monitor?.OnDisconnected();
+
+            secureAdvertisedDeviceData = null;
+
+            var reason = DisconnectReason.Unknown;
+            if (context.Data is DisconnectReason reason2)
+            {
+                reason = reason2;
+            }
+
+            eventServices.Publish<DisconnectedEvent, DisconnectReason>(reason);
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_Disconnected), __FILE__, __LINE__, reason);
+
+            if (deviceServices.Bonded && deviceServices.BluetoothEnabled && reason != DisconnectReason.BlePoweredOff
+                && (
+                    ServiceUtil.Get<IPermissions>().IsAndroid12OrGreater && ServiceUtil.Get<IConfiguration>().IsBluetoothPermissionGranted
+                    || !ServiceUtil.Get<IPermissions>().IsAndroid12OrGreater && ServiceUtil.Get<IConfiguration>().IsLocationServicesEnabled))
+            {
+                // After a failed discovery it waits 5 seconds and drops any leftover link before
+                // scanning again, so the failure does not repeat at once.
+                if (reason == DisconnectReason.FindDeviceFailed)
+                {
+                    Thread.Sleep(TimeSpan.FromSeconds(5));
+                    if (!(DeviceManager.Instance.State == DeviceManagerState.IDLE))
+                    {
+                        deviceEntry?.Disconnect();
+                    }
+                }
+
+                OnEvent(E_DiscoverDevice);
+            }
+            else
+            {
+                EndBluetoothSession();
+                OnEvent(E_Idle, reason);
+            }
+
+            // Completed last so the iOS background task started in Disconnected only ends after
+            // the whole disconnect sequence.
+            if (ServiceUtil.Get<IConfiguration>().IsiOS)
+            {
+                disconnectBackgroundSafeTaskCompletionSource?.TrySetResult(true);
+            }
+        }
+
+        #endregion
+
+        #region Event
+
+        private void OnBluetoothStatusChangedEvent(bool bluetoothEnabled)
+        {
+            if (bluetoothEnabled)
+            {
+                Log.Info(LogEnum.BLE_Comm, null, nameof(OnBluetoothStatusChangedEvent), __FILE__, __LINE__);
+            }
+            else
+            {
+                Log.Info(LogEnum.BLE_Comm, null, nameof(OnBluetoothStatusChangedEvent), __FILE__, __LINE__);
+            }
+
+            // We should only handle status changes when we are waiting for a device to be discovered
+            if (!bluetoothEnabled && CurrentState == S_DiscoverDevice)
+            {
+                OnEvent(E_Disconnect, DisconnectReason.BlePoweredOff);
+            }
+        }
+
+        #endregion
+
+        #region Util
+
+        private void InitializeDeviceManager()
+        {
+            Log.Info(LogEnum.BLE_Comm, null, nameof(InitializeDeviceManager), __FILE__, __LINE__);
+
+            var deviceManager = DordaTec.DeviceManager.Instance;
+            deviceManager.Delegate = this;
+        }
+
+        /// <summary>
+        /// Any library state other than OFF counts as a session already running, so connection
+        /// parameters are only applied when a new session starts.
+        /// </summary>
+        private CommProxyStatus StartBluetoothSession()
+        {
+            if (DeviceManager.Instance.State != DeviceManagerState.OFF)
+            {
+                Log.Info(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__);
+                return CommProxyStatus.SUCCESS;
+            }
+
+            UpdateConnectionParameters();
+
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__);
+            var status = DeviceManager.Instance.StartSession();
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__, status);
+            CommProxyStatusLogger.LogCommProxyStatus(status);
+
+            if (status == CommProxyStatus.SUCCESS)
+            {
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__);
+            }
+            else
+            {
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__);
+            }
+
+            return status;
+        }
+
+        /// <summary>
+        /// The CA key is taken from the PEM certificate as an EC point, and its first byte, the
+        /// point format marker, is removed. For example a 65-byte uncompressed P-256 point becomes
+        /// 64 bytes of X and Y. A null or empty PEM leaves the current key unchanged.
+        /// </summary>
+        private void UpdateCaPublicKey(string publicKeyPem)
+        {
+            if (!string.IsNullOrEmpty(publicKeyPem))
+            {
+                var asciiBytes = Encoding.ASCII.GetBytes(publicKeyPem);
+                var parser = new X509CertificateParser();
+                X509Certificate x509Certificate = parser.ReadCertificate(asciiBytes);
+                ECPublicKeyParameters ecPublicKeyParameters = x509Certificate.GetPublicKey() as ECPublicKeyParameters;
+                var encoded = ecPublicKeyParameters.Q.GetEncoded();
+                byte[] publicKeyWithoutLeadingTypeByte = new byte[encoded.Length - 1];
+                Array.Copy(encoded, 1, publicKeyWithoutLeadingTypeByte, 0, encoded.Length - 1);
+
+                DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_CA_PUB_KEY, publicKeyWithoutLeadingTypeByte);
+            }
+        }
+
+        /// <summary>
+        /// A value of -1 means not configured; that parameter keeps the library default and an
+        /// error is logged. A null configuration sets nothing.
+        /// </summary>
+        private void UpdateConnectionParameters()
+        {
+            if (bleConfigParams != null)
+            {
+                if (bleConfigParams.Connect != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_CONNECTED_INT.ToString(), bleConfigParams.Connect);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_CONNECTED_INT, bleConfigParams.Connect);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_CONNECTED_INT.ToString());
+                }
+
+                if (bleConfigParams.ConnectSupTimeout != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT.ToString(), bleConfigParams.ConnectSupTimeout);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT, bleConfigParams.ConnectSupTimeout);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT.ToString());
+                }
+
+                if (bleConfigParams.Idle != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_IDLE_INT.ToString(), bleConfigParams.Idle);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_IDLE_INT, bleConfigParams.Idle);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_IDLE_INT.ToString());
+                }
+
+                if (bleConfigParams.LowBatDataExchngeSupTimeout != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT.ToString(), bleConfigParams.LowBatDataExchngeSupTimeout);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT, bleConfigParams.LowBatDataExchngeSupTimeout);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT.ToString());
+                }
+
+                if (bleConfigParams.LowBatLatency != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_LATENCY_INT.ToString(), bleConfigParams.LowBatLatency);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_LATENCY_INT, bleConfigParams.LowBatLatency);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_LATENCY_INT.ToString());
+                }
+
+                if (bleConfigParams.LowBatMaxInterval != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT.ToString(), bleConfigParams.LowBatMaxInterval);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT, bleConfigParams.LowBatMaxInterval);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT.ToString());
+                }
+
+                if (bleConfigParams.LowBatMinInterval != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT.ToString(), bleConfigParams.LowBatMinInterval);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT, bleConfigParams.LowBatMinInterval);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT.ToString());
+                }
+
+                if (bleConfigParams.NominalDataExchngeSupTimeout != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT.ToString(), bleConfigParams.NominalDataExchngeSupTimeout);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT, bleConfigParams.NominalDataExchngeSupTimeout);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT.ToString());
+                }
+
+                if (bleConfigParams.NominalLatency != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_LATENCY_INT.ToString(), bleConfigParams.NominalLatency);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_LATENCY_INT, bleConfigParams.NominalLatency);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_LATENCY_INT.ToString());
+                }
+
+                if (bleConfigParams.NominalMaxInterval != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT.ToString(), bleConfigParams.NominalMaxInterval);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT, bleConfigParams.NominalMaxInterval);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT.ToString());
+                }
+
+                if (bleConfigParams.NominalMinInterval != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT.ToString(), bleConfigParams.NominalMinInterval);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT, bleConfigParams.NominalMinInterval);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT.ToString());
+                }
+
+                if (bleConfigParams.Mtu != -1)
+                {
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_REQUESTED_MTU_INT.ToString(), bleConfigParams.Mtu);
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_REQUESTED_MTU_INT, bleConfigParams.Mtu);
+                }
+                else
+                {
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_REQUESTED_MTU_INT.ToString());
+                }
+            }
+        }
+
+        /// <summary>
+        /// The scan is stopped before the session ends.
+        /// </summary>
+        private void EndBluetoothSession()
+        {
+            StopFindDevices();
+            var status = DordaTec.DeviceManager.Instance.EndSession();
+            Log.Info(LogEnum.BLE_Comm, null, nameof(EndBluetoothSession), __FILE__, __LINE__, status);
+            CommProxyStatusLogger.LogCommProxyStatus(status);
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(EndBluetoothSession), __FILE__, __LINE__);
+        }
+
+        private bool Connect(ConnectionConfiguration connectionConfiguration)
+        {
+            // A new IOHandler is made for each connect with the current monitor, so no IO state
+            // carries over from an earlier connection.
+            ioHandler = new IOHandler(monitor, bleConfigParams);
+
+            Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), __FILE__, __LINE__, connectionConfiguration.ConnectionDuration == ConnectionConfiguration.NoTimeout ? "No Timeout" : connectionConfiguration.ConnectionDuration.ToString(CultureInfo.InvariantCulture));
+
+            var status = CommProxyStatus.TIMEOUT_SECURE_CONN;
+            CommProxyStatusLogger.LogCommProxyStatus(status);
+
+            NGQConnectionSetup ngqConnectionSetup;
+            // Bonding sends the bond credentials and private key; a bonded device connects with
+            // the stored relationship key.
+            if (connectionConfiguration.IsBondingConfiguration())
+            {
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(Connect), __FILE__, __LINE__);
+                ngqConnectionSetup = new NGQConnectionSetup(ExternalApplicationRoleType.EXT_APP_GLUCOMETER,
+                            connectionConfiguration.ConnectionDuration, connectionConfiguration.ReconnectTimeout, connectionConfiguration.PublicIdentityRecord,
+                            connectionConfiguration.BondCredentials, connectionConfiguration.PrivateKey);
+            }
+            else
+            {
+                ngqConnectionSetup = new NGQConnectionSetup(ExternalApplicationRoleType.EXT_APP_GLUCOMETER,
+                            connectionConfiguration.ConnectionDuration, connectionConfiguration.ReconnectTimeout, connectionConfiguration.PublicIdentityRecord, connectionConfiguration.RelationshipKey);
+            }
+
+            Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), __FILE__, __LINE__, ngqConnectionSetup);
+            status = deviceEntry.Connect(ngqConnectionSetup);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), __FILE__, __LINE__, status);
+            CommProxyStatusLogger.LogCommProxyStatus(status);
+
+            return status == CommProxyStatus.SUCCESS;
+        }
+
+        private void SetAbortRequested(bool abortRequested)
+        {
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(SetAbortRequested), __FILE__, __LINE__, abortRequested);
+            ioHandler.AbortRequested = abortRequested;
+        }
+
+        /// <summary>
+        /// Maps a library status to a DisconnectReason, and returns Unknown for any status not
+        /// listed.
+        /// </summary>
+        private DisconnectReason GetDisconnectReasonForStatus(CommProxyStatus status)
+        {
+            var reason = DisconnectReason.Unknown;
+
+            CommProxyStatusLogger.LogCommProxyStatus(status);
+            switch (status)
+            {
+                case CommProxyStatus.PEER_NOT_SUPPORTED:
+                    Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    reason = DisconnectReason.BleStackIssue;
+                    break;
+
+                case CommProxyStatus.INVALID_ROLE:
+                    Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    reason = DisconnectReason.BleStackIssue;
+                    break;
+
+                case CommProxyStatus.DISCONNECTED_NORMAL:
+                    reason = DisconnectReason.Normal;
+                    break;
+
+                // Before bonding, a secure connection timeout means the passkey was not entered.
+                // After bonding, the reason depends on whether a reconnect or a first connect was
+                // running.
+                case CommProxyStatus.TIMEOUT_SECURE_CONN:
+                    if (!deviceServices.Bonded)
+                    {
+                        // Passkey entry timed out
+                        reason = DisconnectReason.PasskeyEntryTimeout;
+                        break;
+                    }
+                    if (CurrentState.Equals(S_Reconnect))
+                    {
+                        reason = DisconnectReason.Interrupted;
+                        break;
+                    }
+                    else if (CurrentState.Equals(S_Connect))
+                    {
+                        reason = DisconnectReason.ConnectFailed;
+                        break;
+                    }
+                    else
+                    {
+                        // let the default case handle it
+                        Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__, status);
+                        break;
+                    }
+                case CommProxyStatus.RECONNECTING_GATT:
+                case CommProxyStatus.GATT_STACK_ERROR:
+                    reason = DisconnectReason.Interrupted;
+                    break;
+
+                case CommProxyStatus.DISCONNECTED_CONN_TIMEOUT:
+                    Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    reason = DisconnectReason.IdleTimeout;
+                    break;
+
+                case CommProxyStatus.OTHER_ERROR:
+                case CommProxyStatus.INFO_ERROR_UPDATE_NULL:
+                case CommProxyStatus.GATT_HANDSHAKE_INVALID_BOND_CREDENTIAL:
+                    reason = DisconnectReason.AuthorizationError;
+                    break;
+
+                case CommProxyStatus.BLE_NOT_AVAILABLE:
+                    reason = DisconnectReason.BlePoweredOff;
+                    break;
+
+                case CommProxyStatus.BOND_CREDENTIALS_MISSING:
+                    reason = DisconnectReason.MissingBondCredential;
+                    break;
+
+                case CommProxyStatus.BOND_CREDENTIALS_STALE:
+                    reason = DisconnectReason.StaleBond;
+                    break;
+
+                case CommProxyStatus.PAIRING_CANCELED:
+                    reason = DisconnectReason.PairingCancelled;
+                    break;
+
+                case CommProxyStatus.INCORRECT_BOND_CRED_256:
+                case CommProxyStatus.PERMISSION_DENIED_INVALID_BOND_CREDENTIAL:
+                    Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    reason = DisconnectReason.ExpiredBondCredentials;
+                    break;
+
+                case CommProxyStatus.INVALID_CA_PUB_KEY_VERS:
+                case CommProxyStatus.INVALID_PUB_KEY_PAIR:
+                case CommProxyStatus.PERMISSION_DENIED_INVALID_PAIR_KEY:
+                case CommProxyStatus.PERMISSION_DENIED_INVALID_PUBLIC_KEY:
+                    Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    reason = DisconnectReason.InvalidBondCredentials;
+                    break;
+                case CommProxyStatus.PERMISSION_DENIED_INVALID_RELATIONSHIP_KEY:
+                    reason = DisconnectReason.RelationshipExpired;
+                    break;
+                // A link loss while Bluetooth is off is reported as BlePoweredOff, so
+                // S_Disconnected goes idle instead of rescanning.
+                case CommProxyStatus.DISCONNECTED_LINK_LOSS:
+                    if (!deviceServices.BluetoothEnabled)
+                    {
+                        reason = DisconnectReason.BlePoweredOff;
+                    }
+                    else
+                    {
+                        // let the default case handle it
+                        Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__, status);
+                    }
+                    break;
+                default:
+                    Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__, status);
+                    break;
+            }
+            return reason;
+        }
+
+        /// <summary>
+        /// Blocks the caller for up to 2 seconds until StateChanged reports that the library has
+        /// returned to IDLE. The timeout is only logged, so the caller goes on even if the scan has
+        /// not stopped.
+        /// </summary>
+        private void StopFindDevices()
+        {
+            if (DeviceManager.Instance.State == DeviceManagerState.DISCOVERING)
+            {
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices), __FILE__, __LINE__);
+                var status = DeviceManager.Instance.StopFindDevices();
+                CommProxyStatusLogger.LogCommProxyStatus(status);
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices), __FILE__, __LINE__);
+                // Wait for DeviceManager to come back to IDLE
+                lock (stopFindDevicesLock)
+                {
+                    bool timedOut = !System.Threading.Monitor.Wait(stopFindDevicesLock, TimeSpan.FromSeconds(2));
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices), __FILE__, __LINE__, timedOut);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads flags from the alert byte. For example 0x41 sets the 0x40 flag and the 0x01 flag,
+        /// and the other three are false. The raw byte is kept as the first argument.
+        /// </summary>
+        private AdvertisedDeviceData ConvertToAdvertisedDeviceData(byte alertByte)
+        {
+            return new AdvertisedDeviceData(alertByte, ((alertByte & 0x40) > 0), ((alertByte & 0x80) > 0),
+                                            ((alertByte & 0x10) > 0), ((alertByte & 0x20) > 0), ((alertByte & 0x01) > 0));
+        }
+        #endregion
+    }
+}

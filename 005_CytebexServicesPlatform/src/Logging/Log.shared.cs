@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Cytebex.Services.Platform.Logging.Shared;
+using System.Runtime.CompilerServices;
+
+namespace Cytebex.Services.Platform.Logging
+{
+    /// <summary>
+    /// This class is an alias so developers can just use 'Log.xx' and it's self-documenting
+    /// </summary>
+    public static class Log
+    {
+        /// <summary>
+        /// This is a plain List with no locking. Adding a logger while another thread writes a log
+        /// can race.
+        /// </summary>
+        internal static List<ILogger> Loggers = new List<ILogger>();
+
+        /// <summary>
+        /// memberName and sourceLineNumber are captured by the caller attributes but not passed on.
+        /// Only the file path reaches the output.
+        /// </summary>
+        public static void Init(LogEnum message, Exception exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0, params object[] args)
+        {
+            Output(message.ToString(), LogLevel.Init, sourceFilePath, exception, args);
+        }
+
+        public static void Debug(LogEnum message, Exception exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0, params object[] args)
+        {
+            Output(message.ToString(), LogLevel.Debug, sourceFilePath, exception, args);
+        }
+
+        public static void Info(LogEnum message, Exception exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0, params object[] args)
+        {
+            Output(message.ToString(), LogLevel.Info, sourceFilePath, exception, args);
+        }
+
+        public static void Error(LogEnum message, Exception exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0, params object[] args)
+        {
+            Output(message.ToString(), LogLevel.Error, sourceFilePath, exception, args);
+        }
+
+        public static void Verify(LogEnum message, Exception exception = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0, params object[] args)
+        {
+            Output(message.ToString(), LogLevel.Verify, sourceFilePath, exception, args);
+        }
+
+        private static void Output(string message, LogLevel level, string sourceString = null, Exception exception = null, params object[] args)
+        {
+            // Backslashes become the platform separator so Windows build paths still reduce to a
+            // file name. The extension is stripped twice, so "Log.shared.cs" becomes "Log".
+            Loggers?.ForEach(i => i.Write(level, Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(sourceString?.Replace('\\', Path.DirectorySeparatorChar))), message, exception, args));
+        }
+    }
+}
