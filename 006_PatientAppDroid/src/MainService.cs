@@ -88,7 +88,7 @@ namespace PatientApp.Droid
         #region Overrides
         public override void OnCreate()
         {
-            Log.Info(LogEnum.MainServiceCreated, methodName: nameof(OnCreate));
+            Log.Info(LogEnum.MainServiceCreated, memberName: nameof(OnCreate));
             PatientApplication app = PatientApplication.SharedInstance;
             if (!app.IsStarted)
             {
@@ -130,27 +130,27 @@ namespace PatientApp.Droid
 
         public override StartCommandResult OnStartCommand(Intent intent, [GeneratedEnum] StartCommandFlags flags, int startId)
         {
-            Log.Info(LogEnum.MainServiceStartCommand, methodName: nameof(OnStartCommand), message: intent?.Action);
+            Log.Info(LogEnum.MainServiceStartCommand, memberName: nameof(OnStartCommand), args: intent?.Action);
 
             if (intent?.Action != null)
             {
                 if (intent.Action.Equals(ActionForeground, StringComparison.CurrentCulture))
                 {
-                    Log.Info(LogEnum.MainServiceForeground, methodName: nameof(OnStartCommand));
+                    Log.Info(LogEnum.MainServiceForeground, memberName: nameof(OnStartCommand));
                     // The fixed ID means repeated foreground requests reuse one notification
                     // instead of stacking them.
                     StartForeground(ServiceRunningNotificationID, Notification);
                 }
                 else if (intent.Action.Equals(ActionBackground, StringComparison.CurrentCulture))
                 {
-                    Log.Info(LogEnum.MainServiceBackground, methodName: nameof(OnStartCommand));
+                    Log.Info(LogEnum.MainServiceBackground, memberName: nameof(OnStartCommand));
                     // Passing true also removes the persistent notification. The service keeps
                     // running in the background.
                     StopForeground(true);
                 }
                 else if (intent.Action.Equals(ActionStop, StringComparison.CurrentCulture))
                 {
-                    Log.Info(LogEnum.MainServiceStop, methodName: nameof(OnStartCommand));
+                    Log.Info(LogEnum.MainServiceStop, memberName: nameof(OnStartCommand));
                     // Foreground is dropped before StopSelf so that the notification is removed
                     // together with the service.
                     StopForeground(true);
@@ -159,7 +159,7 @@ namespace PatientApp.Droid
             }
             else if (Repository.Get<IAppDAO>().AppData.SetupComplete && ServiceUtil.Get<IConfiguration>().IsInBackground)
             {
-                Log.Info(LogEnum.MainServiceForeground, methodName: nameof(OnStartCommand));
+                Log.Info(LogEnum.MainServiceForeground, memberName: nameof(OnStartCommand));
                 StartForeground(ServiceRunningNotificationID, Notification);
                 // The app state is told it is backgrounded again, because a restart after the
                 // process was killed leaves it without that state.
@@ -179,7 +179,7 @@ namespace PatientApp.Droid
 
         public override void OnDestroy()
         {
-            Log.Info(LogEnum.MainServiceDestroyed, methodName: nameof(OnDestroy));
+            Log.Info(LogEnum.MainServiceDestroyed, memberName: nameof(OnDestroy));
             // Every receiver registered in OnCreate has to be unregistered here, or the
             // registration outlives the service.
             UnregisterReceiver(_bluetoothStateReceiver);

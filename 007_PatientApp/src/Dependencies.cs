@@ -98,7 +98,7 @@ namespace PatientApp
             objectRepository.Register<IConfiguration>((IConfiguration)Configuration.SharedInstance);
             objectRepository.Register<IEvent>((IEvent)Event.SharedInstance);
             objectRepository.Register<IFileSystem>((IFileSystem)Cytebex.Services.Platform.File.FileSystem.SharedInstance);
-            objectRepository.Register<ILogging>((ILogging)Logging.SharedInstance);
+            objectRepository.Register<ILogging>((ILogging)Cytebex.Services.Platform.Logging.Logging.SharedInstance);
             objectRepository.Register<ILocalNotification>((ILocalNotification)LocalNotification.SharedInstance);
             objectRepository.Register<ISecurity>((ISecurity)Security.SharedInstance);
             objectRepository.Register<IWeb>((IWeb)Web.SharedInstance);

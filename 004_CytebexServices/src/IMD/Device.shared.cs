@@ -16,78 +16,6 @@ using Cytebex.Services.MerlinDotNet.Json;
 
 namespace Cytebex.Services.IMD
 {
-    public interface IDevice
-    {
-        IChannel Channel { get; }
-        BleConnectionParameters BleConnectionParameters { get; set; }
-
-        PerformanceData PerformanceData { get; }
-
-        string SerialNumber { get; set; }
-        string ModelNumber { get; set; }
-        string FwVersion { get; set; }
-        string DimVersion { get; set; }
-        string BleIdentifier { get; set; }
-        string RelationshipKey { get; set; }
-        long RelationshipTimestamp { get; set; }
-        bool Bonded { get; set; }
-        bool DeviceAtERI { get; set; }
-        bool ServiceApp { get; set; }
-        DateTimeOffset? LastDiscovered { get; set; }
-
-        bool BluetoothEnabled { get; }
-        bool InService { get; }
-        bool ConnectionInProgress { get; set; }
-        bool MockDeviceInteractions { get; set; }
-
-        void Initialize(ICommunicationStateMachine mockCommunicationStateMachine = null, bool mockDeviceInteractions = false, bool isVerboseLogging = true);
-
-        /// <summary>
-        /// Indicate that bond was lost, trigger bond reset.
-        /// </summary>
-        void BondLost();
-
-        /// <summary>
-        /// Start a Bluetooth session with the telemetry module of IMD.
-        /// </summary>
-        /// <param name="caPublicKeyPem">PEM string of CA public key.</param>
-        /// <param name="bleConfigParams">BleConfigParams</param>
-        void StartBluetoothSession(string caPublicKeyPem, BleConfigParams bleConfigParams = null);
-
-        void StartWorkflowSession();
-
-        void SetProxyLoggingVerbose(bool isVerbose);
-
-        /// <summary>
-        /// Update BleConfigParams
-        /// </summary>
-        /// <param name="bleConfigParams">BleConfigParams</param>
-        void UpdateBleConfigParams(BleConfigParams bleConfigParams);
-
-        /// <summary>
-        /// Connect to device.
-        /// </summary>
-        void Connect(ConnectionConfiguration connectionConfiguration);
-
-        /// <summary>
-        /// Disconnect from device.
-        /// </summary>
-        void Disconnect(DisconnectReason disconnectReason = DisconnectReason.Normal);
-
-        /// <summary>
-        /// Serialize device entry obtained stored from communication library.
-        /// </summary>
-        /// <param name="deviceEntry">Device entry, i.e. device Bluetooth ID and public key</param>
-        void SerializeDeviceEntry(DeviceEntry deviceEntry);
-
-        /// <summary>
-        /// Save device information to persistence.
-        /// </summary>
-        Task SaveDeviceInformationAsync();
-
-        void SaveDeviceInformation();
-    }
-
     public class Device : IDevice
     {
         /// <summary>
@@ -247,7 +175,7 @@ namespace Cytebex.Services.IMD
             // BondLost or a reload.
             deviceData = deviceDAO.DeviceData;
 
-            Log.Info(LogEnum.IMD_DEVICE_INFO, null, nameof(Initialize), this.GetType().Name, message: deviceData);
+            Log.Info(LogEnum.IMD_DEVICE_INFO, null, nameof(Initialize), this.GetType().Name, args: deviceData);
 
             // Bluetooth state is tracked only after Initialize; before that the value comes from
             // the constructor's one-time read.
@@ -293,7 +221,7 @@ namespace Cytebex.Services.IMD
             {
                 TraceListener.Level = TraceListener.TraceLevel.TL_INFO;
             }
-            Log.Info(LogEnum.PROXY_LOGGING_LEVEL, message: TraceListener.Level);
+            Log.Info(LogEnum.PROXY_LOGGING_LEVEL, args: TraceListener.Level);
         }
 
         public void UpdateBleConfigParams(BleConfigParams bleConfigParams)

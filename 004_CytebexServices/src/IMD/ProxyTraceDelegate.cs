@@ -29,7 +29,7 @@ namespace Cytebex.Services.IMD
                 // logged line, not the last dropped one.
                 lastDeviceFoundMessage = DateTimeOffset.UtcNow;
             }
-            Log.Info(default(LogEnum), null, "writeLog", "BCP", message: message);
+            Log.Info(default(LogEnum), null, "writeLog", "BCP", args: message);
         }
     }
 }

@@ -46,6 +46,38 @@ namespace Cytebex.Services.Platform.Logging
             Output(message.ToString(), LogLevel.Verify, sourceFilePath, exception, args);
         }
 
+        /// <summary>
+        /// The forms that give the values right after the message id: every value, an exception
+        /// among them, becomes an argument of the entry, and no source file is recorded.
+        /// </summary>
+        public static void Init(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Init, null, null, values);
+
+        public static void Debug(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Debug, null, null, values);
+
+        public static void Info(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Info, null, null, values);
+
+        public static void Error(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Error, null, null, values);
+
+        public static void Verify(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Verify, null, null, values);
+
+        /// <summary>
+        /// A plain text message in place of a message id; LogEnumerator passes it through as it is.
+        /// </summary>
+        public static void Debug(string message, Exception exception = null, [CallerFilePath] string sourceFilePath = "")
+        {
+            Output(message, LogLevel.Debug, sourceFilePath, exception);
+        }
+
+        public static void Info(string message, Exception exception = null, [CallerFilePath] string sourceFilePath = "")
+        {
+            Output(message, LogLevel.Info, sourceFilePath, exception);
+        }
+
+        public static void Error(string message, Exception exception = null, [CallerFilePath] string sourceFilePath = "")
+        {
+            Output(message, LogLevel.Error, sourceFilePath, exception);
+        }
+
         private static void Output(string message, LogLevel level, string sourceString = null, Exception exception = null, params object[] args)
         {
             // Backslashes become the platform separator so Windows build paths still reduce to a

@@ -149,6 +149,17 @@ public partial class BaseMonitor : ISystemMonitor
         return null;
     }
 
+    /// <summary>
+    /// Platforms override these; the base throws.
+    /// </summary>
+    public virtual IO.DriveInfo SystemDriveInfo => throw new NotImplementedException();
+    public virtual bool IsIgnoringBatteryOptimizations => throw new NotImplementedException();
+    public virtual bool IsScreenOff => throw new NotImplementedException();
+    public virtual bool IsPasscodeEnabled => throw new NotImplementedException();
+    public virtual double SystemUptime => throw new NotImplementedException();
+    public virtual double GetWiFiSignalStrength => throw new NotImplementedException();
+    public virtual bool AreNotificationsEnabled => throw new NotImplementedException();
+
     #region App Version info
 
     public void GetVersionTrackInfo()

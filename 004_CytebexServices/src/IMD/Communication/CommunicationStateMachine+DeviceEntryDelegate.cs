@@ -16,7 +16,7 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         public void AbortDataReceived(DeviceEntry deviceEntry, CommProxyMsgArgs args)
         {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(AbortDataReceived), __FILE__, __LINE__, args);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(AbortDataReceived), args: args);
             CommProxyStatusLogger.LogCommProxyStatus(args.Status);
             ioQueue.Run(ioHandler.AbortDataReceived);
         }
@@ -27,13 +27,13 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         public void AgentModeUpdate(DeviceEntry deviceEntry, AgentModeUpdateMsgArgs msgArgs)
         {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(AgentModeUpdate), __FILE__, __LINE__, msgArgs.AgentMode);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(AgentModeUpdate), args: msgArgs.AgentMode);
             CommProxyStatusLogger.LogCommProxyStatus(msgArgs.Status);
         }
 
         public void AgentRSSIUpdate(DeviceEntry deviceEntry, RssiUpdateMsgArgs rssiUpdateMsgArgs)
         {
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(AgentRSSIUpdate), __FILE__, __LINE__, rssiUpdateMsgArgs.Rssi);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(AgentRSSIUpdate), args: rssiUpdateMsgArgs.Rssi);
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace Cytebex.Services.IMD.Communication
         public void AlertStatusUpdate(DeviceEntry deviceEntry, AlertStatusMsgArgs args)
         {
             secureAdvertisedDeviceData = ConvertToAdvertisedDeviceData(args.AlertStatus);
-            Log.Info(LogEnum.BLE_Comm, null, nameof(AlertStatusUpdate), __FILE__, __LINE__, secureAdvertisedDeviceData);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(AlertStatusUpdate), args: secureAdvertisedDeviceData);
             CommProxyStatusLogger.LogCommProxyStatus(args.Status);
         }
 
@@ -53,13 +53,13 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         public void Bonded(DeviceEntry device, BondedMsgArgs msgArgs)
         {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(Bonded), __FILE__, __LINE__, msgArgs.Status);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(Bonded), args: msgArgs.Status);
             CommProxyStatusLogger.LogCommProxyStatus(msgArgs.Status);
             var imdIdentityRecord = msgArgs.ImdIdentityRecord;
             var relationshipKeyBase64 = msgArgs.RelationshipKey.Base64Encode();
             deviceServices.RelationshipKey = relationshipKeyBase64;
             deviceServices.RelationshipTimestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            Log.Verify(LogEnum.BLE_Comm, null, nameof(Bonded), __FILE__, __LINE__, "Masked");
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(Bonded), args: "Masked");
             eventServices.Publish<BondedEvent, byte[]>(imdIdentityRecord);
         }
 
@@ -70,7 +70,7 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         public void Connected(DeviceEntry deviceEntry)
         {
-        Log.Info(LogEnum.BLE_Comm, null, nameof(Connected), __FILE__, __LINE__, deviceEntry);
+        Log.Info(LogEnum.BLE_Comm, null, nameof(Connected), args: deviceEntry);
         deviceServices.BleIdentifier = deviceEntry.UUID;
         if (deviceEntry.FirmwareVersion != null) {
             deviceServices.FwVersion = deviceEntry.FirmwareVersion;
@@ -83,7 +83,7 @@ namespace Cytebex.Services.IMD.Communication
 
     public void ConnParamsUpdate(DeviceEntry deviceEntry, ConnectionParamsUpdateMsgArgs args)
     {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(ConnParamsUpdate), __FILE__, __LINE__, args.ConnParams);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(ConnParamsUpdate), args: args.ConnParams);
             CommProxyStatusLogger.LogCommProxyStatus(args.Status);
     }
 
@@ -93,14 +93,14 @@ namespace Cytebex.Services.IMD.Communication
     /// </summary>
     public void DataReceived(DeviceEntry deviceEntry, DataReceivedMsgArgs args)
     {
-        Log.Debug(LogEnum.BLE_Comm, null, nameof(DataReceived), __FILE__, __LINE__, args.Data?.Length, args.Status, args.DataTransferStatus);
+        Log.Debug(LogEnum.BLE_Comm, null, nameof(DataReceived), args: new object[] { args.Data?.Length, args.Status, args.DataTransferStatus });
         CommProxyStatusLogger.LogCommProxyStatus(args.Status);
         ioQueue.Run(() => ioHandler.DataReceived(args));
     }
 
     public void DataWritten(DeviceEntry deviceEntry)
     {
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(DataWritten), __FILE__, __LINE__);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(DataWritten));
         ioQueue.Run(ioHandler.DataWritten);
     }
 
@@ -129,7 +129,7 @@ namespace Cytebex.Services.IMD.Communication
             });
         }
 
-        Log.Info(LogEnum.BLE_Comm, null, nameof(Disconnected), __FILE__, __LINE__, args.Status);
+        Log.Info(LogEnum.BLE_Comm, null, nameof(Disconnected), args: args.Status);
         CommProxyStatusLogger.LogCommProxyStatus(args.Status);
 
         // Set before the state change so any read or write already in progress sees the abort.
@@ -143,21 +143,21 @@ namespace Cytebex.Services.IMD.Communication
     /// </summary>
     public void FailedToBond(DeviceEntry deviceEntry, CommProxyMsgArgs args)
     {
-        Log.Error(LogEnum.BLE_Comm, null, nameof(FailedToBond), __FILE__, __LINE__, args.Status);
+        Log.Error(LogEnum.BLE_Comm, null, nameof(FailedToBond), args: args.Status);
         CommProxyStatusLogger.LogCommProxyStatus(args.Status);
         eventServices.Publish<BondingFailedEvent, DisconnectReason>(GetDisconnectReasonForStatus(args.Status));
     }
 
     public void FailedToWrite(DeviceEntry deviceEntry, CommProxyMsgArgs args)
     {
-            Log.Error(LogEnum.BLE_Comm, null, nameof(FailedToWrite), __FILE__, __LINE__, args.Status);
+            Log.Error(LogEnum.BLE_Comm, null, nameof(FailedToWrite), args: args.Status);
             CommProxyStatusLogger.LogCommProxyStatus(args.Status);
             ioQueue.Run(() => ioHandler.FailedToWrite(args.Status));
         }
 
     public void FirmwareAppTypeUpdate(DeviceEntry deviceEntry, FirmwareAppTypeUpdateMsgArgs args)
     {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(FirmwareAppTypeUpdate), __FILE__, __LINE__, args.FwAppType, args.FwVersion);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(FirmwareAppTypeUpdate), args: new object[] { args.FwAppType, args.FwVersion });
             CommProxyStatusLogger.LogCommProxyStatus(args.Status);
         }
 
@@ -174,14 +174,14 @@ namespace Cytebex.Services.IMD.Communication
     /// </summary>
     public void PassKeyUpdate(DeviceEntry deviceEntry, PasskeyMsgArgs args)
     {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(PassKeyUpdate), __FILE__, __LINE__, "Masked");
+            Log.Info(LogEnum.BLE_Comm, null, nameof(PassKeyUpdate), args: "Masked");
             CommProxyStatusLogger.LogCommProxyStatus(args.Status);
             eventServices.Publish<PasskeyEvent, string>(args.Passkey);
         }
 
     public void ProxyRSSIUpdate(DeviceEntry deviceEntry, RssiUpdateMsgArgs rssiUpdateMsgArgs)
     {
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(ProxyRSSIUpdate), __FILE__, __LINE__, rssiUpdateMsgArgs.Rssi);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(ProxyRSSIUpdate), args: rssiUpdateMsgArgs.Rssi);
         }
 
     /// <summary>
@@ -190,7 +190,7 @@ namespace Cytebex.Services.IMD.Communication
     /// </summary>
     public void Reconnecting(DeviceEntry deviceEntry)
     {
-            Log.Verify(LogEnum.BLE_Comm, null, nameof(Reconnecting), __FILE__, __LINE__);
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(Reconnecting));
         IsDisconnected = false;
         IsReconnecting = true;
         OnEvent(E_Reconnect);
@@ -198,7 +198,7 @@ namespace Cytebex.Services.IMD.Communication
 
         public void RtDataReceived(DeviceEntry deviceEntry, DataReceivedMsgArgs args)
         {
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(RtDataReceived), __FILE__, __LINE__, args);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(RtDataReceived), args: args);
         }
 
     public void TestDataReceived(DeviceEntry device, DataReceivedMsgArgs dataReceivedMsgArgs)

@@ -15,7 +15,7 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         public void DeviceFound(DeviceManager deviceManager, DeviceEntryMsgArgs args)
         {
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(DeviceFound), __FILE__, __LINE__, args.DeviceEntry?.SerialNumber, args.DeviceEntry?.UUID, args);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(DeviceFound), args: new object[] { args.DeviceEntry?.SerialNumber, args.DeviceEntry?.UUID, args });
             CommProxyStatusLogger.LogCommProxyStatus(args.Status);
 
             var discoveredDeviceEntry = args.DeviceEntry;
@@ -60,7 +60,7 @@ namespace Cytebex.Services.IMD.Communication
                         deviceServices.DimVersion = deviceEntry.DimVersion;
                     }
                 }
-                Log.Debug(LogEnum.BLE_Comm, null, nameof(DeviceFound), __FILE__, __LINE__, deviceEntry.SerialNumber, advertisedDeviceData, lastDiscovered);
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(DeviceFound), args: new object[] { deviceEntry.SerialNumber, advertisedDeviceData, lastDiscovered });
                 // Published off the library thread so subscribers cannot block discovery
                 // callbacks.
                 TaskUtil.FireAndForget(() => eventServices.Publish<DeviceDiscoveredEvent, DevicedDiscoveredArgs>(new DevicedDiscoveredArgs(advertisedDeviceData, lastDiscovered)));
@@ -68,18 +68,18 @@ namespace Cytebex.Services.IMD.Communication
             else if (args.DeviceEntry == null && args.Status != CommProxyStatus.DEVICE_FOUND_ALREADY)
             {
                 if (args.Status == CommProxyStatus.PERMISSION_DENIED_INVALID_BOND_CREDENTIAL) {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(DeviceFound), __FILE__, __LINE__);
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(DeviceFound));
                 }
                 // Disconnect may call StopFindDevices, which waits on this thread's callbacks, so
                 // it must not run synchronously inside the library callback.
                 TaskUtil.FireAndForget(() => Disconnect(GetDisconnectReasonForStatus(args.Status)));
-                Log.Verify(LogEnum.BLE_Comm, null, nameof(DeviceFound), __FILE__, __LINE__);
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(DeviceFound));
             }
         }
 
         public void StateChanged(DeviceManager deviceManager, DeviceManagerStateChangeMsgArgs args)
         {
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(StateChanged), __FILE__, __LINE__, args, args.Status);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(StateChanged), args: new object[] { args, args.Status });
             CommProxyStatusLogger.LogCommProxyStatus(args.Status);
 
             // The change from DISCOVERING to IDLE wakes the wait in StopFindDevices. Pulse only

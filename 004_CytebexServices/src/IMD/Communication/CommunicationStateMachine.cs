@@ -106,7 +106,7 @@ namespace Cytebex.Services.IMD.Communication
 
         public CommunicationStateMachine(string caPublicKeyPem, BleConfigParams bleConfigParams)
         {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(CommunicationStateMachine), __FILE__, __LINE__);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(CommunicationStateMachine));
 
             S_Idle = new State(nameof(S_Idle), StateAction_Idle);
             S_StartSession = new State(nameof(S_StartSession), StateAction_StartSession);
@@ -120,7 +120,7 @@ namespace Cytebex.Services.IMD.Communication
 
             // Channel, the configuration and the CA key are set before the Bluetooth subscription,
             // so a Bluetooth event that arrives early finds them ready.
-            Channel = new Channel(this);
+            Channel = new Cytebex.Services.Workflow.Communication.Channel(this);
             this.bleConfigParams = bleConfigParams;
             UpdateCaPublicKey(caPublicKeyPem);
 
@@ -222,7 +222,7 @@ namespace Cytebex.Services.IMD.Communication
 
         public void StartSession(string caPublicKeyPem, BleConfigParams bleConfigParams)
         {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(StartSession), __FILE__, __LINE__, bleConfigParams);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StartSession), args: bleConfigParams);
             this.bleConfigParams = bleConfigParams;
             UpdateCaPublicKey(caPublicKeyPem);
             OnEvent(E_StartSession);
@@ -230,7 +230,7 @@ namespace Cytebex.Services.IMD.Communication
 
         public void StartWorkflowSession()
         {
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(StartWorkflowSession), __FILE__, __LINE__);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(StartWorkflowSession));
             monitor = new PerformanceMonitor();
         }
 
@@ -240,13 +240,13 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         public void ConnectToDevice(ConnectionConfiguration connectionConfiguration)
         {
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice), __FILE__, __LINE__);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice));
             // Stop finding device if we are currently in-process of discovery
             if (DeviceManager.Instance.State == DeviceManagerState.DISCOVERING)
             {
-                Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice), __FILE__, __LINE__);
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice));
                 StopFindDevices();
-                Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice), __FILE__, __LINE__);
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice));
             }
             OnEvent(E_Connect, connectionConfiguration);
         }
@@ -259,7 +259,7 @@ namespace Cytebex.Services.IMD.Communication
         {
             var deviceManagerState = DeviceManager.Instance.State;
 
-            Log.Info(LogEnum.BLE_Comm, null, nameof(Disconnect), __FILE__, __LINE__, disconnectReason, deviceManagerState);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(Disconnect), args: new object[] { disconnectReason, deviceManagerState });
 
             switch (deviceManagerState)
             {
@@ -280,11 +280,11 @@ namespace Cytebex.Services.IMD.Communication
                 case DeviceManagerState.SCANNER:
                     if (deviceEntry != null)
                     {
-                        Log.Debug(LogEnum.BLE_Comm, null, nameof(Disconnect), __FILE__, __LINE__, deviceEntry.ConnectionState);
+                        Log.Debug(LogEnum.BLE_Comm, null, nameof(Disconnect), args: deviceEntry.ConnectionState);
                         if (deviceEntry.ConnectionState is DeviceConnectionState.CONNECTED or DeviceConnectionState.CONNECTING or DeviceConnectionState.DISCONNECTING or DeviceConnectionState.RECONNECTING)
                         {
                             var disconnectionStatus = deviceEntry.Disconnect();
-                            Log.Info(LogEnum.BLE_Comm, null, nameof(Disconnect), __FILE__, __LINE__, disconnectionStatus);
+                            Log.Info(LogEnum.BLE_Comm, null, nameof(Disconnect), args: disconnectionStatus);
                             CommProxyStatusLogger.LogCommProxyStatus(disconnectionStatus);
                             return;
                         }
@@ -312,10 +312,10 @@ namespace Cytebex.Services.IMD.Communication
         private void StateAction_Idle(Context context)
         {
             InService = false;
-            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Idle), __FILE__, __LINE__);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Idle));
             if (context.Data is DisconnectReason disconnectReason)
             {
-                Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Idle), __FILE__, __LINE__, disconnectReason, deviceServices.Bonded);
+                Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Idle), args: new object[] { disconnectReason, deviceServices.Bonded });
             }
             else
             {
@@ -325,7 +325,7 @@ namespace Cytebex.Services.IMD.Communication
 
         private void StateAction_StartSession(Context context)
         {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_StartSession), __FILE__, __LINE__);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_StartSession));
 
             // The delegate must be set before the session starts so the first library callbacks
             // reach this class.
@@ -355,7 +355,7 @@ namespace Cytebex.Services.IMD.Communication
                     OnEvent(E_Disconnect, DisconnectReason.NearbyPermissionRequired);
                     break;
                 default:
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(StateAction_StartSession), __FILE__, __LINE__, status);
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(StateAction_StartSession), args: status);
                     OnEvent(E_Disconnect, DisconnectReason.CouldNotStartSession);
                     break;
             }
@@ -367,14 +367,14 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         private void StateAction_DiscoverDevice(Context context)
         {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice));
             if (DeviceManager.Instance.State != DeviceManagerState.DISCOVERING)
             {
-                Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__, deviceServices.SerialNumber, deviceServices.ModelNumber, deviceServices.BleIdentifier);
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), args: new object[] { deviceServices.SerialNumber, deviceServices.ModelNumber, deviceServices.BleIdentifier });
                 // The model number narrows the scan only once the device is bonded.
                 var findDevicesSetup = new FindDevicesSetup(ConnectionSetup.NO_TIMEOUT, deviceServices.SerialNumber, deviceServices.Bonded ? deviceServices.ModelNumber : null, deviceServices.BleIdentifier);
                 var status = DeviceManager.Instance.FindDevices(findDevicesSetup);
-                Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__, status, DeviceManager.Instance.State);
+                Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), args: new object[] { status, DeviceManager.Instance.State });
                 CommProxyStatusLogger.LogCommProxyStatus(status);
 
                 if (status == CommProxyStatus.SUCCESS)
@@ -383,20 +383,20 @@ namespace Cytebex.Services.IMD.Communication
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__, status);
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), args: status);
                     OnEvent(E_Disconnect, DisconnectReason.FindDeviceFailed);
                 }
             }
             else
             {
-                Log.Debug(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), __FILE__, __LINE__);
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice));
             }
         }
 
         private void StateAction_Connect(Context context)
         {
             var connectionConfiguration = context.Data as ConnectionConfiguration;
-            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Connect), __FILE__, __LINE__, connectionConfiguration);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Connect), args: connectionConfiguration);
             // A null or invalid configuration, or a failed library connect, ends in E_Disconnect
             // with ConnectFailed.
             if (connectionConfiguration.IsValidConfiguration() && Connect(connectionConfiguration))
@@ -411,7 +411,7 @@ namespace Cytebex.Services.IMD.Communication
 
         private void StateAction_SecureConnected(Context context)
         {
-            Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_SecureConnected), __FILE__, __LINE__);
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_SecureConnected));
             // A reconnect skips OnConnected so the performance monitor does not count two
             // connections.
             var isReconnecting = PreviousState == S_Reconnect;
@@ -434,7 +434,7 @@ namespace Cytebex.Services.IMD.Communication
         {
             if (IsReconnecting)
             {
-                Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_ReadyForCommands), __FILE__, __LINE__);
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_ReadyForCommands));
                 SetAbortRequested(false);
                 IsReconnecting = false;
                 IsDisconnected = false;
@@ -447,14 +447,14 @@ namespace Cytebex.Services.IMD.Communication
                 IsDisconnected = false;
             }
 
-            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_ReadyForCommands), __FILE__, __LINE__);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_ReadyForCommands));
             eventServices.Publish<ReadyForCommandsEvent, AdvertisedDeviceData>(secureAdvertisedDeviceData);
         }
 
         private void StateAction_Reconnect(Context context)
         {
 
-            Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_Reconnect), __FILE__, __LINE__);
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_Reconnect));
             monitor.OnReconnecting();
             // Pending IO is aborted while the link is being restored.
             SetAbortRequested(true);
@@ -471,7 +471,7 @@ namespace Cytebex.Services.IMD.Communication
             var reason = DisconnectReason.Unknown;
             if (context.Data is DisconnectReason reason2)
                 reason = reason2;
-            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Disconnect), __FILE__, __LINE__, reason);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Disconnect), args: reason);
             IsReconnecting = false;
             IsDisconnected = true;
             DisconnectedEvent.SafeInvoke(this);
@@ -485,7 +485,7 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         private void StateAction_Disconnected(Context context)
         {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Disconnected), __FILE__, __LINE__);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_Disconnected));
 
             monitor?.OnDisconnected();
 
@@ -498,7 +498,7 @@ namespace Cytebex.Services.IMD.Communication
             }
 
             eventServices.Publish<DisconnectedEvent, DisconnectReason>(reason);
-            Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_Disconnected), __FILE__, __LINE__, reason);
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_Disconnected), args: reason);
 
             if (deviceServices.Bonded && deviceServices.BluetoothEnabled && reason != DisconnectReason.BlePoweredOff
                 && (
@@ -540,11 +540,11 @@ namespace Cytebex.Services.IMD.Communication
         {
             if (bluetoothEnabled)
             {
-                Log.Info(LogEnum.BLE_Comm, null, nameof(OnBluetoothStatusChangedEvent), __FILE__, __LINE__);
+                Log.Info(LogEnum.BLE_Comm, null, nameof(OnBluetoothStatusChangedEvent));
             }
             else
             {
-                Log.Info(LogEnum.BLE_Comm, null, nameof(OnBluetoothStatusChangedEvent), __FILE__, __LINE__);
+                Log.Info(LogEnum.BLE_Comm, null, nameof(OnBluetoothStatusChangedEvent));
             }
 
             // We should only handle status changes when we are waiting for a device to be discovered
@@ -560,7 +560,7 @@ namespace Cytebex.Services.IMD.Communication
 
         private void InitializeDeviceManager()
         {
-            Log.Info(LogEnum.BLE_Comm, null, nameof(InitializeDeviceManager), __FILE__, __LINE__);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(InitializeDeviceManager));
 
             var deviceManager = DordaTec.DeviceManager.Instance;
             deviceManager.Delegate = this;
@@ -574,24 +574,24 @@ namespace Cytebex.Services.IMD.Communication
         {
             if (DeviceManager.Instance.State != DeviceManagerState.OFF)
             {
-                Log.Info(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__);
+                Log.Info(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession));
                 return CommProxyStatus.SUCCESS;
             }
 
             UpdateConnectionParameters();
 
-            Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__);
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession));
             var status = DeviceManager.Instance.StartSession();
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__, status);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), args: status);
             CommProxyStatusLogger.LogCommProxyStatus(status);
 
             if (status == CommProxyStatus.SUCCESS)
             {
-                Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__);
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession));
             }
             else
             {
-                Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), __FILE__, __LINE__);
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession));
             }
 
             return status;
@@ -628,122 +628,122 @@ namespace Cytebex.Services.IMD.Communication
             {
                 if (bleConfigParams.Connect != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_CONNECTED_INT.ToString(), bleConfigParams.Connect);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_CONNECTED_INT.ToString(), bleConfigParams.Connect });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_CONNECTED_INT, bleConfigParams.Connect);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_CONNECTED_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_CONNECTED_INT.ToString());
                 }
 
                 if (bleConfigParams.ConnectSupTimeout != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT.ToString(), bleConfigParams.ConnectSupTimeout);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT.ToString(), bleConfigParams.ConnectSupTimeout });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT, bleConfigParams.ConnectSupTimeout);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT.ToString());
                 }
 
                 if (bleConfigParams.Idle != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_IDLE_INT.ToString(), bleConfigParams.Idle);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_IDLE_INT.ToString(), bleConfigParams.Idle });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_IDLE_INT, bleConfigParams.Idle);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_IDLE_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_IDLE_INT.ToString());
                 }
 
                 if (bleConfigParams.LowBatDataExchngeSupTimeout != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT.ToString(), bleConfigParams.LowBatDataExchngeSupTimeout);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT.ToString(), bleConfigParams.LowBatDataExchngeSupTimeout });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT, bleConfigParams.LowBatDataExchngeSupTimeout);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT.ToString());
                 }
 
                 if (bleConfigParams.LowBatLatency != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_LATENCY_INT.ToString(), bleConfigParams.LowBatLatency);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_LOW_BAT_LATENCY_INT.ToString(), bleConfigParams.LowBatLatency });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_LATENCY_INT, bleConfigParams.LowBatLatency);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_LATENCY_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_LOW_BAT_LATENCY_INT.ToString());
                 }
 
                 if (bleConfigParams.LowBatMaxInterval != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT.ToString(), bleConfigParams.LowBatMaxInterval);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT.ToString(), bleConfigParams.LowBatMaxInterval });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT, bleConfigParams.LowBatMaxInterval);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT.ToString());
                 }
 
                 if (bleConfigParams.LowBatMinInterval != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT.ToString(), bleConfigParams.LowBatMinInterval);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT.ToString(), bleConfigParams.LowBatMinInterval });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT, bleConfigParams.LowBatMinInterval);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT.ToString());
                 }
 
                 if (bleConfigParams.NominalDataExchngeSupTimeout != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT.ToString(), bleConfigParams.NominalDataExchngeSupTimeout);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT.ToString(), bleConfigParams.NominalDataExchngeSupTimeout });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT, bleConfigParams.NominalDataExchngeSupTimeout);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT.ToString());
                 }
 
                 if (bleConfigParams.NominalLatency != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_LATENCY_INT.ToString(), bleConfigParams.NominalLatency);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_NOMINAL_LATENCY_INT.ToString(), bleConfigParams.NominalLatency });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_LATENCY_INT, bleConfigParams.NominalLatency);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_LATENCY_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_NOMINAL_LATENCY_INT.ToString());
                 }
 
                 if (bleConfigParams.NominalMaxInterval != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT.ToString(), bleConfigParams.NominalMaxInterval);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT.ToString(), bleConfigParams.NominalMaxInterval });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT, bleConfigParams.NominalMaxInterval);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT.ToString());
                 }
 
                 if (bleConfigParams.NominalMinInterval != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT.ToString(), bleConfigParams.NominalMinInterval);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT.ToString(), bleConfigParams.NominalMinInterval });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT, bleConfigParams.NominalMinInterval);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT.ToString());
                 }
 
                 if (bleConfigParams.Mtu != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_REQUESTED_MTU_INT.ToString(), bleConfigParams.Mtu);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_REQUESTED_MTU_INT.ToString(), bleConfigParams.Mtu });
                     DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_REQUESTED_MTU_INT, bleConfigParams.Mtu);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), __FILE__, __LINE__, SessionAttribute.ATTR_REQUESTED_MTU_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_REQUESTED_MTU_INT.ToString());
                 }
             }
         }
@@ -755,9 +755,9 @@ namespace Cytebex.Services.IMD.Communication
         {
             StopFindDevices();
             var status = DordaTec.DeviceManager.Instance.EndSession();
-            Log.Info(LogEnum.BLE_Comm, null, nameof(EndBluetoothSession), __FILE__, __LINE__, status);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(EndBluetoothSession), args: status);
             CommProxyStatusLogger.LogCommProxyStatus(status);
-            Log.Verify(LogEnum.BLE_Comm, null, nameof(EndBluetoothSession), __FILE__, __LINE__);
+            Log.Verify(LogEnum.BLE_Comm, null, nameof(EndBluetoothSession));
         }
 
         private bool Connect(ConnectionConfiguration connectionConfiguration)
@@ -766,7 +766,7 @@ namespace Cytebex.Services.IMD.Communication
             // carries over from an earlier connection.
             ioHandler = new IOHandler(monitor, bleConfigParams);
 
-            Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), __FILE__, __LINE__, connectionConfiguration.ConnectionDuration == ConnectionConfiguration.NoTimeout ? "No Timeout" : connectionConfiguration.ConnectionDuration.ToString(CultureInfo.InvariantCulture));
+            Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), args: connectionConfiguration.ConnectionDuration == ConnectionConfiguration.NoTimeout ? "No Timeout" : connectionConfiguration.ConnectionDuration.ToString(CultureInfo.InvariantCulture));
 
             var status = CommProxyStatus.TIMEOUT_SECURE_CONN;
             CommProxyStatusLogger.LogCommProxyStatus(status);
@@ -776,7 +776,7 @@ namespace Cytebex.Services.IMD.Communication
             // the stored relationship key.
             if (connectionConfiguration.IsBondingConfiguration())
             {
-                Log.Verify(LogEnum.BLE_Comm, null, nameof(Connect), __FILE__, __LINE__);
+                Log.Verify(LogEnum.BLE_Comm, null, nameof(Connect));
                 ngqConnectionSetup = new NGQConnectionSetup(ExternalApplicationRoleType.EXT_APP_GLUCOMETER,
                             connectionConfiguration.ConnectionDuration, connectionConfiguration.ReconnectTimeout, connectionConfiguration.PublicIdentityRecord,
                             connectionConfiguration.BondCredentials, connectionConfiguration.PrivateKey);
@@ -787,9 +787,9 @@ namespace Cytebex.Services.IMD.Communication
                             connectionConfiguration.ConnectionDuration, connectionConfiguration.ReconnectTimeout, connectionConfiguration.PublicIdentityRecord, connectionConfiguration.RelationshipKey);
             }
 
-            Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), __FILE__, __LINE__, ngqConnectionSetup);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), args: ngqConnectionSetup);
             status = deviceEntry.Connect(ngqConnectionSetup);
-            Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), __FILE__, __LINE__, status);
+            Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), args: status);
             CommProxyStatusLogger.LogCommProxyStatus(status);
 
             return status == CommProxyStatus.SUCCESS;
@@ -797,7 +797,7 @@ namespace Cytebex.Services.IMD.Communication
 
         private void SetAbortRequested(bool abortRequested)
         {
-            Log.Debug(LogEnum.BLE_Comm, null, nameof(SetAbortRequested), __FILE__, __LINE__, abortRequested);
+            Log.Debug(LogEnum.BLE_Comm, null, nameof(SetAbortRequested), args: abortRequested);
             ioHandler.AbortRequested = abortRequested;
         }
 
@@ -813,12 +813,12 @@ namespace Cytebex.Services.IMD.Communication
             switch (status)
             {
                 case CommProxyStatus.PEER_NOT_SUPPORTED:
-                    Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.BleStackIssue;
                     break;
 
                 case CommProxyStatus.INVALID_ROLE:
-                    Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.BleStackIssue;
                     break;
 
@@ -849,7 +849,7 @@ namespace Cytebex.Services.IMD.Communication
                     else
                     {
                         // let the default case handle it
-                        Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__, status);
+                        Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), args: status);
                         break;
                     }
                 case CommProxyStatus.RECONNECTING_GATT:
@@ -858,7 +858,7 @@ namespace Cytebex.Services.IMD.Communication
                     break;
 
                 case CommProxyStatus.DISCONNECTED_CONN_TIMEOUT:
-                    Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.IdleTimeout;
                     break;
 
@@ -886,7 +886,7 @@ namespace Cytebex.Services.IMD.Communication
 
                 case CommProxyStatus.INCORRECT_BOND_CRED_256:
                 case CommProxyStatus.PERMISSION_DENIED_INVALID_BOND_CREDENTIAL:
-                    Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.ExpiredBondCredentials;
                     break;
 
@@ -894,7 +894,7 @@ namespace Cytebex.Services.IMD.Communication
                 case CommProxyStatus.INVALID_PUB_KEY_PAIR:
                 case CommProxyStatus.PERMISSION_DENIED_INVALID_PAIR_KEY:
                 case CommProxyStatus.PERMISSION_DENIED_INVALID_PUBLIC_KEY:
-                    Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__);
+                    Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.InvalidBondCredentials;
                     break;
                 case CommProxyStatus.PERMISSION_DENIED_INVALID_RELATIONSHIP_KEY:
@@ -910,11 +910,11 @@ namespace Cytebex.Services.IMD.Communication
                     else
                     {
                         // let the default case handle it
-                        Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__, status);
+                        Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), args: status);
                     }
                     break;
                 default:
-                    Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), __FILE__, __LINE__, status);
+                    Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), args: status);
                     break;
             }
             return reason;
@@ -929,15 +929,15 @@ namespace Cytebex.Services.IMD.Communication
         {
             if (DeviceManager.Instance.State == DeviceManagerState.DISCOVERING)
             {
-                Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices), __FILE__, __LINE__);
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices));
                 var status = DeviceManager.Instance.StopFindDevices();
                 CommProxyStatusLogger.LogCommProxyStatus(status);
-                Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices), __FILE__, __LINE__);
+                Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices));
                 // Wait for DeviceManager to come back to IDLE
                 lock (stopFindDevicesLock)
                 {
                     bool timedOut = !System.Threading.Monitor.Wait(stopFindDevicesLock, TimeSpan.FromSeconds(2));
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices), __FILE__, __LINE__, timedOut);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices), args: timedOut);
                 }
             }
         }

@@ -109,7 +109,7 @@ namespace Cytebex.Services.IMD.Communication
                     writeStatus = CommProxyStatus.STATUS_INVALID;
                 }
 
-                Log.Info(LogEnum.INFO_COMMUNICATION_DATA_WRITE_REQUEST, data: data.AsHexString());
+                Log.Info(LogEnum.INFO_COMMUNICATION_DATA_WRITE_REQUEST, args: data.AsHexString());
                 
                 // The status returned here only says the write was started; completion is reported
                 // later through DataWritten or FailedToWrite.
@@ -142,7 +142,7 @@ namespace Cytebex.Services.IMD.Communication
                 }
                 else
                 {
-                    Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_WRITE_REQUEST_FAILED, argument1: dataWriteRequestStatus);
+                    Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_WRITE_REQUEST_FAILED, args: dataWriteRequestStatus);
                 }
             }
             else
@@ -190,7 +190,7 @@ namespace Cytebex.Services.IMD.Communication
             lock (writeLock)
             {
                 this.writeStatus = status;
-                Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_WRITE_REQUEST_FAILED, argument1: status);
+                Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_WRITE_REQUEST_FAILED, args: status);
                 CommProxyStatusLogger.LogCommProxyStatus(status);
 
                 // Wakeup the waiting thread
@@ -212,7 +212,7 @@ namespace Cytebex.Services.IMD.Communication
 
             if (!AbortRequested)
             {
-                Log.Info(LogEnum.INFO_COMMUNICATION_DATA_READ_REQUEST, argument1: initialTimeout);
+                Log.Info(LogEnum.INFO_COMMUNICATION_DATA_READ_REQUEST, args: initialTimeout);
 
                 lock (readLock)
                 {
@@ -239,7 +239,7 @@ namespace Cytebex.Services.IMD.Communication
                         timeout = Monitor.Wait(readLock, readTimeout);
                         if ((!readTimeoutStillRunning) && !AbortRequested && !timeout && (readTimeout > initialTimeout))
                         {
-                            Log.Info(LogEnum.INFO_COMMUNICATION_DATA_READ_START_LOGICAL_TIMEOUT, argument1: readTimeout - initialTimeout);
+                            Log.Info(LogEnum.INFO_COMMUNICATION_DATA_READ_START_LOGICAL_TIMEOUT, args: readTimeout - initialTimeout);
                             timeout = Monitor.Wait(readLock, readTimeout - initialTimeout);
                         }
                     }
@@ -248,14 +248,14 @@ namespace Cytebex.Services.IMD.Communication
                     // wait takes place.
                     if (readSuccessful)
                     {
-                        Log.Info(LogEnum.INFO_COMMUNICATION_DATA_READ_SUCCEEDED, argument1: receivedData.Count);
+                        Log.Info(LogEnum.INFO_COMMUNICATION_DATA_READ_SUCCEEDED, args: receivedData.Count);
                         monitor.OnReadCompleted(receivedData.Count);
                         readResultCode = ReadResultCode.Successful;
                         return new ReadResult(receivedData.ToArray(), readResultCode);
                     }
                     else if (readResultCode != ReadResultCode.NotSet) // Some other error like CRC has been detected
                     {
-                        Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_READ_FAILED, argument1: readResultCode);
+                        Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_READ_FAILED, args: readResultCode);
                     }
                     else if (AbortRequested)
                     {
@@ -310,7 +310,7 @@ namespace Cytebex.Services.IMD.Communication
             }
             catch (Exception e)
             {
-                Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_FAILED_TO_ABORT, e, argument1: abortCommand?.AsHexString());
+                Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_FAILED_TO_ABORT, e, args: abortCommand?.AsHexString());
                 return new ReadResult(null, ReadResultCode.Failed);
             }
             finally
@@ -324,7 +324,7 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         public void DataReceived(DataReceivedMsgArgs args)
         {
-            Log.Debug(LogEnum.INFO_COMMUNICATION_ON_DATA_RECEIVED, argument1: args.DataTransferStatus, argument2: args.Status, argument3: args.Data?.Length, data: args.Data?.AsHexString());
+            Log.Debug(LogEnum.INFO_COMMUNICATION_ON_DATA_RECEIVED, args: new object[] { args.DataTransferStatus, args.Status, args.Data?.Length, args.Data?.AsHexString() });
 
             // A bad CRC ends the current read at once, even while aborting.
             if (args.Status == CommProxyStatus.HAS_BAD_CRC)
@@ -457,9 +457,7 @@ namespace Cytebex.Services.IMD.Communication
             }
 
             // Unknown previous states are logged and accepted rather than rejected.
-            Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_READ_UNKNOWN_TRANSFER_STATUS,
-                argument1: lastDataTransferStatus,
-                argument2: dataTransferStatus);
+            Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_READ_UNKNOWN_TRANSFER_STATUS, args: new object[] { lastDataTransferStatus, dataTransferStatus });
             return true;
         }
 
@@ -493,7 +491,7 @@ namespace Cytebex.Services.IMD.Communication
             if (messageLength > data.Length)
             {
                 readTimeout = CalculateTimeout(readTimeout);
-                Log.Info(LogEnum.INFO_COMMUNICATION_DATA_READ_START_PHYSICAL_TIMEOUT, argument1: readTimeout);
+                Log.Info(LogEnum.INFO_COMMUNICATION_DATA_READ_START_PHYSICAL_TIMEOUT, args: readTimeout);
 
                 readIndex = data.Length;
             }
@@ -542,7 +540,7 @@ namespace Cytebex.Services.IMD.Communication
 
         private void InvalidDataTransferStatusSequenceDetected(DataTransferStatus? last, DataTransferStatus current)
         {
-            Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_READ_INVALID_TRANSFER_STATUS_SEQUENCE, argument1: last, argument2: current);
+            Log.Error(LogEnum.ERROR_COMMUNICATION_DATA_READ_INVALID_TRANSFER_STATUS_SEQUENCE, args: new object[] { last, current });
             readResultCode = ReadResultCode.Failed;
             Monitor.Pulse(readLock);
         }
@@ -568,7 +566,7 @@ namespace Cytebex.Services.IMD.Communication
         {
             DimLength dimLength = DecodingProtocol.DecodeLength(message, 1);
             long length = 1 + dimLength.NumberOfBytesInLength + dimLength.Length;
-            Log.Debug(LogEnum.DEBUG_COMMUNICATION_DATA_READ_MESSAGE_LENGTH, argument1: length, argument2: dimLength.NumberOfBytesInLength, argument3: message.Length);
+            Log.Debug(LogEnum.DEBUG_COMMUNICATION_DATA_READ_MESSAGE_LENGTH, args: new object[] { length, dimLength.NumberOfBytesInLength, message.Length });
             return (int)length;
         }
 

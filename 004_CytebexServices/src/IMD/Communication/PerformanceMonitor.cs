@@ -113,7 +113,7 @@ namespace Cytebex.Services.IMD.Communication
             // same list out under the lock.
             writeSpeeds.Add(resultingValueDouble);
 
-            Log.Debug(LogEnum.DEBUG_COMMUNICATION_PERFORMANCE_DATA_WRITE_COMPLETED, argument1: numberOfBtyes, argument2: writeDuration, argument3: resultingValueDouble.ToString("0.###", CultureInfo.InvariantCulture));
+            Log.Debug(LogEnum.DEBUG_COMMUNICATION_PERFORMANCE_DATA_WRITE_COMPLETED, args: new object[] { numberOfBtyes, writeDuration, resultingValueDouble.ToString("0.###", CultureInfo.InvariantCulture) });
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace Cytebex.Services.IMD.Communication
             Interlocked.Add(ref totalBytesRead, numberOfBtyes);
             readSpeeds.Add(readSpeed);
 
-            Log.Info(LogEnum.INFO_COMMUNICATION_PERFORMANCE_DATA_READ_COMPLETED, argument1: numberOfBtyes, argument2: readDuration, argument3: readSpeed.ToString("0.###", CultureInfo.InvariantCulture));
+            Log.Info(LogEnum.INFO_COMMUNICATION_PERFORMANCE_DATA_READ_COMPLETED, args: new object[] { numberOfBtyes, readDuration, readSpeed.ToString("0.###", CultureInfo.InvariantCulture) });
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace PatientApp.Cloud.IoTHubMessages
         /// The base constructor runs before this body, so AppTime here is whatever AppLifeEvent
         /// set. Values from an object initializer are not assigned yet when this logs.
         /// </summary>
-        public WorkflowMonitor() => Log.Verify(LogEnum.VRF_LOGGER_0079, msgArgs: new object[] { this.Type, this.AppTime });
+        public WorkflowMonitor() => Log.Verify(LogEnum.VRF_LOGGER_0079, args: new object[] { this.Type, this.AppTime });
 
         /// <summary> Type is set to "workflowMonitor" </summary>
         public override string Type => "workflowMonitor";

@@ -35,7 +35,7 @@ namespace PatientApp.Data.Util
 
         private void DefaultErrorHandler(ErrorEventArgs errorEventArgs)
         {
-            Log.Error(LogEnum.PIM_TOLERANT_ERROR, errorEventArgs.ErrorContext.Error, obj: errorEventArgs.CurrentObject);
+            Log.Error(LogEnum.PIM_TOLERANT_ERROR, errorEventArgs.ErrorContext.Error, args: errorEventArgs.CurrentObject);
             // Marking the error handled makes Json.NET skip the faulty value and keep parsing.
             errorEventArgs.ErrorContext.Handled = true;
         }

@@ -22,7 +22,7 @@ namespace PatientApp.Features.Home
             null,
             (bindable, oldValue, newValue) =>
             {
-                Log.Debug(LogEnum.BindableObjectPropertyChanged, message: "AnimateRingProperty", parameters: newValue);
+                Log.Debug(LogEnum.BindableObjectPropertyChanged, args: new object[] { "AnimateRingProperty", newValue });
                 HomePage homePage = bindable as HomePage;
                 // This callback only runs when the value actually changes, so starting and
                 // stopping follow transitions of the bound value.
@@ -64,7 +64,7 @@ namespace PatientApp.Features.Home
             null,
             (bindable, oldValue, newValue) =>
             {
-                Log.Debug(LogEnum.HasSendTransmissionButtonPropertyChanged, message: "HasSendTransmissionButtonProperty", parameters: newValue);
+                Log.Debug(LogEnum.HasSendTransmissionButtonPropertyChanged, args: new object[] { "HasSendTransmissionButtonProperty", newValue });
 
                 HomePage homePage = bindable as HomePage;
                 bool hasSendTransmissionButton = (bool)newValue;

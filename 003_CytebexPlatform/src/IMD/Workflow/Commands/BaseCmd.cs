@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace Cytebex.Platform.IMD.Workflow.Commands
+namespace Cytebex.Services.Workflow.Commands
 {
     /// <summary>
     /// Common base for workflow commands; Instruction holds the source instruction as compact JSON,

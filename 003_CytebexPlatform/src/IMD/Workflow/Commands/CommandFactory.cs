@@ -1,9 +1,9 @@
-using Cytebex.Platform.Common.Extensions;
-using Cytebex.Platform.IMD.Workflow.Exceptions;
-using Cytebex.Platform.IMD.Workflow.Json;
+using Cytebex.Services.Platform.Common.Extensions;
+using Cytebex.Services.Workflow.Exceptions;
+using Cytebex.Services.Workflow.Json;
 using Newtonsoft.Json.Linq;
 
-namespace Cytebex.Platform.IMD.Workflow.Commands
+namespace Cytebex.Services.Workflow.Commands
 {
     /// <summary>
     /// Turns one parsed script instruction into a concrete command object.

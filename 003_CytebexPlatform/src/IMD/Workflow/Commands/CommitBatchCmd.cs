@@ -1,6 +1,6 @@
-using Cytebex.Platform.IMD.Workflow.Data;
+using Cytebex.Services.Workflow.Data;
 
-namespace Cytebex.Platform.IMD.Workflow.Commands
+namespace Cytebex.Services.Workflow.Commands
 {
     /// <summary>
     /// Marks the end of a batch of commands started by StartBatchCmd.

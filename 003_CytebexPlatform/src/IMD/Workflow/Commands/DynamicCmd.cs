@@ -1,11 +1,11 @@
 using System.Collections.Generic;
-using Cytebex.Platform.Common.Extensions;
-using Cytebex.Platform.IMD.Workflow.Data;
-using Cytebex.Platform.IMD.Workflow.Json;
+using Cytebex.Services.Platform.Common.Extensions;
+using Cytebex.Services.Workflow.Data;
+using Cytebex.Services.Workflow.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace Cytebex.Platform.IMD.Workflow.Commands
+namespace Cytebex.Services.Workflow.Commands
 {
     /// <summary>
     /// A command whose concrete standard commands are built at run time from the attributes read so

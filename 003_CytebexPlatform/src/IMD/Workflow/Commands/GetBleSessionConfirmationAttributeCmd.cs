@@ -1,7 +1,7 @@
-using Cytebex.Platform.Common.Extensions;
-using Cytebex.Platform.IMD.Workflow.Execution.Protocol;
+using Cytebex.Services.Platform.Common.Extensions;
+using Cytebex.Services.Workflow.Execution.Protocol;
 
-namespace Cytebex.Platform.IMD.Workflow.Commands
+namespace Cytebex.Services.Workflow.Commands
 {
     /// <summary>
     /// Reads the object id and attribute id to confirm out of the payload.

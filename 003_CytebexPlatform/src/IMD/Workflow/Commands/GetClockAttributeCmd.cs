@@ -1,4 +1,4 @@
-namespace Cytebex.Platform.IMD.Workflow.Commands
+namespace Cytebex.Services.Workflow.Commands
 {
     /// <summary>
     /// A standard command that reads the device clock attribute.

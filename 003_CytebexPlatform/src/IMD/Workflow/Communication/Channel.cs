@@ -1,4 +1,4 @@
-namespace Cytebex.Platform.IMD.Workflow.Communication
+namespace Cytebex.Services.Workflow.Communication
 {
     /// <summary>
     /// Wraps the socket used to talk to the device.

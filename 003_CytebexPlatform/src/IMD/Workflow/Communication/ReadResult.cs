@@ -1,7 +1,7 @@
-using Cytebex.Platform.Common.Extensions;
-using Cytebex.Platform.IMD.Workflow.Communication;
+using Cytebex.Services.Platform.Common.Extensions;
+using Cytebex.Services.Workflow.Communication;
 
-namespace Cytebex.Platform.IMD.Workflow.Communication
+namespace Cytebex.Services.Workflow.Communication
 {
     /// <summary>
     /// Outcome of one read from the device: the received bytes and a result code.

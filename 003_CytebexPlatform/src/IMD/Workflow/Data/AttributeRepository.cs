@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Cytebex.Platform.IMD.Workflow.Data
+namespace Cytebex.Services.Workflow.Data
 {
     /// <summary>
     /// Holds device attributes read so far, keyed by object id and attribute id; each pair is

@@ -1,6 +1,6 @@
-using Cytebex.Platform.Common.Extensions;
+using Cytebex.Services.Platform.Common.Extensions;
 
-namespace Cytebex.Platform.IMD.Workflow.Data
+namespace Cytebex.Services.Workflow.Data
 {
     /// <summary>
     /// One attribute value read from or written to the device, identified by object id and

@@ -1,6 +1,6 @@
 using System;
 
-namespace Cytebex.Platform.IMD.Workflow.Exceptions
+namespace Cytebex.Services.Workflow.Exceptions
 {
     /// <summary>
     /// Raised to stop the workflow after the last command; it derives from

@@ -1,6 +1,6 @@
-using Cytebex.Platform.IMD.Workflow.Execution;
+using Cytebex.Services.Workflow.Execution;
 
-namespace Cytebex.Platform.IMD.Workflow.Exceptions
+namespace Cytebex.Services.Workflow.Exceptions
 {
     /// <summary>
     /// Raised when Bluetooth is switched off during a workflow run.

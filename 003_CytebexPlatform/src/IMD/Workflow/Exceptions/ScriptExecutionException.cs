@@ -1,6 +1,6 @@
 using System;
 
-namespace Cytebex.Platform.IMD.Workflow.Exceptions
+namespace Cytebex.Services.Workflow.Exceptions
 {
     /// <summary>
     /// Raised while running a script; it does not derive from WorkflowExecutionException.

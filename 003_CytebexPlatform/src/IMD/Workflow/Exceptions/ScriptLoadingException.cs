@@ -1,6 +1,6 @@
 using System;
 
-namespace Cytebex.Platform.IMD.Workflow.Exceptions
+namespace Cytebex.Services.Workflow.Exceptions
 {
     /// <summary>
     /// Raised while loading a script, for example when an instruction has an unknown command type.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Cytebex.Platform.IMD.Workflow.Exceptions
+namespace Cytebex.Services.Workflow.Exceptions
 {
     /// <summary>
     /// Base type for failures during workflow execution, so callers can catch them all together.

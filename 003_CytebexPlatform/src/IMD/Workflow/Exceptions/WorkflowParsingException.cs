@@ -1,7 +1,7 @@
 using System;
-using Cytebex.Platform.IMD.Workflow.Execution;
+using Cytebex.Services.Workflow.Execution;
 
-namespace Cytebex.Platform.IMD.Workflow.Exceptions
+namespace Cytebex.Services.Workflow.Exceptions
 {
 
     /// <summary>

@@ -1,6 +1,6 @@
-using Cytebex.Platform.IMD.Workflow.Execution.Protocol;
+using Cytebex.Services.Workflow.Execution.Protocol;
 
-namespace Cytebex.Platform.IMD.Workflow.Execution
+namespace Cytebex.Services.Workflow.Execution
 {
     /// <summary>
     /// Maps a device response status onto the command result the workflow engine acts on.

@@ -14,7 +14,7 @@ namespace PatientApp.Cloud.IoTHubMessages.Tx
         /// AppTime comes from the base constructor, which runs first. Properties set by an object
         /// initializer are still at their defaults when this logs.
         /// </summary>
-        public SystemMonitorData() => Log.Verify(LogEnum.VRF_LOGGER_0079, msgArgs: new object[] { this.Type, this.AppTime });
+        public SystemMonitorData() => Log.Verify(LogEnum.VRF_LOGGER_0079, args: new object[] { this.Type, this.AppTime });
 
         /// <summary> Type is set to "systemMonitorData" </summary>
         public override string Type => "systemMonitorData";

@@ -130,7 +130,7 @@ namespace PatientApp.Features.Setup.PatientInfo
         private Result EvaluateResponse(Params parameters,
                                         WebResponse<ValidateResponse> response)
         {
-            Log.Info(LogEnum.ValidateResponseReceived, messageParams:response);
+            Log.Info(LogEnum.ValidateResponseReceived, args: response);
 
             Result result = Result.MerlinDotNetError;
 
@@ -153,7 +153,7 @@ namespace PatientApp.Features.Setup.PatientInfo
                     break;
             }
 
-            Log.Info(LogEnum.ValidationResult, messageParams:result);
+            Log.Info(LogEnum.ValidationResult, args: result);
 
             // Only the two outcomes that continue setup get the first log entry; every other
             // outcome gets the second.
@@ -268,7 +268,7 @@ namespace PatientApp.Features.Setup.PatientInfo
                 string imdBondCredential = validateResponse.ImdBondCredential.Base64UrlSafeDecode()?.Utf8Decode();
                 byte[] certificate = CredentialExtractor.ExtractCredential(bondCredentialIdentifier, imdBondCredential);
                 setupData.ImdBondCredential = certificate?.Base64Encode();
-                Log.Info(LogEnum.NewCertificateReceived, messageParams: setupData.ImdBondCredential);
+                Log.Info(LogEnum.NewCertificateReceived, args: setupData.ImdBondCredential);
             }
 
             if( validateResponse.MerlinAuthPublicKey != null)

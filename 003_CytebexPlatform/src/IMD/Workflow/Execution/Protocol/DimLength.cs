@@ -1,4 +1,4 @@
-namespace Cytebex.Platform.IMD.Workflow.Execution.Protocol
+namespace Cytebex.Services.Workflow.Execution.Protocol
 {
     /// <summary>
     /// A decoded length field together with how many bytes its encoding took, so the reader can

@@ -1,6 +1,6 @@
-using Cytebex.Platform.Common.Extensions;
+using Cytebex.Services.Platform.Common.Extensions;
 
-namespace Cytebex.Platform.IMD.Workflow.Execution.Protocol
+namespace Cytebex.Services.Workflow.Execution.Protocol
 {
     /// <summary>
     /// A decoded object id together with how many bytes its encoding used in the buffer.
