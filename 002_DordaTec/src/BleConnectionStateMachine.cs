@@ -505,7 +505,7 @@ namespace DordaTec
             // supplied a device.
             m_deviceEntry.setSecurityInfo(data);
 
-            if (m_deviceEntry.FirmwareAppType != FirmwareApplicationType.Uninitialized)
+            if (m_deviceEntry.FirmwareAppType != FirmwareApplicationType.Unknown)
             {
                 if (m_isAuthenticated)
                 {

@@ -77,4 +77,62 @@ namespace DordaTec
         Activating_State,
         Aborting_State
     }
+
+    /// <summary>
+    /// Command ids of the internal protocol as the NGQ reply handler names them; each is the
+    /// BleCommandId of the request it answers. An id at or above BLECommIntInvalidOp is not a
+    /// command, which the handler reads as a receive counter out of step.
+    /// </summary>
+    internal enum BleCommProtocolCmdId : byte
+    {
+        BLECommIntConnectionTypeReq = (byte)BleCommandId.Comm_SessionConnect,
+        BLECommIntCommunicationRoleReq = (byte)BleCommandId.Comm_SetCentralRole,
+        BLECommIntSecurityInformationReq = (byte)BleCommandId.Comm_GetSecurityInfo,
+        BLECommIntInitiatePairingReq = (byte)BleCommandId.Comm_CreateBond,
+        BLECommIntInvalidOp = (byte)BleCommandId.Comm_MaxCmdId
+    };
+
+    /// <summary>
+    /// Status byte that follows the command id in a reply.
+    /// </summary>
+    internal enum BleCommProtocolStatus : byte
+    {
+        BLECommProtocolSuccess = 0x00
+    };
+
+    /// <summary>
+    /// First byte of a message the phone sends to open a session; the agent answers it under the
+    /// session connect id.
+    /// </summary>
+    internal enum IMDMessageType : byte
+    {
+        SessionInitialization = (byte)BleCommandId.Comm_SessionConnect
+    };
+
+    /// <summary>
+    /// Who starts the bond. The phone's value is set by the platform service; only the agent's
+    /// value is named.
+    /// </summary>
+    internal static class BondInitiator
+    {
+        internal const byte Agent = 0;
+    }
+
+    /// <summary>
+    /// Bonding phase carried in the agent's identity reply (CredentialParser.phase). Phases below
+    /// DimBondingKitToIlkIp send the bond credential under the relationship key.
+    /// </summary>
+    internal static class BondingPhaseId
+    {
+        internal const byte DimBondingKitToIlkIp = 2;
+        internal const byte PutDimInterlockKit = 3;
+    }
+
+    /// <summary>
+    /// Provisioning phase read from the same byte as BondingPhaseId.
+    /// </summary>
+    internal static class ProvisionPhase
+    {
+        internal const byte Phase2 = 2;
+    }
 }

@@ -569,8 +569,8 @@ namespace DordaTec
 
             switch (m_protocol)
             {
-                case BleCommProtocol.TelemetryV2:
-                case BleCommProtocol.TelemetryV1:
+                case BleCommProtocol.DIM:
+                case BleCommProtocol.ServiceApp:
                     status = executeTelemFrames(m_data, m_size);
                     break;
                 default:

@@ -109,11 +109,11 @@ namespace DordaTec
             int protocolNumber = ((byte)protocol) & 0xF;
             TelemetryFrameType type;
 
-            if (protocolNumber == (int)BleCommProtocol.ServiceApp)
+            if (protocolNumber == ((int)BleCommProtocol.ServiceApp & 0xF))
             {
                 type = TelemetryFrameType.ServiceApp;
             }
-            else if (protocolNumber == (int)BleCommProtocol.Telemetry)
+            else if (protocolNumber == ((int)BleCommProtocol.DIM & 0xF))
             {
                 type = TelemetryFrameType.DIM;
             }

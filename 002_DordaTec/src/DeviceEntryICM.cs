@@ -20,11 +20,11 @@ namespace DordaTec
 			Array.Clear(clearData, 0, clearData.Length);
 			int arrayCopyStartIndex = 3;
 
-			if ((data[0] == (DordaTec.Constants.GalneRixCompanyId & 0xff)) &&
-				(data[1] == ((DordaTec.Constants.GalneRixCompanyId >> 8) & 0xff)))
+			if ((data[0] == (DordaTec.Constants.StBramenoCompanyId & 0xff)) &&
+				(data[1] == ((DordaTec.Constants.StBramenoCompanyId >> 8) & 0xff)))
 			{
 				arrayCopyStartIndex = 2;
-				m_deviceManufacture = Constants.GalneRixManufactureName;
+				m_deviceManufacture = Constants.StBramenoManufactureName;
 			}
 			else if ((data[0] == (DordaTec.Constants.CytebexCompanyId & 0xff)) && 
 				(data[1] == ((DordaTec.Constants.CytebexCompanyId >> 8) & 0xff)))
@@ -153,11 +153,11 @@ namespace DordaTec
 
 			int arrayCopyStartIndex = 3;
 
-			if((data[0] == (DordaTec.Constants.GalneRixCompanyId & 0xff)) &&
-				(data[1] == ((DordaTec.Constants.GalneRixCompanyId>>8) & 0xff)))
+			if((data[0] == (DordaTec.Constants.StBramenoCompanyId & 0xff)) &&
+				(data[1] == ((DordaTec.Constants.StBramenoCompanyId>>8) & 0xff)))
 			{
 				arrayCopyStartIndex=2;				
-				m_deviceManufacture = Constants.GalneRixManufactureName;
+				m_deviceManufacture = Constants.StBramenoManufactureName;
 			}
 			else if((data[0] == (DordaTec.Constants.CytebexCompanyId & 0xff)) &&
 				(data[1] == ((DordaTec.Constants.CytebexCompanyId>>8) & 0xff)))

@@ -5,7 +5,6 @@ namespace DordaTec
     using System.Threading;
     using System.Timers;
     using System.Text;
-    using RegisterIML;
     using Timer = System.Timers.Timer;
     using static DeviceManagerInternal;
     using System.Linq;
@@ -537,7 +536,7 @@ namespace DordaTec
 
             // With no firmware app, the table is bypassed. After a 1 s pause the session-connected
             // command is resent directly, and the state does not change.
-            if (m_pDeviceEntry.FirmwareAppType != FirmwareAppType.NoFWApp)
+            if (m_pDeviceEntry.FirmwareAppType != FirmwareApplicationType.Unknown)
             {
                 processEvent(NGQConnectionStateEvent.NGQSecurityInfoEvent);
             }
