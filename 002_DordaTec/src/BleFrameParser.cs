@@ -102,18 +102,14 @@ namespace DordaTec
         }
 
         /// <summary>
-        /// Starts the encryption of a new link from the agent's identity reply (layout in
-        /// CredentialParser): the nonce is the first bytes of the agent's random number and both
-        /// counters restart at 0.
+        /// Starts the encryption of a new link once CredentialParser has read the agent's identity
+        /// reply: the nonce is the first bytes of the agent's random number and both counters
+        /// restart at 0.
         /// </summary>
         internal static void setEncryptionParams(byte[] data)
         {
             byte[] newNonce = new byte[NonceSize];
-            if (data != null && data.Length > 2)
-            {
-                int len = Math.Min(Math.Min((int)data[2], NonceSize), data.Length - 3);
-                Array.Copy(data, 3, newNonce, 0, Math.Max(len, 0));
-            }
+            Array.Copy(CredentialParser.randomNum, newNonce, Math.Min(CredentialParser.randomNumLen, NonceSize));
             lock (txLock)
             {
                 nonce = newNonce;

@@ -11,56 +11,41 @@ namespace DordaTec
     /// <summary>
     /// Reads the agent's reply to the identity (role) command and checks the identity record in it
     /// against the CA key (session attribute CAPublicKey, 64 bytes X‖Y on secp256r1).
-    /// Reply data: [0] relationship state in bits 0-1, [1] bonding phase, [2] length n of the random
-    /// number, [3..3+n) random number, then the identity record.
-    /// Identity record: [0] version, [1] length m of the identifier, [2..2+m) identifier (the
-    /// serial number), then the 64-byte public key X‖Y, then the CA's ECDSA signature (SHA-256,
-    /// DER) over all the bytes before it.
+    /// Reply data: [0] relationship state in bits 0-1, then the identity record.
+    /// Identity record: [0] bonding phase, [1..65) the agent's public key X‖Y, [65..81) its random
+    /// number, [81..145) the CA's ECDSA signature (SHA-256, r‖s) over the 81 bytes before it.
     /// </summary>
     internal static class CredentialParser
     {
         #region fields
+
+        private const int RecordOffset = 1;
+        private const int RandomNumberSize = 16;
+        private const int SignatureSize = 64;
+        private static readonly int SignedSize = 1 + Constants.PUBLIC_KEY_SIZE + RandomNumberSize;
 
         internal static byte[] publicKey = new byte[Constants.PUBLIC_KEY_SIZE];
         internal static byte[] randomNum = new byte[Constants.MAX_RANDOM_NUM_LEN];
         internal static int randomNumLen = 0;
         internal static byte phase = 0;
         internal static byte[] imdRecord = new byte[0];
-        private static byte[] signedPart = new byte[0];
-        private static byte[] signature = new byte[0];
 
         #endregion fields
 
         /// <summary>
-        /// Splits the reply into the fields above. A reply too short for its own lengths is
-        /// InvalidParam.
+        /// Splits the reply into the fields above. A reply too short for a record is InvalidParam.
         /// </summary>
         internal static CommProxyStatus processFrame(byte[] data, int len)
         {
-            if (data == null || len < 3)
+            if (data == null || len < RecordOffset + SignedSize + SignatureSize)
             {
                 return CommProxyStatus.InvalidParam;
             }
-            int randomLen = data[2];
-            int recordStart = 3 + randomLen;
-            if (randomLen > Constants.MAX_RANDOM_NUM_LEN || len < recordStart + 2)
-            {
-                return CommProxyStatus.InvalidParam;
-            }
-            int keyStart = recordStart + 2 + data[recordStart + 1];
-            int signatureStart = keyStart + Constants.PUBLIC_KEY_SIZE;
-            if (len <= signatureStart)
-            {
-                return CommProxyStatus.InvalidParam;
-            }
-
-            phase = data[1];
-            randomNumLen = randomLen;
-            Array.Copy(data, 3, randomNum, 0, randomLen);
-            imdRecord = Utilities.Slice(data, recordStart, len);
-            Array.Copy(data, keyStart, publicKey, 0, Constants.PUBLIC_KEY_SIZE);
-            signedPart = Utilities.Slice(data, recordStart, signatureStart);
-            signature = Utilities.Slice(data, signatureStart, len);
+            imdRecord = Utilities.Slice(data, RecordOffset, RecordOffset + SignedSize + SignatureSize);
+            phase = imdRecord[0];
+            Array.Copy(imdRecord, 1, publicKey, 0, Constants.PUBLIC_KEY_SIZE);
+            Array.Copy(imdRecord, 1 + Constants.PUBLIC_KEY_SIZE, randomNum, 0, RandomNumberSize);
+            randomNumLen = RandomNumberSize;
             return CommProxyStatus.Success;
         }
 
@@ -84,10 +69,10 @@ namespace DordaTec
                 encoded[0] = 0x04;
                 Array.Copy(caKey, 0, encoded, 1, Constants.PUBLIC_KEY_SIZE);
 
-                ISigner signer = SignerUtilities.GetSigner("SHA-256withECDSA");
+                ISigner signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
                 signer.Init(false, new ECPublicKeyParameters(ecP.Curve.DecodePoint(encoded), ecSpec));
-                signer.BlockUpdate(signedPart, 0, signedPart.Length);
-                if (signer.VerifySignature(signature))
+                signer.BlockUpdate(imdRecord, 0, SignedSize);
+                if (signer.VerifySignature(Utilities.Slice(imdRecord, SignedSize, SignedSize + SignatureSize)))
                 {
                     return CommProxyStatus.Success;
                 }

@@ -61,19 +61,16 @@ namespace Tests.Dorda
             AsymmetricCipherKeyPair implant = generator.GenerateKeyPair();
             DeviceManager.Instance.SetSessionAttribute(SessionAttribute.CAPublicKey, ((ECPublicKeyParameters)ca.Public).Q.GetEncoded().Skip(1).ToArray());
 
-            byte[] serial = System.Text.Encoding.ASCII.GetBytes("SN1");
-            byte[] signedPart = new byte[] { 1, (byte)serial.Length }.Concat(serial)
-                .Concat(((ECPublicKeyParameters)implant.Public).Q.GetEncoded().Skip(1)).ToArray();
-            ISigner signer = SignerUtilities.GetSigner("SHA-256withECDSA");
+            byte[] signedPart = new byte[] { 2 }.Concat(((ECPublicKeyParameters)implant.Public).Q.GetEncoded().Skip(1)).Concat(new byte[16]).ToArray();
+            ISigner signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
             signer.Init(true, ca.Private);
             signer.BlockUpdate(signedPart, 0, signedPart.Length);
-            byte[] random = new byte[16];
-            byte[] reply = new byte[] { 0, 0, (byte)random.Length }.Concat(random).Concat(signedPart).Concat(signer.GenerateSignature()).ToArray();
+            byte[] reply = new byte[] { 0 }.Concat(signedPart).Concat(signer.GenerateSignature()).ToArray();
 
             Assert.Equal(CommProxyStatus.Success, CredentialParser.processFrame(reply, reply.Length));
             Assert.Equal(CommProxyStatus.Success, CredentialParser.verifyCredentials());
 
-            reply[3 + random.Length + 2] ^= 0x01;
+            reply[2] ^= 0x01;
             Assert.Equal(CommProxyStatus.Success, CredentialParser.processFrame(reply, reply.Length));
             Assert.NotEqual(CommProxyStatus.Success, CredentialParser.verifyCredentials());
         }
