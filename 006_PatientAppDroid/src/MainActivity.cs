@@ -224,7 +224,7 @@ namespace PatientApp.Droid
             // phone data already holds it.
             Repository.Get<IPhoneDAO>().UpdatePhoneData(phoneData);
 
-            var phoneProfileChangeALE = new IoTHubMessages.PhoneProfileChange(phoneData, ServiceUtil.Get<IConfiguration>().AutoTimeSetting(), phoneData.AppSwUpgradeStatus ?? IoTHubMessages.ResultCode.PHONE_PROFILE);
+            var phoneProfileChangeALE = new Cloud.IoTHubMessages.PhoneProfileChange(phoneData, ServiceUtil.Get<IConfiguration>().AutoTimeSetting(), phoneData.AppSwUpgradeStatus ?? Cloud.IoTHubMessages.ResultCode.AppSwUpgradeNA);
             // Sending is not awaited. A send failure does not undo the local update above.
             TaskUtil.FireAndForget(() => ServiceUtil.Get<ICloud>().EnqueueAndSend(phoneProfileChangeALE));
         }

@@ -870,7 +870,7 @@ namespace PatientApp
                             {
                                 Log.Info(LogEnum.DevicedAdvertisementReceivedInBackground, null, dueProfile.Name);
 
-                                bool isBackgroundDeviceProfileLaunch = pimService.ExecuteDeviceProfile(dueProfile, devicedDiscoveredArgs.AdvertisedDeviceData);
+                                bool isBackgroundDeviceProfileLaunch = pimService.ExecuteDeviceProfile(dueProfile, devicedDiscoveredArgs.AdvertisedDeviceData, false);
 
                                 if (isBackgroundDeviceProfileLaunch)
                                 {

@@ -3,7 +3,7 @@ using Cytebex.Services.MerlinDotNet;
 using Cytebex.Services.Platform.Azure;
 using Cytebex.Services.Platform.Background;
 using Cytebex.Services.Platform.Common.Extensions;
-using Cytebex.Services.Platform.Common.Json.Serialization;
+using static Cytebex.Services.Platform.Common.Json.Serialization;
 using Cytebex.Services.Platform.Common.ServiceLocator;
 using Cytebex.Services.Platform.Configuration;
 using Cytebex.Services.Platform.Data;

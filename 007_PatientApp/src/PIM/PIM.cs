@@ -1844,7 +1844,7 @@ namespace PatientApp.PIM
                     {
                         // The flag records what ShowNotification reported.
                         // ApplyDeviceProfileUpdate reads it to decide whether to schedule.
-                        pimData.DeviceConnectionProblemNotificationScheduled = NotificationFactory.ShowNotification(notification, alarmDate, onceADay: true, autoCancel: false);
+                        pimData.DeviceConnectionProblemNotificationScheduled = NotificationFactory.ShowNotification(notification, alarmDate, force: true, isReschedule: false);
                         pimDAO.Save();
                     }
                 }

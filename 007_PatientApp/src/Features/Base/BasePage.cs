@@ -1,15 +1,13 @@
 using System;
 using PatientApp.Cloud;
 using PatientApp.Data;
-using PatientApp.Features.Cgm.Realtime.Compatibility;
 using PatientApp.UI.Behaviors;
 using PatientApp.Utilities;
 using Cytebex.Services.Platform.Common.ServiceLocator;
 using Cytebex.Services.Platform.Data;
 using Cytebex.Services.Platform.Logging;
-using L = Cytebex.Services.Platform.Common.Translation;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using static Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page;
 
 namespace PatientApp.Features.Base
 {
@@ -34,7 +32,7 @@ namespace PatientApp.Features.Base
                 // The resource key must exist in the app resources, or the lookup throws while the
                 // page is being built.
                 BackgroundColor = (Color)Application.Current.Resources["Navigation_Background"];
-                On<PlatformConfiguration.iOS>().SetUseSafeArea(true);
+                On<Xamarin.Forms.PlatformConfiguration.iOS>().SetUseSafeArea(true);
             }
 
             FlowDirection = Device.FlowDirection;

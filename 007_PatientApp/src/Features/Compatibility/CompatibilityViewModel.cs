@@ -57,7 +57,7 @@ namespace PatientApp.Features.Compatibility
                 var newTime = DateTimeOffset.Now.AddDays(compatibility.Interval);
                 appDAO.AppData.CompatibilityRedisplayDate = newTime;
                 appDAO.Save();
-                NotificationFactory.ShowNotification(NotificationFactory.CompatibilityWarningRedisplay, newTime.DateTime, overwriteExisting: true, forward: false);
+                NotificationFactory.ShowNotification(NotificationFactory.CompatibilityWarningRedisplay, newTime.DateTime, force: true, isReschedule: false);
             }            
             NavigationHelper.TestableGoBackAsync(NavigationService);
         }

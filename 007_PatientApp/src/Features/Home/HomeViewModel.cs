@@ -211,10 +211,10 @@ namespace PatientApp.Features.Home
             // destroyed instance keeps receiving events.
             EventService.Subscribe<ProfileUpdateEvent, int>(this.OnProfileUpdate);
             EventService.Subscribe<ProfileSyncSuccessfulEvent>(this.OnProfileUpdates);
-            EventService.Subscribe<DeviceProfileExecution.ConnectingEvent>(this.OnConnecting);
-            EventService.Subscribe<DeviceProfileExecution.SuccessfulEvent, DeviceProfileExecution.SuccessArgs>(this.OnWorkflowSuccess);
-            EventService.Subscribe<DeviceProfileExecution.FailedEvent, DeviceProfileExecution.DeviceProfileFailureReason>(this.OnWorkflowFailure);
-            EventService.Subscribe<DeviceProfileExecution.CanceledEvent>(this.OnWorkflowCanceled);
+            EventService.Subscribe<PIM.DeviceProfileExecution.ConnectingEvent>(this.OnConnecting);
+            EventService.Subscribe<PIM.DeviceProfileExecution.SuccessfulEvent, PIM.DeviceProfileExecution.SuccessArgs>(this.OnWorkflowSuccess);
+            EventService.Subscribe<PIM.DeviceProfileExecution.FailedEvent, PIM.DeviceProfileExecution.DeviceProfileFailureReason>(this.OnWorkflowFailure);
+            EventService.Subscribe<PIM.DeviceProfileExecution.CanceledEvent>(this.OnWorkflowCanceled);
             EventService.Subscribe<DeviceBatteryStatusChangedEvent>(this.OnDeviceBatteryStatusChangedEvent);
             EventService.Subscribe<PermissionGrantedEvent, AppPermission>(this.OnPermissionGranted);
 
@@ -629,10 +629,10 @@ namespace PatientApp.Features.Home
 
             EventService.Unsubscribe<ProfileUpdateEvent, int>(this.OnProfileUpdate);
             EventService.Unsubscribe<ProfileSyncSuccessfulEvent>(this.OnProfileUpdates);
-            EventService.Unsubscribe<DeviceProfileExecution.ConnectingEvent>(this.OnConnecting);
-            EventService.Unsubscribe<DeviceProfileExecution.SuccessfulEvent, DeviceProfileExecution.SuccessArgs>(this.OnWorkflowSuccess);
-            EventService.Unsubscribe<DeviceProfileExecution.FailedEvent, DeviceProfileExecution.DeviceProfileFailureReason>(this.OnWorkflowFailure);
-            EventService.Unsubscribe<DeviceProfileExecution.CanceledEvent>(this.OnWorkflowCanceled);
+            EventService.Unsubscribe<PIM.DeviceProfileExecution.ConnectingEvent>(this.OnConnecting);
+            EventService.Unsubscribe<PIM.DeviceProfileExecution.SuccessfulEvent, PIM.DeviceProfileExecution.SuccessArgs>(this.OnWorkflowSuccess);
+            EventService.Unsubscribe<PIM.DeviceProfileExecution.FailedEvent, PIM.DeviceProfileExecution.DeviceProfileFailureReason>(this.OnWorkflowFailure);
+            EventService.Unsubscribe<PIM.DeviceProfileExecution.CanceledEvent>(this.OnWorkflowCanceled);
             EventService.Unsubscribe<DeviceBatteryStatusChangedEvent>(this.OnDeviceBatteryStatusChangedEvent);
         }
 
@@ -723,7 +723,7 @@ namespace PatientApp.Features.Home
         /// Change the buttons state when the workflow is successful.
         /// </summary>
         /// <param name="successArgs">Additional information about the event.</param>
-        public void OnWorkflowSuccess(DeviceProfileExecution.SuccessArgs successArgs)
+        public void OnWorkflowSuccess(PIM.DeviceProfileExecution.SuccessArgs successArgs)
         {
             // Screen locking, prevented in ConnectNow, stays off while another profile is still
             // due. It is re-allowed only once none remains.
@@ -739,7 +739,7 @@ namespace PatientApp.Features.Home
         /// Change the buttons state when the workflow failed.
         /// </summary>
         /// <param name="failureReason">Additional information about the event.</param>
-        public void OnWorkflowFailure(DeviceProfileExecution.DeviceProfileFailureReason failureReason)
+        public void OnWorkflowFailure(PIM.DeviceProfileExecution.DeviceProfileFailureReason failureReason)
         {
             // A failure re-allows screen locking whether or not another profile is due.
             ServiceUtil.Get<IConfiguration>().AllowScreenLocking();

@@ -103,12 +103,12 @@ namespace PatientApp.Features.Shared
                     // TranslationY offsets the view from its XAML layout y of -140. The 400 ms
                     // animations are not awaited, so a quick second change starts over a running
                     // one.
-                    TranslateTo(0, -140, 400, Easing.Linear);
+                    this.TranslateTo(0, -140, 400, Easing.Linear);
                     return;
             }
 
             IsVisible = true;
-            TranslateTo(0, 80, 400, Easing.Linear);
+            this.TranslateTo(0, 80, 400, Easing.Linear);
         }
     }
 }

@@ -1438,8 +1438,8 @@ namespace PatientApp.PIM.DeviceProfileExecution
             // Only save history entries for workflow Id values supported in History
             if (deviceProfile.Id == 200 || deviceProfile.Id == 260)
             {
-                // payloadCreated true records Uploaded although the record was only queued.
-                HistoryStatus historyStatus = payloadCreated ? HistoryStatus.Uploaded : HistoryStatus.NotUploaded;
+                // payloadCreated true records Successful although the record was only queued.
+                HistoryStatus historyStatus = payloadCreated ? HistoryStatus.Successful : HistoryStatus.Pending;
                 IHistoryEntry historyEntry = Repository
                     .Get<IHistoryDAO>().Add(deviceProfile.Id, readingTimestamp, historyStatus);
 
