@@ -30,11 +30,8 @@ namespace Cloud
         /// <summary>Extension of the bond certificate that holds the bond credential.</summary>
         public const string BondCredentialOid = "1.3.6.1.4.1.12514.20.2.4.12";
 
-        /// <summary>Version byte of the signed records.</summary>
-        public const byte RecordVersion = 1;
-
-        /// <summary>Bonding phase of new implants, which the implant sends before its identity record.</summary>
-        public const byte ImdPhase = 2;
+        /// <summary>Provisioning phase written into new implant identity records.</summary>
+        public const byte ImdRecordPhase = 2;
         #endregion
 
         private static readonly Lazy<TestPki> instance = new Lazy<TestPki>(() => new TestPki(), LazyThreadSafetyMode.PublicationOnly);
@@ -128,15 +125,30 @@ namespace Cloud
         public byte[] SignDer(byte[] message) => CaKey.SignData(message, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
 
         /// <summary>
-        /// A signed record as the implant's identity record and the app's credentials are laid out:
-        /// version (1), length m of the identifier (1), identifier (m bytes, ASCII), public key X‖Y
-        /// (64), then the CA's signature (DER) over all the bytes before it.
+        /// Signs with the CA for the binary records: ECDSA P-256 over SHA-256, r‖s (64 bytes).
         /// </summary>
-        public byte[] SignedRecord(string identifier, byte[] publicKey)
+        public byte[] SignRaw(byte[] message) => CaKey.SignData(message, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+
+        /// <summary>
+        /// True when signature (r‖s) is the CA's over message.
+        /// </summary>
+        public bool VerifyRaw(byte[] message, byte[] signature) => CaKey.VerifyData(message, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+
+        /// <summary>
+        /// The app's identity credential: its public key X‖Y (64) then the CA's signature r‖s (64)
+        /// over those 64 bytes.
+        /// </summary>
+        public byte[] PatientAppIdentityCredential(byte[] appPublicKey) => appPublicKey.Concat(SignRaw(appPublicKey)).ToArray();
+
+        /// <summary>
+        /// The bond credential for one implant: serial length (1), serial (ASCII), the app's public
+        /// key X‖Y (64), then the CA's signature r‖s (64) over everything before it.
+        /// </summary>
+        public byte[] BondCredential(string serialNumber, byte[] appPublicKey)
         {
-            byte[] id = Encoding.ASCII.GetBytes(identifier);
-            byte[] signed = new[] { RecordVersion, (byte)id.Length }.Concat(id).Concat(publicKey).ToArray();
-            return signed.Concat(SignDer(signed)).ToArray();
+            byte[] serial = Encoding.ASCII.GetBytes(serialNumber);
+            byte[] signed = new[] { (byte)serial.Length }.Concat(serial).Concat(appPublicKey).ToArray();
+            return signed.Concat(SignRaw(signed)).ToArray();
         }
 
         /// <summary>
@@ -170,13 +182,15 @@ namespace Cloud
 
         #region private methods
         /// <summary>
-        /// A new implant key pair, a random number and its identity record, the signed record of its
-        /// serial number and public key.
+        /// A new implant key pair and its identity record: phase (1), public key X‖Y (64), random
+        /// number (16), then the CA's signature r‖s (64) over everything before it.
         /// </summary>
         private ImplantIdentity NewImplantIdentity(string serialNumber, string modelNumber)
         {
             using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             byte[] publicKey = RawPublicKey(key);
+            byte[] randomNumber = RandomNumberGenerator.GetBytes(16);
+            byte[] signed = new[] { ImdRecordPhase }.Concat(publicKey).Concat(randomNumber).ToArray();
 
             return new ImplantIdentity
             {
@@ -184,9 +198,8 @@ namespace Cloud
                 ModelNumber = modelNumber,
                 PrivateKeyPem = key.ExportPkcs8PrivateKeyPem(),
                 PublicKey = publicKey,
-                Phase = ImdPhase,
-                RandomNumber = RandomNumberGenerator.GetBytes(16),
-                IdentityRecord = SignedRecord(serialNumber, publicKey)
+                RandomNumber = randomNumber,
+                IdentityRecord = signed.Concat(SignRaw(signed)).ToArray()
             };
         }
 
@@ -211,10 +224,7 @@ namespace Cloud
         /// <summary>Public key X‖Y, 64 bytes.</summary>
         public byte[] PublicKey { get; set; }
 
-        /// <summary>Bonding phase, sent before the identity record.</summary>
-        public byte Phase { get; set; }
-
-        /// <summary>Random number sent before the identity record, 16 bytes; it enters the relationship key.</summary>
+        /// <summary>Random number of the identity record, 16 bytes.</summary>
         public byte[] RandomNumber { get; set; }
 
         /// <summary>The signed identity record the implant sends when the app names its role.</summary>
@@ -226,7 +236,6 @@ namespace Cloud
             ["modelNumber"] = ModelNumber,
             ["privateKey"] = PrivateKeyPem,
             ["publicKey"] = Convert.ToHexString(PublicKey),
-            ["phase"] = Phase,
             ["randomNumber"] = Convert.ToHexString(RandomNumber),
             ["identityRecord"] = Convert.ToHexString(IdentityRecord)
         };
@@ -237,7 +246,6 @@ namespace Cloud
             ModelNumber = (string)json["modelNumber"],
             PrivateKeyPem = (string)json["privateKey"],
             PublicKey = Convert.FromHexString((string)json["publicKey"]),
-            Phase = (byte)json["phase"],
             RandomNumber = Convert.FromHexString((string)json["randomNumber"]),
             IdentityRecord = Convert.FromHexString((string)json["identityRecord"])
         };

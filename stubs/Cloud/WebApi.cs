@@ -183,8 +183,8 @@ namespace Cloud
                 Devices.SharedInstance.Save();
             }
 
-            string identity = pki.IssueCredentialCertificate($"CN=PatientApp {userRecordId}", appKey, TestPki.PatientAppIdentityRecordOid, pki.SignedRecord(userRecordId.ToString(), appPublicKey));
-            string bond = pki.IssueCredentialCertificate($"CN=PatientApp {userRecordId} bond {serial}", appKey, TestPki.BondCredentialOid, pki.SignedRecord(serial, appPublicKey));
+            string identity = pki.IssueCredentialCertificate($"CN=PatientApp {userRecordId}", appKey, TestPki.PatientAppIdentityRecordOid, pki.PatientAppIdentityCredential(appPublicKey));
+            string bond = pki.IssueCredentialCertificate($"CN=PatientApp {userRecordId} bond {serial}", appKey, TestPki.BondCredentialOid, pki.BondCredential(serial, appPublicKey));
             Console.WriteLine($"validate: credentials for patient {userRecordId}, implant {serial}, phone {device?.AzureId}");
 
             return Reply(patient, "VSCC", contacts, new JsonObject
