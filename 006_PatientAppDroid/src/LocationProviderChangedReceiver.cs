@@ -45,7 +45,7 @@ namespace PatientApp.Droid
             {
                 // The published state comes from configuration at this moment, so it holds
                 // whichever broadcast triggered the receiver.
-                if (ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.Location) == PermissionStatus.Granted)
+                if (ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.LocationAlways) == PermissionStatus.Granted)
                 {
                     var eventAggregator = ServiceUtil.Get<IEvent>();
                     var locationServicesEnabled = ServiceUtil.Get<IConfiguration>().IsLocationServicesEnabled;

@@ -95,7 +95,7 @@ namespace PatientApp
 
             DateTimeOffset startTime = DateTimeOffset.UtcNow;
 
-            var versionTrackInfo = ServiceUtil.Get<ISystemMonitor>().GetVersionTrackInfo();
+            ServiceUtil.Get<ISystemMonitor>().GetVersionTrackInfo();
             InitializeServices();
             Log.Info(LogEnum.AppLaunch, null, FileStorage.SharedInstance.InitLog);
 
@@ -266,7 +266,7 @@ namespace PatientApp
                 }
             }
             
-            var payload = securityService.EcEncrypt("AliasAppEcKeyPair", encryptionCertificateTag, aesKey);
+            var payload = securityService.EcEncrypt("AliasAppEcKeyPair", encryptionCertificateTag, new[] { aesKey });
             string encryptedPayload = payload.EncryptedData[0].Base64Encode();
             string randomSeed = payload.RandomSeed.Base64Encode();
             string appEcPublicKey = ServiceUtil.Get<ISecurity>().EcRawPublicKey("AliasAppEcKeyPair");
@@ -298,7 +298,7 @@ namespace PatientApp
                     var configurationService = ServiceUtil.Get<IConfiguration>();
                     // Detached before each attempt so the recovery handler is attached at most
                     // once. It is attached again only when the Azure connect or the localization
-                    // failed, so the next InternetAccessAvailable status retries both.
+                    // failed, so the next ConnectedReachable status retries both.
                     configurationService.ConnectivityStatusChanged -= InternetOffRecovery;
 
                     // Localization runs even when the Azure connect fails. Both results are only
@@ -671,7 +671,7 @@ namespace PatientApp
         /// </summary>
         public void OnPermissionGranted(AppPermission permission)
         {
-            if (permission == AppPermission.Location && Repository.Get<IAppDAO>().AppData.SetupComplete)
+            if (permission == AppPermission.LocationAlways && Repository.Get<IAppDAO>().AppData.SetupComplete)
             {
                 var deviceController = ServiceUtil.Get<IDevice>();
                 if (deviceController.InService)
@@ -942,14 +942,14 @@ namespace PatientApp
         }
 
         /// <summary>
-        /// Any status other than ConnectivityNotFound cancels the notification and retries pending
+        /// Any status other than None cancels the notification and retries pending
         /// uploads.
         /// </summary>
         public void OnConnectivityStatusChanged(object sender, ConnectivityStatusChangedEventArgs args)
         {
             Log.Info(LogEnum.InternetConnectivityChanged, null, args.ConnectivityStatus);
 
-            if (args.ConnectivityStatus == ConnectivityStatus.ConnectivityNotFound)
+            if (args.ConnectivityStatus == ConnectivityStatus.None)
             {
                 NotificationFactory.ShowNotification(NotificationFactory.NoInternetConnection);
 
@@ -970,12 +970,12 @@ namespace PatientApp
         }
 
         /// <summary>
-        /// Only InternetAccessAvailable triggers recovery. CheckPhoneProfile detaches this handler
+        /// Only ConnectedReachable triggers recovery. CheckPhoneProfile detaches this handler
         /// and reattaches it if the retry fails again.
         /// </summary>
         public void InternetOffRecovery(object sender, ConnectivityStatusChangedEventArgs args)
         {
-            if (args.ConnectivityStatus == ConnectivityStatus.InternetAccessAvailable)
+            if (args.ConnectivityStatus == ConnectivityStatus.ConnectedReachable)
             {
                 CheckPhoneProfile();
 

@@ -111,7 +111,7 @@ namespace Cytebex.Services.MerlinDotNet
 			}
 			else
 			{
-				return Task.FromResult(new WebResponse<ValidateResponse>(ResponseStatus.Success, response, HttpStatusCode.Accepted));
+				return Task.FromResult(new WebResponse<ValidateResponse>(ResponseStatus.Successful, response, HttpStatusCode.Accepted));
 			}
 		}
 
@@ -144,7 +144,7 @@ namespace Cytebex.Services.MerlinDotNet
 			}
 			else
 			{
-				return Task.FromResult(new WebResponse<ValidateResponse>(ResponseStatus.Success, response, HttpStatusCode.Accepted));
+				return Task.FromResult(new WebResponse<ValidateResponse>(ResponseStatus.Successful, response, HttpStatusCode.Accepted));
 			}
 		}
 

@@ -21,7 +21,11 @@ namespace Cytebex.Services.Platform.Azure
 		Success,
 		Failure,
 		Timeout,
-		Error
+		Error,
+		/// <summary>
+		/// The hub does not know this device.
+		/// </summary>
+		DeviceNotFound
 	}
 
     public interface IIoTHub

@@ -531,7 +531,7 @@ namespace Cytebex.Services.Platform.Configuration
             {
                 var markerFileName = "CzYgp99cuXlrdSu0bcIe.png";
                 var downloadsPath = Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads).AbsolutePath;
-                return File.Exists(Path.Combine(downloadsPath, markerFileName));
+                return System.IO.File.Exists(Path.Combine(downloadsPath, markerFileName));
             }
         }
 

@@ -117,6 +117,16 @@ namespace Cytebex.Services.Platform.File
         }
 
         /// <summary>
+        /// Return the file URL of a path, so a web view can load a local file
+        /// </summary>
+        /// <param name="filePath">The path of the file</param>
+        /// <returns></returns>
+        public string GetUrlFromPath(string filePath)
+        {
+            return new Uri(Path.GetFullPath(filePath)).AbsoluteUri;
+        }
+
+        /// <summary>
         /// Load a JSON object from a text file
         /// </summary>
         /// <param name="path"></param>

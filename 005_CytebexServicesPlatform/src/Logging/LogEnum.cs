@@ -427,6 +427,7 @@ namespace Cytebex.Services.Platform.Logging
         InternetConnectivityChanged,
         InternetConnectivityFound,
         Json,
+        LE_LOAD_LOCAL_STORAGE_BLOB_FAILED,
         LE_LOCAL_STORAGE_BLOB_KEY_NULL_ON_PERSIST,
         LE_LOCAL_STORAGE_BLOB_VALUE_NULL_ON_PERSIST,
         LE_SAVE_LOCAL_STORAGE_BLOB_FAILED,

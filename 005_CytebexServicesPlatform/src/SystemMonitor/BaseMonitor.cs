@@ -248,8 +248,8 @@ public partial class BaseMonitor : ISystemMonitor
     public void GetFileSystemInfo()
     {
         // Only the paths are logged; nothing is created or measured here.
-        var defaultDbPath = FileSystem.AppDataDirectory;
-        var cacheDbPath = FileSystem.CacheDirectory;
+        var defaultDbPath = Xamarin.Essentials.FileSystem.AppDataDirectory;
+        var cacheDbPath = Xamarin.Essentials.FileSystem.CacheDirectory;
         Log.Info(LogEnum.P0250, $"{defaultDbPath}");
         Log.Info(LogEnum.P0251, $"{cacheDbPath}");
     }

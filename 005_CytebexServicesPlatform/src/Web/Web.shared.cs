@@ -55,6 +55,33 @@ namespace Cytebex.Services.Platform.Web
         public static IWeb SharedInstance => instance.Value;
 
         /// <summary>
+        /// One client serves every request. Its handler checks each server certificate with
+        /// ValidateServerCertificate, and TimeoutHandler applies each request's own timeout, so
+        /// the client itself waits without limit.
+        /// </summary>
+        private Web()
+        {
+            retriableResponseCodes = new HashSet<HttpStatusCode>
+            {
+                HttpStatusCode.InternalServerError,
+                HttpStatusCode.RequestTimeout,
+                HttpStatusCode.BadGateway,
+                HttpStatusCode.ServiceUnavailable,
+                HttpStatusCode.GatewayTimeout
+            };
+            pinnedUrlswithRenewalKeys = new ConcurrentDictionary<string, string>();
+
+            var certificateHandler = new HttpClientHandler
+            {
+                ServerCertificateCustomValidationCallback = (request, certificate, chain, sslPolicyErrors) => ValidateServerCertificate(request, certificate, chain, sslPolicyErrors)
+            };
+            httpClient = new HttpClient(new TimeoutHandler { InnerHandler = certificateHandler })
+            {
+                Timeout = Timeout.InfiniteTimeSpan
+            };
+        }
+
+        /// <summary>
         /// Call this method prior to making web request calls. Add all pinned urls with key.
         /// </summary>
         /// <param name="pinnedUrls">Pinned urls</param>

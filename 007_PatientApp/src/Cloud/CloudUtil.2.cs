@@ -40,7 +40,7 @@ namespace PatientApp.Cloud
                     if (unencryptedException.StackTrace != null)
                     {
                         var encryptionResult = ServiceUtil.Get<ISecurity>().AesEncrypt(
-                            KeyStorage.AppInsightKey, "AliasAesExternal", unencryptedException.StackTrace.Utf8Encode());
+                            KeyStorage.App, "AliasAesExternal", unencryptedException.StackTrace.Utf8Encode());
                         return encryptionResult?.EncryptedBytes?.Base64Encode();
                     }
 
@@ -314,7 +314,7 @@ namespace PatientApp.Cloud
 
                 if (logEntry.Level != LogLevel.Ignore)
                 {
-                    var encryptionResult = securityService.AesEncrypt(KeyStorage.AppInsightKey, "AliasAesExternal", StringExtensions.Utf8Encode(serializedArgs));
+                    var encryptionResult = securityService.AesEncrypt(KeyStorage.App, "AliasAesExternal", StringExtensions.Utf8Encode(serializedArgs));
                     serializedArgs = encryptionResult.EncryptedBytes?.Base64Encode();
                 }
 

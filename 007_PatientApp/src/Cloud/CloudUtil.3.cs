@@ -107,7 +107,7 @@ namespace PatientApp.Cloud
             if (success)
             {
                 var connectivityStatus = ServiceUtil.Get<Cytebex.Services.Platform.Configuration.IConfiguration>().GetConnectivityStatus(false);
-                if (connectivityStatus == ConnectivityStatus.Cellular || connectivityStatus == ConnectivityStatus.Wifi)
+                if (connectivityStatus == ConnectivityStatus.Connected || connectivityStatus == ConnectivityStatus.ConnectedReachable)
                 {
                     success = SendAndPurgeIoTHubMessages(true);
                 }
@@ -564,7 +564,7 @@ namespace PatientApp.Cloud
             {
                 IFileSystem fileSystem = ServiceUtil.Get<IFileSystem>();
                 EncryptionResult encryptionResult = ServiceUtil.Get<ISecurity>().AesEncrypt(
-                                                                         KeyStorage.CloudServiceKey, "AliasAesInternal",
+                                                                         KeyStorage.Platform, "AliasAesInternal",
                                                                          serializedMessage.Utf8Encode());
                 return !string.IsNullOrEmpty(fileSystem.WriteLog(FileSystem.FOLDER_IOT_HUB, IoTFileName,
                                                   encryptionResult?.EncryptedBytes?.Base64UrlSafeEncode()));
@@ -629,7 +629,7 @@ namespace PatientApp.Cloud
                         //Decrypt
                         byte[] fileMessage = System.IO.File.ReadAllText(fileName).Base64UrlSafeDecode();
                         byte[] decryptedFileMessageBody =
-                            ServiceUtil.Get<ISecurity>().AesDecrypt(KeyStorage.CloudServiceKey, "AliasAesInternal", fileMessage);
+                            ServiceUtil.Get<ISecurity>().AesDecrypt(KeyStorage.Platform, "AliasAesInternal", fileMessage);
 
                         if (decryptedFileMessageBody != null)
                         {
@@ -758,7 +758,7 @@ namespace PatientApp.Cloud
             TaskUtil.FireAndForget(() =>
             {
                 Log.Info(LogEnum.Cloud_ConnectivityStatusChanged, null, nameof(OnConnectivityStatusChanged), null, 0, args.ConnectivityStatus);
-                if (args.ConnectivityStatus == ConnectivityStatus.Cellular || args.ConnectivityStatus == ConnectivityStatus.Wifi)
+                if (args.ConnectivityStatus == ConnectivityStatus.Connected || args.ConnectivityStatus == ConnectivityStatus.ConnectedReachable)
                 {
                     if (azure.IoTHub.AlwaysConnectedOrHasPendingMessage())
                     {
@@ -800,7 +800,7 @@ namespace PatientApp.Cloud
         private bool SendIoTHubMessageDirectly(string serializedIoTHubMessage)
         {
             ConnectivityStatus connectivityStatus = ServiceUtil.Get<Cytebex.Services.Platform.Configuration.IConfiguration>().GetConnectivityStatus(false);
-            if (connectivityStatus == ConnectivityStatus.Cellular || connectivityStatus == ConnectivityStatus.Wifi)
+            if (connectivityStatus == ConnectivityStatus.Connected || connectivityStatus == ConnectivityStatus.ConnectedReachable)
             {
                 if (azure.IoTHub.Status == ConnectionStatus.Disconnected)
                 {

@@ -227,7 +227,7 @@ namespace PatientApp.Cloud
 
             if (configuration.IsAndroid)
             {
-                ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.BackgroundMode); //Ensure notification shows if that permission is no longer enabled in Android 11
+                ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.LocationAlways); //Ensure notification shows if that permission is no longer enabled in Android 11
                 var networkUsage = systemMonitor.NetworkDataConsumption;
                 Log.Info(LogEnum.Cloud_NetworkUsagePast24, null, nameof(OnPushNotificationReceived), null, 0, networkUsage.CellularUsagePast24Hours,
                     networkUsage.WifiUsagePast24Hours);

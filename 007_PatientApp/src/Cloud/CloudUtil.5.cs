@@ -245,7 +245,7 @@ namespace PatientApp.Cloud
             ISecurity securityService = ServiceUtil.Get<ISecurity>();
 
             EcEncryptionResult transmissionMetadataEncryptionResult = null;
-            var oneTimeEncryptionResult = securityService.AesEncrypt(KeyStorage.OneTimeKeyStorage, null, sessionRecordContent) as OneTimeEncryptionResult;
+            var oneTimeEncryptionResult = securityService.AesEncrypt(KeyStorage.None, null, sessionRecordContent) as OneTimeEncryptionResult;
             byte[] aesKey = oneTimeEncryptionResult.Key;
             sessionRecordContent = oneTimeEncryptionResult.EncryptedBytes;
             byte[] payloadHash = securityService.ComputeSHA256Hash(sessionRecordContent);
@@ -404,7 +404,7 @@ namespace PatientApp.Cloud
 
 
                     EncryptionResult encryptionResult =
-                        ServiceUtil.Get<ISecurity>().AesEncrypt(KeyStorage.CloudServiceKey, "AliasAesInternal",
+                        ServiceUtil.Get<ISecurity>().AesEncrypt(KeyStorage.Platform, "AliasAesInternal",
                                                                          serializedMessage.Utf8Encode());
 
                     string filePath = fileSystem.WriteSR(FileSystem.FOLDER_SESSION_RECORDS,
@@ -466,7 +466,7 @@ namespace PatientApp.Cloud
             try
             {
                 byte[] fileMessage = System.IO.File.ReadAllBytes(filePath);
-                message = ServiceUtil.Get<ISecurity>().AesDecrypt(KeyStorage.CloudServiceKey, "AliasAesInternal", fileMessage)?.Utf8Decode();
+                message = ServiceUtil.Get<ISecurity>().AesDecrypt(KeyStorage.Platform, "AliasAesInternal", fileMessage)?.Utf8Decode();
 
                 Log.Debug(LogEnum.Cloud_SessionRecordLoaded);
             }

@@ -74,7 +74,7 @@ namespace PatientApp.Features.Base
         // Occurs when a View has changed its OnActive property.
         public event EventHandler IsActiveChanged;
 
-        public bool IsInternetAvailable => ConfigurationService.GetConnectivityStatus() == ConnectivityStatus.InternetAvailable;
+        public bool IsInternetAvailable => ConfigurationService.GetConnectivityStatus() == ConnectivityStatus.ConnectedReachable;
 
         /// <summary>
         /// A single recorded failure counts as unavailable. Virtual so derived screens can use
@@ -613,7 +613,7 @@ namespace PatientApp.Features.Base
             {
                 // On Android 11 and later, when-in-use is asked first and LocationAlways is
                 // requested separately below. Older versions ask for LocationAlways directly.
-                AppPermission permission = permissionService.IsAndroid11OrGreater ? AppPermission.LocationWhenInuse : AppPermission.LocationAlways;
+                AppPermission permission = permissionService.IsAndroid11OrGreater ? AppPermission.ForegroundLocation : AppPermission.LocationAlways;
                 PermissionStatus status = permissionService.CheckStatus(permission); // we can just use the statuses we dont need to blindly request.
                 Log.Info(LogEnum.UI, GetType().Name, status);
 

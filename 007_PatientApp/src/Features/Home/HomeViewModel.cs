@@ -772,7 +772,7 @@ namespace PatientApp.Features.Home
             // Bluetooth grant. Any permission still re-evaluates the button below.
             if (!PermissionService.IsAndroid12OrGreater)
             {
-                if (permission == AppPermission.Location)
+                if (permission == AppPermission.LocationAlways)
                 {
                     this.IsLocationServicesEnabled = this.ConfigurationService.IsLocationServicesEnabled;
                     this.RaisePropertyChanged(nameof(this.IsLocationServicesEnabled));
@@ -780,7 +780,7 @@ namespace PatientApp.Features.Home
             }
             else
             {
-                if (permission == AppPermission.Bluetooth)
+                if (permission == AppPermission.BluetoothScan)
                 {
                     this.IsBluetoothPermissionGranted = this.ConfigurationService.IsBluetoothPermissionGranted;
                     this.RaisePropertyChanged(nameof(this.IsBluetoothPermissionGranted));

@@ -555,7 +555,7 @@ namespace PatientApp.Features.ManualTransmission
                     RightSendingResultImage = SendingDotsErrorIcon;
                     ResultImageSource = ResultImageFailed;
                     var connectivityStatus = ConfigurationService.GetConnectivityStatus();
-                    if (connectivityStatus == ConnectivityStatus.TcpConnectionAvailableHttpNotReachable || connectivityStatus == ConnectivityStatus.TcpConnectionNotAvailable)
+                    if (connectivityStatus == ConnectivityStatus.Connected || connectivityStatus == ConnectivityStatus.None)
                     {
                         PrimaryMessageText = "label.send_error".Localize();
                     }

@@ -136,7 +136,7 @@ namespace PatientApp.Features.Shared
         {
             if (ServiceUtil.Get<IConfiguration>().IsAndroid &&
                 IsNotificationActive(NearbyDevicesPermissionNotGranted) &&
-                ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.NearbyDevice) == PermissionStatus.Granted)
+                ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.BluetoothScan) == PermissionStatus.Granted)
             {
                 CancelNotification(NearbyDevicesPermissionNotGranted);
             }
@@ -150,7 +150,7 @@ namespace PatientApp.Features.Shared
         {
             if (ServiceUtil.Get<IConfiguration>().IsAndroid &&
                 IsNotificationActive(LocationServicesOff) &&
-                ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.Location) == PermissionStatus.Granted &&
+                ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.LocationAlways) == PermissionStatus.Granted &&
                 ServiceUtil.Get<IConfiguration>().IsLocationServicesEnabled)
             {
                 CancelNotification(LocationServicesOff);

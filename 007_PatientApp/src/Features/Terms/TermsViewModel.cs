@@ -107,7 +107,7 @@ namespace PatientApp.Features.Terms
 			isBackgrounded = false;
 
 			if (ServiceUtil.Get<IConfiguration>().GetConnectivityStatus() ==
-				ConnectivityStatus.NotConnected)
+				ConnectivityStatus.None)
 			{
 				return;
 			}

@@ -1550,16 +1550,16 @@ namespace PatientApp.PIM.DeviceProfileExecution
         {
             ICloud cloudServices = ServiceUtil.Get<ICloud>();
 
-            NetworkType activeConnectivityProvider = NetworkType.Unknown;
+            NetworkType activeConnectivityProvider = NetworkType.None;
 
             // Wi-Fi takes precedence over cellular; with neither active the mode is Unknown.
             if (ServiceUtil.Get<IConfiguration>().IsWifiActive)
             {
-                activeConnectivityProvider = NetworkType.WifiTypeString;
+                activeConnectivityProvider = NetworkType.Wifi;
             }
             else if (ServiceUtil.Get<IConfiguration>().IsCellularActive)
             {
-                activeConnectivityProvider = NetworkType.CellularType;
+                activeConnectivityProvider = NetworkType.Cellular;
             }
 
             var workflowMonitor = new WorkflowMonitor
@@ -1965,7 +1965,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
                 Log.Error(LogEnum.XamarinDP7F, ioex);
             }
 
-            byte[] encryptedResult = ServiceUtil.Get<ISecurity>().AesEncrypt(KeyStorage.File,
+            byte[] encryptedResult = ServiceUtil.Get<ISecurity>().AesEncrypt(KeyStorage.App,
                 "AliasAesExternal", daoReportBytes).EncryptedBytes;
 
             // A null encryption result yields a null string.

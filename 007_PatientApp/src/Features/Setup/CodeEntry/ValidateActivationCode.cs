@@ -109,11 +109,11 @@ namespace PatientApp.Features.Setup.CodeEntry
 
             switch (response.ResponseStatus)
             {
-                case ResponseStatus.Success:
+                case ResponseStatus.Successful:
                     result = EvaluateSuccessfulResponse(response.ResponseObject);
                     break;
                 // All three go to EvaluateFailedResponse, which tells them apart.
-                case ResponseStatus.Failure:
+                case ResponseStatus.Error:
                 case ResponseStatus.ServerUnavailable:
                 case ResponseStatus.NetworkUnavailable:
                     result = EvaluateFailedResponse(response);

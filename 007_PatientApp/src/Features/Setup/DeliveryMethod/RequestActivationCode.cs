@@ -112,10 +112,10 @@ namespace PatientApp.Features.Setup.DeliveryMethod
 			Result toReturn = Result.MerlinDotNetError;
 			switch (response.ResponseStatus)
 			{
-				case ResponseStatus.Success:
+				case ResponseStatus.Successful:
 					toReturn = EvaluateSuccessfulResponse(response.ResponseObject);
 					break;
-				case ResponseStatus.Failure:
+				case ResponseStatus.Error:
 					toReturn = EvaluateFailedResponse(response);
 					break;
 				case ResponseStatus.NetworkUnavailable:
@@ -124,7 +124,7 @@ namespace PatientApp.Features.Setup.DeliveryMethod
 				case ResponseStatus.ServerUnavailable:
 					toReturn = Result.ServerUnavailable;
 					break;
-				case ResponseStatus.Cancelled:
+				case ResponseStatus.Canceled:
 					toReturn = Result.Canceled;
 					break;
 			}

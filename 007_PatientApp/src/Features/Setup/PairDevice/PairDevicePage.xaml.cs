@@ -84,7 +84,7 @@ namespace PatientApp.Features.Setup.PairDevice
                                  }
                              };
 
-            animate.FireAndForget();
+            TaskUtil.FireAndForget(animate);
         }
     }
 }

@@ -380,7 +380,7 @@ namespace PatientApp.Features.Setup.PairDevice
                     PreviousState == SRetrievePatientProfiles &&
                     !imdBondingStatusSent)
                 {
-                    reason = configurationServices.GetConnectivityStatus(false) == ConnectivityStatus.ServerUnavailable ? PairingFailureReason.ServerUnavailable : PairingFailureReason.NoInternetConnectivity;
+                    reason = configurationServices.GetConnectivityStatus(false) == ConnectivityStatus.Connected ? PairingFailureReason.ServerUnavailable : PairingFailureReason.NoInternetConnectivity;
                 }
 
                 failureReason = reason;

@@ -139,13 +139,13 @@ namespace PatientApp.Features.Setup.PatientInfo
                 case ResponseStatus.Successful : 
                     result = EvaluateSuccessfulResponse(parameters, response);
                     break;
-                case ResponseStatus.Failed :
+                case ResponseStatus.Error :
                     result = EvaluateFailedResponse(response);
                     break;
-                case ResponseStatus.Unavailable :
+                case ResponseStatus.NetworkUnavailable :
                     result = Result.NetworkUnavailable;
                     break;
-                case ResponseStatus.Unresponsive :
+                case ResponseStatus.ServerUnavailable :
                     result = Result.ServerUnavailable;
                     break;
                 case ResponseStatus.Canceled :
