@@ -31,7 +31,7 @@ namespace DordaTec
                     // would throw here and end up in the catch block.
                     if (device != null && (device.Name.Equals(Constants.ICMDeviceName) || device.Name.Equals(Constants.NGQDeviceName)))
                     {
-                        BLECommProxyTrace.TraceInfo("OnReceive: bondstate " + bondState + " prevbondstate " + prevbondState + " intent " + intent, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                        BLECommProxyTrace.TraceInfo("OnReceive: bondstate " + bondState + " prevbondstate " + prevbondState + " intent " + intent, TraceListener.SecurityEventType.DISPOSITION);
 
                         // Check address
                         if ((DeviceManagerInternal.currentDevice != null && (device.Address).Equals(DeviceManagerInternal.currentDevice.UUID)))
@@ -45,7 +45,7 @@ namespace DordaTec
                             else if (bondState == (int)Bond.None &&
                                      prevbondState == (int)Bond.Bonding)
                             {
-                                BLECommProxyTrace.TraceInfo("Android FailedToBond", BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                                BLECommProxyTrace.TraceInfo("Android FailedToBond", TraceListener.SecurityEventType.DISPOSITION);
 
                                 AndroidDeviceManager.Instance.OnBonded(false);
                             }
@@ -56,33 +56,33 @@ namespace DordaTec
                 {
                     // It's the Bluetooth stupid!
                     State bluetoothState = (State)intent.GetIntExtra(BluetoothAdapter.ExtraState, -1);
-                    BLECommProxyTrace.TraceInfo("OnReceive: BluetoothStateChanged " + bluetoothState, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                    BLECommProxyTrace.TraceInfo("OnReceive: BluetoothStateChanged " + bluetoothState, TraceListener.SecurityEventType.DISPOSITION);
 
                     // are we off?
                     if (bluetoothState == State.Off || bluetoothState == State.TurningOff) // off or going off
                     {
                         // reset DeviceManagerFSM
-                        if (DeviceManagerInternal.State != DeviceManagerState.IDLE)
+                        if (DeviceManagerInternal.State != DeviceManagerState.Idle)
                         {
-                            BLECommProxyTrace.TraceInfo("BroadcastReceiver: Bluetooth is off resetting DeviceManagerFSM", BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                            BLECommProxyTrace.TraceInfo("BroadcastReceiver: Bluetooth is off resetting DeviceManagerFSM", TraceListener.SecurityEventType.DISPOSITION);
 
                             AndroidDeviceManager.Instance.onBluetoothOff();
                         }
                         else
                         {
-                            BLECommProxyTrace.TraceInfo("BroadcastReceiver: Bluetooth is off", BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                            BLECommProxyTrace.TraceInfo("BroadcastReceiver: Bluetooth is off", TraceListener.SecurityEventType.DISPOSITION);
                         }
                     }
                     else if (bluetoothState == State.On)
                     {
-                        BLECommProxyTrace.TraceInfo("BroadcastReceiver: Bluetooth is now on [" + bluetoothState + "]", BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                        BLECommProxyTrace.TraceInfo("BroadcastReceiver: Bluetooth is now on [" + bluetoothState + "]", TraceListener.SecurityEventType.DISPOSITION);
                     }
                 }
                 else if (intent.Action == BluetoothDevice.ActionPairingRequest)
                 {
                     BluetoothDevice device = (BluetoothDevice)intent.GetParcelableExtra(BluetoothDevice.ExtraDevice);
                     int type = intent.GetIntExtra(BluetoothDevice.ExtraPairingVariant, -1);
-                    BLECommProxyTrace.TraceInfo("Pairing Request Received " + type, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                    BLECommProxyTrace.TraceInfo("Pairing Request Received " + type, TraceListener.SecurityEventType.DISPOSITION);
 
                     // we can only do the simplest level of pairing one passkey
                     if (type == (int)PairingVariant.Pin)
@@ -99,7 +99,7 @@ namespace DordaTec
 
                         if (passKeyBytes != null)
                         {
-                            BLECommProxyTrace.TraceInfo("BleBroadcastReceiver: setting passkey", BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                            BLECommProxyTrace.TraceInfo("BleBroadcastReceiver: setting passkey", TraceListener.SecurityEventType.DISPOSITION);
                             device?.SetPin(passKeyBytes);
                         }
                     }
@@ -107,7 +107,7 @@ namespace DordaTec
             }
             catch (System.Exception e)
             {
-                BLECommProxyTrace.TraceError(e.Message + " " + e.StackTrace, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                BLECommProxyTrace.TraceError(e.Message + " " + e.StackTrace, TraceListener.SecurityEventType.DISPOSITION);
             }
         } // onReceive
     }

@@ -27,7 +27,7 @@ namespace DordaTec
         /// </summary>
         public override void OnMtuChanged(BluetoothGatt gatt, int mtu, [GeneratedEnum] GattStatus status)
         {
-            BLECommProxyTrace.TraceInfo("OnMtuChanged status = " + status + ", mtu = " + mtu, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+            BLECommProxyTrace.TraceInfo("OnMtuChanged status = " + status + ", mtu = " + mtu, TraceListener.SecurityEventType.DISPOSITION);
             base.OnMtuChanged(gatt, mtu, status);
             if (!gatt.DiscoverServices())
             {
@@ -67,9 +67,9 @@ namespace DordaTec
                         AndroidDeviceManager.secureWrite = service.GetCharacteristic(AndroidDeviceManager.secureUUID);
                         if (AndroidDeviceManager.secureWrite != null)
                         {
-                            BLECommProxyTrace.TraceInfo("OnServicesDiscovered SecureWrite = " + AndroidDeviceManager.secureWrite, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                            BLECommProxyTrace.TraceInfo("OnServicesDiscovered SecureWrite = " + AndroidDeviceManager.secureWrite, TraceListener.SecurityEventType.DISPOSITION);
                         }
-                        BLECommProxyTrace.TraceInfo("OnServicesDiscovered NonSecureWrite = " + AndroidDeviceManager.nonSecureWrite, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                        BLECommProxyTrace.TraceInfo("OnServicesDiscovered NonSecureWrite = " + AndroidDeviceManager.nonSecureWrite, TraceListener.SecurityEventType.DISPOSITION);
 
                         // check bond
                         if (DeviceManagerInternal.currentDevice != null)
@@ -77,13 +77,13 @@ namespace DordaTec
                             // Both the OS bond and the device entry's own bond flag must hold
                             // before the link counts as confirmed. Either one missing marks it
                             // NONE.
-                            if (AndroidDeviceManager.Instance.LocalBondExists(DeviceManagerInternal.currentDevice) == CommProxyStatus.BLE_COMM_STATUS_SUCCESS &&
+                            if (AndroidDeviceManager.Instance.LocalBondExists(DeviceManagerInternal.currentDevice) == CommProxyStatus.Success &&
                                 DeviceManagerInternal.currentDevice.BondExists)
                             {
                                 // We need to wait a bit before automatic secure read/write
                                 // This allows sometime after android reports the bond result until encyption actually occurs
                                 Stopwatch stopWatch = Stopwatch.StartNew();
-                                int timeoutMs = (int)DeviceManagerInternal.getSessionAttribute(SessionAttribute.E_SA_DEVICE_CONNECT_BOND_YIELD_TIMEOUT);
+                                int timeoutMs = (int)DeviceManagerInternal.getSessionAttribute(SessionAttribute.LinkEncryptionYieldTimeout);
                                 // This blocks the GATT callback thread for the whole delay, so
                                 // other GATT events queue behind it. A drift of more than 10% is
                                 // logged, for example over 550 ms when the delay is 500 ms.
@@ -96,8 +96,8 @@ namespace DordaTec
                                     BLECommProxyTrace.TraceWarning("Time elapsed exceeds 110% of delay. Time elapsed: " + stopWatch.ElapsedMilliseconds + ", Delay is: " + timeoutMs);
                                 }
 
-                                BLECommProxyTrace.TraceInfo("Android OS bonded, LinkEncryption yield timeout [" + timeoutMs + "]", BLECommProxyTrace.SecurityEventType.DISPOSITION);
-                                DeviceManagerInternal.currentDevice.bondStatus = DeviceEntryInternal.bondStatusEnum.CONFIRMED;
+                                BLECommProxyTrace.TraceInfo("Android OS bonded, LinkEncryption yield timeout [" + timeoutMs + "]", TraceListener.SecurityEventType.DISPOSITION);
+                                DeviceManagerInternal.currentDevice.bondStatus = DeviceEntryInternal.bondStatusEnum.BondConfirmed;
                             }
                             else
                             {
@@ -131,7 +131,7 @@ namespace DordaTec
             }
             catch (Exception e)
             {
-                BLECommProxyTrace.TraceError(e.Message + " " + e.StackTrace, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                BLECommProxyTrace.TraceError(e.Message + " " + e.StackTrace, TraceListener.SecurityEventType.DISPOSITION);
             }
         }
 
@@ -149,7 +149,7 @@ namespace DordaTec
             }
             catch (Exception e)
             {
-                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, TraceListener.SecurityEventType.DISPOSITION);
             }
         }
 
@@ -168,7 +168,7 @@ namespace DordaTec
             {
                 byte[] data = characteristic.GetValue();
 
-                BLECommProxyTrace.TraceDebug("RX <= length " + data.Length + " [ " + Utilities.ByteArrayToHexString(data) + " ]", BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                BLECommProxyTrace.TraceDebug("RX <= length " + data.Length + " [ " + Utilities.ByteArrayToHexString(data) + " ]", TraceListener.SecurityEventType.DISPOSITION);
 
                 if (DeviceManagerInternal.currentDevice != null)
                 {
@@ -184,7 +184,7 @@ namespace DordaTec
             }
             catch (Exception e)
             {
-                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, TraceListener.SecurityEventType.DISPOSITION);
             }
         }
 
@@ -208,9 +208,9 @@ namespace DordaTec
                         // notify done Android connected
                         androidDeviceManager.OnDriverConnected();
 
-                        int mtu = (int)DeviceManagerInternal.getSessionAttribute(SessionAttribute.E_SA_DEVICE_CONNECT_BLE_MTU);
+                        int mtu = (int)DeviceManagerInternal.getSessionAttribute(SessionAttribute.ATT_MTU);
 
-                        BLECommProxyTrace.TraceInfo("SessionAttribute MTU [" + mtu + "]", BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                        BLECommProxyTrace.TraceInfo("SessionAttribute MTU [" + mtu + "]", TraceListener.SecurityEventType.DISPOSITION);
 
                         // if session attribute mtu is set, request mtu exchange
                         if (mtu > Constants.ATT_MTU_DEFAULT)
@@ -240,7 +240,7 @@ namespace DordaTec
             }
             catch (Exception e)
             {
-                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, TraceListener.SecurityEventType.DISPOSITION);
             }
         }
 
@@ -269,7 +269,7 @@ namespace DordaTec
             }
             catch (Exception e)
             {
-                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, TraceListener.SecurityEventType.DISPOSITION);
             }
         }
     }

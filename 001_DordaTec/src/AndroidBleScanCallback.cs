@@ -27,7 +27,7 @@ namespace DordaTec {
             }
             catch (System.Exception e)
             {
-                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, BLECommProxyTrace.SecurityEventType.DISPOSITION);
+                BLECommProxyTrace.TraceError(e.Message + "\n" + e.StackTrace, TraceListener.SecurityEventType.DISPOSITION);
             }
         }
 
@@ -39,7 +39,7 @@ namespace DordaTec {
             BLECommProxyTrace.TraceWarning ("OnScanFailed with Error Code : " + errorCode);
             // A failed scan ends the search with a stack-call error. Listeners then get the same
             // end-of-search signal as after a normal stop.
-            DeviceManagerInternal.Instance.stopFindDevices (CommProxyStatus.BLE_COMM_STATUS_ERROR_PROXY_STACK_CALL_FAILED);
+            DeviceManagerInternal.Instance.stopFindDevices (CommProxyStatus.BleSystemError);
         }
     } // AndroidBleScanCallback
 }

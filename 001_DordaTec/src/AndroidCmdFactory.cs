@@ -238,11 +238,11 @@ namespace DordaTec
         internal override void execute()
         {// Stop find devices
             // This initial value is always overwritten by the next line.
-            CommProxyStatus check = CommProxyStatus.BLE_COMM_STATUS_SUCCESS;
+            CommProxyStatus check = CommProxyStatus.Success;
             check = androidDeviceManager.StopFindDevices();
 
             // Notify Result device search ended!
-            DeviceManagerInternal.processStateEvent(DeviceManagerStateEvent.DEVICE_FOUND_STOP);
+            DeviceManagerInternal.processStateEvent(DeviceManagerStateEvent.StopFindDevices);
             // A null device with zero values is the end-of-search signal. It carries the stop
             // reason the command was built with.
             DeviceManagerInternal.Instance.onDeviceFound(m_status_local, null, 0, 0, 0);

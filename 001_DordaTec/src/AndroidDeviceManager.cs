@@ -138,7 +138,7 @@ namespace DordaTec
                     performanceRetryTimer.Enabled = false;
                 }
 
-                if (DeviceManagerInternal.State == DeviceManagerState.Searching
+                if (DeviceManagerInternal.State == DeviceManagerState.Reconnecting
                     || DeviceManagerInternal.State == DeviceManagerState.Connecting)
                 {
                     // The pause between attempts blocks the timer thread. interPerformanceTimeout
@@ -197,7 +197,7 @@ namespace DordaTec
         /// </summary>
         public CommProxyStatus StartSession()
         {
-            TracedStatus result = new TracedStatus(CommProxyStatus.Fail);
+            TracedStatus result = new TracedStatus(CommProxyStatus.Unknown);
 
             using TraceInfo info = new TraceInfo("(AndroidDM).startSession", result);
 
@@ -229,9 +229,9 @@ namespace DordaTec
                     performanceRetryTimeout = (int)DeviceManagerInternal.getSessionAttribute(SessionAttribute.ConnectRetryTimeout);
                     BLECommProxyTrace.TraceInfo("AndroidDM.connectRetryTimeout[" + performanceRetryTimeout.ToString() + "]");
                 }
-                if (DeviceManagerInternal.getSessionAttribute(SessionAttribute.InterConnectRetryTimeoutDelay) != null)
+                if (DeviceManagerInternal.getSessionAttribute(SessionAttribute.InterConnectRetryTimeout) != null)
                 {
-                    interPerformanceRetryTimeoutDelay = (int)DeviceManagerInternal.getSessionAttribute(SessionAttribute.InterConnectRetryTimeoutDelay);
+                    interPerformanceRetryTimeoutDelay = (int)DeviceManagerInternal.getSessionAttribute(SessionAttribute.InterConnectRetryTimeout);
                     BLECommProxyTrace.TraceInfo("AndroidDM.InterConnectRetryTimeout[" + interPerformanceRetryTimeoutDelay.ToString() + "]");
                 }
                 // A connect retry timeout of 0 disables connect retries entirely. The other timers
@@ -280,11 +280,11 @@ namespace DordaTec
                 if (bluetoothAdapter.IsEnabled)
                 {
                     result.status = CommProxyStatus.Success;
-                    DeviceManagerInternal.processStateEvent(DeviceManagerStateEvent.StartSessionRequested);
+                    DeviceManagerInternal.processStateEvent(DeviceManagerStateEvent.InService);
                 }
                 else
                 {
-                    result.status = CommProxyStatus.BluetoothOff;
+                    result.status = CommProxyStatus.BlePowerOff;
                     onBluetoothOff();
                 }
 
@@ -364,7 +364,7 @@ namespace DordaTec
                 }
             }
             else
-                status = CommProxyStatus.AndroidOSVersionNotSupported;
+                status = CommProxyStatus.NotSupported;
 
             //Check if Location services is enabled on the device
             if (status == CommProxyStatus.Success)
@@ -397,7 +397,7 @@ namespace DordaTec
                     result.status = checkLocationServices();   //Check if Location services are enabled - not required for Android sdk>=31
                 }
                 else
-                    result.status = CommProxyStatus.BluetoothOff;
+                    result.status = CommProxyStatus.BlePowerOff;
 
                 if (result.status == CommProxyStatus.Success)
                 {
@@ -449,17 +449,17 @@ namespace DordaTec
             try
             {
                 breakTelemetryEnabled = false;
-                if (DeviceManagerInternal.State == DeviceManagerState.Finding)
+                if (DeviceManagerInternal.State == DeviceManagerState.DeviceSearch)
                 {
                     //Stop Performance Retry Timer
                     findDevicesPerformanceRetryTimer.Stop();
                     //Stop  Scan if device manger state is finding
                     bluetoothAdapter.BluetoothLeScanner.StopScan(bleScanCallback);
                 }
-                if (DeviceManagerInternal.State == DeviceManagerState.Ready
-                    ||DeviceManagerInternal.State == DeviceManagerState.Communicating
+                if (DeviceManagerInternal.State == DeviceManagerState.NonSecureConnected
+                    ||DeviceManagerInternal.State == DeviceManagerState.SecureConnected
                     ||DeviceManagerInternal.State == DeviceManagerState.Connecting
-                    ||DeviceManagerInternal.State == DeviceManagerState.Searching)
+                    ||DeviceManagerInternal.State == DeviceManagerState.Reconnecting)
                 {
                     if (curGatt != null)
                     {
@@ -504,7 +504,7 @@ namespace DordaTec
 
         public CommProxyStatus StopFindDevices()
         {
-            TracedStatus result = new TracedStatus(CommProxyStatus.Fail);
+            TracedStatus result = new TracedStatus(CommProxyStatus.Unknown);
 
             using TraceInfo info = new TraceInfo("(AndroidDM).stopFindDevices", result);
 
@@ -518,7 +518,7 @@ namespace DordaTec
                     result.status = CommProxyStatus.Success;
                 }
                 else
-                    result.status = CommProxyStatus.BluetoothOff;
+                    result.status = CommProxyStatus.BlePowerOff;
 
                 if (result.status == CommProxyStatus.Success)
                 {
@@ -540,7 +540,7 @@ namespace DordaTec
         /// </summary>
         public CommProxyStatus Connect(DeviceEntryInternal device)
         {
-            TracedStatus result = new TracedStatus(CommProxyStatus.Fail);
+            TracedStatus result = new TracedStatus(CommProxyStatus.Unknown);
 
             using TraceInfo info = new TraceInfo("(AndroidDM).connect", result);
 
@@ -551,7 +551,7 @@ namespace DordaTec
                 if (bluetoothAdapter.IsEnabled)
                     result.status = CommProxyStatus.Success;
                 else
-                    result.status = CommProxyStatus.BluetoothOff;
+                    result.status = CommProxyStatus.BlePowerOff;
 
                 if (result.status == CommProxyStatus.Success)
                 {
@@ -604,7 +604,7 @@ namespace DordaTec
         /// </summary>
         public CommProxyStatus LocalBondExists(DeviceEntryInternal device)
         {
-            TracedStatus result = new TracedStatus(CommProxyStatus.Fail);
+            TracedStatus result = new TracedStatus(CommProxyStatus.Unknown);
 
             using TraceInfo info = new TraceInfo("(AndroidDM).localBondExists", result);
             try
@@ -624,7 +624,7 @@ namespace DordaTec
                     result.status = CommProxyStatus.Success;
                 }
                 else
-                    result.status = CommProxyStatus.BusyTryAgain;
+                    result.status = CommProxyStatus.SystemBusy;
                 BLECommProxyTrace.TraceInfo("LocalBondExists status: " + device.m_bondExists.ToString());
             }
             catch (Exception e)
@@ -642,7 +642,7 @@ namespace DordaTec
         /// </summary>
         public CommProxyStatus Disconnect()
         {
-            TracedStatus result = new TracedStatus(CommProxyStatus.Fail);
+            TracedStatus result = new TracedStatus(CommProxyStatus.Unknown);
 
             using TraceInfo info = new TraceInfo("(AndroidDM).disconnect", result);
 
@@ -696,13 +696,13 @@ namespace DordaTec
         /// </summary>
         public CommProxyStatus WriteData(byte channel, byte[] data)
         {
-            TracedStatus result = new TracedStatus(CommProxyStatus.Fail);
+            TracedStatus result = new TracedStatus(CommProxyStatus.Unknown);
 
             using TraceInfo info = new TraceInfo("(AndroidDM).writeData", result);
 
             if (!driverConnected || DeviceManagerInternal.currentDevice == null)
             {
-                result.status = CommProxyStatus.NotConnected;
+                result.status = CommProxyStatus.InvalidState;
                 return result.status;
             }
 
@@ -750,7 +750,7 @@ namespace DordaTec
                             }
                             else
                             {
-                                result.status = CommProxyStatus.NotConnected;
+                                result.status = CommProxyStatus.InvalidState;
                                 return result.status;
                             }
 
@@ -796,13 +796,13 @@ namespace DordaTec
                             }
                             else
                             {
-                                result.status = CommProxyStatus.NotConnected;
+                                result.status = CommProxyStatus.InvalidState;
                                 return result.status;
                             }
 
                         }
                         else
-                            return CommProxyStatus.Fail;
+                            return CommProxyStatus.Unknown;
 
                         if (returnVal)
                         {
@@ -814,7 +814,7 @@ namespace DordaTec
                             // A write that still fails is reported as NotConnected, and the
                             // remaining chunks are not sent.
                             BLECommProxyTrace.TraceWarning("WriteCharacteristic Failed due to ongoing GATT operation");
-                            result.status = CommProxyStatus.NotConnected;
+                            result.status = CommProxyStatus.InvalidState;
                             return result.status;
                         }
                     }
@@ -835,7 +835,7 @@ namespace DordaTec
         //--------------------------- Pairing ---------------------------
         public CommProxyStatus InitiatePairing()
         {
-            TracedStatus result = new TracedStatus(CommProxyStatus.Fail);
+            TracedStatus result = new TracedStatus(CommProxyStatus.Unknown);
 
             using TraceInfo info = new TraceInfo("(AndroidDM).initiatePairing", result);
 
@@ -850,7 +850,7 @@ namespace DordaTec
                     }
                     else
                     {
-                        result.status = CommProxyStatus.PairingFailed;
+                        result.status = CommProxyStatus.FailedToBond;
                     }
                 }
             }
@@ -867,7 +867,7 @@ namespace DordaTec
         /// </summary>
         public CommProxyStatus ReadRssi(DeviceEntryInternal device)
         {
-            CommProxyStatus result = CommProxyStatus.Fail;
+            CommProxyStatus result = CommProxyStatus.Unknown;
             try
             {
                 if (curGatt != null)
@@ -880,7 +880,7 @@ namespace DordaTec
                     else
                     {
                         BLECommProxyTrace.TraceWarning("GATT ReadRssi Failed!");
-                        result = CommProxyStatus.Fail;
+                        result = CommProxyStatus.Unknown;
                     }
                 }
 
@@ -903,7 +903,7 @@ namespace DordaTec
             using TraceInfo info = new TraceInfo("(AndroidDM).breakTelemetry", result);
 
             breakTelemetryEnabled = true;
-            if (DeviceManagerInternal.State == DeviceManagerState.Communicating)
+            if (DeviceManagerInternal.State == DeviceManagerState.SecureConnected)
             {
                 DeviceManagerInternal.disconnectDevice(CommProxyStatus.SupervisionTimeout);
             }
@@ -919,10 +919,10 @@ namespace DordaTec
             using TraceInfo info = new TraceInfo("(AndroidDM).mendTelemetry", result);
 
             breakTelemetryEnabled = false;
-            if (DeviceManagerInternal.State == DeviceManagerState.Ready
-                || DeviceManagerInternal.State == DeviceManagerState.Communicating
+            if (DeviceManagerInternal.State == DeviceManagerState.NonSecureConnected
+                || DeviceManagerInternal.State == DeviceManagerState.SecureConnected
                 || DeviceManagerInternal.State == DeviceManagerState.Connecting
-                || DeviceManagerInternal.State == DeviceManagerState.Searching)
+                || DeviceManagerInternal.State == DeviceManagerState.Reconnecting)
             {
                 DeviceManagerInternal.connectDevice();
             }
@@ -981,7 +981,7 @@ namespace DordaTec
         internal void OnDisconnected(GattStatus errorCode)
         {
             driverConnected = false;
-            CommProxyStatus disConnectStatus = CommProxyStatus.Fail;
+            CommProxyStatus disConnectStatus = CommProxyStatus.Unknown;
             BLECommProxyTrace.TraceInfo("(AndroidDM).onDisconnected: DMstate=" + DeviceManagerInternal.State.ToString()
                 + "Error Code =" + errorCode.ToString());
 
@@ -997,7 +997,7 @@ namespace DordaTec
             if ((int)errorCode == GattConnTerminatePeerUser ||
                 DeviceManagerInternal.currentDevice != null && DeviceManagerInternal.currentDevice.didDeviceDisconnect)
             {
-                disConnectStatus = DeviceManagerInternal.disconnectedReason == CommProxyStatus.Fail ?
+                disConnectStatus = DeviceManagerInternal.disconnectedReason == CommProxyStatus.Unknown ?
                     CommProxyStatus.DeviceDisconnect : DeviceManagerInternal.disconnectedReason;
             }
             else
@@ -1009,9 +1009,9 @@ namespace DordaTec
                 disConnectStatus = CommProxyStatus.UserAbort;
             }
 
-            if (DeviceManagerInternal.disconnectedReason == CommProxyStatus.NotBonded)
+            if (DeviceManagerInternal.disconnectedReason == CommProxyStatus.InsufficientEncryption)
             {
-                disConnectStatus = CommProxyStatus.NotBonded;
+                disConnectStatus = CommProxyStatus.InsufficientEncryption;
             }
             else if (DeviceManagerInternal.disconnectedReason == CommProxyStatus.SupervisionTimeout)
             {
@@ -1074,7 +1074,7 @@ namespace DordaTec
         {
             BLECommProxyTrace.TraceDebug("(AndroidDM).onFindDevicePerformanceTimeout");
 
-            if (DeviceManagerInternal.State == DeviceManagerState.Finding)
+            if (DeviceManagerInternal.State == DeviceManagerState.DeviceSearch)
             {
                 //Stop Scanning and restart for every performance retry timeout interval
                 bluetoothAdapter.BluetoothLeScanner.StopScan(bleScanCallback);
@@ -1115,8 +1115,8 @@ namespace DordaTec
         /// </summary>
         internal void onBluetoothOff()
         {
-            DeviceManagerInternal.disconnectedReason = CommProxyStatus.BluetoothOff;
-            DeviceManagerInternal.processStateEvent(DeviceManagerStateEvent.StopSessionRequested);
+            DeviceManagerInternal.disconnectedReason = CommProxyStatus.BlePowerOff;
+            DeviceManagerInternal.processStateEvent(DeviceManagerStateEvent.OutOfService);
         }
 
 
@@ -1141,7 +1141,7 @@ namespace DordaTec
             string bleName = device.Name;
             // Unnamed devices, and any scan result that arrives outside the Finding state, while a
             // stop is pending, or during a telemetry break, are ignored.
-            if ((bleName == null) || (DeviceManagerInternal.State != DeviceManagerState.Finding) || stopFindDeviceInitated || breakTelemetryEnabled)
+            if ((bleName == null) || (DeviceManagerInternal.State != DeviceManagerState.DeviceSearch) || stopFindDeviceInitated || breakTelemetryEnabled)
                 return;
 
             string peripheralUUID = device.Address;
@@ -1153,7 +1153,7 @@ namespace DordaTec
             bool manufactureDataPresent = false;
             byte[] manufactureData = new byte[Constants.ManufactureDataLength];
 
-            FirmwareApplicationType fwAppType = FirmwareApplicationType.None;
+            FirmwareApplicationType fwAppType = FirmwareApplicationType.Unknown;
 
             List<AdvertisedRecord> aDRecordArray = new List<AdvertisedRecord>();
 

@@ -101,6 +101,20 @@ namespace DordaTec
         internal static int MIN_SIGNATURE_LEN = 70;
 
         /// <summary>
+        /// Types of the advertising data structures the scan reads (Bluetooth assigned numbers).
+        /// </summary>
+        public enum AdvertisementDataType
+        {
+            Flags = 0x01,
+            IncompleteListofServices = 0x02,
+            ServiceDataUUID16 = 0x03,
+            ServiceDataUUID128 = 0x07,
+            TXPowerLevel = 0x0A,
+            ServiceData = 0x16,
+            ManufactureData = 0xFF
+        }
+
+        /// <summary>
         /// Only the low 4 bits of the protocol byte select the frame type. Values that differ only
         /// in the high nibble map the same way, and anything unmatched maps to Invalid.
         /// </summary>

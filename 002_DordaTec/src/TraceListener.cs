@@ -280,7 +280,11 @@ namespace DordaTec
             RelationshipKey,
             SessionKey,
             RxNounceCounter,
-            TxNounceCounter
+            TxNounceCounter,
+            /// <summary>
+            /// How the Android layer handled a link event (MTU, services, bond, adapter state).
+            /// </summary>
+            DISPOSITION
         }
     }
 }
