@@ -21,7 +21,6 @@ using PatientApp.Utilities;
 using System;
 using System.Linq;
 using Cytebex.Services.Platform.Event;
-using Cytebex.Services.IMD.Alerts;
 using System.Security.Cryptography;
 using System.Threading;
 

@@ -1,5 +1,4 @@
 using System;
-using Cytebex.Services.Platform.Common.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PatientApp.Cloud.IoTHubMessages;

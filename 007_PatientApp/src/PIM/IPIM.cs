@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Cytebex.Services.IMD.Communication;
 using Cytebex.Services.Workflow.Json;
 using PatientApp.Data;
-using PatientApp.DAL.Enum;
 using PatientApp.PIM.Data;
 using PatientApp.PIM.DeviceProfileExecution;
 using PatientApp.PIM.Profiles;

@@ -2,8 +2,6 @@ using System.Threading.Tasks;
 using Prism.Services;
 using Cytebex.Services.Platform.Common.Extensions;
 using Cytebex.Services.Platform.Common.ServiceLocator;
-using Cards = PatientApp.cards.CommonDialogCards;
-using PatientApp.Features.Cgm.Realtime.LocationPermission;
 using PatientApp.Utilities;
 using Xamarin.Forms;
 using PatientApp.Cloud;

@@ -10,7 +10,6 @@ using Cytebex.Services.Platform.Common.ServiceLocator;
 using Cytebex.Services.Platform.Common.Shared.Utils;
 using Cytebex.Services.Platform.Configuration;
 using Cytebex.Services.Platform.Data;
-using Cytebex.Services.Platform.Factories;
 using Cytebex.Services.Platform.Logging;
 using Cytebex.Services.Platform.Permissions;
 using Cytebex.Services.Platform.SystemMonitor;

@@ -1,4 +1,3 @@
-using PatientApp.Utilities.Theme;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -2,7 +2,6 @@ using Xamarin.Forms;
 using PatientApp.Data.Enums;
 using Cytebex.Services.Platform.Common.ServiceLocator;
 using Cytebex.Services.Platform.Common.Extensions;
-using Cytebex.Services.Platform.DataTransferObjects;
 using Cytebex.Services.Platform.Event;
 using Cytebex.Services.Platform.Localize;
 using PatientApp.Features.Base;

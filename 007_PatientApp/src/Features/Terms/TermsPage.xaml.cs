@@ -1,7 +1,6 @@
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using PatientApp.Controls;
 using PatientApp.Features.Base;
 using PatientApp.UI.Converters;
 

@@ -4,7 +4,6 @@ using Cytebex.Services.Platform.Logging;
 using PatientApp.Data;
 using PatientApp.Features.Base;
 using PatientApp.Resources.Localization;
-using PatientApp.Utilities.Theme;
 using Prism.Navigation;
 using Prism.Services;
 using Xamarin.Forms;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PatientApp.Utils;
 
 namespace PatientApp.PIM.Profiles
 {

@@ -3,7 +3,6 @@ using System.Windows.Input;
 using Cytebex.Services.Platform.Common.Extensions;
 using Cytebex.Services.Platform.Data;
 using Cytebex.Services.Platform.Logging;
-using PatientApp.Dialogs;
 using PatientApp.Features.Base;
 using PatientApp.Utilities;
 using Prism.Commands;

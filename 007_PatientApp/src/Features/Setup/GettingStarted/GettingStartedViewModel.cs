@@ -5,14 +5,12 @@ using Cytebex.Services.Platform.Common.Shared.Utils;
 using Cytebex.Services.Platform.Logging;
 using PatientApp.Features.Base;
 using PatientApp.Utilities;
-using PatientApp.Utilities.Events;
 using Prism.Commands;
 using Prism.Navigation;
 using Prism.Services;
 using Xamarin.Essentials;
 using static Cytebex.Services.Platform.Logging.Log;
 using static PatientApp.Utilities.NavigationHelper;
-using static PatientApp.Utilities.Enums;
 
 namespace PatientApp.Features.Setup.GettingStarted
 {

@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Input;
 using PatientApp.Utilities;
 using PatientApp.Cloud;
-using PatientApp.Data.Enumerations;
 using System.Threading.Tasks;
 using Cytebex.Services.MerlinDotNet;
 using Cytebex.Services.Platform.Common.Extensions;
