@@ -119,5 +119,20 @@ namespace DordaTec
         /// Set the default link encryption yield timeout.
         /// </summary>
         LinkEncryptionYieldTimeout,
+
+        /// <summary>
+        /// Set the connection interval used while connecting.
+        /// </summary>
+        ConnectedInterval,
+
+        /// <summary>
+        /// Set the supervision timeout used while connecting.
+        /// </summary>
+        ConnectedSupervisionTimeout,
+
+        /// <summary>
+        /// Set the connection interval used while the link is idle.
+        /// </summary>
+        IdleInterval,
     }
 }

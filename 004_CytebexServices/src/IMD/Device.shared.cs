@@ -160,11 +160,11 @@ namespace Cytebex.Services.IMD
 
             if (isVerboseLogging)
             {
-                TraceListener.Level = TraceListener.TraceLevel.TL_DEBUG;
+                TraceListener.Level = TraceListener.TraceLevel.Debug;
             }
             else
             {
-                TraceListener.Level = TraceListener.TraceLevel.TL_INFO;
+                TraceListener.Level = TraceListener.TraceLevel.Info;
             }
             // Each call installs a new delegate, which resets the device-found throttling.
             TraceListener.Delegate = new ProxyTraceDelegate();
@@ -215,11 +215,11 @@ namespace Cytebex.Services.IMD
         {
             if (isVerbose)
             {
-                TraceListener.Level = TraceListener.TraceLevel.TL_DEBUG;
+                TraceListener.Level = TraceListener.TraceLevel.Debug;
             }
             else
             {
-                TraceListener.Level = TraceListener.TraceLevel.TL_INFO;
+                TraceListener.Level = TraceListener.TraceLevel.Info;
             }
             Log.Info(LogEnum.PROXY_LOGGING_LEVEL, args: TraceListener.Level);
         }

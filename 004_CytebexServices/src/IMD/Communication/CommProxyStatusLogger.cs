@@ -40,16 +40,16 @@ namespace Cytebex.Services.IMD.Communication
                 case CommProxyStatus.HostDead:
                     Log.Info(LogEnum.ILRFBCommProxyHostDead);
                     break;
-                case CommProxyStatus.Timeout:
+                case CommProxyStatus.SystemTimeout:
                     Log.Info(LogEnum.ILRFBCommProxyTimeout);
                     break;
-                case CommProxyStatus.NotAuthenticated:
+                case CommProxyStatus.InsufficientAuthorization:
                     Log.Info(LogEnum.ILRFBCommProxyNotAuthenticated);
                     break;
                 case CommProxyStatus.NoData:
                     Log.Info(LogEnum.ILRFBCommProxyNoData);
                     break;
-                case CommProxyStatus.StateError:
+                case CommProxyStatus.InvalidState:
                     Log.Info(LogEnum.ILRFBCommProxyStateError);
                     break;
                 // The cases for session, discovery, connection and pairing statuses follow the
@@ -63,7 +63,7 @@ namespace Cytebex.Services.IMD.Communication
                 case CommProxyStatus.DiscoverStart:
                     Log.Info(LogEnum.ILRFBCommProxyDiscoverStart);
                     break;
-                case CommProxyStatus.DeviceFound:
+                case CommProxyStatus.SpecifiedDeviceFound:
                     Log.Info(LogEnum.ILRFBCommProxyDeviceFound);
                     break;
                 case CommProxyStatus.KeyCreated:
@@ -75,7 +75,7 @@ namespace Cytebex.Services.IMD.Communication
                 case CommProxyStatus.DeviceConnected:
                     Log.Info(LogEnum.ILRFBCommProxyDeviceConnected);
                     break;
-                case CommProxyStatus.DeviceDisconnected:
+                case CommProxyStatus.DeviceDisconnect:
                     Log.Info(LogEnum.ILRFBCommProxyDeviceDisconnected);
                     break;
                 case CommProxyStatus.ConnectionFailed:
@@ -90,7 +90,7 @@ namespace Cytebex.Services.IMD.Communication
                 case CommProxyStatus.NetworkList:
                     Log.Info(LogEnum.ILRFBCommProxyNetworkList);
                     break;
-                case CommProxyStatus.ConnectionLost:
+                case CommProxyStatus.SupervisionTimeout:
                     Log.Info(LogEnum.ILRFBCommProxyConnectionLost);
                     break;
                 case CommProxyStatus.PairingStart:
@@ -200,7 +200,7 @@ namespace Cytebex.Services.IMD.Communication
                 case CommProxyStatus.MtuRequestFailed:
                     Log.Info(LogEnum.ILRFBCommProxyMtuRequestFailed);
                     break;
-                case CommProxyStatus.BondingFailed:
+                case CommProxyStatus.FailedToBond:
                     Log.Info(LogEnum.ILRFBCommProxyBondingFailed);
                     break;
                 case CommProxyStatus.GattError:
@@ -211,7 +211,7 @@ namespace Cytebex.Services.IMD.Communication
                     break;
                 // The Bluetooth adapter state statuses are logged here as well as any events
                 // raised elsewhere; logging does not replace those events.
-                case CommProxyStatus.BluetoothDisabled:
+                case CommProxyStatus.BlePowerOff:
                     Log.Info(LogEnum.ILRFBCommProxyBluetoothDisabled);
                     break;
                 case CommProxyStatus.BluetoothEnabled:

@@ -66,10 +66,12 @@ namespace Cytebex.Services.IMD.Communication
         /// <summary>
         /// Copies the device identity into the device services before raising E_SecureConnected, so
         /// handlers of that transition already see the new UUID and versions. Null versions leave
-        /// the stored values untouched.
+        /// the stored values untouched. The connection that ends a first pairing carries the bond,
+        /// which Bonded stores first.
         /// </summary>
-        public void Connected(DeviceEntry deviceEntry)
+        public void Connected(DeviceEntry deviceEntry, BondedMsgArgs bondedMsgArgs)
         {
+        if (bondedMsgArgs != null) Bonded(deviceEntry, bondedMsgArgs);
         Log.Info(LogEnum.BLE_Comm, null, nameof(Connected), args: deviceEntry);
         deviceServices.BleIdentifier = deviceEntry.UUID;
         if (deviceEntry.FirmwareVersion != null) {

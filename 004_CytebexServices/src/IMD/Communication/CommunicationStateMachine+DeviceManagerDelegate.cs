@@ -65,9 +65,9 @@ namespace Cytebex.Services.IMD.Communication
                 // callbacks.
                 TaskUtil.FireAndForget(() => eventServices.Publish<DeviceDiscoveredEvent, DevicedDiscoveredArgs>(new DevicedDiscoveredArgs(advertisedDeviceData, lastDiscovered)));
             }
-            else if (args.DeviceEntry == null && args.Status != CommProxyStatus.DEVICE_FOUND_ALREADY)
+            else if (args.DeviceEntry == null && args.Status != CommProxyStatus.SpecifiedDeviceFound)
             {
-                if (args.Status == CommProxyStatus.PERMISSION_DENIED_INVALID_BOND_CREDENTIAL) {
+                if (args.Status == CommProxyStatus.ExpiredCredentials) {
                     Log.Error(LogEnum.BLE_Comm, null, nameof(DeviceFound));
                 }
                 // Disconnect may call StopFindDevices, which waits on this thread's callbacks, so
@@ -85,7 +85,7 @@ namespace Cytebex.Services.IMD.Communication
             // The change from DISCOVERING to IDLE wakes the wait in StopFindDevices. Pulse only
             // reaches a waiter that is already waiting; if none waits, StopFindDevices runs until
             // its 2 second timeout.
-            if (args.PreviousState == DeviceManagerState.DISCOVERING && args.CurrentState == DeviceManagerState.IDLE)
+            if (args.PreviousState == DeviceManagerState.DeviceSearch && args.CurrentState == DeviceManagerState.Idle)
             {
                 TaskUtil.FireAndForget(() =>
                 {

@@ -242,7 +242,7 @@ namespace Cytebex.Services.IMD.Communication
         {
             Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice));
             // Stop finding device if we are currently in-process of discovery
-            if (DeviceManager.Instance.State == DeviceManagerState.DISCOVERING)
+            if (DeviceManager.Instance.State == DeviceManagerState.DeviceSearch)
             {
                 Log.Debug(LogEnum.BLE_Comm, null, nameof(ConnectToDevice));
                 StopFindDevices();
@@ -264,24 +264,24 @@ namespace Cytebex.Services.IMD.Communication
             switch (deviceManagerState)
             {
                 // We are not sure what state CytebexBleSdk is actually in
-                case DeviceManagerState.UNINITIALIZED:
+                case DeviceManagerState.Invalid:
                     break;
                 // No point is calling into the deviceEntry
-                case DeviceManagerState.IDLE:
-                case DeviceManagerState.OFF:
+                case DeviceManagerState.Idle:
+                case DeviceManagerState.Init:
                     break;
-                case DeviceManagerState.DISCOVERING:
+                case DeviceManagerState.DeviceSearch:
                     StopFindDevices();
                     break;
 
-                case DeviceManagerState.IMMEDIATE_REQUEST:
-                case DeviceManagerState.AGENT:
-                case DeviceManagerState.PROXY:
-                case DeviceManagerState.SCANNER:
+                case DeviceManagerState.Connecting:
+                case DeviceManagerState.SecureConnected:
+                case DeviceManagerState.NonSecureConnected:
+                case DeviceManagerState.Reconnecting:
                     if (deviceEntry != null)
                     {
                         Log.Debug(LogEnum.BLE_Comm, null, nameof(Disconnect), args: deviceEntry.ConnectionState);
-                        if (deviceEntry.ConnectionState is DeviceConnectionState.CONNECTED or DeviceConnectionState.CONNECTING or DeviceConnectionState.DISCONNECTING or DeviceConnectionState.RECONNECTING)
+                        if (deviceEntry.ConnectionState is DeviceConnectionState.SecureConnected or DeviceConnectionState.NonSecureConnected or DeviceConnectionState.Connecting or DeviceConnectionState.Disconnecting or DeviceConnectionState.Reconnecting)
                         {
                             var disconnectionStatus = deviceEntry.Disconnect();
                             Log.Info(LogEnum.BLE_Comm, null, nameof(Disconnect), args: disconnectionStatus);
@@ -294,7 +294,7 @@ namespace Cytebex.Services.IMD.Communication
                         }
                     }
                     break;
-                case DeviceManagerState.DEMO_AGENT:
+                case DeviceManagerState.Disconnecting:
                     break;
             }
 
@@ -335,23 +335,23 @@ namespace Cytebex.Services.IMD.Communication
             CommProxyStatusLogger.LogCommProxyStatus(status);
             switch (status)
             {
-                case CommProxyStatus.SUCCESS:
+                case CommProxyStatus.Success:
                     OnEvent(E_DiscoverDevice);
                     break;
 
-                case CommProxyStatus.BLE_NOT_AVAILABLE:
+                case CommProxyStatus.BlePowerOff:
                     OnEvent(E_Disconnect, DisconnectReason.BlePoweredOff);
                     break;
-                case CommProxyStatus.LOCATION_PERMISSION_REQUIRED:
+                case CommProxyStatus.LocationPermissionRequired:
                     OnEvent(E_Disconnect, DisconnectReason.LocationPermissionRequired);
                     break;
-                case CommProxyStatus.LOCATION_SERVICES_DISABLED:
+                case CommProxyStatus.LocationServicesDisabled:
                     OnEvent(E_Disconnect, DisconnectReason.LocationServicesDisabled);
                     break;
-                case CommProxyStatus.BLUETOOTH_CONNECT_PERMISSION_REQUIRED:
+                case CommProxyStatus.BluetoothConnectPermissionRequired:
                     OnEvent(E_Disconnect, DisconnectReason.NearbyPermissionRequired);
                     break;
-                case CommProxyStatus.BLUETOOTH_SCAN_PERMISSION_REQUIRED:
+                case CommProxyStatus.BluetoothScanPermissionRequired:
                     OnEvent(E_Disconnect, DisconnectReason.NearbyPermissionRequired);
                     break;
                 default:
@@ -368,16 +368,16 @@ namespace Cytebex.Services.IMD.Communication
         private void StateAction_DiscoverDevice(Context context)
         {
             Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice));
-            if (DeviceManager.Instance.State != DeviceManagerState.DISCOVERING)
+            if (DeviceManager.Instance.State != DeviceManagerState.DeviceSearch)
             {
                 Log.Verify(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), args: new object[] { deviceServices.SerialNumber, deviceServices.ModelNumber, deviceServices.BleIdentifier });
                 // The model number narrows the scan only once the device is bonded.
-                var findDevicesSetup = new FindDevicesSetup(ConnectionSetup.NO_TIMEOUT, deviceServices.SerialNumber, deviceServices.Bonded ? deviceServices.ModelNumber : null, deviceServices.BleIdentifier);
+                var findDevicesSetup = new FindDevicesSetup(ConnectionSetup.NO_TIMEOUT, deviceServices.SerialNumber, deviceServices.Bonded ? deviceServices.ModelNumber : null, deviceServices.BleIdentifier, ScanOptions.CONTINOUS_SCAN);
                 var status = DeviceManager.Instance.FindDevices(findDevicesSetup);
                 Log.Info(LogEnum.BLE_Comm, null, nameof(StateAction_DiscoverDevice), args: new object[] { status, DeviceManager.Instance.State });
                 CommProxyStatusLogger.LogCommProxyStatus(status);
 
-                if (status == CommProxyStatus.SUCCESS)
+                if (status == CommProxyStatus.Success)
                 {
                     InService = true;
                 }
@@ -510,7 +510,7 @@ namespace Cytebex.Services.IMD.Communication
                 if (reason == DisconnectReason.FindDeviceFailed)
                 {
                     Thread.Sleep(TimeSpan.FromSeconds(5));
-                    if (!(DeviceManager.Instance.State == DeviceManagerState.IDLE))
+                    if (!(DeviceManager.Instance.State == DeviceManagerState.Idle))
                     {
                         deviceEntry?.Disconnect();
                     }
@@ -572,10 +572,10 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         private CommProxyStatus StartBluetoothSession()
         {
-            if (DeviceManager.Instance.State != DeviceManagerState.OFF)
+            if (DeviceManager.Instance.State != DeviceManagerState.Init)
             {
                 Log.Info(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession));
-                return CommProxyStatus.SUCCESS;
+                return CommProxyStatus.Success;
             }
 
             UpdateConnectionParameters();
@@ -585,7 +585,7 @@ namespace Cytebex.Services.IMD.Communication
             Log.Debug(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession), args: status);
             CommProxyStatusLogger.LogCommProxyStatus(status);
 
-            if (status == CommProxyStatus.SUCCESS)
+            if (status == CommProxyStatus.Success)
             {
                 Log.Verify(LogEnum.BLE_Comm, null, nameof(StartBluetoothSession));
             }
@@ -614,7 +614,7 @@ namespace Cytebex.Services.IMD.Communication
                 byte[] publicKeyWithoutLeadingTypeByte = new byte[encoded.Length - 1];
                 Array.Copy(encoded, 1, publicKeyWithoutLeadingTypeByte, 0, encoded.Length - 1);
 
-                DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_CA_PUB_KEY, publicKeyWithoutLeadingTypeByte);
+                DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.CAPublicKey, publicKeyWithoutLeadingTypeByte);
             }
         }
 
@@ -628,122 +628,122 @@ namespace Cytebex.Services.IMD.Communication
             {
                 if (bleConfigParams.Connect != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_CONNECTED_INT.ToString(), bleConfigParams.Connect });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_CONNECTED_INT, bleConfigParams.Connect);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnectedInterval.ToString(), bleConfigParams.Connect });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnectedInterval, bleConfigParams.Connect);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_CONNECTED_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnectedInterval.ToString());
                 }
 
                 if (bleConfigParams.ConnectSupTimeout != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT.ToString(), bleConfigParams.ConnectSupTimeout });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT, bleConfigParams.ConnectSupTimeout);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnectedSupervisionTimeout.ToString(), bleConfigParams.ConnectSupTimeout });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnectedSupervisionTimeout, bleConfigParams.ConnectSupTimeout);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_CONNECTED_SUP_TIMEOUT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnectedSupervisionTimeout.ToString());
                 }
 
                 if (bleConfigParams.Idle != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_IDLE_INT.ToString(), bleConfigParams.Idle });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_IDLE_INT, bleConfigParams.Idle);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.IdleInterval.ToString(), bleConfigParams.Idle });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.IdleInterval, bleConfigParams.Idle);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_IDLE_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.IdleInterval.ToString());
                 }
 
                 if (bleConfigParams.LowBatDataExchngeSupTimeout != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT.ToString(), bleConfigParams.LowBatDataExchngeSupTimeout });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT, bleConfigParams.LowBatDataExchngeSupTimeout);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnParamsLowBattSupervisionTimeout.ToString(), bleConfigParams.LowBatDataExchngeSupTimeout });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnParamsLowBattSupervisionTimeout, bleConfigParams.LowBatDataExchngeSupTimeout);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_LOW_BAT_DATA_EXCHNGE_SUP_TIMEOUT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnParamsLowBattSupervisionTimeout.ToString());
                 }
 
                 if (bleConfigParams.LowBatLatency != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_LOW_BAT_LATENCY_INT.ToString(), bleConfigParams.LowBatLatency });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_LATENCY_INT, bleConfigParams.LowBatLatency);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnParamsLowBattLatency.ToString(), bleConfigParams.LowBatLatency });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnParamsLowBattLatency, bleConfigParams.LowBatLatency);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_LOW_BAT_LATENCY_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnParamsLowBattLatency.ToString());
                 }
 
                 if (bleConfigParams.LowBatMaxInterval != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT.ToString(), bleConfigParams.LowBatMaxInterval });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT, bleConfigParams.LowBatMaxInterval);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnParamsLowBattMaxInterval.ToString(), bleConfigParams.LowBatMaxInterval });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnParamsLowBattMaxInterval, bleConfigParams.LowBatMaxInterval);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_LOW_BAT_MAX_INTERVAL_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnParamsLowBattMaxInterval.ToString());
                 }
 
                 if (bleConfigParams.LowBatMinInterval != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT.ToString(), bleConfigParams.LowBatMinInterval });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT, bleConfigParams.LowBatMinInterval);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnParamsLowBattMinInterval.ToString(), bleConfigParams.LowBatMinInterval });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnParamsLowBattMinInterval, bleConfigParams.LowBatMinInterval);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_LOW_BAT_MIN_INTERVAL_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnParamsLowBattMinInterval.ToString());
                 }
 
                 if (bleConfigParams.NominalDataExchngeSupTimeout != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT.ToString(), bleConfigParams.NominalDataExchngeSupTimeout });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT, bleConfigParams.NominalDataExchngeSupTimeout);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnParamsNormalSupervisionTimeout.ToString(), bleConfigParams.NominalDataExchngeSupTimeout });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnParamsNormalSupervisionTimeout, bleConfigParams.NominalDataExchngeSupTimeout);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_NOMINAL_DATA_EXCHNGE_SUP_TIMEOUT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnParamsNormalSupervisionTimeout.ToString());
                 }
 
                 if (bleConfigParams.NominalLatency != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_NOMINAL_LATENCY_INT.ToString(), bleConfigParams.NominalLatency });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_LATENCY_INT, bleConfigParams.NominalLatency);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnParamsNormalLatency.ToString(), bleConfigParams.NominalLatency });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnParamsNormalLatency, bleConfigParams.NominalLatency);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_NOMINAL_LATENCY_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnParamsNormalLatency.ToString());
                 }
 
                 if (bleConfigParams.NominalMaxInterval != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT.ToString(), bleConfigParams.NominalMaxInterval });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT, bleConfigParams.NominalMaxInterval);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnParamsNormalMaxInterval.ToString(), bleConfigParams.NominalMaxInterval });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnParamsNormalMaxInterval, bleConfigParams.NominalMaxInterval);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_NOMINAL_MAX_INTERVAL_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnParamsNormalMaxInterval.ToString());
                 }
 
                 if (bleConfigParams.NominalMinInterval != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT.ToString(), bleConfigParams.NominalMinInterval });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT, bleConfigParams.NominalMinInterval);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ConnParamsNormalMinInterval.ToString(), bleConfigParams.NominalMinInterval });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ConnParamsNormalMinInterval, bleConfigParams.NominalMinInterval);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_NOMINAL_MIN_INTERVAL_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ConnParamsNormalMinInterval.ToString());
                 }
 
                 if (bleConfigParams.Mtu != -1)
                 {
-                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATTR_REQUESTED_MTU_INT.ToString(), bleConfigParams.Mtu });
-                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATTR_REQUESTED_MTU_INT, bleConfigParams.Mtu);
+                    Log.Debug(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: new object[] { SessionAttribute.ATT_MTU.ToString(), bleConfigParams.Mtu });
+                    DordaTec.DeviceManager.Instance.SetSessionAttribute(DordaTec.SessionAttribute.ATT_MTU, bleConfigParams.Mtu);
                 }
                 else
                 {
-                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATTR_REQUESTED_MTU_INT.ToString());
+                    Log.Error(LogEnum.BLE_Comm, null, nameof(UpdateConnectionParameters), args: SessionAttribute.ATT_MTU.ToString());
                 }
             }
         }
@@ -768,7 +768,7 @@ namespace Cytebex.Services.IMD.Communication
 
             Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), args: connectionConfiguration.ConnectionDuration == ConnectionConfiguration.NoTimeout ? "No Timeout" : connectionConfiguration.ConnectionDuration.ToString(CultureInfo.InvariantCulture));
 
-            var status = CommProxyStatus.TIMEOUT_SECURE_CONN;
+            var status = CommProxyStatus.SystemTimeout;
             CommProxyStatusLogger.LogCommProxyStatus(status);
 
             NGQConnectionSetup ngqConnectionSetup;
@@ -777,13 +777,13 @@ namespace Cytebex.Services.IMD.Communication
             if (connectionConfiguration.IsBondingConfiguration())
             {
                 Log.Verify(LogEnum.BLE_Comm, null, nameof(Connect));
-                ngqConnectionSetup = new NGQConnectionSetup(ExternalApplicationRoleType.EXT_APP_GLUCOMETER,
+                ngqConnectionSetup = new NGQConnectionSetup(ExternalApplicationRoleType.PatientController,
                             connectionConfiguration.ConnectionDuration, connectionConfiguration.ReconnectTimeout, connectionConfiguration.PublicIdentityRecord,
                             connectionConfiguration.BondCredentials, connectionConfiguration.PrivateKey);
             }
             else
             {
-                ngqConnectionSetup = new NGQConnectionSetup(ExternalApplicationRoleType.EXT_APP_GLUCOMETER,
+                ngqConnectionSetup = new NGQConnectionSetup(ExternalApplicationRoleType.PatientController,
                             connectionConfiguration.ConnectionDuration, connectionConfiguration.ReconnectTimeout, connectionConfiguration.PublicIdentityRecord, connectionConfiguration.RelationshipKey);
             }
 
@@ -792,7 +792,7 @@ namespace Cytebex.Services.IMD.Communication
             Log.Info(LogEnum.BLE_Comm, null, nameof(Connect), args: status);
             CommProxyStatusLogger.LogCommProxyStatus(status);
 
-            return status == CommProxyStatus.SUCCESS;
+            return status == CommProxyStatus.Success;
         }
 
         private void SetAbortRequested(bool abortRequested)
@@ -812,24 +812,24 @@ namespace Cytebex.Services.IMD.Communication
             CommProxyStatusLogger.LogCommProxyStatus(status);
             switch (status)
             {
-                case CommProxyStatus.PEER_NOT_SUPPORTED:
+                case CommProxyStatus.NotSupported:
                     Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.BleStackIssue;
                     break;
 
-                case CommProxyStatus.INVALID_ROLE:
+                case CommProxyStatus.NGQCyber_InvalidRole:
                     Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.BleStackIssue;
                     break;
 
-                case CommProxyStatus.DISCONNECTED_NORMAL:
+                case CommProxyStatus.UserAbort:
                     reason = DisconnectReason.Normal;
                     break;
 
                 // Before bonding, a secure connection timeout means the passkey was not entered.
                 // After bonding, the reason depends on whether a reconnect or a first connect was
                 // running.
-                case CommProxyStatus.TIMEOUT_SECURE_CONN:
+                case CommProxyStatus.SystemTimeout:
                     if (!deviceServices.Bonded)
                     {
                         // Passkey entry timed out
@@ -852,57 +852,57 @@ namespace Cytebex.Services.IMD.Communication
                         Log.Info(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus), args: status);
                         break;
                     }
-                case CommProxyStatus.RECONNECTING_GATT:
-                case CommProxyStatus.GATT_STACK_ERROR:
+                case CommProxyStatus.ReConnectTimeout:
+                case CommProxyStatus.BleSystemError:
                     reason = DisconnectReason.Interrupted;
                     break;
 
-                case CommProxyStatus.DISCONNECTED_CONN_TIMEOUT:
+                case CommProxyStatus.ReachMaxIdleTimeout:
                     Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.IdleTimeout;
                     break;
 
-                case CommProxyStatus.OTHER_ERROR:
-                case CommProxyStatus.INFO_ERROR_UPDATE_NULL:
-                case CommProxyStatus.GATT_HANDSHAKE_INVALID_BOND_CREDENTIAL:
+                case CommProxyStatus.InsufficientAuthorization:
+                case CommProxyStatus.NGQCyber_InsufficientAuthorization:
+                case CommProxyStatus.InvalidBondCredentials:
                     reason = DisconnectReason.AuthorizationError;
                     break;
 
-                case CommProxyStatus.BLE_NOT_AVAILABLE:
+                case CommProxyStatus.BlePowerOff:
                     reason = DisconnectReason.BlePoweredOff;
                     break;
 
-                case CommProxyStatus.BOND_CREDENTIALS_MISSING:
+                case CommProxyStatus.NGQCyber_MissingBondCredential:
                     reason = DisconnectReason.MissingBondCredential;
                     break;
 
-                case CommProxyStatus.BOND_CREDENTIALS_STALE:
+                case CommProxyStatus.NGQCyber_StaleBond:
                     reason = DisconnectReason.StaleBond;
                     break;
 
-                case CommProxyStatus.PAIRING_CANCELED:
+                case CommProxyStatus.PairingCancelled:
                     reason = DisconnectReason.PairingCancelled;
                     break;
 
-                case CommProxyStatus.INCORRECT_BOND_CRED_256:
-                case CommProxyStatus.PERMISSION_DENIED_INVALID_BOND_CREDENTIAL:
+                case CommProxyStatus.NGQCyber_TTLExpired:
+                case CommProxyStatus.ExpiredCredentials:
                     Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.ExpiredBondCredentials;
                     break;
 
-                case CommProxyStatus.INVALID_CA_PUB_KEY_VERS:
-                case CommProxyStatus.INVALID_PUB_KEY_PAIR:
-                case CommProxyStatus.PERMISSION_DENIED_INVALID_PAIR_KEY:
-                case CommProxyStatus.PERMISSION_DENIED_INVALID_PUBLIC_KEY:
+                case CommProxyStatus.PKIKeyNotConfigured:
+                case CommProxyStatus.InvalidAuthenticationKey:
+                case CommProxyStatus.InvalidDataCredentials:
+                case CommProxyStatus.NGQCyber_InvalidCredential:
                     Log.Verify(LogEnum.BLE_Comm, null, nameof(GetDisconnectReasonForStatus));
                     reason = DisconnectReason.InvalidBondCredentials;
                     break;
-                case CommProxyStatus.PERMISSION_DENIED_INVALID_RELATIONSHIP_KEY:
+                case CommProxyStatus.NGQCyber_RelationshipExpired:
                     reason = DisconnectReason.RelationshipExpired;
                     break;
                 // A link loss while Bluetooth is off is reported as BlePoweredOff, so
                 // S_Disconnected goes idle instead of rescanning.
-                case CommProxyStatus.DISCONNECTED_LINK_LOSS:
+                case CommProxyStatus.SupervisionTimeout:
                     if (!deviceServices.BluetoothEnabled)
                     {
                         reason = DisconnectReason.BlePoweredOff;
@@ -927,7 +927,7 @@ namespace Cytebex.Services.IMD.Communication
         /// </summary>
         private void StopFindDevices()
         {
-            if (DeviceManager.Instance.State == DeviceManagerState.DISCOVERING)
+            if (DeviceManager.Instance.State == DeviceManagerState.DeviceSearch)
             {
                 Log.Debug(LogEnum.BLE_Comm, null, nameof(StopFindDevices));
                 var status = DeviceManager.Instance.StopFindDevices();

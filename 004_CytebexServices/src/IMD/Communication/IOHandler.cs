@@ -106,7 +106,7 @@ namespace Cytebex.Services.IMD.Communication
 
                 lock (writeLock)
                 {
-                    writeStatus = CommProxyStatus.STATUS_INVALID;
+                    writeStatus = CommProxyStatus.Unknown;
                 }
 
                 Log.Info(LogEnum.INFO_COMMUNICATION_DATA_WRITE_REQUEST, args: data.AsHexString());
@@ -117,7 +117,7 @@ namespace Cytebex.Services.IMD.Communication
                 CommProxyStatusLogger.LogCommProxyStatus(dataWriteRequestStatus);
 
                 // Check if the write request is send to the device
-                if (dataWriteRequestStatus == CommProxyStatus.INITIATING_DATA_WRITE)
+                if (dataWriteRequestStatus == CommProxyStatus.Success)
                 {
                     // Wait until the write is completed and a DataWritten call is received
                     lock (writeLock)
@@ -128,7 +128,7 @@ namespace Cytebex.Services.IMD.Communication
                         var timeout = Monitor.Wait(writeLock, defaultWriteTimeout);
                         // DataWritten reuses INITIATING_DATA_WRITE as its success marker, so this
                         // equality means the write completed.
-                        if (writeStatus == CommProxyStatus.INITIATING_DATA_WRITE)
+                        if (writeStatus == CommProxyStatus.Success)
                         {
                             Log.Info(LogEnum.INFO_COMMUNICATION_DATA_WRITE_SUCCEEDED);
                             monitor.OnWriteCompleted(data.Length);
@@ -157,7 +157,7 @@ namespace Cytebex.Services.IMD.Communication
             {
                 // Reports Bluetooth off either when the stack said so or when the adapter is
                 // currently disabled, whatever the failure cause was.
-                if (writeStatus == CommProxyStatus.EVENT_BLUETOOTH_OFF || !ServiceLocator.ServiceUtil.Get<IDevice>().BluetoothEnabled)
+                if (writeStatus == CommProxyStatus.BlePowerOff || !ServiceLocator.ServiceUtil.Get<IDevice>().BluetoothEnabled)
                 {
                     throw new BluetoothOffException("Write failed due to Bluetooth off");
                 }
@@ -175,7 +175,7 @@ namespace Cytebex.Services.IMD.Communication
         {
             lock (writeLock)
             {
-                writeStatus = CommProxyStatus.INITIATING_DATA_WRITE;
+                writeStatus = CommProxyStatus.Success;
 
                 // Wake up the waiting thread
                 Monitor.Pulse(writeLock);
@@ -327,7 +327,7 @@ namespace Cytebex.Services.IMD.Communication
             Log.Debug(LogEnum.INFO_COMMUNICATION_ON_DATA_RECEIVED, args: new object[] { args.DataTransferStatus, args.Status, args.Data?.Length, args.Data?.AsHexString() });
 
             // A bad CRC ends the current read at once, even while aborting.
-            if (args.Status == CommProxyStatus.HAS_BAD_CRC)
+            if (args.Status == CommProxyStatus.DataCRCCheckFailed)
             {
                 CrcErrorDetected();
             }
@@ -345,7 +345,7 @@ namespace Cytebex.Services.IMD.Communication
         /// <summary>
         /// Will create a fake receive event so that any calls to <code>Read(int)</code> will return.
         /// </summary>
-        public void AbortDataReceived() => HandleReceivedData(new DataReceivedMsgArgs(new byte[] { }, DataTransferStatus.ABORT_DATA_TRANSFER, false));
+        public void AbortDataReceived() => HandleReceivedData(new DataReceivedMsgArgs(new byte[] { }, DataTransferStatus.Aborted, false));
 
         /// <summary>
         /// To clear the buffer from previous response
@@ -361,7 +361,7 @@ namespace Cytebex.Services.IMD.Communication
         {
             // Before responding to an abort command the IMD will send a 0x63 as response.
             // This is the acknowledgment of the 0x62 command.
-            if (args.DataTransferStatus == DataTransferStatus.DATA_TRANSFER_COMPLETE
+            if (args.DataTransferStatus == DataTransferStatus.Complete
                 && args.Data?[0] == 99)
             {
                 lock (readLock)
@@ -398,23 +398,23 @@ namespace Cytebex.Services.IMD.Communication
 
                     switch (status)
                     {
-                        case DataTransferStatus.DATA_TRANSFER_COMPLETE:
+                        case DataTransferStatus.Complete:
                             HandleComplete(data);
                             break;
 
-                        case DataTransferStatus.START_OF_DATA:
+                        case DataTransferStatus.Start:
                             HandleStart(data);
                             break;
 
-                        case DataTransferStatus.CONTINUE_DATA_TRANSFER:
+                        case DataTransferStatus.Continue:
                             HandleContinue(data);
                             break;
 
-                        case DataTransferStatus.END_OF_DATA:
+                        case DataTransferStatus.End:
                             HandleEnd(data);
                             break;
 
-                        case DataTransferStatus.ABORT_DATA_TRANSFER:
+                        case DataTransferStatus.Aborted:
                             HandleAborted();
                             break;
                     }
@@ -436,24 +436,24 @@ namespace Cytebex.Services.IMD.Communication
 
         private bool ValidateDataTransferStatus(DataTransferStatus dataTransferStatus)
         {
-            if (lastDataTransferStatus == DataTransferStatus.DATA_TRANSFER_COMPLETE
-                || lastDataTransferStatus == DataTransferStatus.END_OF_DATA
-                || lastDataTransferStatus == DataTransferStatus.ABORT_DATA_TRANSFER)
+            if (lastDataTransferStatus == DataTransferStatus.Complete
+                || lastDataTransferStatus == DataTransferStatus.End
+                || lastDataTransferStatus == DataTransferStatus.Aborted)
             {
-                return dataTransferStatus == DataTransferStatus.DATA_TRANSFER_COMPLETE || dataTransferStatus == DataTransferStatus.START_OF_DATA;
+                return dataTransferStatus == DataTransferStatus.Complete || dataTransferStatus == DataTransferStatus.Start;
             }
 
-            if (lastDataTransferStatus == DataTransferStatus.START_OF_DATA || lastDataTransferStatus == DataTransferStatus.CONTINUE_DATA_TRANSFER)
+            if (lastDataTransferStatus == DataTransferStatus.Start || lastDataTransferStatus == DataTransferStatus.Continue)
             {
-                return (dataTransferStatus == DataTransferStatus.ABORT_DATA_TRANSFER)
-                    || (dataTransferStatus == DataTransferStatus.CONTINUE_DATA_TRANSFER)
-                    || (dataTransferStatus == DataTransferStatus.END_OF_DATA);
+                return (dataTransferStatus == DataTransferStatus.Aborted)
+                    || (dataTransferStatus == DataTransferStatus.Continue)
+                    || (dataTransferStatus == DataTransferStatus.End);
             }
 
             if (lastDataTransferStatus == null)
             {
-                return dataTransferStatus == DataTransferStatus.DATA_TRANSFER_COMPLETE
-                    || dataTransferStatus == DataTransferStatus.START_OF_DATA;
+                return dataTransferStatus == DataTransferStatus.Complete
+                    || dataTransferStatus == DataTransferStatus.Start;
             }
 
             // Unknown previous states are logged and accepted rather than rejected.
