@@ -1,6 +1,6 @@
 using System;
 using Android.Content;
-using Android.Location;
+using Android.Locations;
 using Android.OS;
 using Cytebex.Services.Platform;
 using Cytebex.Services.Platform.Common.ServiceLocator;

@@ -7,7 +7,6 @@ using Cytebex.Services.Platform.Event;
 using Cytebex.Services.Platform.Logging;
 using Cytebex.Services.Platform.Persistence;
 using Java.Lang;
-using NRAlgorithm;
 using PatientApp.Features.Shared;
 using System.Reflection;
 

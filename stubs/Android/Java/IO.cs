@@ -38,3 +38,12 @@ namespace Java.IO
         public override string ToString() => path;
     }
 }
+
+namespace Java.Net
+{
+    /// <summary>java.net.URL; here only so that the namespace a using names exists.</summary>
+    public sealed class URL : Java.Lang.Object
+    {
+        private URL() { }
+    }
+}
