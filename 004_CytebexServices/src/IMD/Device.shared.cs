@@ -5,7 +5,6 @@ using Cytebex.Services.Platform.Common;
 using Cytebex.Services.Platform.Common.ServiceLocator;
 using Cytebex.Services.Platform.Common.Utils;
 using Cytebex.Services.Platform.Event;
-using Cytebex.Services.Platform.Features;
 using Cytebex.Services.Platform.Logging;
 using DordaTec;
 using Cytebex.Services.Workflow.Communication;

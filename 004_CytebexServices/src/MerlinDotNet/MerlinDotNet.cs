@@ -1,7 +1,6 @@
 using Cytebex.Services.MerlinDotNet.Data;
 using System.Net;
 using Cytebex.Services.MerlinDotNet.Json;
-using Cytebex.Services.MerlinDotNet.Platform.Interfaces;
 using Cytebex.Services.Platform.Web;
 using System.Threading.Tasks;
 using System.Threading;
@@ -107,7 +106,7 @@ namespace Cytebex.Services.MerlinDotNet
 			{
 				// The simulated failure still carries the full response body alongside the 500
 				// status.
-				return Task.FromResult(new WebResponse<ValidateResponse>(ResponseStatus.NotFound, response, HttpStatusCode.InternalServerError));
+				return Task.FromResult(new WebResponse<ValidateResponse>(ResponseStatus.Error, response, HttpStatusCode.InternalServerError));
 			}
 			else
 			{
@@ -140,7 +139,7 @@ namespace Cytebex.Services.MerlinDotNet
 
 			if (isInternalServerError)
 			{
-				return Task.FromResult(new WebResponse<ValidateResponse>(ResponseStatus.NotFound, response, HttpStatusCode.InternalServerError));
+				return Task.FromResult(new WebResponse<ValidateResponse>(ResponseStatus.Error, response, HttpStatusCode.InternalServerError));
 			}
 			else
 			{

@@ -14,7 +14,6 @@ namespace Cytebex.Services.IMD.Communication
     using System.Threading;
     using System.Threading.Tasks;
     using Cytebex.Services.Workflow.Exceptions;
-    using Platform.Common.Events;
     using Platform.Common.ServiceLocator;
     using Platform.Common.StateMachine;
     using Platform.Configuration;

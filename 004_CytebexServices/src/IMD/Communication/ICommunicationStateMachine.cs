@@ -151,7 +151,42 @@ namespace Cytebex.Services.IMD.Communication
         /// <summary>
         /// Ble Stack Issue
         /// </summary>
-        BleStackIssue
+        BleStackIssue,
+
+        /// <summary>
+        /// A disconnection made while cleaning up after the workflow was committed.
+        /// </summary>
+        CleanupDisconnection,
+
+        /// <summary>
+        /// The relationship credential was refused as invalid.
+        /// </summary>
+        RelationshipCredentialInvalid,
+
+        /// <summary>
+        /// The relationship credential has been revoked.
+        /// </summary>
+        RelationshipCredentialRevocationPresent,
+
+        /// <summary>
+        /// The relationship credential could not be verified.
+        /// </summary>
+        RelationshipCredentialUnverified,
+
+        /// <summary>
+        /// The credential that resumes a relationship has expired.
+        /// </summary>
+        RelationshipResumptionCredentialExpired,
+
+        /// <summary>
+        /// Pairing did not finish within its allowed time.
+        /// </summary>
+        MaxTimeExceeded,
+
+        /// <summary>
+        /// The pairing code entered by the user was wrong.
+        /// </summary>
+        PasskeyEntryIncorrect
     }
 
     /// <summary>

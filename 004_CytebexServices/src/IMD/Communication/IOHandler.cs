@@ -7,7 +7,7 @@ using Cytebex.Services.IMD.Data;
 using Cytebex.Services.Platform.Common;
 using Cytebex.Services.Platform.Common.Extensions;
 using Cytebex.Services.Platform.Logging;
-using Cytebex.Services.Platform.Utils;
+using ServiceLocator = Cytebex.Services.Platform.Common.ServiceLocator;
 using Cytebex.Services.Workflow.Communication;
 using Cytebex.Services.Workflow.Exceptions;
 using Cytebex.Services.Workflow.Execution.Protocol;

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Cytebex.Services.IMD.Data;
-using Cytebex.Services.IMD.Requests.Data;
 using Cytebex.Services.Platform.Common.Extensions;
 using Cytebex.Services.Platform.Logging;
 using Cytebex.Services.Workflow.Commands;
 using Cytebex.Services.Workflow.Communication;
-using Cytebex.Services.Workflow.Configuration;
 using Cytebex.Services.Workflow.Data;
 using Cytebex.Services.Workflow.Exceptions;
 using Cytebex.Services.Workflow.Execution.Protocol;
@@ -16,7 +14,6 @@ using Cytebex.Services.Workflow.SessionRecord;
 using System.Globalization;
 using System.Threading;
 using static Cytebex.Services.Workflow.Execution.Protocol.EncodingProtocol;
-using Cytebex.Services.Workflow.Enums;
 
 namespace Cytebex.Services.Workflow.Execution
 {
@@ -454,7 +451,7 @@ namespace Cytebex.Services.Workflow.Execution
             var status = DecodingProtocol.DecodeResponseStatus(response[1 + responseRequestLength.NumberOfBytesInLength + 1]);
             var finalCommandResult = status.AsCommandResult();
 
-            if (status == ResponseStatus.OK && response[0] == 96)
+            if (status == ResponseStatus.Completed && response[0] == 96)
             {
                 // The length field counts everything after itself, so the full response is the
                 // type byte plus the length bytes plus that count. Example: a one-byte length of

@@ -73,6 +73,11 @@ namespace Cytebex.Services.Workflow.Execution
         /// </summary>
         FailedConnectionInterrupted = 14,
 
-        CommunicationFailure = 15
+        CommunicationFailure = 15,
+
+        /// <summary>
+        /// A dynamic command whose generated commands have not run yet.
+        /// </summary>
+        Skipped = 16
     }
 }

@@ -11,7 +11,7 @@ namespace Cytebex.Services.Workflow.Commands
 	/// Builds one read command per object listed in a stored list attribute; the payload names the
 	/// list attribute and the attribute on each object that holds the target id.
 	/// </summary>
-	public class GetObjectsFromEachAtrributeInListCmd : DynamicCmd
+	public class GetObjectsFromEachAttributeInListCmd : DynamicCmd
 	{
 		private const int ListObjectIdIndex = 0;
 		private const int ListAttributeIdIndex = 1;
@@ -26,7 +26,7 @@ namespace Cytebex.Services.Workflow.Commands
 		/// Payload is "listObject_listAttribute_indexAttribute"; fewer than three '_'-separated
 		/// parts throws IndexOutOfRangeException here, before any repository access.
 		/// </summary>
-		public GetObjectsFromEachAtrributeInListCmd(byte requestType, string payload, int singleEntrySize)
+		public GetObjectsFromEachAttributeInListCmd(byte requestType, string payload, int singleEntrySize)
 		{
 			RequestType = requestType;
 			string[] elements = payload.Split('_');
