@@ -678,7 +678,7 @@ namespace PatientApp
                 {
                     Log.Info(LogEnum.LocationServicesOn);
                     
-                    deviceController.Disconnect(DisconnectReason.AppReset);
+                    deviceController.Disconnect(DisconnectReason.Normal);
                     return;
                 }
 
@@ -792,7 +792,7 @@ namespace PatientApp
 
                 if (Repository.Get<IAppDAO>().AppData.SetupComplete)
                 {
-                    ServiceUtil.Get<IDevice>().Disconnect(DisconnectReason.BluetoothOff);
+                    ServiceUtil.Get<IDevice>().Disconnect(DisconnectReason.BlePoweredOff);
                 }
 
                 return;

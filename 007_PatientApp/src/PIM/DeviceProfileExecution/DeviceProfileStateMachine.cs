@@ -337,7 +337,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
                 {
                     pimServices.ExecutionInProgress = false;
                     workflowProgressUpdates?.OnFailure(DeviceProfileFailureReason.Unknown);
-                    deviceServices.Disconnect(DisconnectReason.UnexpectedDisconnection);
+                    deviceServices.Disconnect(DisconnectReason.Unknown);
                     eventServices.Publish<FailedEvent, DeviceProfileFailureReason>(DeviceProfileFailureReason.Unknown);
                 }
 
@@ -463,7 +463,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
             // at the result.
             WorkflowResult executionResult = ExecuteWorkflow();
 
-            if (executionResult == WorkflowResult.Success)
+            if (executionResult == WorkflowResult.Successful)
             {
                 Log.Verify(LogEnum.XamarinDP51);
                 if (string.IsNullOrEmpty(deviceProfile.UploadPayloadLabel))
@@ -491,7 +491,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
                     OnEvent(E_CommitWorkflow);
                 }
             }
-            else if (executionResult == WorkflowResult.OperationException)
+            else if (executionResult == WorkflowResult.LoadingError)
             {
                 Log.Verify(LogEnum.XamarinDP52);
                 OnEvent(E_Failed, DeviceProfileFailureReason.ScriptLoadingError);
@@ -509,7 +509,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
                 {
                     failureReason = DeviceProfileFailureReason.BluetoothNotEnabled;
                 }
-                else if (executionResult == WorkflowResult.ConnectionLost)
+                else if (executionResult == WorkflowResult.Disconnected)
                 {
                     failureReason = DeviceProfileFailureReason.ConnectionInterrupted;
                 }
@@ -596,12 +596,12 @@ namespace PatientApp.PIM.DeviceProfileExecution
             catch (ScriptLoadingException slex)
             {
                 Log.Error(LogEnum.XamarinDP7A, slex);
-                executionResult = WorkflowResult.OperationException;
+                executionResult = WorkflowResult.LoadingError;
             }
             catch (Exception ex)
             {
                 Log.Error(LogEnum.XamarinDP7B, ex);
-                executionResult = WorkflowResult.DeviceInteractionFailed;
+                executionResult = WorkflowResult.ExecutionError;
             }
 
             // The session is ended whatever the post-commit result, before any second record is
@@ -613,7 +613,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
             if (!string.IsNullOrEmpty(deviceProfile.UploadPayloadLabel))
             {
                 // All snapshots are included only when the post-commit scripts succeeded.
-                bool containsAllSnapshots = (executionResult == WorkflowResult.Success);
+                bool containsAllSnapshots = (executionResult == WorkflowResult.Successful);
                 var cloudServices = ServiceUtil.Get<ICloud>();
 
                 NgqSessionRecord sessionRecord = GenerateSessionRecord(containsAllSnapshots);
@@ -999,14 +999,14 @@ namespace PatientApp.PIM.DeviceProfileExecution
                 // Aborting lets a blocked workflow Execute or ExecutePostCommit return so the
                 // state action can finish.
                 workflow?.Abort();
-                // Reset to Unknown first. A NoError disconnect, with Bluetooth on or outside
+                // Reset to Unknown first. A Normal disconnect, with Bluetooth on or outside
                 // Initialize, leaves it Unknown and raises nothing. The run then ends through the
                 // workflow result handled in StateAction_ExecuteWorkflow.
                 failureReason = DeviceProfileFailureReason.Unknown;
 
                 switch (disconnectReason)
                 {
-                    case DisconnectReason.NoError:
+                    case DisconnectReason.Normal:
                         if (!deviceServices.BluetoothEnabled && (CurrentState == SInitialize))
                         {
                             failureReason = DeviceProfileFailureReason.BluetoothNotEnabled;
@@ -1015,12 +1015,12 @@ namespace PatientApp.PIM.DeviceProfileExecution
                         break;
 
                     // capture transient failures.
-                    case DisconnectReason.LinkLoss:
+                    case DisconnectReason.Interrupted:
                     case DisconnectReason.CleanupDisconnection:
                         failureReason = DeviceProfileFailureReason.ConnectionInterrupted;
                         break;
 
-                    case DisconnectReason.BluetoothSwitchedOff:
+                    case DisconnectReason.BlePoweredOff:
                         failureReason = DeviceProfileFailureReason.BluetoothNotEnabled;
                         break;
                     case DisconnectReason.LocationPermissionRequired:
@@ -1033,9 +1033,9 @@ namespace PatientApp.PIM.DeviceProfileExecution
                         failureReason = DeviceProfileFailureReason.NearbyPermissionRequired;
                         break;
 
-                    case DisconnectReason.BondingNeeded:
-                    case DisconnectReason.RelationshipCredentialExpired:
-                    case DisconnectReason.BondInformationLost:
+                    case DisconnectReason.MissingBondCredential:
+                    case DisconnectReason.RelationshipExpired:
+                    case DisconnectReason.BondLost:
                         Log.Info(LogEnum.XamarinDPB2);
                         failureReason = DeviceProfileFailureReason.BondLost;
                         break;
@@ -1072,7 +1072,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
                         break;
 
                     // A user cancel after Initialize ends in Failed with reason Canceled.
-                    case DisconnectReason.UserCancel:
+                    case DisconnectReason.UserCanceled:
                         failureReason = DeviceProfileFailureReason.Canceled;
                         break;
                     // Any other disconnect reason becomes ConnectionError.
@@ -1097,7 +1097,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
             {
                 Log.Info(LogEnum.XamarinDP5E);
                 // Disconnects before raising E_Canceled.
-                Disconnect(DisconnectReason.UserCancel);
+                Disconnect(DisconnectReason.UserCanceled);
                 OnEvent(E_Canceled);
             });
         }
@@ -1321,7 +1321,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
                     // Do not disconnect if already invalidated.
                     if (!isDisconnected)
                     {
-                        Disconnect(DisconnectReason.NoError);
+                        Disconnect(DisconnectReason.Normal);
                     }
                 }
 
@@ -1356,13 +1356,13 @@ namespace PatientApp.PIM.DeviceProfileExecution
         {
             Log.Verify(LogEnum.XamarinDP83);
 
-            // Stays OperationException when a ScriptLoadingException is caught.
-            WorkflowResult workflowResult = WorkflowResult.OperationException;
+            // Stays LoadingError when a ScriptLoadingException is caught.
+            WorkflowResult workflowResult = WorkflowResult.LoadingError;
 
             BleConfigParams bleConfigParams =
                 Repository.Get<IRemoteConfigDAO>().RemoteConfigData.BleConfigParams;
 
-            // Without a channel the scripts are not run and the result is DeviceInteractionFailed.
+            // Without a channel the scripts are not run and the result is ExecutionError.
             if (deviceServices.Channel != null)
             {
                 string bleSessionConfirmation =
@@ -1385,12 +1385,12 @@ namespace PatientApp.PIM.DeviceProfileExecution
                 catch (Exception ex)
                 {
                     Log.Error(LogEnum.XamarinDP7B, ex);
-                    workflowResult = WorkflowResult.DeviceInteractionFailed;
+                    workflowResult = WorkflowResult.ExecutionError;
                 }
             }
             else
             {
-                workflowResult = WorkflowResult.DeviceInteractionFailed;
+                workflowResult = WorkflowResult.ExecutionError;
                 Log.Error(LogEnum.XamarinDP0F);
             }
 

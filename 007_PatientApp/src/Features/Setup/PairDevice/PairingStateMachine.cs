@@ -276,9 +276,9 @@ namespace PatientApp.Features.Setup.PairDevice
         {
             Log.Info(LogEnum.AppBleSelfTestStarted, null);
 
-            // Disconnecting with reason Success means OnDisconnectedEvent treats it as normal and
+            // Disconnecting with reason Normal means OnDisconnectedEvent treats it as normal and
             // only drops discovery, instead of failing pairing.
-            deviceServices.Disconnect(Cytebex.Services.IMD.Communication.DisconnectReason.Success);
+            deviceServices.Disconnect(Cytebex.Services.IMD.Communication.DisconnectReason.Normal);
             OnEvent(E_BleSelfTestComplete, null);
         }
 
@@ -393,8 +393,8 @@ namespace PatientApp.Features.Setup.PairDevice
             }
             Log.Verify(LogEnum.AppPairingAttemptEndFailed, null);
 
-            // Uses reason Success so that the disconnect is not treated as a new failure.
-            deviceServices.Disconnect(Cytebex.Services.IMD.Communication.DisconnectReason.Success);
+            // Uses reason Normal so that the disconnect is not treated as a new failure.
+            deviceServices.Disconnect(Cytebex.Services.IMD.Communication.DisconnectReason.Normal);
 
             // Profiles and scripts from a partial sync are removed so that nothing from a failed
             // attempt remains.
@@ -554,9 +554,9 @@ namespace PatientApp.Features.Setup.PairDevice
         public void OnDisconnectedEvent(Cytebex.Services.IMD.Communication.DisconnectReason disconnectReason)
         {
             Log.Info(LogEnum.AppDeviceDisconnected, null, disconnectReason);
-            // Only the Success reason is treated as a normal disconnect. Every other reason fails
+            // Only the Normal reason is treated as a normal disconnect. Every other reason fails
             // pairing through the mapping below.
-            if (disconnectReason == Cytebex.Services.IMD.Communication.DisconnectReason.Success)
+            if (disconnectReason == Cytebex.Services.IMD.Communication.DisconnectReason.Normal)
             {
                 eventServices.Unsubscribe<DeviceDiscoveredEvent, DevicedDiscoveredArgs>(OnDeviceDiscoveredEvent);
             }
@@ -768,32 +768,26 @@ namespace PatientApp.Features.Setup.PairDevice
             {
                 case Cytebex.Services.IMD.Communication.DisconnectReason.MaxTimeExceeded:
                     return PairingFailureReason.PairingTimedOut;
-                case Cytebex.Services.IMD.Communication.DisconnectReason.PeripheralDisconnected:
+                case Cytebex.Services.IMD.Communication.DisconnectReason.Interrupted:
                     return PairingFailureReason.ConnectionInterrupted;
-                case Cytebex.Services.IMD.Communication.DisconnectReason.MalformedAuthenticationKey:
-                case Cytebex.Services.IMD.Communication.DisconnectReason.InvalidKeyLength:
-                case Cytebex.Services.IMD.Communication.DisconnectReason.MalformedCertificate:
+                case Cytebex.Services.IMD.Communication.DisconnectReason.InvalidBondCredentials:
                     return PairingFailureReason.InvalidIMDCredential;
-                case Cytebex.Services.IMD.Communication.DisconnectReason.BluetoothNotEnabled:
+                case Cytebex.Services.IMD.Communication.DisconnectReason.BlePoweredOff:
                     // Bluetooth may be reported as off even though the adapter shows it on. In
                     // that case the error is reported as a connection error.
                     return deviceServices.BluetoothEnabled ? PairingFailureReason.ConnectionError : PairingFailureReason.BluetoothNotEnabled;
-                case Cytebex.Services.IMD.Communication.DisconnectReason.BluetoothPoweredOff:
-                    return PairingFailureReason.BluetoothNotEnabled;
                 case Cytebex.Services.IMD.Communication.DisconnectReason.LocationPermissionRequired:
                     return PairingFailureReason.LocationPermissionRequired;
                 case Cytebex.Services.IMD.Communication.DisconnectReason.LocationServicesDisabled:
                     return PairingFailureReason.LocationServicesDisabled;
                 case Cytebex.Services.IMD.Communication.DisconnectReason.PasskeyEntryIncorrect:
                     return PairingFailureReason.PasskeyInvalid;
-                case Cytebex.Services.IMD.Communication.DisconnectReason.PasskeyExpired:
+                case Cytebex.Services.IMD.Communication.DisconnectReason.PasskeyEntryTimeout:
                     return PairingFailureReason.PasskeyExpired;
-                case Cytebex.Services.IMD.Communication.DisconnectReason.BondingCancelled:
+                case Cytebex.Services.IMD.Communication.DisconnectReason.PairingCancelled:
                     return PairingFailureReason.PairingCancelled;
-                case Cytebex.Services.IMD.Communication.DisconnectReason.BondingFailedOnMobileDevice:
-                case Cytebex.Services.IMD.Communication.DisconnectReason.BondingFailedOnImd:
-                case Cytebex.Services.IMD.Communication.DisconnectReason.ServiceDiscoverFailed:
-                case Cytebex.Services.IMD.Communication.DisconnectReason.DeviceRejectedConnection:
+                case Cytebex.Services.IMD.Communication.DisconnectReason.BondingFailed:
+                case Cytebex.Services.IMD.Communication.DisconnectReason.ConnectFailed:
                     return PairingFailureReason.ConnectionError;
                 default:
                     return PairingFailureReason.Unknown;

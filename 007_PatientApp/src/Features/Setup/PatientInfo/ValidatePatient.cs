@@ -82,8 +82,8 @@ namespace PatientApp.Features.Setup.PatientInfo
                     // may run off the UI thread.
                     var response = await merlinDotNet.ValidatePatient<ValidateResponse>(serialNumber,
                                                                                         dateOfBirth,
-                                                                                        imd: null,
-                                                                                        patientAppOs: os,
+                                                                                        activationCode: null,
+                                                                                        deviceType: os,
                                                                                         headerPayload,
                                                                                         this.cancellationTokenSource.Token)
                                                                                 .ConfigureAwait(false);
