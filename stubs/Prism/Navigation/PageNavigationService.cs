@@ -154,7 +154,8 @@ namespace Prism.Navigation
 
         private Page CreatePage(string name)
         {
-            var created = (Page)container.Resolve<object>(name);
+            // The container gives a bare object for a name that was never registered.
+            Page created = container.Resolve<object>(name) as Page ?? throw new ArgumentException("No page is registered for navigation as " + name, nameof(name));
             if (created is NavigationPage navigationPage)
             {
                 Watch(navigationPage);
@@ -183,7 +184,7 @@ namespace Prism.Navigation
                 }
             };
             navigationPage.Popped += (sender, args) => NavigatedBack(new[] { args.Page }, navigationPage.CurrentPage);
-            navigationPage.PoppedToRoot += (sender, args) => NavigatedBack(((PoppedToRootEventArgs)args).PoppedPages, navigationPage.CurrentPage);
+            navigationPage.PoppedToRoot += (sender, args) => NavigatedBack(((PoppedToRootEventArgs)args).PoppedPages.Reverse(), navigationPage.CurrentPage);
         }
 
         private static void NavigatedBack(IEnumerable<Page> popped, Page reached)
