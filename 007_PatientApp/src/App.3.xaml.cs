@@ -2,7 +2,6 @@ namespace PatientApp
 {
     using FFImageLoading.Svg.Forms;
     using PatientApp.Features.Shared;
-    using PatientApp.Navigation;
     using Prism.Ioc;
     using Xamarin.Forms;
     using Xamarin.Forms.Internals;
@@ -94,6 +93,105 @@ namespace PatientApp
             var warningBanner = new WarningBannerView();
             warningBanner.SetBinding(WarningBannerView.WarningBannerProperty, new TemplateBinding("BindingContext.WarningBanner"));
             contentLayout.Children.Add(warningBanner);
+
+            grid.Children.Add(contentLayout);
+            return grid;
+        }
+
+        /// <summary>Builds the shared page frame: navigation bar, page content, progress mask and warning banner.</summary>
+        internal object LoadNavigationTemplate()
+        {
+            var imageSourceConverter = new FFImageLoading.Forms.ImageSourceConverter();
+
+            Grid grid = new Grid
+            {
+                StyleId = "myGrid",
+                VerticalOptions = LayoutOptions.FillAndExpand,
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                ColumnSpacing = 0,
+                RowSpacing = 0,
+                BackgroundColor = (Color)this.Resources["Navigation_Background"],
+                FlowDirection = Device.FlowDirection,
+            };
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(60) });
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+            SvgCachedImage pulseImage = new SvgCachedImage
+            {
+                AutomationId = "NavBar_LeftLabel",
+                WidthRequest = 110,
+                HeightRequest = 26,
+                HorizontalOptions = LayoutOptions.Start,
+                VerticalOptions = LayoutOptions.Center,
+                Aspect = Aspect.AspectFit,
+                Margin = new Thickness(8, 0, 8, 0),
+                Source = (ImageSource)imageSourceConverter.ConvertFromInvariantString("myMerlinPulse.svg"),
+            };
+            Grid.SetRow(pulseImage, 0);
+            Grid.SetColumn(pulseImage, 0);
+            grid.Children.Add(pulseImage);
+
+            Label titleLabel = new Label
+            {
+                AutomationId = "NavBar_Title",
+                HorizontalTextAlignment = TextAlignment.Center,
+                VerticalTextAlignment = TextAlignment.Center,
+                HorizontalOptions = LayoutOptions.Center,
+                VerticalOptions = LayoutOptions.Center,
+                FontAttributes = FontAttributes.Bold,
+            };
+            Grid.SetRow(titleLabel, 0);
+            Grid.SetColumn(titleLabel, 1);
+            titleLabel.SetBinding(Label.TextProperty, new TemplateBinding("BindingContext.PasscodeKey"));
+            titleLabel.SetBinding(VisualElement.IsVisibleProperty, new TemplateBinding("BindingContext.PassCodeVisible"));
+            titleLabel.TextColor = (Color)this.Resources["Text_Inverse"];
+            titleLabel.FontSize = (double)this.Resources["Text_Med"];
+            grid.Children.Add(titleLabel);
+
+            SvgCachedImage logoImage = new SvgCachedImage
+            {
+                AutomationId = "Home_CytebexImage",
+                WidthRequest = 85,
+                HeightRequest = 26,
+                HorizontalOptions = LayoutOptions.End,
+                VerticalOptions = LayoutOptions.Center,
+                Margin = new Thickness(8, 0, 8, 0),
+                Source = (ImageSource)imageSourceConverter.ConvertFromInvariantString("cytebex_logo_white.svg"),
+            };
+            Grid.SetRow(logoImage, 0);
+            Grid.SetColumn(logoImage, 2);
+            TapGestureRecognizer logoTap = new TapGestureRecognizer();
+            logoTap.SetBinding(TapGestureRecognizer.CommandProperty, new TemplateBinding("BindingContext.EtpCommand"));
+            logoImage.GestureRecognizers.Add(logoTap);
+            grid.Children.Add(logoImage);
+
+            AbsoluteLayout contentLayout = new AbsoluteLayout
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                VerticalOptions = LayoutOptions.FillAndExpand,
+            };
+            Grid.SetRow(contentLayout, 1);
+            Grid.SetColumn(contentLayout, 0);
+            Grid.SetColumnSpan(contentLayout, 3);
+
+            ContentPresenter contentPresenter = new ContentPresenter
+            {
+                BackgroundColor = (Color)this.Resources["Page_Background"],
+            };
+            AbsoluteLayout.SetLayoutBounds(contentPresenter, new Rectangle(1, 1, 1, 1));
+            AbsoluteLayout.SetLayoutFlags(contentPresenter, AbsoluteLayoutFlags.All);
+            contentLayout.Children.Add(contentPresenter);
+
+            MaskingFrame maskingFrame = new MaskingFrame();
+            maskingFrame.SetBinding(VisualElement.IsVisibleProperty, new TemplateBinding("BindingContext.IsInProgress"));
+            contentLayout.Children.Add(maskingFrame);
+
+            WarningBannerView warningBannerView = new WarningBannerView();
+            warningBannerView.SetBinding(WarningBannerView.WarningBannerProperty, new TemplateBinding("BindingContext.WarningBanner"));
+            contentLayout.Children.Add(warningBannerView);
 
             grid.Children.Add(contentLayout);
             return grid;

@@ -1,0 +1,15 @@
+namespace PatientApp.Features.Base
+{
+    /// <summary>
+    /// A page that shows a web page under the navigation bar. Its bar shows the view model's
+    /// TitleText and BackButtonText.
+    /// </summary>
+    public class BaseWebPage : BaseNavigationPage
+    {
+        public BaseWebPage()
+        {
+            SetBinding(PageTitleTextProperty, nameof(BaseNavigationViewModel.TitleText));
+            SetBinding(BackButtonTextProperty, nameof(BaseNavigationViewModel.BackButtonText));
+        }
+    }
+}
