@@ -1,3 +1,5 @@
+using Xamarin.Forms;
+
 namespace PatientApp.Features.Base
 {
     /// <summary>
@@ -8,8 +10,8 @@ namespace PatientApp.Features.Base
     {
         public BaseWebPage()
         {
-            SetBinding(PageTitleTextProperty, nameof(BaseNavigationViewModel.TitleText));
-            SetBinding(BackButtonTextProperty, nameof(BaseNavigationViewModel.BackButtonText));
+            this.SetBinding(PageTitleTextProperty, nameof(BaseNavigationViewModel.TitleText));
+            this.SetBinding(BackButtonTextProperty, nameof(BaseNavigationViewModel.BackButtonText));
         }
     }
 }
