@@ -69,6 +69,7 @@ namespace PatientApp.Droid
             sw.Restart();
 
             // Forms must be initialized before App is constructed and loaded below.
+            Xamarin.Essentials.Platform.Init(this, bundle);
             Xamarin.Forms.Forms.Init(this, bundle);
 
             var xamarinFormsInit = sw.ElapsedMilliseconds;
