@@ -1,0 +1,27 @@
+using Android.App;
+using Cytebex.Config;
+using Cytebex.Services.Platform.Common.ServiceLocator;
+using Cytebex.Services.Platform.Logging;
+using PatientApp.Data.Storage;
+using PatientApp.Logging;
+
+namespace PatientApp.Droid
+{
+    /// <summary>
+    /// The app's process: it sets the app going before any activity, service or receiver runs,
+    /// because MainActivity's fields already read the registered services.
+    /// </summary>
+    [Application]
+    public class MainApplication : Application
+    {
+        public override void OnCreate()
+        {
+            base.OnCreate();
+            Dependencies.SharedInstance.RegisterAll();
+            ConfigurationManager.SharedInstance.Load();
+            FileStorage.SharedInstance.Load(false);
+            ServiceUtil.Get<ILogging>().AddListener(new AzureLogListener());
+            PatientApplication.SharedInstance.OnInitialized();
+        }
+    }
+}
