@@ -38,7 +38,7 @@ namespace Android.OS
                     if (main == null)
                     {
                         using var ready = new ManualResetEventSlim();
-                        var thread = new Thread(() => { PrepareMainLooper(); ready.Set(); Loop(); }) { IsBackground = true, Name = "main" };
+                        var thread = new Thread(() => { MakeMain(); ready.Set(); Loop(); }) { IsBackground = true, Name = "main" };
                         thread.Start();
                         ready.Wait();
                     }
@@ -60,10 +60,15 @@ namespace Android.OS
             lock (typeof(Looper))
             {
                 if (main != null) throw new InvalidOperationException("The main Looper has already been prepared.");
-                Prepare();
-                main = current;
-                SynchronizationContext.SetSynchronizationContext(new LooperContext(main));
+                MakeMain();
             }
+        }
+
+        private static void MakeMain()
+        {
+            Prepare();
+            main = current;
+            SynchronizationContext.SetSynchronizationContext(new LooperContext(main));
         }
 
         /// <summary>Runs the calling thread's queue until Quit. An uncaught exception ends the app, as on Android.</summary>
