@@ -12,7 +12,6 @@ using Prism.Events;
 using Prism.Ioc;
 using Cytebex.Services.Platform;
 using Cytebex.Services.Platform.Common.Extensions;
-using Cytebex.Services.Platform.Common.Protocol;
 using Cytebex.Services.Platform.Common.ServiceLocator;
 using Cytebex.Services.Platform.Configuration;
 using Cytebex.Services.Platform.Data;

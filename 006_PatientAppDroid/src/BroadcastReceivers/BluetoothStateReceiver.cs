@@ -1,11 +1,9 @@
 using Android.Bluetooth;
 using Android.Content;
-using Cytebex.Services.Common;
 using Cytebex.Services.IMD.Communication;
 using Cytebex.Services.Platform.Common.ServiceLocator;
 using Cytebex.Services.Platform.Event;
 using Cytebex.Services.Platform.Logging;
-using Cytebex.Services.Platform.Persistence;
 using Java.Lang;
 using PatientApp.Features.Shared;
 using System.Reflection;

@@ -2,7 +2,6 @@ using Android.App;
 using Android.Content;
 using Cytebex.Services.Platform.Data;
 using Cytebex.Services.Platform.Logging;
-using Cytebex.Services.Platform.Persistence;
 using System;
 using System.Reflection;
 using Android.OS;

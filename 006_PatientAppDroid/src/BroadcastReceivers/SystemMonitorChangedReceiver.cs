@@ -44,7 +44,7 @@ namespace PatientApp.Droid.BroadcastReceivers
                         int state = intent.GetIntExtra(WifiManager.ExtraWifiState, -1);
                         Log.Info(LogEnum.WIFI, MethodBase.GetCurrentMethod(), state);
 
-                        int iSignalStrength = ServiceUtil.Get<ISystemMonitor>().GetWiFiSignalStrength;
+                        int iSignalStrength = (int)ServiceUtil.Get<ISystemMonitor>().GetWiFiSignalStrength;
                     }
                 }
             }

@@ -270,6 +270,9 @@ namespace Android.App
 
         /// <summary>The app's label.</summary>
         public string Label { get; set; }
+
+        /// <summary>The app's icon, e.g. @drawable/icon.</summary>
+        public string Icon { get; set; }
     }
 
     /// <summary>Declares an activity in the manifest.</summary>

@@ -46,7 +46,7 @@ namespace Android.App
         internal Application App
         {
             get => app;
-            set { app = value; manifest = null; }
+            set { app = value; manifest = null; applicationInfo = null; }
         }
 
         internal AppManifest Manifest => manifest ??= new AppManifest(App);
@@ -65,7 +65,7 @@ namespace Android.App
 
         public override Content.Res.Resources Resources => resources ??= new Content.Res.Resources(this);
 
-        public override ApplicationInfo ApplicationInfo => applicationInfo ??= new ApplicationInfo { Uid = 10123, DataDir = DataDir };
+        public override ApplicationInfo ApplicationInfo => applicationInfo ??= new ApplicationInfo { Uid = 10123, DataDir = DataDir, Icon = Manifest.Icon };
 
         public override Java.IO.File FilesDir => Folder("files");
 
@@ -329,12 +329,23 @@ namespace Android.App
             types.Where(t => t.GetCustomAttribute<BroadcastReceiverAttribute>()?.Enabled == true
                              && t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Actions.Contains(action)));
 
+        /// <summary>The app's icon: the [Application] icon, else the launcher activity's, as a drawable id (0 if none).</summary>
+        internal int Icon
+        {
+            get
+            {
+                var icon = types.Select(t => t.GetCustomAttribute<ApplicationAttribute>()?.Icon).FirstOrDefault(i => i != null)
+                           ?? Launcher?.GetCustomAttribute<ActivityAttribute>().Icon;
+                var name = icon?.StartsWith("@drawable/") == true ? icon.Substring("@drawable/".Length) : null;
+                var id = name == null ? null : Designer("Drawable")?.GetField(name);
+                return id == null ? 0 : (int)id.GetRawConstantValue();
+            }
+        }
+
         /// <summary>The value of a color resource, from the app's values files.</summary>
         internal int Color(int id)
         {
-            var designer = assembly?.GetCustomAttributes<Runtime.ResourceDesignerAttribute>().FirstOrDefault(a => a.IsApplication);
-            var name = assembly?.GetType(designer?.FullName + "+Color")?.GetFields()
-                .FirstOrDefault(f => f.IsLiteral && (int)f.GetRawConstantValue() == id)?.Name;
+            var name = Designer("Color")?.GetFields().FirstOrDefault(f => f.IsLiteral && (int)f.GetRawConstantValue() == id)?.Name;
             foreach (var resource in assembly?.GetManifestResourceNames() ?? Array.Empty<string>())
             {
                 if (name == null || !resource.Contains("values") || !resource.EndsWith(".xml")) continue;
@@ -343,6 +354,13 @@ namespace Android.App
                 if (color != null) return ParseColor(color.Value.Trim());
             }
             throw new Content.Res.Resources.NotFoundException("Resource ID #0x" + id.ToString("x"));
+        }
+
+        /// <summary>A class of the app's resource designer (the one [ResourceDesigner] names), e.g. Drawable.</summary>
+        private Type Designer(string kind)
+        {
+            var designer = assembly?.GetCustomAttributes<Runtime.ResourceDesignerAttribute>().FirstOrDefault(a => a.IsApplication);
+            return designer == null ? null : assembly.GetType(designer.FullName + "+" + kind);
         }
 
         private static int ParseColor(string text)

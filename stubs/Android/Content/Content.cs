@@ -314,6 +314,9 @@ namespace Android.Content.PM
 
         /// <summary>The app's private data folder.</summary>
         public string DataDir { get; internal set; }
+
+        /// <summary>The app's icon, a drawable id.</summary>
+        public int Icon { get; internal set; }
     }
 
     /// <summary>What the phone has and what is installed on it.</summary>
