@@ -32,10 +32,16 @@ namespace PatientApp.Droid
 		public partial class Drawable
 		{
 			// aapt resource value: 0x7F020000
-			public const int ic_stat_cytebex_logo = 2130837504;
+			public const int ce_0123 = 2130837504;
 			
 			// aapt resource value: 0x7F020001
-			public const int launcher_icon = 2130837505;
+			public const int ic_stat_cytebex_logo = 2130837505;
+			
+			// aapt resource value: 0x7F020002
+			public const int launcher_icon = 2130837506;
+			
+			// aapt resource value: 0x7F020003
+			public const int no_connectivity = 2130837507;
 			
 			static Drawable()
 			{
