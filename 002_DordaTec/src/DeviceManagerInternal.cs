@@ -34,6 +34,14 @@ namespace DordaTec
         private DeviceManagerInternal()
         {
             findDevicesTimer.Elapsed += (sender, e) => stopFindDevices(CommProxyStatus.SystemTimeout);
+            reconnectTimer.Elapsed += (sender, e) =>
+            {
+                if (currentDevice != null && currentDevice.m_connectionState == DeviceConnectionState.Reconnecting)
+                {
+                    disconnectDevice(CommProxyStatus.ReConnectTimeout);
+                    onDeviceDisconnected(CommProxyStatus.ReConnectTimeout);
+                }
+            };
             connectTimer.Elapsed += (sender, e) =>
             {
                 if (currentDevice != null && currentDevice.m_connectionState != DeviceConnectionState.SecureConnected)
@@ -72,6 +80,7 @@ namespace DordaTec
         private static bool cmdProcessorStarted = false;
         private readonly Timer findDevicesTimer = new Timer { AutoReset = false };
         private readonly Timer connectTimer = new Timer { AutoReset = false };
+        private readonly Timer reconnectTimer = new Timer { AutoReset = false };
 
         /// <summary>
         /// Settings with the values used until the app sets its own.
@@ -154,8 +163,10 @@ namespace DordaTec
                         next = DeviceManagerState.Disconnecting;
                         break;
                     case DeviceManagerStateEvent.Disconnected:
-                    case DeviceManagerStateEvent.DisconnectedCTO:
                         next = DeviceManagerState.Idle;
+                        break;
+                    case DeviceManagerStateEvent.DisconnectedCTO:
+                        next = DeviceManagerState.Reconnecting;
                         break;
                 }
                 if (previous == DeviceManagerState.Init && stateEvent != DeviceManagerStateEvent.InService)
@@ -468,6 +479,7 @@ namespace DordaTec
             }
 
             connectTimer.Stop();
+            reconnectTimer.Stop();
             BondedMsgArgs bondedMsgArgs = null;
             if (device.bondingInProgress)
             {
@@ -480,20 +492,38 @@ namespace DordaTec
         }
 
         /// <summary>
-        /// Reported once per link: later calls for the same link are ignored.
+        /// Reported once per link: later calls for the same link are ignored. A secure link lost to
+        /// a supervision timeout is connected again while the setup's reconnect timeout allows.
         /// </summary>
         internal void onDeviceDisconnected(CommProxyStatus status)
         {
             DeviceEntryInternal device = currentDevice;
+            DeviceConnectionState previous;
             lock (stateLock)
             {
                 if (device == null || device.m_connectionState == DeviceConnectionState.Disconnected)
                 {
                     return;
                 }
+                previous = device.m_connectionState;
                 device.m_connectionState = DeviceConnectionState.Disconnected;
             }
+            if (status == CommProxyStatus.SupervisionTimeout && State != DeviceManagerState.Init && disconnectedReason != CommProxyStatus.BlePowerOff &&
+                device.connectionSetup != null && device.connectionSetup.ReconnectTimeout > 0 &&
+                (previous == DeviceConnectionState.SecureConnected || previous == DeviceConnectionState.Reconnecting))
+            {
+                device.m_connectionState = DeviceConnectionState.Reconnecting;
+                if (previous == DeviceConnectionState.SecureConnected)
+                {
+                    processStateEvent(DeviceManagerStateEvent.DisconnectedCTO);
+                    device.m_delegate?.Reconnecting(device);
+                    startTimer(reconnectTimer, device.connectionSetup.ReconnectTimeout);
+                }
+                connectDevice();
+                return;
+            }
             connectTimer.Stop();
+            reconnectTimer.Stop();
             device.bondingInProgress = false;
             device.didDeviceDisconnect = false;
             disconnectedReason = CommProxyStatus.Unknown;
