@@ -1,7 +1,6 @@
 // Stands in for Android: Android.App (Application, Activity, Service, Instrumentation, the manifest
 // attributes) and the Manifest's permission names.
 using System;
-using System.Collections.Generic;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
@@ -34,8 +33,6 @@ namespace Android.App
     /// </summary>
     public class Application : ContextWrapper
     {
-        private readonly List<IActivityLifecycleCallbacks> lifecycleCallbacks = new List<IActivityLifecycleCallbacks>();
-
         /// <summary>Creates the app's Application.</summary>
         public Application()
         {
@@ -54,33 +51,6 @@ namespace Android.App
         public virtual void OnCreate()
         {
         }
-
-        /// <summary>Has the callbacks told of each activity's lifecycle.</summary>
-        public void RegisterActivityLifecycleCallbacks(IActivityLifecycleCallbacks callback)
-        {
-            lock (lifecycleCallbacks) lifecycleCallbacks.Add(callback);
-        }
-
-        internal static void Tell(Action<IActivityLifecycleCallbacks> call)
-        {
-            var app = ContextImpl.Instance.App;
-            if (app == null) return;
-            IActivityLifecycleCallbacks[] callbacks;
-            lock (app.lifecycleCallbacks) callbacks = app.lifecycleCallbacks.ToArray();
-            foreach (var callback in callbacks) call(callback);
-        }
-
-        /// <summary>Told of each activity's lifecycle.</summary>
-        public interface IActivityLifecycleCallbacks : Runtime.IJavaObject
-        {
-            void OnActivityCreated(Activity activity, Bundle savedInstanceState);
-            void OnActivityStarted(Activity activity);
-            void OnActivityResumed(Activity activity);
-            void OnActivityPaused(Activity activity);
-            void OnActivityStopped(Activity activity);
-            void OnActivitySaveInstanceState(Activity activity, Bundle outState);
-            void OnActivityDestroyed(Activity activity);
-        }
     }
 
     /// <summary>A result of a started activity.</summary>
@@ -92,8 +62,7 @@ namespace Android.App
     }
 
     /// <summary>
-    /// A screen. The system calls its lifecycle through Instrumentation, on the main thread; each
-    /// base method tells the Application's lifecycle callbacks.
+    /// A screen. The system calls its lifecycle through Instrumentation, on the main thread.
     /// </summary>
     public class Activity : ContextWrapper
     {
@@ -108,8 +77,6 @@ namespace Android.App
 
         internal bool IsStarted { get; set; }
 
-        internal bool IsResumed { get; set; }
-
         /// <summary>Shows the system's permission dialog; the results come to OnRequestPermissionsResult.</summary>
         public void RequestPermissions(string[] permissions, int requestCode) =>
             ContextImpl.Instance.RequestPermissions(this, permissions, requestCode);
@@ -120,7 +87,9 @@ namespace Android.App
         }
 
         /// <summary>Creation.</summary>
-        protected virtual void OnCreate(Bundle savedInstanceState) => Application.Tell(c => c.OnActivityCreated(this, savedInstanceState));
+        protected virtual void OnCreate(Bundle savedInstanceState)
+        {
+        }
 
         /// <summary>A new intent for a running single-top activity.</summary>
         protected virtual void OnNewIntent(Intent intent)
@@ -128,24 +97,29 @@ namespace Android.App
         }
 
         /// <summary>Becoming visible.</summary>
-        protected virtual void OnStart() => Application.Tell(c => c.OnActivityStarted(this));
-
-        /// <summary>Becoming visible again after OnStop.</summary>
-        protected virtual void OnRestart()
+        protected virtual void OnStart()
         {
         }
 
         /// <summary>Coming to the front.</summary>
-        protected virtual void OnResume() => Application.Tell(c => c.OnActivityResumed(this));
+        protected virtual void OnResume()
+        {
+        }
 
         /// <summary>Leaving the front.</summary>
-        protected virtual void OnPause() => Application.Tell(c => c.OnActivityPaused(this));
+        protected virtual void OnPause()
+        {
+        }
 
         /// <summary>No longer visible.</summary>
-        protected virtual void OnStop() => Application.Tell(c => c.OnActivityStopped(this));
+        protected virtual void OnStop()
+        {
+        }
 
         /// <summary>Ending.</summary>
-        protected virtual void OnDestroy() => Application.Tell(c => c.OnActivityDestroyed(this));
+        protected virtual void OnDestroy()
+        {
+        }
 
         /// <summary>The result of an activity this one started.</summary>
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data)
@@ -153,14 +127,11 @@ namespace Android.App
         }
 
         internal void PerformCreate(Bundle b) { ContextImpl.Instance.Created(this); OnCreate(b); }
-        internal void PerformNewIntent(Intent i) { Intent = i; OnNewIntent(i); }
-        internal void PerformStart() { if (wasStopped) OnRestart(); OnStart(); IsStarted = true; }
-        internal void PerformResume() { OnResume(); IsResumed = true; }
-        internal void PerformPause() { OnPause(); IsResumed = false; }
-        internal void PerformStop() { OnStop(); IsStarted = false; wasStopped = true; }
+        internal void PerformStart() { OnStart(); IsStarted = true; }
+        internal void PerformResume() => OnResume();
+        internal void PerformPause() => OnPause();
+        internal void PerformStop() { OnStop(); IsStarted = false; }
         internal void PerformDestroy() { OnDestroy(); ContextImpl.Instance.Destroyed(this); }
-
-        private bool wasStopped;
     }
 
     /// <summary>
@@ -175,10 +146,7 @@ namespace Android.App
         /// <summary>Creates the activity.</summary>
         public void CallActivityOnCreate(Activity activity, Bundle icicle) => activity.PerformCreate(icicle);
 
-        /// <summary>Passes a new intent to a running activity.</summary>
-        public void CallActivityOnNewIntent(Activity activity, Intent intent) => activity.PerformNewIntent(intent);
-
-        /// <summary>Makes the activity visible (after OnRestart when it was stopped).</summary>
+        /// <summary>Makes the activity visible.</summary>
         public void CallActivityOnStart(Activity activity) => activity.PerformStart();
 
         /// <summary>Brings the activity to the front.</summary>

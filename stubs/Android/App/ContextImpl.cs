@@ -195,7 +195,7 @@ namespace Android.App
 
         #region Services
 
-        public override ComponentName StartService(Intent service)
+        public override void StartService(Intent service)
         {
             var type = service.ComponentType ?? throw new ArgumentException("Service Intent must be explicit: " + service);
             Main.Post(() =>
@@ -213,10 +213,9 @@ namespace Android.App
                 }
                 instance.OnStartCommand(service, 0, ++startId);
             });
-            return new ComponentName(PackageName, type.FullName);
         }
 
-        public override ComponentName StartForegroundService(Intent service) => StartService(service);
+        public override void StartForegroundService(Intent service) => StartService(service);
 
         internal void StopService(Service service)
         {
@@ -235,44 +234,18 @@ namespace Android.App
         #region Activities
 
         /// <summary>
-        /// Starts one of the app's activities on the main thread (a single-top one that runs gets
-        /// the intent through OnNewIntent and comes to the front), or a system screen, which the
-        /// host is told of; the battery-optimization screen asks the user and records the answer.
+        /// Starts a system screen, which the host is told of; the battery-optimization screen asks
+        /// the user and records the answer.
         /// </summary>
         public override void StartActivity(Intent intent)
         {
-            var type = intent.ComponentType;
-            if (type == null || !typeof(Activity).IsAssignableFrom(type))
+            Task.Run(() =>
             {
-                Task.Run(() =>
+                Phone.OnSystemScreen(intent);
+                if (intent.Action == Provider.Settings.ActionRequestIgnoreBatteryOptimizations && intent.Data != null && Phone.Ask(intent.Action))
                 {
-                    Phone.OnSystemScreen(intent);
-                    if (intent.Action == Provider.Settings.ActionRequestIgnoreBatteryOptimizations && intent.Data != null && Phone.Ask(intent.Action))
-                    {
-                        SystemStore.Set("battery_optimization_ignored/" + intent.Data.SchemeSpecificPart, "1");
-                    }
-                });
-                return;
-            }
-            Main.Post(() =>
-            {
-                var instrumentation = new Instrumentation();
-                Activity running;
-                lock (activities) running = activities.LastOrDefault(a => a.GetType() == type);
-                var mode = type.GetCustomAttribute<ActivityAttribute>()?.LaunchMode ?? LaunchMode.Multiple;
-                if (running != null && mode != LaunchMode.Multiple)
-                {
-                    if (running.IsResumed) instrumentation.CallActivityOnPause(running);
-                    instrumentation.CallActivityOnNewIntent(running, intent);
-                    if (!running.IsStarted) instrumentation.CallActivityOnStart(running);
-                    instrumentation.CallActivityOnResume(running);
-                    return;
+                    SystemStore.Set("battery_optimization_ignored/" + intent.Data.SchemeSpecificPart, "1");
                 }
-                var activity = (Activity)Activator.CreateInstance(type);
-                activity.Intent = intent;
-                instrumentation.CallActivityOnCreate(activity, null);
-                instrumentation.CallActivityOnStart(activity);
-                instrumentation.CallActivityOnResume(activity);
             });
         }
 

@@ -128,21 +128,14 @@ namespace Android.App
     /// <summary>An intent that the system starts later for the app, e.g. when a notification is tapped.</summary>
     public sealed class PendingIntent : Java.Lang.Object
     {
-        private readonly Context context;
-        private readonly Intent intent;
+        private PendingIntent(Intent intent) { Intent = intent; }
 
-        private PendingIntent(Context context, Intent intent)
-        {
-            this.context = context;
-            this.intent = intent;
-        }
+        /// <summary>The intent it starts.</summary>
+        public Intent Intent { get; }
 
         /// <summary>A pending start of the activity the intent names.</summary>
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) =>
-            new PendingIntent(context, intent);
-
-        /// <summary>Performs it: starts the activity.</summary>
-        public void Send() => context.StartActivity(intent);
+            new PendingIntent(intent);
     }
 
     /// <summary>How important a process is to the user.</summary>
@@ -260,11 +253,9 @@ namespace Android.Service.Notification
         {
             Id = id;
             Notification = notification;
-            PostTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
 
         public int Id { get; }
         public App.Notification Notification { get; }
-        public long PostTime { get; }
     }
 }

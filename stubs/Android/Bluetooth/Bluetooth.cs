@@ -80,7 +80,6 @@ namespace Android.Bluetooth
     {
         public const string ActionStateChanged = "android.bluetooth.adapter.action.STATE_CHANGED";
         public const string ExtraState = "android.bluetooth.adapter.extra.STATE";
-        public const string ExtraPreviousState = "android.bluetooth.adapter.extra.PREVIOUS_STATE";
 
         private readonly Dictionary<string, BluetoothDevice> devices = new Dictionary<string, BluetoothDevice>();
         private readonly Dictionary<Guid, Guid[]> noServices = new Dictionary<Guid, Guid[]>();
@@ -91,9 +90,6 @@ namespace Android.Bluetooth
 
         /// <summary>The phone's adapter.</summary>
         public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
-
-        /// <summary>Its state.</summary>
-        public State State => state;
 
         /// <summary>True while on.</summary>
         public bool IsEnabled => state == State.On;
@@ -126,7 +122,7 @@ namespace Android.Bluetooth
             }
             Task.Run(() =>
             {
-                Broadcast(through, to == State.On ? State.Off : State.On);
+                Broadcast(through);
                 if (to == State.Off)
                 {
                     scanner.StopAll();
@@ -136,13 +132,13 @@ namespace Android.Bluetooth
                 }
                 lock (this) state = to;
                 SystemStore.Set("global/bluetooth_on", to == State.On ? "1" : "0");
-                Broadcast(to, through);
+                Broadcast(to);
             });
             return true;
         }
 
-        private static void Broadcast(State now, State before) =>
-            ContextImpl.Instance.SendBroadcast(new Intent(ActionStateChanged).PutExtra(ExtraState, (int)now).PutExtra(ExtraPreviousState, (int)before));
+        private static void Broadcast(State now) =>
+            ContextImpl.Instance.SendBroadcast(new Intent(ActionStateChanged).PutExtra(ExtraState, (int)now));
 
         /// <summary>The peripheral with the address, if the adapter is on and it is in range.</summary>
         internal IBlePeripheral InRange(string address) =>
@@ -431,7 +427,7 @@ namespace Android.Bluetooth
         }
 
         public Java.Util.UUID Uuid { get; }
-        public IList<BluetoothGattCharacteristic> Characteristics { get; }
+        internal IList<BluetoothGattCharacteristic> Characteristics { get; }
 
         /// <summary>The characteristic, or null.</summary>
         public BluetoothGattCharacteristic GetCharacteristic(Java.Util.UUID uuid) => Characteristics.FirstOrDefault(c => c.Uuid.Equals(uuid));
@@ -452,7 +448,7 @@ namespace Android.Bluetooth
         public BluetoothGattService Service { get; }
         public Java.Util.UUID Uuid { get; }
         public GattWriteType WriteType { get; set; } = GattWriteType.Default;
-        public IList<BluetoothGattDescriptor> Descriptors { get; }
+        internal IList<BluetoothGattDescriptor> Descriptors { get; }
         internal bool Subscribed { get; set; }
 
         /// <summary>The value last set or notified.</summary>
@@ -483,9 +479,6 @@ namespace Android.Bluetooth
 
         /// <summary>The client configuration value that enables notifications.</summary>
         public static IList<byte> EnableNotificationValue => new byte[] { 0x01, 0x00 };
-
-        /// <summary>The client configuration value that disables them.</summary>
-        public static IList<byte> DisableNotificationValue => new byte[] { 0x00, 0x00 };
 
         public BluetoothGattCharacteristic Characteristic { get; }
         public Java.Util.UUID Uuid { get; }

@@ -122,16 +122,13 @@ namespace Android.Bluetooth.LE
     {
         private ScanSettings() { }
 
-        public ScanMode ScanMode { get; private set; }
-        public long ReportDelayMillis { get; private set; }
-
         /// <summary>Builds settings.</summary>
         public sealed class Builder : Java.Lang.Object
         {
             private readonly ScanSettings settings = new ScanSettings();
 
-            public Builder SetScanMode(ScanMode scanMode) { settings.ScanMode = scanMode; return this; }
-            public Builder SetReportDelay(long reportDelayMillis) { settings.ReportDelayMillis = reportDelayMillis; return this; }
+            public Builder SetScanMode(ScanMode scanMode) => this;
+            public Builder SetReportDelay(long reportDelayMillis) => this;
             public ScanSettings Build() => settings;
         }
     }

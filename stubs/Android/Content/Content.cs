@@ -70,12 +70,12 @@ namespace Android.Content
         public abstract Java.IO.File CacheDir { get; }
 
         /// <summary>Starts (or passes the intent to) the service the intent names.</summary>
-        public abstract ComponentName StartService(Intent service);
+        public abstract void StartService(Intent service);
 
         /// <summary>As StartService, for a service that will call StartForeground.</summary>
-        public abstract ComponentName StartForegroundService(Intent service);
+        public abstract void StartForegroundService(Intent service);
 
-        /// <summary>Starts the screen the intent names: one of the app's activities, or a system screen.</summary>
+        /// <summary>Starts the screen the intent names; the app starts only system screens.</summary>
         public abstract void StartActivity(Intent intent);
     }
 
@@ -120,24 +120,11 @@ namespace Android.Content
         /// <inheritdoc/>
         public override Java.IO.File CacheDir => BaseContext.CacheDir;
         /// <inheritdoc/>
-        public override ComponentName StartService(Intent service) => BaseContext.StartService(service);
+        public override void StartService(Intent service) => BaseContext.StartService(service);
         /// <inheritdoc/>
-        public override ComponentName StartForegroundService(Intent service) => BaseContext.StartForegroundService(service);
+        public override void StartForegroundService(Intent service) => BaseContext.StartForegroundService(service);
         /// <inheritdoc/>
         public override void StartActivity(Intent intent) => BaseContext.StartActivity(intent);
-    }
-
-    /// <summary>Names one of the app's components.</summary>
-    public sealed class ComponentName : Java.Lang.Object
-    {
-        /// <summary>The package and class.</summary>
-        public ComponentName(string pkg, string cls) { PackageName = pkg; ClassName = cls; }
-
-        /// <summary>The package.</summary>
-        public string PackageName { get; }
-
-        /// <summary>The class.</summary>
-        public string ClassName { get; }
     }
 
     /// <summary>Flags of an activity start.</summary>
@@ -175,8 +162,7 @@ namespace Android.Content
         /// <summary>The data URI.</summary>
         public Net.Uri Data { get; private set; }
 
-        /// <summary>The start flags.</summary>
-        public ActivityFlags Flags { get; private set; }
+        internal ActivityFlags Flags { get; private set; }
 
         /// <summary>The extras, or null when there are none.</summary>
         public Bundle Extras { get; private set; }

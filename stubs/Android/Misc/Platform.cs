@@ -177,7 +177,6 @@ namespace Android.Provider
             public static int GetInt(ContentResolver cr, string name) => ReadInt("secure/" + name, name);
             public static int GetInt(ContentResolver cr, string name, int def) => Read("secure/" + name) == null ? def : GetInt(cr, name);
             public static string GetString(ContentResolver cr, string name) => Read("secure/" + name);
-            public static bool PutInt(ContentResolver cr, string name, int value) { SystemStore.Set("secure/" + name, value.ToString(CultureInfo.InvariantCulture)); return true; }
         }
 
         /// <summary>Global settings.</summary>
@@ -187,7 +186,6 @@ namespace Android.Provider
             public const string WifiSleepPolicy = "wifi_sleep_policy";
 
             public static int GetInt(ContentResolver cr, string name, int def) => Read("global/" + name) == null ? def : ReadInt("global/" + name, name);
-            public static bool PutInt(ContentResolver cr, string name, int value) { SystemStore.Set("global/" + name, value.ToString(CultureInfo.InvariantCulture)); return true; }
         }
 
         /// <summary>Thrown for a setting that has no value.</summary>

@@ -132,12 +132,5 @@ namespace Android.OS
 
         /// <summary>Queues the action; false when the looper has quit.</summary>
         public bool Post(Action action) => looper.Post(action);
-
-        /// <summary>Queues the action after the delay in milliseconds.</summary>
-        public bool PostDelayed(Action action, long delayMillis)
-        {
-            System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(delayMillis)).ContinueWith(_ => looper.Post(action));
-            return true;
-        }
     }
 }
