@@ -18,6 +18,7 @@ using Cytebex.Services.Platform.Security;
 using Cytebex.Services.Platform.Security.Data;
 using Cytebex.Services.Platform.Security.Shared;
 using Cytebex.Services.Platform.SystemMonitor;
+using Cytebex.Services.Platform.Web;
 using Newtonsoft.Json;
 using PatientApp.Cloud;
 using PatientApp.Cloud.IoTHubMessages;

@@ -248,12 +248,12 @@ namespace PatientApp.Features.Help {
 
         private void NavigateToHelpTutorialPage()
         {
-            NavigationHelper.TestableNavigateAsync(NavigationService, nameof(TutorialPage));
+            NavigationHelper.TestableNavigateAsync(NavigationService, nameof(Setup.Tutorial.TutorialPage));
         }
 
         private void NavigateToHelpEulaPage()
         {
-            NavigationHelper.TestableNavigateAsync(NavigationService, nameof(TermsWebPage));
+            NavigationHelper.TestableNavigateAsync(NavigationService, nameof(Terms.TermsWebPage));
         }
 
         private void CallTechSupportAction()

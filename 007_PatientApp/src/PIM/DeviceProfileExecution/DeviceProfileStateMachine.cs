@@ -1245,7 +1245,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
                     OnEvent(E_Failed, DeviceProfileFailureReason.ConnectionError);
                 }
             }
-            else if (exclusionCriteriaResult == ExclusionCriteriaResult.DatabaseFull)
+            else if (exclusionCriteriaResult == ExclusionCriteriaResult.UploadQueueDepth)
             {
                 OnEvent(E_Failed, DeviceProfileFailureReason.MaxUploadQueueDepthReached);
             }

@@ -200,7 +200,7 @@ namespace PatientApp.Features.Setup.DeliveryMethod
 				deliveryTypeValue = DeliveryMethod2Text;
 			}
 
-			await NavigationHelper.TestableNavigateAsyncWithParams(NavigationService, nameof(Views.CodeEntryPage), new NavigationParameters()
+			await NavigationHelper.TestableNavigateAsyncWithParams(NavigationService, nameof(CodeEntry.CodeEntryPage), new NavigationParameters()
 			{
 				{ "deliveryType", SelectedDeliveryMethodType },
 				{ "deliveryTypeValue", deliveryTypeValue }
