@@ -10,6 +10,7 @@ using DordaTec;
 using Prism;
 using Prism.Events;
 using Prism.Ioc;
+using Prism.Unity;
 using Cytebex.Services.Platform;
 using Cytebex.Services.Platform.Common.Extensions;
 using Cytebex.Services.Platform.Common.ServiceLocator;
