@@ -42,8 +42,9 @@ namespace Cytebex.Services.Platform.SystemMonitor
         {
             get
             {
-                // This returns null when no drive has the volume label "/data".
-                var s = DriveInfo.GetDrives ().FirstOrDefault (i => i.VolumeLabel == "/data");
+                // The data partition; where no drive has the volume label "/data", the drive that
+                // holds the app's files, which is the data partition on a phone.
+                var s = DriveInfo.GetDrives ().FirstOrDefault (i => i.VolumeLabel == "/data") ?? new DriveInfo(Application.Context.FilesDir.AbsolutePath);
                 return s;
             }
         }
