@@ -17,8 +17,9 @@ namespace PatientApp.Droid
         public override void OnCreate()
         {
             base.OnCreate();
-            Dependencies.SharedInstance.RegisterAll();
+            // CloudUtil, which RegisterAll creates, reads the configuration as it is built.
             ConfigurationManager.SharedInstance.Load();
+            Dependencies.SharedInstance.RegisterAll();
             FileStorage.SharedInstance.Load(false);
             ServiceUtil.Get<ILogging>().AddListener(new AzureLogListener());
             PatientApplication.SharedInstance.OnInitialized();
