@@ -19,9 +19,9 @@ using Application = Android.App.Application;
 namespace AndroidHost
 {
     /// <summary>
-    /// Starts the app's Application and its launcher activity on the main thread, prints the page on
-    /// screen whenever it changes, with the alerts, system dialogs and notifications, and carries out one
-    /// command a line.
+    /// Starts the app's Application and its launcher activity on the main thread, with the implant in
+    /// radio range, prints the page on screen whenever it changes, with the alerts, system dialogs and
+    /// notifications, and carries out one command a line.
     /// </summary>
     public static class Program
     {
@@ -43,6 +43,7 @@ namespace AndroidHost
             Console.WriteLine("phone storage: " + Phone.Folder);
             Console.WriteLine(Help);
             Phone.Answer = AskUser;
+            Phone.Peripherals.Add(new Implant.ImplantPeripheral());
             Phone.NotificationPosted += (id, n) => Console.WriteLine($"[notification {id}] {n.Extras.GetString(Notification.ExtraTitle)}: {n.Extras.GetString(Notification.ExtraText)}");
             Phone.NotificationCancelled += id => Console.WriteLine($"[notification {id} removed]");
             Phone.SystemScreenStarted += intent => Console.WriteLine($"[opens {intent.Action} {intent.Data}]");
@@ -300,11 +301,17 @@ namespace AndroidHost
             }
         }
 
+        /// <summary>
+        /// Acts on the first element on screen with the AutomationId, text or placeholder, else the first
+        /// whose text holds the words.
+        /// </summary>
         private static string Find(string target, Func<Element, string> act)
         {
-            var element = Items().Select(i => i.Element).FirstOrDefault(e => e != null && e.AutomationId == target)
-                ?? Items().FirstOrDefault(i => i.Element != null && string.Equals(i.Text?.Trim(), target, StringComparison.OrdinalIgnoreCase)).Element
-                ?? Items().Select(i => i.Element).OfType<Entry>().FirstOrDefault(e => e.Placeholder == target);
+            var items = Items().Where(i => i.Element != null).ToList();
+            var element = items.FirstOrDefault(i => i.Element.AutomationId == target
+                    || string.Equals(i.Text?.Trim(), target, StringComparison.OrdinalIgnoreCase)
+                    || (i.Element as Entry)?.Placeholder == target).Element
+                ?? items.FirstOrDefault(i => i.Text?.Contains(target, StringComparison.OrdinalIgnoreCase) == true).Element;
             return element == null ? "not on screen: " + target : act(element);
         }
 
