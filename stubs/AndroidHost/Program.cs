@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
@@ -48,11 +47,6 @@ namespace AndroidHost
             Phone.NotificationCancelled += id => Console.WriteLine($"[notification {id} removed]");
             Phone.SystemScreenStarted += intent => Console.WriteLine($"[opens {intent.Action} {intent.Data}]");
 
-            using (var ready = new ManualResetEventSlim())
-            {
-                new Thread(() => { Looper.PrepareMainLooper(); ready.Set(); Looper.Loop(); }) { IsBackground = true, Name = "main" }.Start();
-                ready.Wait();
-            }
             var types = Assembly.Load("PatientApp.Droid").GetTypes();
             var appType = types.FirstOrDefault(t => t.IsDefined(typeof(ApplicationAttribute))) ?? typeof(Application);
             var launcher = types.First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
@@ -105,7 +99,7 @@ namespace AndroidHost
                 {
                     case "tap" when words.Count > 1: return Find(words[1], Tap);
                     case "type" when words.Count > 2: return Find(words[1], e => Set(e as Entry, Entry.TextProperty, words[2]));
-                    case "pick" when words.Count > 2: return Find(words[1], e => Set(e as DatePicker, DatePicker.DateProperty, DateTime.Parse(words[2])));
+                    case "pick" when words.Count > 2 && DateTime.TryParse(words[2], out var date): return Find(words[1], e => Set(e as DatePicker, DatePicker.DateProperty, date));
                     case "answer" when words.Count > 1: return Answer(words[1]);
                     case "back": return Back();
                     case "background": return Background();

@@ -20,7 +20,7 @@ namespace Xamarin.Forms.Platform.Android
     {
         private readonly ConditionalWeakTable<VisualElement, IRegisterable> renderers = new ConditionalWeakTable<VisualElement, IRegisterable>();
         private Application application;
-        private Page navigationPage;
+        private Page mainPage;
         private Page shown;
         private bool started;
         private bool visible;
@@ -106,13 +106,13 @@ namespace Xamarin.Forms.Platform.Android
         private void ShowCurrentPage()
         {
             var main = application?.MainPage;
-            if (navigationPage != main)
+            if (mainPage != main)
             {
-                if (navigationPage != null)
+                if (mainPage != null)
                 {
-                    navigationPage.PropertyChanged -= OnPagesChanged;
+                    mainPage.PropertyChanged -= OnPagesChanged;
                 }
-                navigationPage = main;
+                mainPage = main;
                 if (main != null)
                 {
                     main.PropertyChanged += OnPagesChanged;
