@@ -1,3 +1,4 @@
+using Cytebex.Config;
 using Cytebex.Services.Platform.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -35,7 +36,7 @@ namespace PatientApp.Data
         /// </summary>
         /// <value>The Connectivity check URI.</value>
         [JsonProperty(PropertyName = "connectivityCheckURI")]
-        public string ConnectivityCheckURI { get; set; }
+        public string ConnectivityCheckURI { get; set; } = ConfigurationManager.SharedInstance.GetConfigurations().ConnectivityCheckURI;
 
         /// <summary>
         /// Gets or sets the Connectivity check retry count.

@@ -46,6 +46,13 @@ namespace Cytebex.Config
         [JsonProperty(PropertyName = "bondCredentialIdentifier")]
         public String BondCredentialIdentifier { get; set; } = _bondCredentialIdentifier;
 
+        /// <summary>
+        /// Where the first reachability check goes until the registration reply names the address;
+        /// null leaves the platform's default.
+        /// </summary>
+        [JsonProperty(PropertyName = "connectivityCheckURI")]
+        public String ConnectivityCheckURI { get; set; }
+
 
 
         #endregion
