@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using Cytebex.Services.Platform.Logging.Shared;
 using System.Runtime.CompilerServices;
 
@@ -48,17 +50,19 @@ namespace Cytebex.Services.Platform.Logging
 
         /// <summary>
         /// The forms that give the values right after the message id: every value, an exception
-        /// among them, becomes an argument of the entry, and no source file is recorded.
+        /// among them, becomes an argument of the entry, and no source file is recorded; a first
+        /// value that is the calling method (MethodBase.GetCurrentMethod()) names its class as the
+        /// source instead.
         /// </summary>
-        public static void Init(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Init, null, null, values);
+        public static void Init(LogEnum message, params object[] values) => Values(message.ToString(), LogLevel.Init, values);
 
-        public static void Debug(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Debug, null, null, values);
+        public static void Debug(LogEnum message, params object[] values) => Values(message.ToString(), LogLevel.Debug, values);
 
-        public static void Info(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Info, null, null, values);
+        public static void Info(LogEnum message, params object[] values) => Values(message.ToString(), LogLevel.Info, values);
 
-        public static void Error(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Error, null, null, values);
+        public static void Error(LogEnum message, params object[] values) => Values(message.ToString(), LogLevel.Error, values);
 
-        public static void Verify(LogEnum message, params object[] values) => Output(message.ToString(), LogLevel.Verify, null, null, values);
+        public static void Verify(LogEnum message, params object[] values) => Values(message.ToString(), LogLevel.Verify, values);
 
         /// <summary>
         /// A plain text message in place of a message id; LogEnumerator passes it through as it is.
@@ -76,6 +80,18 @@ namespace Cytebex.Services.Platform.Logging
         public static void Error(string message, Exception exception = null, [CallerFilePath] string sourceFilePath = "")
         {
             Output(message, LogLevel.Error, sourceFilePath, exception);
+        }
+
+        private static void Values(string message, LogLevel level, object[] values)
+        {
+            if (values?.Length > 0 && values[0] is MethodBase method)
+            {
+                Output(message, level, method.DeclaringType?.Name, null, values.Skip(1).ToArray());
+            }
+            else
+            {
+                Output(message, level, null, null, values);
+            }
         }
 
         private static void Output(string message, LogLevel level, string sourceString = null, Exception exception = null, params object[] args)
