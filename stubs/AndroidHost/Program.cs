@@ -26,7 +26,8 @@ namespace AndroidHost
     {
         private const string Help =
             "commands: tap <text|id> | type <text|id> <text> | pick <text|id> <yyyy-mm-dd> | answer <button> | back\n" +
-            "          background | foreground | bluetooth on|off | show | quit   (quote arguments with spaces)";
+            "          background | foreground | bluetooth|wifi|location|datasaver|powersave on|off | timezone <zone>\n" +
+            "          show | shutdown | quit   (quote arguments with spaces)";
 
         private static readonly Instrumentation system = new Instrumentation();
         private static readonly List<(string Question, TaskCompletionSource<bool> Answer)> dialogs = new List<(string, TaskCompletionSource<bool>)>();
@@ -72,6 +73,10 @@ namespace AndroidHost
                 {
                     Console.WriteLine(Run(words));
                 }
+                if (line.Trim() == "shutdown")
+                {
+                    break;
+                }
             }
             OnMain(() => { Background(); system.CallActivityOnDestroy(activity); return ""; });
         }
@@ -107,6 +112,14 @@ namespace AndroidHost
                     case "bluetooth" when words.Count > 1:
                         var adapter = Android.Bluetooth.BluetoothAdapter.DefaultAdapter;
                         return (words[1] == "on" ? adapter.Enable() : adapter.Disable()) ? "ok" : "refused";
+                    case "wifi" when words.Count > 1: Phone.SetWifi(words[1] == "on"); return "ok";
+                    case "location" when words.Count > 1: Phone.SetLocation(words[1] == "on"); return "ok";
+                    case "datasaver" when words.Count > 1: Phone.SetDataSaver(words[1] == "on"); return "ok";
+                    case "powersave" when words.Count > 1: Phone.SetPowerSave(words[1] == "on"); return "ok";
+                    case "timezone" when words.Count > 1:
+                        try { Phone.SetTimeZone(words[1]); return "ok"; }
+                        catch (TimeZoneNotFoundException) { return "no such time zone: " + words[1]; }
+                    case "shutdown": Phone.ShutDown(); return "ok";
                     case "show": shown = null; return "";
                     default: return Help;
                 }

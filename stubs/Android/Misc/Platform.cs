@@ -1,6 +1,7 @@
 // Stands in for Android: the smaller platform services the app reads (network, Wi-Fi, location,
 // settings, telephony, display, web storage, widgets), answering as a phone on Wi-Fi with its
-// screen on would. Settings are kept in the phone's system store.
+// screen on would. Settings are kept in the phone's system store, where the user's switches
+// (StandIn.Phone) change them.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,7 +35,10 @@ namespace Android.Net
         public ConnectivityType Type { get; }
     }
 
-    /// <summary>The phone's networks: it has mobile data and is on Wi-Fi; background data is not limited.</summary>
+    /// <summary>
+    /// The phone's networks: it can use mobile data and is on Wi-Fi while Wi-Fi is on; background
+    /// data is limited while Data Saver is on.
+    /// </summary>
     public class ConnectivityManager : Java.Lang.Object
     {
         public const string ActionRestrictBackgroundChanged = "android.net.conn.RESTRICT_BACKGROUND_CHANGED";
@@ -42,13 +46,14 @@ namespace Android.Net
         internal ConnectivityManager() { }
 
         /// <summary>Whether Data Saver limits the app.</summary>
-        public RestrictBackgroundStatus RestrictBackgroundStatus => RestrictBackgroundStatus.Disabled;
+        public RestrictBackgroundStatus RestrictBackgroundStatus =>
+            SystemStore.Get("global/data_saver") == "1" ? RestrictBackgroundStatus.Enabled : RestrictBackgroundStatus.Disabled;
 
         /// <summary>The network of the type, or null when the phone has none.</summary>
         public NetworkInfo GetNetworkInfo(ConnectivityType networkType) => new NetworkInfo(networkType);
 
         /// <summary>The network in use.</summary>
-        public NetworkInfo ActiveNetworkInfo => new NetworkInfo(ConnectivityType.Wifi);
+        public NetworkInfo ActiveNetworkInfo => Wifi.WifiManager.On ? new NetworkInfo(ConnectivityType.Wifi) : null;
     }
 
     /// <summary>A URI.</summary>
@@ -71,7 +76,7 @@ namespace Android.Net
 
 namespace Android.Net.Wifi
 {
-    /// <summary>Wi-Fi: on and connected.</summary>
+    /// <summary>Wi-Fi: on and connected unless switched off.</summary>
     public class WifiManager : Java.Lang.Object
     {
         public const string WifiStateChangedAction = "android.net.wifi.WIFI_STATE_CHANGED";
@@ -79,7 +84,9 @@ namespace Android.Net.Wifi
 
         internal WifiManager() { }
 
-        public bool IsWifiEnabled => true;
+        internal static bool On => SystemStore.Get("global/wifi_on") != "0";
+
+        public bool IsWifiEnabled => On;
 
         /// <summary>The current connection.</summary>
         public WifiInfo ConnectionInfo => new WifiInfo();

@@ -117,7 +117,7 @@ namespace Android.OS
         public bool IsInteractive => true;
 
         /// <summary>True while power saving is on.</summary>
-        public bool IsPowerSaveMode => false;
+        public bool IsPowerSaveMode => StandIn.SystemStore.Get("global/low_power") == "1";
 
         /// <summary>True once the user has let the package run unrestricted (the battery-optimization prompt).</summary>
         public bool IsIgnoringBatteryOptimizations(string packageName) =>

@@ -82,6 +82,64 @@ namespace Android.StandIn
         {
             lock (list) return list.ToArray();
         }
+
+        #region The user's switches
+
+        /// <summary>
+        /// Switches Wi-Fi, the phone's one network: its state is broadcast and the network comes or
+        /// goes.
+        /// </summary>
+        public static void SetWifi(bool on)
+        {
+            SystemStore.Set("global/wifi_on", on ? "1" : "0");
+            Broadcast(new Intent(Net.Wifi.WifiManager.WifiStateChangedAction).PutExtra(Net.Wifi.WifiManager.ExtraWifiState, on ? WifiStateEnabled : WifiStateDisabled));
+            Xamarin.Essentials.Connectivity.OnChanged();
+        }
+
+        /// <summary>Switches location services: the new mode and the GPS provider's state are broadcast.</summary>
+        public static void SetLocation(bool on)
+        {
+            SystemStore.Set("secure/" + Provider.Settings.Secure.LocationMode, ((int)(on ? Provider.LocationMode.HighAccuracy : Provider.LocationMode.Off)).ToString());
+            Broadcast(new Intent(Locations.LocationManager.ModeChangedAction).PutExtra("android.location.extra.LOCATION_ENABLED", on));
+            Broadcast(new Intent(Locations.LocationManager.ProvidersChangedAction).PutExtra(Locations.LocationManager.ExtraProviderName, "gps").PutExtra("android.location.extra.PROVIDER_ENABLED", on));
+        }
+
+        /// <summary>Switches Data Saver, which restricts the app's background data; the change is broadcast.</summary>
+        public static void SetDataSaver(bool on)
+        {
+            SystemStore.Set("global/data_saver", on ? "1" : "0");
+            Broadcast(new Intent(Net.ConnectivityManager.ActionRestrictBackgroundChanged));
+        }
+
+        /// <summary>Switches battery saver; the change is broadcast.</summary>
+        public static void SetPowerSave(bool on)
+        {
+            SystemStore.Set("global/low_power", on ? "1" : "0");
+            Broadcast(new Intent(OS.PowerManager.ActionPowerSaveModeChanged));
+        }
+
+        /// <summary>
+        /// Sets the phone's time zone (an IANA id such as Europe/Berlin) for this run; the change is
+        /// broadcast with the zone.
+        /// </summary>
+        public static void SetTimeZone(string id)
+        {
+            TimeZoneInfo.FindSystemTimeZoneById(id);
+            System.Environment.SetEnvironmentVariable("TZ", id);
+            TimeZoneInfo.ClearCachedData();
+            Broadcast(new Intent(ActionTimezoneChanged).PutExtra("time-zone", id));
+        }
+
+        /// <summary>Starts shutting the phone down: the apps are told.</summary>
+        public static void ShutDown() => Broadcast(new Intent(Intent.ActionShutdown));
+
+        private const string ActionTimezoneChanged = "android.intent.action.TIMEZONE_CHANGED";
+        private const int WifiStateDisabled = 1;
+        private const int WifiStateEnabled = 3;
+
+        private static void Broadcast(Intent intent) => ContextImpl.Instance.SendBroadcast(intent);
+
+        #endregion
     }
 
     /// <summary>

@@ -1,9 +1,7 @@
 // Stands in for the platform half of Xamarin.Essentials' Connectivity: network access and connection
-// profiles, read from this machine's network interfaces.
+// profiles of the phone, whose one network is its Wi-Fi.
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Net.NetworkInformation;
 
 namespace Xamarin.Essentials
 {
@@ -34,33 +32,22 @@ namespace Xamarin.Essentials
     }
 
     /// <summary>
-    /// The machine counts as online while one of its interfaces other than loopback is up; each such
-    /// interface gives a profile by its kind.
+    /// The phone is online while its Wi-Fi is on (the user switches it, StandIn.Phone.SetWifi), with
+    /// Wi-Fi as its profile.
     /// </summary>
     public static class Connectivity
     {
-        private static IEnumerable<NetworkInterface> UpInterfaces => NetworkInterface.GetAllNetworkInterfaces()
-            .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
+        public static NetworkAccess NetworkAccess => Android.Net.Wifi.WifiManager.On ? NetworkAccess.Internet : NetworkAccess.None;
 
-        public static NetworkAccess NetworkAccess => UpInterfaces.Any() ? NetworkAccess.Internet : NetworkAccess.None;
-
-        public static IEnumerable<ConnectionProfile> ConnectionProfiles => UpInterfaces.Select(n => n.NetworkInterfaceType switch
-        {
-            NetworkInterfaceType.Wireless80211 => ConnectionProfile.WiFi,
-            NetworkInterfaceType.Wwanpp or NetworkInterfaceType.Wwanpp2 or NetworkInterfaceType.Ppp => ConnectionProfile.Cellular,
-            NetworkInterfaceType.Ethernet or NetworkInterfaceType.GigabitEthernet or NetworkInterfaceType.FastEthernetT => ConnectionProfile.Ethernet,
-            _ => ConnectionProfile.Unknown
-        }).Distinct().ToList();
+        public static IEnumerable<ConnectionProfile> ConnectionProfiles =>
+            Android.Net.Wifi.WifiManager.On ? new[] { ConnectionProfile.WiFi } : new ConnectionProfile[0];
 
         /// <summary>
-        /// Raised on the main thread when the machine's network addresses change.
+        /// Raised on the main thread when the phone's network comes or goes.
         /// </summary>
         public static event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
 
-        static Connectivity()
-        {
-            NetworkChange.NetworkAddressChanged += (sender, e) => MainThread.BeginInvokeOnMainThread(() =>
-                ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles)));
-        }
+        internal static void OnChanged() => MainThread.BeginInvokeOnMainThread(() =>
+            ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles)));
     }
 }
