@@ -20,7 +20,7 @@ namespace AndroidHost
     /// <summary>
     /// Starts the app's Application and its launcher activity on the main thread, with the implant in
     /// radio range, prints the page on screen whenever it changes, with the alerts, system dialogs and
-    /// notifications, and carries out one command a line.
+    /// notifications, and carries out one command a line, answering it on a line that starts with "> ".
     /// </summary>
     public static class Program
     {
@@ -71,7 +71,7 @@ namespace AndroidHost
                 var words = Words(line);
                 if (words.Count > 0)
                 {
-                    Console.WriteLine(Run(words));
+                    Console.WriteLine("> " + Run(words));
                 }
                 if (line.Trim() == "shutdown")
                 {
@@ -79,6 +79,8 @@ namespace AndroidHost
                 }
             }
             OnMain(() => { Background(); system.CallActivityOnDestroy(activity); return ""; });
+            // Android ends the app's process, whatever threads the app still runs.
+            System.Environment.Exit(0);
         }
 
         #region Commands

@@ -1,0 +1,201 @@
+// Job-test harness: runs the built stubs/Cloud and stubs/AndroidHost as child processes around a phone
+// folder of its own, types commands into the host and waits for the text the host prints.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+namespace Tests.Jobs.Harness
+{
+    /// <summary>
+    /// One run of the program: the local cloud (127.0.0.1:5080, as config.json names it) and the phone host
+    /// on a fresh phone folder, or on a copy of one that a fixture prepared.
+    /// </summary>
+    public sealed class PhoneSession : IDisposable
+    {
+        private static readonly string Root = FindRoot(AppContext.BaseDirectory);
+        // bin/<configuration>/<framework>, as the tests were built
+        private static readonly string Build = Path.GetRelativePath(Path.Combine(Root, "tests", "PatientApp.Tests"), AppContext.BaseDirectory);
+
+        private readonly StringBuilder cloudOutput = new StringBuilder();
+        private readonly StringBuilder output = new StringBuilder();
+        private readonly Process cloud;
+        private Process host;
+        private int cursor;
+
+        /// <summary>Starts the cloud, then the host on a new phone folder (a copy of <paramref name="copyOf"/> if given).</summary>
+        public PhoneSession(string copyOf = null)
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "phone-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            if (copyOf != null)
+            {
+                foreach (var file in Directory.GetFiles(copyOf, "*", SearchOption.AllDirectories))
+                {
+                    var target = Path.Combine(Folder, Path.GetRelativePath(copyOf, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+            }
+            cloud = Run("Cloud", "", cloudOutput);
+            try
+            {
+                Wait(cloudOutput, 0, "Now listening on", 30, cloud);
+            }
+            catch
+            {
+                cloud.Kill(true);
+                throw;
+            }
+            Start();
+        }
+
+        /// <summary>The phone's storage: what the app keeps between starts.</summary>
+        public string Folder { get; }
+
+        /// <summary>Starts the host on the phone folder (after <see cref="Stop"/>: a second start of the app).</summary>
+        public void Start()
+        {
+            host = Run("AndroidHost", "\"" + Folder + "\"", output);
+        }
+
+        /// <summary>Types "quit" and waits for the host to end; the phone folder then holds what the app saved.</summary>
+        public void Stop()
+        {
+            if (host != null && !host.HasExited)
+            {
+                host.StandardInput.WriteLine("quit");
+                if (!host.WaitForExit(20000))
+                {
+                    host.Kill(true);
+                }
+            }
+            host?.WaitForExit();
+        }
+
+        /// <summary>Types one command and returns the host's answer to it (the line after "> ").</summary>
+        public string Send(string command)
+        {
+            int from;
+            lock (output)
+            {
+                from = output.Length;
+            }
+            host.StandardInput.WriteLine(command);
+            var printed = Wait(output, Math.Max(0, from - 1), "\n> ", 30, host).TrimEnd('\n');
+            return printed.Substring(printed.LastIndexOf('\n') + 3);
+        }
+
+        /// <summary>Types the command until the host answers "ok" (the target is on screen and enabled, the dialog up).</summary>
+        public void Do(string command, int seconds = 30)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            string answer;
+            while ((answer = Send(command)) != "ok")
+            {
+                if (DateTime.UtcNow > until)
+                {
+                    throw new TimeoutException($"'{command}' answered '{answer}' for {seconds}s; the host printed:\n{Printed()}");
+                }
+                Thread.Sleep(250);
+            }
+        }
+
+        /// <summary>
+        /// Waits until the host prints the text after what the previous wait matched; returns what it printed
+        /// from there through the end of the matching line.
+        /// </summary>
+        public string WaitFor(string text, int seconds = 30)
+        {
+            var printed = Wait(output, cursor, text, seconds, host);
+            lock (output)
+            {
+                cursor += printed.Length;
+            }
+            return printed;
+        }
+
+        /// <summary>Everything the host printed so far.</summary>
+        public string Printed()
+        {
+            lock (output)
+            {
+                return output.ToString();
+            }
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            cloud.Kill(true);
+            cloud.WaitForExit();
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        #region Processes
+
+        private static Process Run(string project, string arguments, StringBuilder into)
+        {
+            var dll = Path.Combine(Root, "stubs", project, Build, project + ".dll");
+            var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", $"\"{dll}\" {arguments}")
+            {
+                WorkingDirectory = Root,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            var process = new Process { StartInfo = info };
+            DataReceivedEventHandler append = (sender, e) =>
+            {
+                lock (into)
+                {
+                    into.Append(e.Data).Append('\n');
+                }
+            };
+            process.OutputDataReceived += append;
+            process.ErrorDataReceived += append;
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        /// <summary>The text from <paramref name="from"/> through the end of the line where the text first shows.</summary>
+        private static string Wait(StringBuilder into, int from, string text, int seconds, Process process)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                string all;
+                lock (into)
+                {
+                    all = into.ToString();
+                }
+                var at = all.IndexOf(text, from, StringComparison.Ordinal);
+                var end = at < 0 ? -1 : all.IndexOf('\n', at + text.Length);
+                if (end >= 0)
+                {
+                    return all.Substring(from, end + 1 - from);
+                }
+                if (DateTime.UtcNow > until || process.HasExited)
+                {
+                    throw new TimeoutException($"'{text}' was not printed within {seconds}s; printed:\n{all.Substring(from)}");
+                }
+                Thread.Sleep(100);
+            }
+        }
+
+        private static string FindRoot(string folder) =>
+            File.Exists(Path.Combine(folder, "PatientApp.sln")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd('/', '\\')));
+
+        #endregion
+    }
+}
