@@ -140,8 +140,12 @@ namespace Android.App
     /// </summary>
     public class Instrumentation : Java.Lang.Object
     {
-        /// <summary>Starts the app.</summary>
-        public void CallApplicationOnCreate(Application app) => app.OnCreate();
+        /// <summary>Starts the app; the push service then gives it its token or its pushes.</summary>
+        public void CallApplicationOnCreate(Application app)
+        {
+            app.OnCreate();
+            Firebase.Messaging.PushService.AppStarted();
+        }
 
         /// <summary>Creates the activity.</summary>
         public void CallActivityOnCreate(Activity activity, Bundle icicle) => activity.PerformCreate(icicle);

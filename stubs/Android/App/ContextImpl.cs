@@ -302,6 +302,10 @@ namespace Android.App
             types.Where(t => t.GetCustomAttribute<BroadcastReceiverAttribute>()?.Enabled == true
                              && t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Actions.Contains(action)));
 
+        internal IEnumerable<Type> ServicesFor(string action) =>
+            types.Where(t => t.GetCustomAttribute<ServiceAttribute>()?.Enabled == true
+                             && t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Actions.Contains(action)));
+
         /// <summary>The app's icon: the [Application] icon, else the launcher activity's, as a drawable id (0 if none).</summary>
         internal int Icon
         {
