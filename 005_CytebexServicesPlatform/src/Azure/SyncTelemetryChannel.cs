@@ -2,6 +2,7 @@ using Cytebex.Services.Platform.Azure.Json;
 using Cytebex.Services.Platform.Common;
 using Cytebex.Services.Platform.Logging;
 using Microsoft.ApplicationInsights.Channel;
+using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.ApplicationInsights.Extensibility.Implementation;
 using Newtonsoft.Json;
 using System;
@@ -17,7 +18,8 @@ namespace Cytebex.Services.Platform.Azure
     /// </summary>
     internal class SyncTelemetryChannel : ITelemetryChannel
     {
-        private readonly Uri endpoint = new Uri("https://dc.services.visualstudio.com/v2/track");
+        // The ingestion endpoint of the SDK's connection string (APPLICATIONINSIGHTS_CONNECTION_STRING), else dc.services.visualstudio.com.
+        private readonly Uri endpoint = new Uri(TelemetryConfiguration.Active.EndpointContainer.Ingestion, "v2/track");
 
         public List<ITelemetry> TelemetryBuffer { get; set; } = new List<ITelemetry>();
 
