@@ -152,6 +152,8 @@ namespace Tests.Jobs.Harness
                 RedirectStandardError = true,
                 UseShellExecute = false
             };
+            // The Application Insights SDK's setting, as the README's start command gives it: logs go to the local cloud.
+            info.Environment["APPLICATIONINSIGHTS_CONNECTION_STRING"] = "InstrumentationKey=local;IngestionEndpoint=http://127.0.0.1:5080/";
             var process = new Process { StartInfo = info };
             DataReceivedEventHandler append = (sender, e) =>
             {
