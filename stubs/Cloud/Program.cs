@@ -83,6 +83,7 @@ app.MapPost("/v2/track", async (HttpContext context) =>
     var items = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     Directory.CreateDirectory(TestPki.StateFolder);
     File.AppendAllLines(Path.Combine(TestPki.StateFolder, "telemetry.jsonl"), items);
+    Console.WriteLine($"telemetry: {items.Length} items");
     return Results.Json(new JsonObject { ["itemsReceived"] = items.Length, ["itemsAccepted"] = items.Length, ["errors"] = new JsonArray() });
 });
 #endregion

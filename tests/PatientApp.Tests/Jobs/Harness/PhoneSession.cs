@@ -23,6 +23,7 @@ namespace Tests.Jobs.Harness
         private readonly Process cloud;
         private Process host;
         private int cursor;
+        private int cloudCursor;
 
         /// <summary>Starts the cloud, then the host on a new phone folder (a copy of <paramref name="copyOf"/> if given).</summary>
         public PhoneSession(string copyOf = null)
@@ -106,15 +107,10 @@ namespace Tests.Jobs.Harness
         /// Waits until the host prints the text after what the previous wait matched; returns what it printed
         /// from there through the end of the matching line.
         /// </summary>
-        public string WaitFor(string text, int seconds = 30)
-        {
-            var printed = Wait(output, cursor, text, seconds, host);
-            lock (output)
-            {
-                cursor += printed.Length;
-            }
-            return printed;
-        }
+        public string WaitFor(string text, int seconds = 30) => WaitAfter(output, ref cursor, text, seconds, host);
+
+        /// <summary>As <see cref="WaitFor"/>, for what the cloud prints (what it received and sent).</summary>
+        public string WaitForCloud(string text, int seconds = 30) => WaitAfter(cloudOutput, ref cloudCursor, text, seconds, cloud);
 
         /// <summary>Everything the host printed so far.</summary>
         public string Printed()
@@ -122,6 +118,15 @@ namespace Tests.Jobs.Harness
             lock (output)
             {
                 return output.ToString();
+            }
+        }
+
+        /// <summary>Everything the cloud printed so far.</summary>
+        public string CloudPrinted()
+        {
+            lock (cloudOutput)
+            {
+                return cloudOutput.ToString();
             }
         }
 
@@ -168,6 +173,13 @@ namespace Tests.Jobs.Harness
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             return process;
+        }
+
+        private static string WaitAfter(StringBuilder into, ref int from, string text, int seconds, Process process)
+        {
+            var printed = Wait(into, from, text, seconds, process);
+            from += printed.Length;
+            return printed;
         }
 
         /// <summary>The text from <paramref name="from"/> through the end of the line where the text first shows.</summary>
