@@ -77,6 +77,8 @@ namespace Android.App
 
         internal bool IsStarted { get; set; }
 
+        internal bool IsResumed { get; set; }
+
         /// <summary>Shows the system's permission dialog; the results come to OnRequestPermissionsResult.</summary>
         public void RequestPermissions(string[] permissions, int requestCode) =>
             ContextImpl.Instance.RequestPermissions(this, permissions, requestCode);
@@ -128,8 +130,8 @@ namespace Android.App
 
         internal void PerformCreate(Bundle b) { ContextImpl.Instance.Created(this); OnCreate(b); }
         internal void PerformStart() { OnStart(); IsStarted = true; }
-        internal void PerformResume() => OnResume();
-        internal void PerformPause() => OnPause();
+        internal void PerformResume() { if (IsStarted && !IsResumed) { OnResume(); IsResumed = true; } }
+        internal void PerformPause() { if (IsResumed) { OnPause(); IsResumed = false; } }
         internal void PerformStop() { OnStop(); IsStarted = false; }
         internal void PerformDestroy() { OnDestroy(); ContextImpl.Instance.Destroyed(this); }
     }

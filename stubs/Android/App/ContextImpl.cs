@@ -121,7 +121,8 @@ namespace Android.App
         /// <summary>
         /// Shows the system's permission dialog (the host's Phone.Answer) for each runtime
         /// permission not yet held, one request at a time, then gives the activity the results on
-        /// the main thread.
+        /// the main thread. The dialog is a system activity over the app's, which pauses while it
+        /// is up and resumes after the results.
         /// </summary>
         internal void RequestPermissions(Activity activity, string[] permissions, int requestCode)
         {
@@ -130,6 +131,7 @@ namespace Android.App
                 Permission[] results;
                 lock (permissionDialog)
                 {
+                    Main.Post(activity.PerformPause);
                     results = permissions.Select(p =>
                     {
                         if (CheckSelfPermission(p) == Permission.Granted) return Permission.Granted;
@@ -138,7 +140,7 @@ namespace Android.App
                         return Permission.Granted;
                     }).ToArray();
                 }
-                Main.Post(() => activity.OnRequestPermissionsResult(requestCode, permissions, results));
+                Main.Post(() => { activity.OnRequestPermissionsResult(requestCode, permissions, results); activity.PerformResume(); });
             });
         }
 
@@ -234,17 +236,25 @@ namespace Android.App
         #region Activities
 
         /// <summary>
-        /// Starts a system screen, which the host is told of; the battery-optimization screen asks
-        /// the user and records the answer.
+        /// Starts a system screen, which the host is told of; the battery-optimization screen is a
+        /// dialog over the app's activities, which pause while it asks the user and resume after it
+        /// records the answer.
         /// </summary>
         public override void StartActivity(Intent intent)
         {
             Task.Run(() =>
             {
                 Phone.OnSystemScreen(intent);
-                if (intent.Action == Provider.Settings.ActionRequestIgnoreBatteryOptimizations && intent.Data != null && Phone.Ask(intent.Action))
+                if (intent.Action == Provider.Settings.ActionRequestIgnoreBatteryOptimizations && intent.Data != null)
                 {
-                    SystemStore.Set("battery_optimization_ignored/" + intent.Data.SchemeSpecificPart, "1");
+                    Activity[] shown;
+                    lock (activities) shown = activities.ToArray();
+                    Main.Post(() => Array.ForEach(shown, a => a.PerformPause()));
+                    if (Phone.Ask(intent.Action))
+                    {
+                        SystemStore.Set("battery_optimization_ignored/" + intent.Data.SchemeSpecificPart, "1");
+                    }
+                    Main.Post(() => Array.ForEach(shown, a => a.PerformResume()));
                 }
             });
         }
