@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Tests.Jobs.Harness;
+using Xunit;
+
+namespace Tests.Jobs.SystemEvents
+{
+    /// <summary>
+    /// The app's answers to the phone's system events (the host's switches, broadcast as the phone does)
+    /// and to its permission and battery dialogs, run through stubs/AndroidHost against stubs/Cloud.
+    /// </summary>
+    public class SystemEventJobTests
+    {
+        [Fact]
+        public void J7_BluetoothOffShowsTheBannerUntilItIsOn()
+        {
+            using var phone = new PhoneSession();
+            AllowAllAndAgree(phone);
+            phone.Do("bluetooth off");
+            WaitForScreen(phone, screen => screen.Contains("#Banner_MainText"));
+            phone.Do("bluetooth on");
+            WaitForScreen(phone, screen => !screen.Contains("#Banner_MainText"));
+        }
+
+        [Fact]
+        public void J8_LocationSwitchReachesTheReceiverWhichChecksThePermission()
+        {
+            using var phone = new PhoneSession();
+            phone.WaitFor("== TermsPage");
+            phone.Do("location off");
+            WaitForLog(phone, "\"s\":\"LocationProviderChangedReceiver\",\"m\":\"AND_LOCATION_MODE_CHANGED\"");
+            WaitForLog(phone, "\"m\":\"AND_LOCATION_PERMISSION_OFF\"");
+        }
+
+        [Fact]
+        public void J10_WifiPowerSavingAndTimeZoneChangesAreLogged()
+        {
+            using var phone = new PhoneSession();
+            phone.WaitFor("== TermsPage");
+            phone.Do("wifi off");
+            phone.Do("powersave on");
+            phone.Do("timezone Asia/Tokyo");
+            WaitForLog(phone, "\"s\":\"SystemMonitorChangedReceiver\",\"m\":\"WIFI\"");
+            WaitForLog(phone, "\"s\":\"SystemMonitorChangedReceiver\",\"m\":\"NETWORKING\"");
+            WaitForLog(phone, "\"s\":\"ClockReceiver\",\"m\":\"TIME\"");
+        }
+
+        [Fact]
+        public void J11_BluetoothPermissionsDeniedAreAskedAgainAndGateSetup()
+        {
+            using var phone = new PhoneSession();
+            phone.WaitFor("[alert]");
+            phone.Do("answer allow");
+            phone.Do("answer allow");
+            phone.Do("answer ok");
+            phone.WaitFor("android.permission.BLUETOOTH_SCAN");
+            phone.Do("answer deny");
+            phone.WaitFor("android.permission.BLUETOOTH_CONNECT");
+            phone.Do("answer deny");
+            phone.Do("tap TnC_AcceptButton");
+            phone.WaitFor("(disabled)  #GettingStarted_SetupNowButton");
+            phone.Do("answer allow");
+            phone.Do("answer allow");
+            phone.WaitFor("]  #GettingStarted_SetupNowButton");
+        }
+
+        [Fact]
+        public void J12_BatteryExemptionIsAskedAtFirstStartAndAgainAfterThePermissions()
+        {
+            using var phone = new PhoneSession();
+            phone.WaitFor("[opens android.settings.REQUEST_IGNORE_BATTERY_OPTIMIZATIONS package:com.cytebex.crm.ngq.patient]");
+            phone.WaitFor("[alert]");
+            phone.Do("answer deny");
+            phone.Do("answer deny");
+            phone.Do("answer ok");
+            phone.Do("answer allow");
+            phone.Do("answer allow");
+            phone.WaitFor("[opens android.settings.REQUEST_IGNORE_BATTERY_OPTIMIZATIONS");
+        }
+
+        [Fact]
+        public void J14_WithoutInternetTheTermsCannotBeAccepted()
+        {
+            using var phone = new PhoneSession();
+            phone.WaitFor("]  #TnC_AcceptButton");
+            phone.Do("wifi off");
+            phone.WaitFor("(disabled)  #TnC_AcceptButton");
+            phone.WaitFor("#Banner_MainText");
+            phone.Do("wifi on");
+            phone.Do("tap TnC_AcceptButton");
+            phone.WaitFor("== GettingStartedPage");
+        }
+
+        /// <summary>Allows the first start's dialogs (notifications, battery, the Bluetooth rationale and permissions) and agrees to the terms.</summary>
+        private static void AllowAllAndAgree(PhoneSession phone)
+        {
+            for (var i = 0; i < 5; i++)
+            {
+                phone.Do("answer allow");
+            }
+            phone.Do("tap TnC_AcceptButton");
+            phone.WaitFor("== GettingStartedPage");
+        }
+
+        /// <summary>Waits until the screen the host printed last passes the test.</summary>
+        private static void WaitForScreen(PhoneSession phone, Func<string, bool> test)
+        {
+            var until = DateTime.UtcNow.AddSeconds(30);
+            string screen;
+            while (true)
+            {
+                var printed = phone.Printed();
+                screen = string.Join("\n", printed.Substring(printed.LastIndexOf("\n== ") + 1).Split('\n').Skip(1).TakeWhile(l => l.StartsWith("  ")));
+                if (test(screen))
+                {
+                    return;
+                }
+                Assert.True(DateTime.UtcNow < until, "the screen stayed:\n" + screen);
+                Thread.Sleep(250);
+            }
+        }
+
+        /// <summary>Waits until the app's log files in the phone folder hold the entry.</summary>
+        private static void WaitForLog(PhoneSession phone, string entry)
+        {
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (!Directory.GetFiles(phone.Folder, "*", SearchOption.AllDirectories)
+                       .Where(f => f.Contains("ToSendToAppInsight")).Any(f => File.ReadAllText(f).Contains(entry)))
+            {
+                Assert.True(DateTime.UtcNow < until, "not logged: " + entry);
+                Thread.Sleep(250);
+            }
+        }
+    }
+}
