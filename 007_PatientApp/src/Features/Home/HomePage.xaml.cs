@@ -4,11 +4,13 @@ using FFImageLoading.Svg.Forms;
 using PatientApp.Features.Base;
 using PatientApp.UI.Controls;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 #pragma warning disable IDE0052
 
 namespace PatientApp.Features.Home
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class HomePage : BasePage
     {
         private const string RingRotationHandle = "RingRotationHandle";
