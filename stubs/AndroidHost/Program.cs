@@ -87,17 +87,19 @@ namespace AndroidHost
 
         private static string Run(List<string> words)
         {
-            if (words[0] == "answer" && words.Count > 1)
+            // allow and deny answer the system dialog that came first; other words, the app's alert
+            if (words[0] == "answer" && words.Count > 1 && (words[1] == "allow" || words[1] == "deny"))
             {
                 lock (dialogs)
                 {
-                    if (dialogs.Count > 0)
+                    if (dialogs.Count == 0)
                     {
-                        var dialog = dialogs[0];
-                        dialogs.RemoveAt(0);
-                        dialog.Answer.SetResult(words[1].Equals("allow", StringComparison.OrdinalIgnoreCase));
-                        return "ok";
+                        return "no system dialog";
                     }
+                    var dialog = dialogs[0];
+                    dialogs.RemoveAt(0);
+                    dialog.Answer.SetResult(words[1] == "allow");
+                    return "ok";
                 }
             }
             return OnMain(() =>
@@ -278,6 +280,7 @@ namespace AndroidHost
                 Entry e => e.Text,
                 Switch s => s.IsToggled ? "on" : "off",
                 DatePicker d => (activity.GetRenderer(d) as DatePickerRenderer)?.Control.Text,
+                WebView w => (activity.GetRenderer(w) as WebViewRenderer)?.Text,
                 Label l => l.Text ?? l.FormattedText?.ToString(),
                 TextCell c => c.Text,
                 _ => null
@@ -288,6 +291,7 @@ namespace AndroidHost
                 Entry e => $"entry \"{text}\" ({e.Placeholder})",
                 Switch _ => $"switch {text}",
                 DatePicker _ => $"date {text}",
+                WebView w => $"web {(w.Source as UrlWebViewSource)?.Url}: {text}",
                 Label _ when !string.IsNullOrWhiteSpace(text) => text + tappable,
                 Cell _ => "- " + text,
                 _ => tappable.Length > 0 ? "(tap)" : null

@@ -92,6 +92,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             var renderer = Registrar.Registered.GetHandlerForObject<IRegisterable>(e, this);
             (renderer as DatePickerRenderer)?.Attach((DatePicker)e);
+            (renderer as WebViewRenderer)?.Attach((WebView)e);
             return renderer;
         });
 
