@@ -58,6 +58,10 @@ namespace Tests.Jobs.Harness
         /// <summary>Starts the host on the phone folder (after <see cref="Stop"/>: a second start of the app).</summary>
         public void Start()
         {
+            lock (output)
+            {
+                cursor = output.Length;
+            }
             host = Run("AndroidHost", "\"" + Folder + "\"", output);
         }
 
@@ -104,8 +108,8 @@ namespace Tests.Jobs.Harness
         }
 
         /// <summary>
-        /// Waits until the host prints the text after what the previous wait matched; returns what it printed
-        /// from there through the end of the matching line.
+        /// Waits until this run of the host prints the text after what the previous wait matched; returns what
+        /// it printed from there through the end of the matching line.
         /// </summary>
         public string WaitFor(string text, int seconds = 30) => WaitAfter(output, ref cursor, text, seconds, host);
 

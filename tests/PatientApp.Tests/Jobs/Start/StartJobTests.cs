@@ -14,5 +14,59 @@ namespace Tests.Jobs.Start
             phone.Do("tap TnC_AcceptButton");
             phone.WaitFor("== GettingStartedPage");
         }
+
+        [Fact]
+        public void J6_ScreensShowTheWordsOfTheCloudsStrings()
+        {
+            using var phone = new PhoneSession();
+            phone.Do("answer OK");
+            phone.Do("tap TnC_AcceptButton");
+            phone.WaitFor("Getting started  #GettingStarted_Title");
+        }
+
+        [Fact]
+        public void J15_TermsAreShownAcceptedOnceAndReported()
+        {
+            using var phone = new PhoneSession();
+            phone.Do("answer OK");
+            phone.Do("tap TnC_MessageLabel2");
+            phone.WaitFor("web http://127.0.0.1:5080/content/en-US/terms.html: Terms and conditions");
+            phone.Do("back");
+            phone.Do("tap TnC_AcceptButton");
+            phone.WaitForCloud("hub: tncAcceptance from");
+
+            phone.Stop();
+            phone.Start();
+            Assert.DoesNotContain("TermsPage", phone.WaitFor("== GettingStartedPage"));
+        }
+
+        [Fact]
+        public void J16_ViewDemoShowsTheDemoPage()
+        {
+            using var phone = new PhoneSession();
+            phone.Do("answer OK");
+            phone.Do("tap TnC_AcceptButton");
+            phone.Do("tap GettingStarted_ViewDemoButton");
+            phone.WaitFor("web http://127.0.0.1:5080/content/en-US/demo.html: Demo");
+        }
+
+        [Fact]
+        public void J17_SetUpNowOpensPatientInfoOnceBluetoothIsAllowed()
+        {
+            using var phone = new PhoneSession();
+            phone.Do("answer OK");
+            phone.Do("answer allow");
+            phone.Do("answer allow");
+            phone.Do("answer deny");
+            phone.Do("answer deny");
+            phone.Do("tap TnC_AcceptButton");
+            phone.WaitFor("== GettingStartedPage");
+            Assert.Equal("the button is disabled", phone.Send("tap GettingStarted_SetupNowButton"));
+
+            phone.Do("answer allow");
+            phone.Do("answer allow");
+            phone.Do("tap GettingStarted_SetupNowButton");
+            phone.WaitFor("== PatientInfoPage");
+        }
     }
 }
