@@ -96,7 +96,8 @@ namespace Tests.Jobs.SystemEvents
         /// <summary>Allows the first start's dialogs (notifications, battery, the Bluetooth rationale and permissions) and agrees to the terms.</summary>
         private static void AllowAllAndAgree(PhoneSession phone)
         {
-            for (var i = 0; i < 5; i++)
+            phone.Do("answer OK");
+            for (var i = 0; i < 4; i++)
             {
                 phone.Do("answer allow");
             }
