@@ -8,8 +8,10 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Http;
 
 namespace Cloud
 {
@@ -68,7 +70,8 @@ namespace Cloud
             {
                 File.AppendAllLines(MessagesPath(device.AzureId), new[] { kept.ToJsonString() });
             }
-            Console.WriteLine($"hub: {type ?? "message"} from {device.AzureId}, signature {(verified == null ? "not checked" : verified == true ? "valid" : "INVALID")}");
+            Console.WriteLine($"hub: {type ?? "message"} from {device.AzureId}, signature {(verified == null ? "not checked" : verified == true ? "valid" : "INVALID")}"
+                              + (content?["resultDescription"] is JsonNode result ? $", {result}" : string.Empty));
 
             if (content == null || verified == false)
             {
@@ -87,6 +90,41 @@ namespace Cloud
                     break;
             }
         }
+
+        /// <summary>
+        /// POST /devices/{id}/send/{type}: the back end makes, signs and sends a message of its own to the
+        /// phone: profileUpdate (the profiles again), scriptUpdate (the scripts again), and for a phone
+        /// that validated, relationshipRefresh (a new bond credential for its implant) and
+        /// patientAppIdentityRecordRefresh (a new identity record).
+        /// </summary>
+        public static IResult Send(string id, string type)
+        {
+            var device = Devices.SharedInstance.Find(id);
+            if (device == null)
+            {
+                return Results.NotFound();
+            }
+            long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var appKey = device.AppPublicKey == null ? null : new PublicKey(ECDsa.Create(AppKeyParameters(device)));
+            switch (type)
+            {
+                case "profileUpdate":
+                    SendProfiles(device);
+                    break;
+                case "scriptUpdate":
+                    SendScripts(device);
+                    break;
+                case "relationshipRefresh" when appKey != null:
+                    SendSigned(device, type, Encoding.UTF8.GetBytes(new JsonObject { ["ts"] = ts, ["patientAppIMDCredentialRecord"] = WebApi.BondCredentialRecord(device.UserRecordId, device.SerialNumber, appKey) }.ToJsonString()), null);
+                    break;
+                case "patientAppIdentityRecordRefresh" when appKey != null:
+                    SendSigned(device, type, Encoding.UTF8.GetBytes(new JsonObject { ["ts"] = ts, ["patientAppIdentityRecord"] = WebApi.IdentityRecord(device.UserRecordId, appKey) }.ToJsonString()), null);
+                    break;
+                default:
+                    return Results.BadRequest();
+            }
+            return Results.Accepted();
+        }
         #endregion
 
         #region private methods
@@ -104,12 +142,22 @@ namespace Cloud
                 return;
             }
 
+            SendProfiles(device);
+            SendScripts(device);
+            Console.WriteLine($"hub: profiles and scripts for implant {implant.SerialNumber} sent to {device.AzureId}");
+        }
+
+        private static void SendProfiles(Device device)
+        {
             long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var profiles = new JsonArray(Registration.ReadData("profiles.json").AsArray()
                 .Select(p => (JsonNode)new JsonObject { ["id"] = (int)p["id"], ["content"] = p["content"].ToJsonString() }).ToArray());
             byte[] profileUpdate = Encoding.UTF8.GetBytes(new JsonObject { ["profiles"] = profiles, ["ts"] = ts }.ToJsonString());
             SendSigned(device, "profileUpdate", profileUpdate, ts);
+        }
 
+        private static void SendScripts(Device device)
+        {
             var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             using (var entry = archive.CreateEntry("scripts.json").Open())
@@ -118,7 +166,6 @@ namespace Cloud
                 entry.Write(scripts, 0, scripts.Length);
             }
             SendSigned(device, "scriptUpdate", zip.ToArray(), null);
-            Console.WriteLine($"hub: profiles and scripts for implant {implant.SerialNumber} sent to {device.AzureId}");
         }
 
         private static void SendSigned(Device device, string type, byte[] content, long? ts)

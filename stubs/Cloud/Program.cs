@@ -38,6 +38,7 @@ app.MapGet("/twins/{id}", Hub.GetTwin);
 app.MapPost("/devices/{id}/messages/deviceBound", Hub.SendCloudToDeviceMessage);
 app.MapMethods("/twins/{id}", new[] { "PATCH" }, Hub.PatchTwin);
 app.MapGet("/devices/{id}/messages/events", Hub.ListEvents);
+app.MapPost("/devices/{id}/send/{type}", Backend.Send);
 #endregion
 
 #region notification hub

@@ -183,18 +183,28 @@ namespace Cloud
                 Devices.SharedInstance.Save();
             }
 
-            string identity = pki.IssueCredentialCertificate($"CN=PatientApp {userRecordId}", appKey, TestPki.PatientAppIdentityRecordOid, pki.PatientAppIdentityCredential(appPublicKey));
-            string bond = pki.IssueCredentialCertificate($"CN=PatientApp {userRecordId} bond {serial}", appKey, TestPki.BondCredentialOid, pki.BondCredential(serial, appPublicKey));
             Console.WriteLine($"validate: credentials for patient {userRecordId}, implant {serial}, phone {device?.AzureId}");
 
             return Reply(patient, "VSCC", contacts, new JsonObject
             {
                 ["merlinAuthPublicKey"] = Base64Url(pki.CaCertificatePem),
-                ["patientAppIdentityRecord"] = Base64Url(identity),
-                ["patientAppIMDCredentialRecord"] = Base64Url(bond),
+                ["patientAppIdentityRecord"] = IdentityRecord(userRecordId, appKey),
+                ["patientAppIMDCredentialRecord"] = BondCredentialRecord(userRecordId, serial, appKey),
                 ["abbreviatedModelNumber"] = (string)implant["modelNumber"]
             });
         }
+
+        /// <summary>
+        /// The app's identity credential in a certificate for its key, base64url encoded as the app reads it.
+        /// </summary>
+        public static string IdentityRecord(int userRecordId, PublicKey appKey) => Base64Url(TestPki.SharedInstance.IssueCredentialCertificate(
+            $"CN=PatientApp {userRecordId}", appKey, TestPki.PatientAppIdentityRecordOid, TestPki.SharedInstance.PatientAppIdentityCredential(TestPki.RawPublicKey(appKey.GetECDsaPublicKey()))));
+
+        /// <summary>
+        /// The bond credential for the implant in a certificate for the app's key, base64url encoded.
+        /// </summary>
+        public static string BondCredentialRecord(int userRecordId, string serial, PublicKey appKey) => Base64Url(TestPki.SharedInstance.IssueCredentialCertificate(
+            $"CN=PatientApp {userRecordId} bond {serial}", appKey, TestPki.BondCredentialOid, TestPki.SharedInstance.BondCredential(serial, TestPki.RawPublicKey(appKey.GetECDsaPublicKey()))));
 
         /// <summary>
         /// The public key of a PKCS#10 signing request, once its signature checks out. The request is
