@@ -31,6 +31,8 @@ namespace AndroidHost
 
         private static readonly Instrumentation system = new Instrumentation();
         private static readonly List<(string Question, TaskCompletionSource<bool> Answer)> dialogs = new List<(string, TaskCompletionSource<bool>)>();
+        private static Application app;
+        private static Type launcher;
         private static FormsAppCompatActivity activity;
         private static string shown;
 
@@ -50,18 +52,22 @@ namespace AndroidHost
 
             var types = Assembly.Load("PatientApp.Droid").GetTypes();
             var appType = types.FirstOrDefault(t => t.IsDefined(typeof(ApplicationAttribute))) ?? typeof(Application);
-            var launcher = types.First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+            launcher = types.First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             OnMain(() =>
             {
-                var app = (Application)Activator.CreateInstance(appType);
+                app = (Application)Activator.CreateInstance(appType);
                 // As the Android runtime does, the personal folder is the app's files folder (.NET reads
                 // it here from XDG_DOCUMENTS_DIR).
                 System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", app.FilesDir.AbsolutePath);
                 system.CallApplicationOnCreate(app);
-                activity = (FormsAppCompatActivity)Activator.CreateInstance(launcher);
-                activity.Intent = new Intent(app, launcher);
-                system.CallActivityOnCreate(activity, null);
-                return Foreground();
+                // After a reboot or an update the system starts the app's process for its broadcast
+                // alone; the user opens the app later (foreground).
+                switch (args.Length > 1 ? args[1] : null)
+                {
+                    case "boot": app.SendBroadcast(new Intent(Intent.ActionBootCompleted)); return "";
+                    case "update": app.SendBroadcast(new Intent(Intent.ActionMyPackageReplaced)); return "";
+                    default: return Foreground();
+                }
             });
 
             new Thread(Watch) { IsBackground = true }.Start();
@@ -78,7 +84,7 @@ namespace AndroidHost
                     break;
                 }
             }
-            OnMain(() => { Background(); system.CallActivityOnDestroy(activity); return ""; });
+            OnMain(() => activity == null ? "" : Background() + Destroy());
             // Android ends the app's process, whatever threads the app still runs.
             System.Environment.Exit(0);
         }
@@ -171,7 +177,7 @@ namespace AndroidHost
 
         private static string Answer(string button)
         {
-            var alert = activity.Alerts.FirstOrDefault();
+            var alert = activity?.Alerts.FirstOrDefault();
             if (alert == null)
             {
                 return "no alert";
@@ -187,7 +193,7 @@ namespace AndroidHost
         /// </summary>
         private static string Back()
         {
-            var alert = activity.Alerts.FirstOrDefault();
+            var alert = activity?.Alerts.FirstOrDefault();
             if (alert != null)
             {
                 return Answer(alert.Cancel ?? "");
@@ -195,15 +201,34 @@ namespace AndroidHost
             return Xamarin.Forms.Application.Current?.MainPage?.SendBackButtonPressed() == true ? "ok" : Background();
         }
 
+        private static string Destroy()
+        {
+            system.CallActivityOnDestroy(activity);
+            return "";
+        }
+
         private static string Background()
         {
+            if (activity == null)
+            {
+                return "the app is not open";
+            }
             system.CallActivityOnPause(activity);
             system.CallActivityOnStop(activity);
             return "ok";
         }
 
+        /// <summary>
+        /// Brings the app to the front; the first time, the launcher icon's tap creates its activity.
+        /// </summary>
         private static string Foreground()
         {
+            if (activity == null)
+            {
+                activity = (FormsAppCompatActivity)Activator.CreateInstance(launcher);
+                activity.Intent = new Intent(app, launcher);
+                system.CallActivityOnCreate(activity, null);
+            }
             system.CallActivityOnStart(activity);
             system.CallActivityOnResume(activity);
             return "ok";

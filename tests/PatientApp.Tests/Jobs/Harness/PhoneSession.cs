@@ -55,14 +55,17 @@ namespace Tests.Jobs.Harness
         /// <summary>The phone's storage: what the app keeps between starts.</summary>
         public string Folder { get; }
 
-        /// <summary>Starts the host on the phone folder (after <see cref="Stop"/>: a second start of the app).</summary>
-        public void Start()
+        /// <summary>
+        /// Starts the host on the phone folder (after <see cref="Stop"/>: a second start of the app), or, with
+        /// "boot" or "update", the app's process for that broadcast alone (then "foreground" opens the app).
+        /// </summary>
+        public void Start(string broadcast = null)
         {
             lock (output)
             {
                 cursor = output.Length;
             }
-            host = Run("AndroidHost", "\"" + Folder + "\"", output);
+            host = Run("AndroidHost", "\"" + Folder + "\" " + broadcast, output);
         }
 
         /// <summary>Types "quit" and waits for the host to end; the phone folder then holds what the app saved.</summary>

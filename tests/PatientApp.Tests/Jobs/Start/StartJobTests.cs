@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Tests.Jobs.Harness;
 using Xunit;
 
@@ -22,6 +24,20 @@ namespace Tests.Jobs.Start
             phone.Do("answer OK");
             phone.Do("tap TnC_AcceptButton");
             phone.WaitFor("Getting started  #GettingStarted_Title");
+        }
+
+        [Fact]
+        public void J13_AProvisionedPhoneReportsItsIdentifierOnceThePhoneStateMayBeRead()
+        {
+            var provisioned = Path.Combine(Path.GetTempPath(), "provisioned-" + Guid.NewGuid().ToString("N"));
+            var downloads = Directory.CreateDirectory(Path.Combine(provisioned, "storage", "emulated", "0", "Download"));
+            File.WriteAllBytes(Path.Combine(downloads.FullName, "CzYgp99cuXlrdSu0bcIe.png"), new byte[0]);
+            using var phone = new PhoneSession(provisioned);
+            Directory.Delete(provisioned, true);
+            phone.WaitForCloud("hub: phoneProfileChange from");
+            phone.WaitFor("[system dialog] android.permission.READ_PHONE_STATE");
+            phone.Do("answer allow");
+            phone.WaitForCloud("hub: phoneProfileChange from");
         }
 
         [Fact]
