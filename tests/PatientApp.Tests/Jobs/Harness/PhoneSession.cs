@@ -14,7 +14,7 @@ namespace Tests.Jobs.Harness
     /// </summary>
     public sealed class PhoneSession : IDisposable
     {
-        private static readonly string Root = FindRoot(AppContext.BaseDirectory);
+        internal static readonly string Root = FindRoot(AppContext.BaseDirectory);
         // bin/<configuration>/<framework>, as the tests were built
         private static readonly string Build = Path.GetRelativePath(Path.Combine(Root, "tests", "PatientApp.Tests"), AppContext.BaseDirectory);
 
@@ -32,12 +32,7 @@ namespace Tests.Jobs.Harness
             Directory.CreateDirectory(Folder);
             if (copyOf != null)
             {
-                foreach (var file in Directory.GetFiles(copyOf, "*", SearchOption.AllDirectories))
-                {
-                    var target = Path.Combine(Folder, Path.GetRelativePath(copyOf, file));
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    File.Copy(file, target);
-                }
+                Copy(copyOf, Folder);
             }
             cloud = Run("Cloud", "", cloudOutput);
             try
@@ -148,6 +143,17 @@ namespace Tests.Jobs.Harness
             }
             catch (IOException)
             {
+            }
+        }
+
+        /// <summary>Copies a phone folder's files.</summary>
+        internal static void Copy(string from, string to)
+        {
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(to, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
             }
         }
 
