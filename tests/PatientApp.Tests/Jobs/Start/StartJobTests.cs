@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using Tests.Jobs.Harness;
 using Xunit;
 
@@ -15,6 +16,48 @@ namespace Tests.Jobs.Start
             phone.WaitFor("== TermsPage");
             phone.Do("tap TnC_AcceptButton");
             phone.WaitFor("== GettingStartedPage");
+        }
+
+        [Fact]
+        public void J2_MonitoringRunsAsAForegroundServiceWhileTheAppIsAway()
+        {
+            using var phone = new PhoneSession(PairedPhone.Folder);
+            phone.WaitFor("== HomePage");
+            phone.Do("background");
+            phone.WaitFor("[notification 10000] Monitoring your heart device");
+            phone.Do("foreground");
+            phone.WaitFor("[notification 10000 removed]");
+        }
+
+        [Fact]
+        public void J3_LeavingDuringATransmissionAsksToKeepTheAppOpenAndTheTransitionsAreReported()
+        {
+            using var phone = new PhoneSession(PairedPhone.Folder);
+            phone.Do("tap Home_SendTransmisionButton");
+            phone.Do("tap ManualTransmission_SendButton");
+            phone.WaitFor("== TransmittingPage");
+            phone.Do("background");
+            phone.WaitFor("[notification 340] Keep the app open");
+            phone.Do("foreground");
+            phone.WaitFor("[notification 340 removed]");
+
+            var line = phone.WaitForCloud("hub: systemMonitorData from ");
+            var azureId = line.Substring(line.LastIndexOf("from ") + 5).Split(',')[0];
+            var events = new HttpClient().GetStringAsync($"http://127.0.0.1:5080/devices/{azureId}/messages/events").Result;
+            Assert.Contains("\"appBackgroundedTimestamps\":[1", events);
+        }
+
+        [Fact]
+        public void J5_MonitoringComesBackAfterARebootAndAfterAnUpdate()
+        {
+            using var phone = new PhoneSession(PairedPhone.Folder);
+            phone.WaitFor("== HomePage");
+            foreach (var broadcast in new[] { "boot", "update" })
+            {
+                phone.Stop();
+                phone.Start(broadcast);
+                phone.WaitFor("[notification 10000] Monitoring your heart device");
+            }
         }
 
         [Fact]
