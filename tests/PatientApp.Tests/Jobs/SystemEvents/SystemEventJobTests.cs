@@ -14,13 +14,15 @@ namespace Tests.Jobs.SystemEvents
     public class SystemEventJobTests
     {
         [Fact]
-        public void J7_BluetoothOffShowsTheBannerUntilItIsOn()
+        public void J7_BluetoothOffShowsTheNotificationAndBannerUntilItIsOn()
         {
-            using var phone = new PhoneSession();
-            AllowAllAndAgree(phone);
+            using var phone = new PhoneSession(PairedPhone.Folder);
+            phone.WaitFor("== HomePage");
             phone.Do("bluetooth off");
+            phone.WaitFor("[notification 247]");
             WaitForScreen(phone, screen => screen.Contains("#Banner_MainText"));
             phone.Do("bluetooth on");
+            phone.WaitFor("[notification 247 removed]");
             WaitForScreen(phone, screen => !screen.Contains("#Banner_MainText"));
         }
 
@@ -32,6 +34,19 @@ namespace Tests.Jobs.SystemEvents
             phone.Do("location off");
             WaitForLog(phone, "\"s\":\"LocationProviderChangedReceiver\",\"m\":\"AND_LOCATION_MODE_CHANGED\"");
             WaitForLog(phone, "\"m\":\"AND_LOCATION_PERMISSION_OFF\"");
+        }
+
+        [Fact]
+        public void J9_DataSaverShowsTheNotificationAndHomeBannerUntilItIsOff()
+        {
+            using var phone = new PhoneSession(PairedPhone.Folder);
+            phone.WaitFor("== HomePage");
+            phone.Do("datasaver on");
+            phone.WaitFor("[notification 335]");
+            WaitForScreen(phone, screen => screen.Contains("#Banner_MainText"));
+            phone.Do("datasaver off");
+            phone.WaitFor("[notification 335 removed]");
+            WaitForScreen(phone, screen => !screen.Contains("#Banner_MainText"));
         }
 
         [Fact]
@@ -81,28 +96,16 @@ namespace Tests.Jobs.SystemEvents
         }
 
         [Fact]
-        public void J14_WithoutInternetTheTermsCannotBeAccepted()
+        public void J14_WithoutInternetTheNotificationAndBannerShowUntilItIsBack()
         {
-            using var phone = new PhoneSession();
-            phone.WaitFor("]  #TnC_AcceptButton");
+            using var phone = new PhoneSession(PairedPhone.Folder);
+            phone.WaitFor("== HomePage");
             phone.Do("wifi off");
-            phone.WaitFor("(disabled)  #TnC_AcceptButton");
-            phone.WaitFor("#Banner_MainText");
+            phone.WaitFor("[notification 338]");
+            WaitForScreen(phone, screen => screen.Contains("#Banner_MainText"));
             phone.Do("wifi on");
-            phone.Do("tap TnC_AcceptButton");
-            phone.WaitFor("== GettingStartedPage");
-        }
-
-        /// <summary>Allows the first start's dialogs (notifications, battery, the Bluetooth rationale and permissions) and agrees to the terms.</summary>
-        private static void AllowAllAndAgree(PhoneSession phone)
-        {
-            phone.Do("answer OK");
-            for (var i = 0; i < 4; i++)
-            {
-                phone.Do("answer allow");
-            }
-            phone.Do("tap TnC_AcceptButton");
-            phone.WaitFor("== GettingStartedPage");
+            phone.WaitFor("[notification 338 removed]");
+            WaitForScreen(phone, screen => !screen.Contains("#Banner_MainText"));
         }
 
         /// <summary>Waits until the screen the host printed last passes the test.</summary>
