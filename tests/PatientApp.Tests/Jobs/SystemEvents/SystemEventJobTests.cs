@@ -14,17 +14,7 @@ namespace Tests.Jobs.SystemEvents
     public class SystemEventJobTests
     {
         [Fact]
-        public void J7_BluetoothOffShowsTheNotificationAndBannerUntilItIsOn()
-        {
-            using var phone = new PhoneSession(PairedPhone.Folder);
-            phone.WaitFor("== HomePage");
-            phone.Do("bluetooth off");
-            phone.WaitFor("[notification 247]");
-            WaitForScreen(phone, screen => screen.Contains("#Banner_MainText"));
-            phone.Do("bluetooth on");
-            phone.WaitFor("[notification 247 removed]");
-            WaitForScreen(phone, screen => !screen.Contains("#Banner_MainText"));
-        }
+        public void J7_BluetoothOffShowsTheNotificationAndBannerUntilItIsOn() => SwitchShowsNotificationAndBannerUntilSwitchedBack("bluetooth off", "bluetooth on", 247);
 
         [Fact]
         public void J8_LocationSwitchReachesTheReceiverWhichChecksThePermission()
@@ -37,17 +27,7 @@ namespace Tests.Jobs.SystemEvents
         }
 
         [Fact]
-        public void J9_DataSaverShowsTheNotificationAndHomeBannerUntilItIsOff()
-        {
-            using var phone = new PhoneSession(PairedPhone.Folder);
-            phone.WaitFor("== HomePage");
-            phone.Do("datasaver on");
-            phone.WaitFor("[notification 335]");
-            WaitForScreen(phone, screen => screen.Contains("#Banner_MainText"));
-            phone.Do("datasaver off");
-            phone.WaitFor("[notification 335 removed]");
-            WaitForScreen(phone, screen => !screen.Contains("#Banner_MainText"));
-        }
+        public void J9_DataSaverShowsTheNotificationAndHomeBannerUntilItIsOff() => SwitchShowsNotificationAndBannerUntilSwitchedBack("datasaver on", "datasaver off", 335);
 
         [Fact]
         public void J10_WifiPowerSavingAndTimeZoneChangesAreLogged()
@@ -96,15 +76,18 @@ namespace Tests.Jobs.SystemEvents
         }
 
         [Fact]
-        public void J14_WithoutInternetTheNotificationAndBannerShowUntilItIsBack()
+        public void J14_WithoutInternetTheNotificationAndBannerShowUntilItIsBack() => SwitchShowsNotificationAndBannerUntilSwitchedBack("wifi off", "wifi on", 338);
+
+        /// <summary>On the paired phone's Home, the switch shows the notification and a banner, and switching back takes both away.</summary>
+        private static void SwitchShowsNotificationAndBannerUntilSwitchedBack(string command, string back, int notification)
         {
             using var phone = new PhoneSession(PairedPhone.Folder);
             phone.WaitFor("== HomePage");
-            phone.Do("wifi off");
-            phone.WaitFor("[notification 338]");
+            phone.Do(command);
+            phone.WaitFor($"[notification {notification}]");
             WaitForScreen(phone, screen => screen.Contains("#Banner_MainText"));
-            phone.Do("wifi on");
-            phone.WaitFor("[notification 338 removed]");
+            phone.Do(back);
+            phone.WaitFor($"[notification {notification} removed]");
             WaitForScreen(phone, screen => !screen.Contains("#Banner_MainText"));
         }
 
