@@ -45,7 +45,7 @@ namespace PatientApp.Features.Shared
             get { return _techSupportNumberText; }
             set
             {
-                string phoneNumber = value.Replace("-", "");
+                string phoneNumber = value.Replace("label.call".Localize(), "").Replace("-", "");
 
                 // Only the part after the first "or" is checked: "555-1234 or 5559876" checks
                 // "5559876".

@@ -14,7 +14,7 @@ namespace Tests.Jobs.Setup
             SetupSteps.ToPatientInfo(phone);
             var screen = phone.WaitFor("#PatientInfo_AppId");
             // the technical support number comes only from the registration's remoteConfigData
-            Assert.Contains("+1 555 0199", screen);
+            Assert.Contains("+1-201-555-0199", screen);
 
             phone.Stop();
             phone.Start();

@@ -1,0 +1,119 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using Tests.Jobs.Harness;
+using Xunit;
+
+namespace Tests.Jobs.MainScreens
+{
+    /// <summary>
+    /// The main screens of a paired phone (J23-J31), run through stubs/AndroidHost against stubs/Cloud with
+    /// stubs/Implant in range, each on a copy of <see cref="PairedPhone"/>.
+    /// </summary>
+    public class MainScreenJobTests
+    {
+        private static readonly HttpClient backEnd = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080") };
+
+        [Fact]
+        public void J24_J26_AManualTransmissionIsSentAcknowledgedAndListedInHistory()
+        {
+            using var phone = Home();
+            phone.Do("tap Home_HistoryButton");
+            phone.WaitFor("#HistoryNone_Text");
+            phone.Do("back");
+            phone.Do("tap Home_SendTransmisionButton");
+            phone.Do("tap ManualTransmission_SendButton");
+            phone.WaitFor("Searching for your heart device  #Transmitting_StatusLabel");
+            phone.WaitFor("Transmission complete  #Transmitting_PrimaryLabel", 120);
+            phone.WaitForCloud("hub: historyTransmission");
+            phone.WaitForCloud("receipt sent");
+            phone.WaitForCloud("hub: sessionRecordReceiptAck");
+            phone.Do("tap Transmitting_FinishButton");
+            phone.WaitFor("== HomePage");
+            phone.Do("tap Home_HistoryButton");
+            phone.WaitFor("Transmission you sent  #History_Text1");
+        }
+
+        [Fact]
+        public void J25_MyDeviceShowsTheBatteryAndTheDeviceOfTheSystemProfile()
+        {
+            using var phone = Home();
+            phone.Do("tap Home_MyDeviceButton");
+            phone.WaitFor("Good  #MyHeartDevice_BatteryStatusLabel");
+            phone.WaitFor("Test Monitor  #MyHeartDevice_DeviceNameValueLabel");
+            phone.WaitFor("0106070001  #MyHeartDevice_ModelNameValueLabel");
+        }
+
+        [Fact]
+        public void J27_HelpCallsTheClinicAndSupportAndOpensTheFaqDemoAndTerms()
+        {
+            using var phone = Home();
+            phone.Do("tap Home_HelpAndSupportButton");
+            phone.WaitFor("Local Test Clinic  #HelpLabel_ClinicName");
+            phone.Do("tap HelpLabel_ClinicPhoneNumber");
+            phone.WaitFor("[opens android.intent.action.VIEW tel:15550100]");
+            phone.Do("tap HelpLabel_SupportPhoneNumber");
+            phone.WaitFor("[opens android.intent.action.VIEW tel:+1-201-555-0199]");
+            foreach (var (link, text) in new[] { ("Link_FaqText", "Frequently asked questions No"), ("Link_TutorialText", "Demo Keep"), ("Link_EulaText", "Terms and conditions These") })
+            {
+                phone.Do("tap " + link);
+                phone.WaitFor(text);
+                phone.Do("back");
+                phone.WaitFor("== HelpPage");
+            }
+        }
+
+        [Fact]
+        public void J29_ABlockingNoticeCannotBeClosedAndStaysOverARestart()
+        {
+            using var phone = Home();
+            string azureId = AzureId(phone);
+            SendToDevice(azureId, "compatibility", "{\"state\":\"block\",\"interval\":0,\"title\":\"Service required\",\"description\":\"No longer supported\"}");
+            Assert.DoesNotContain("#Compatibility_CloseButton", phone.WaitFor("#AssistView_NumberLabel"));
+            phone.Do("tap AssistView_NumberLabel");
+            phone.WaitFor("[opens android.intent.action.VIEW tel:+1-201-555-0199]");
+            phone.Do("back");
+            phone.Stop();
+            phone.Start();
+            Assert.DoesNotContain("#Compatibility_CloseButton", phone.WaitFor("#AssistView_NumberLabel"));
+            SendToDevice(azureId, "compatibility", "{\"state\":\"warn\",\"interval\":7,\"title\":\"Update available\",\"description\":\"Please update\"}");
+            phone.Do("tap Compatibility_CloseButton");
+            phone.WaitFor("== HomePage");
+        }
+
+        [Fact]
+        public void J31_HomeShowsTheMostImportantWarningInItsBanner()
+        {
+            using var phone = Home();
+            phone.Do("bluetooth off");
+            phone.WaitFor("Turn on Bluetooth so the app can reach your heart device.  #Banner_MainText");
+            phone.Do("wifi off");
+            phone.WaitFor("Connect to the internet so your data can be sent.  #Banner_MainText");
+            phone.Do("wifi on");
+            phone.WaitFor("Turn on Bluetooth so the app can reach your heart device.  #Banner_MainText");
+            phone.Do("bluetooth on");
+            phone.Do("datasaver on");
+            phone.WaitFor("Background data is off for this app.  #Banner_MainText");
+        }
+
+        #region helpers
+
+        /// <summary>A copy of the paired phone, started and on Home.</summary>
+        private static PhoneSession Home()
+        {
+            var phone = new PhoneSession(PairedPhone.Folder);
+            phone.WaitFor("== HomePage");
+            return phone;
+        }
+
+        /// <summary>The phone's id, as the cloud printed it when the phone asked its hub for messages.</summary>
+        private static string AzureId(PhoneSession phone) => Regex.Match(phone.WaitForCloud("/messages/deviceBound"), @"/devices/([^/]+)/messages/deviceBound").Groups[1].Value;
+
+        /// <summary>A cloud-to-device message from the back end, with its type property.</summary>
+        private static void SendToDevice(string azureId, string type, string json) =>
+            backEnd.PostAsync($"/devices/{azureId}/messages/deviceBound?type={type}", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+
+        #endregion
+    }
+}
