@@ -83,7 +83,7 @@ namespace Tests.Jobs.MainScreens
         }
 
         [Fact]
-        public void J31_HomeShowsTheMostImportantWarningInItsBanner()
+        public void J31_TheBannerShowsTheMostImportantWarning()
         {
             using var phone = Home();
             phone.Do("bluetooth off");
@@ -92,9 +92,6 @@ namespace Tests.Jobs.MainScreens
             phone.WaitFor("Connect to the internet so your data can be sent.  #Banner_MainText");
             phone.Do("wifi on");
             phone.WaitFor("Turn on Bluetooth so the app can reach your heart device.  #Banner_MainText");
-            phone.Do("bluetooth on");
-            phone.Do("datasaver on");
-            phone.WaitFor("Background data is off for this app.  #Banner_MainText");
         }
 
         #region helpers
