@@ -93,11 +93,12 @@ namespace Cloud
 
         /// <summary>
         /// POST /devices/{id}/send/{type}: the back end makes, signs and sends a message of its own to the
-        /// phone: profileUpdate (the profiles again), scriptUpdate (the scripts again), and for a phone
+        /// phone: profileUpdate (the profiles again; with ?clearDataAndReset=true its system profile asks the
+        /// phone to clear its data and forget the implant), scriptUpdate (the scripts again), and for a phone
         /// that validated, relationshipRefresh (a new bond credential for its implant) and
         /// patientAppIdentityRecordRefresh (a new identity record).
         /// </summary>
-        public static IResult Send(string id, string type)
+        public static IResult Send(string id, string type, bool clearDataAndReset = false)
         {
             var device = Devices.SharedInstance.Find(id);
             if (device == null)
@@ -109,7 +110,7 @@ namespace Cloud
             switch (type)
             {
                 case "profileUpdate":
-                    SendProfiles(device);
+                    SendProfiles(device, clearDataAndReset);
                     break;
                 case "scriptUpdate":
                     SendScripts(device);
@@ -147,10 +148,12 @@ namespace Cloud
             Console.WriteLine($"hub: profiles and scripts for implant {implant.SerialNumber} sent to {device.AzureId}");
         }
 
-        private static void SendProfiles(Device device)
+        private static void SendProfiles(Device device, bool clearDataAndReset = false)
         {
             long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            var profiles = new JsonArray(Registration.ReadData("profiles.json").AsArray()
+            var data = Registration.ReadData("profiles.json").AsArray();
+            data.First(p => (int)p["id"] == 100)["content"]["clearDataAndReset"] = clearDataAndReset;
+            var profiles = new JsonArray(data
                 .Select(p => (JsonNode)new JsonObject { ["id"] = (int)p["id"], ["content"] = p["content"].ToJsonString() }).ToArray());
             byte[] profileUpdate = Encoding.UTF8.GetBytes(new JsonObject { ["profiles"] = profiles, ["ts"] = ts }.ToJsonString());
             SendSigned(device, "profileUpdate", profileUpdate, ts);

@@ -1,0 +1,35 @@
+using System;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Tests.Jobs.Harness;
+using Xunit;
+
+namespace Tests.Jobs.Monitoring
+{
+    /// <summary>
+    /// The loss of the bond with the implant (J36) and pairing again after it (J30), run through stubs/AndroidHost
+    /// against stubs/Cloud on a copy of <see cref="PairedPhone"/>; the cloud's back end ends the bond with a signed
+    /// system profile that asks the phone to clear its data and reset.
+    /// </summary>
+    public class BondJobTests
+    {
+        private static readonly HttpClient backEnd = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080") };
+
+        [Fact]
+        public void J36_J30_AResetFromTheCloudUnpairsThePhoneAndPairNowRestartsSetup()
+        {
+            using var phone = new PhoneSession(PairedPhone.Folder);
+            phone.WaitFor("== HomePage");
+            string azureId = Regex.Match(phone.WaitForCloud("/messages/deviceBound"), @"/devices/([^/]+)/messages/deviceBound").Groups[1].Value;
+            phone.Do("background");
+            phone.WaitFor("[notification 10000] Monitoring your heart device");
+            backEnd.PostAsync($"/devices/{azureId}/send/profileUpdate?clearDataAndReset=true", null).Result.EnsureSuccessStatusCode();
+            phone.WaitForCloud($"hub: imdBondingStatus from {azureId}, signature valid, ServerBondLost");
+            phone.WaitFor("[notification 10000 removed]");
+            phone.WaitFor("[notification 500] Heart device not paired");
+            phone.Do("foreground");
+            phone.Do("answer Pair now");
+            phone.WaitFor("== PatientInfoPage");
+        }
+    }
+}
