@@ -27,9 +27,11 @@ namespace AndroidHost
         private const string Help =
             "commands: tap <text|id> | type <text|id> <text> | pick <text|id> <yyyy-mm-dd> | answer <button> | back\n" +
             "          background | foreground | bluetooth|wifi|location|datasaver|powersave on|off | timezone <zone>\n" +
-            "          show | shutdown | quit   (quote arguments with spaces)";
+            "          implant alert <hex> (the implant's alert status: 80 patient notifier) | show | shutdown | quit\n" +
+            "          (quote arguments with spaces)";
 
         private static readonly Instrumentation system = new Instrumentation();
+        private static readonly Implant.ImplantPeripheral implant = new Implant.ImplantPeripheral();
         private static readonly List<(string Question, TaskCompletionSource<bool> Answer)> dialogs = new List<(string, TaskCompletionSource<bool>)>();
         private static Application app;
         private static Type launcher;
@@ -45,7 +47,7 @@ namespace AndroidHost
             Console.WriteLine("phone storage: " + Phone.Folder);
             Console.WriteLine(Help);
             Phone.Answer = AskUser;
-            Phone.Peripherals.Add(new Implant.ImplantPeripheral());
+            Phone.Peripherals.Add(implant);
             Phone.NotificationPosted += (id, n) => Console.WriteLine($"[notification {id}] {n.Extras.GetString(Notification.ExtraTitle)}: {n.Extras.GetString(Notification.ExtraText)}");
             Phone.NotificationCancelled += id => Console.WriteLine($"[notification {id} removed]");
             Phone.SystemScreenStarted += intent => Console.WriteLine($"[opens {intent.Action} {intent.Data}]");
@@ -130,6 +132,7 @@ namespace AndroidHost
                         try { Phone.SetTimeZone(words[1]); return "ok"; }
                         catch (TimeZoneNotFoundException) { return "no such time zone: " + words[1]; }
                     case "shutdown": Phone.ShutDown(); return "ok";
+                    case "implant" when words.Count > 2 && words[1] == "alert": implant.AlertStatus = Convert.ToByte(words[2], 16); return "ok";
                     case "show": shown = null; return "";
                     default: return Help;
                 }

@@ -94,11 +94,12 @@ namespace Cloud
         /// <summary>
         /// POST /devices/{id}/send/{type}: the back end makes, signs and sends a message of its own to the
         /// phone: profileUpdate (the profiles again; with ?clearDataAndReset=true its system profile asks the
-        /// phone to clear its data and forget the implant), scriptUpdate (the scripts again), and for a phone
-        /// that validated, relationshipRefresh (a new bond credential for its implant) and
+        /// phone to clear its data and forget the implant; a body {"&lt;id&gt;": {field: value}} changes those
+        /// fields of the profiles it names, as a clinic changes a schedule), scriptUpdate (the scripts again),
+        /// and for a phone that validated, relationshipRefresh (a new bond credential for its implant) and
         /// patientAppIdentityRecordRefresh (a new identity record).
         /// </summary>
-        public static IResult Send(string id, string type, bool clearDataAndReset = false)
+        public static IResult Send(string id, string type, bool clearDataAndReset = false, JsonObject changes = null)
         {
             var device = Devices.SharedInstance.Find(id);
             if (device == null)
@@ -110,7 +111,7 @@ namespace Cloud
             switch (type)
             {
                 case "profileUpdate":
-                    SendProfiles(device, clearDataAndReset);
+                    SendProfiles(device, clearDataAndReset, changes);
                     break;
                 case "scriptUpdate":
                     SendScripts(device);
@@ -148,11 +149,18 @@ namespace Cloud
             Console.WriteLine($"hub: profiles and scripts for implant {implant.SerialNumber} sent to {device.AzureId}");
         }
 
-        private static void SendProfiles(Device device, bool clearDataAndReset = false)
+        private static void SendProfiles(Device device, bool clearDataAndReset = false, JsonObject changes = null)
         {
             long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var data = Registration.ReadData("profiles.json").AsArray();
             data.First(p => (int)p["id"] == 100)["content"]["clearDataAndReset"] = clearDataAndReset;
+            foreach (var (id, fields) in changes ?? new JsonObject())
+            {
+                foreach (var (name, value) in fields.AsObject())
+                {
+                    data.First(p => p["id"].ToString() == id)["content"][name] = value?.DeepClone();
+                }
+            }
             var profiles = new JsonArray(data
                 .Select(p => (JsonNode)new JsonObject { ["id"] = (int)p["id"], ["content"] = p["content"].ToJsonString() }).ToArray());
             byte[] profileUpdate = Encoding.UTF8.GetBytes(new JsonObject { ["profiles"] = profiles, ["ts"] = ts }.ToJsonString());

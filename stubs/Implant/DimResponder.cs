@@ -81,11 +81,13 @@ namespace Implant
         #region public
 
         /// <summary>
-        /// The alert status byte as the advertisement carries it (object 5, attribute 1).
+        /// The alert status byte as the advertisement carries it (object 5, attribute 1); the implant
+        /// sets it when it raises an alert, such as sounding the patient notifier (0x80).
         /// </summary>
         public byte AlertStatus
         {
             get { lock (answerLock) return objects[AlertsObjectId][AlertStatusAttributeId][0]; }
+            set { lock (answerLock) Store(AlertsObjectId, AlertStatusAttributeId, new[] { value }); }
         }
 
         /// <summary>

@@ -16,6 +16,18 @@ namespace Tests.Jobs.MainScreens
         private static readonly HttpClient backEnd = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080") };
 
         [Fact]
+        public void J23_ADeviceCheckDueAndNotDoneIsRunByConnectNow()
+        {
+            using var phone = Home();
+            // The clinic makes the scheduled follow-up due at once; in the foreground nothing runs it.
+            backEnd.PostAsync($"/devices/{AzureId(phone)}/send/profileUpdate", Json("{\"200\":{\"eventTime\":{\"eventType\":\"ONESHOT\"}}}")).Result.EnsureSuccessStatusCode();
+            phone.WaitFor("Device check not completed  #Home_PrimaryMessageText");
+            phone.Do("tap Home_TryAgainButton");
+            phone.WaitFor("Connecting to your heart device  #Home_PrimaryMessageText");
+            phone.WaitFor("Device check successful  #Home_PrimaryMessageText", 120);
+        }
+
+        [Fact]
         public void J24_J26_AManualTransmissionIsSentAcknowledgedAndListedInHistory()
         {
             using var phone = Home();
@@ -52,7 +64,7 @@ namespace Tests.Jobs.MainScreens
             phone.Do("tap Home_HelpAndSupportButton");
             phone.WaitFor("Local Test Clinic  #HelpLabel_ClinicName");
             phone.Do("tap HelpLabel_ClinicPhoneNumber");
-            phone.WaitFor("[opens android.intent.action.VIEW tel:15550100]");
+            phone.WaitFor("[opens android.intent.action.VIEW tel:15555550100]");
             phone.Do("tap HelpLabel_SupportPhoneNumber");
             phone.WaitFor("[opens android.intent.action.VIEW tel:+1-201-555-0199]");
             foreach (var (link, text) in new[] { ("Link_FaqText", "Frequently asked questions No"), ("Link_TutorialText", "Demo Keep"), ("Link_EulaText", "Terms and conditions These") })
@@ -62,6 +74,20 @@ namespace Tests.Jobs.MainScreens
                 phone.Do("back");
                 phone.WaitFor("== HelpPage");
             }
+        }
+
+        [Fact]
+        public void J28_ThePatientNotifierAsksToCallTheClinicAndItsAcknowledgementIsRecorded()
+        {
+            using var phone = Home();
+            phone.Do("implant alert 80");
+            phone.WaitFor("== PatientNotifierPage", 120);
+            phone.Do("tap PatientNotifier_CallNowButton");
+            phone.WaitFor("[opens android.intent.action.VIEW tel:15555550100]");
+            phone.Do("tap PatientNotifier_OkButton");
+            phone.WaitForCloud("hub: historyTransmission");
+            phone.Do("tap Home_HistoryButton");
+            phone.WaitFor("Alert transmission  #History_Text1");
         }
 
         [Fact]
@@ -109,7 +135,9 @@ namespace Tests.Jobs.MainScreens
 
         /// <summary>A cloud-to-device message from the back end, with its type property.</summary>
         private static void SendToDevice(string azureId, string type, string json) =>
-            backEnd.PostAsync($"/devices/{azureId}/messages/deviceBound?type={type}", new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            backEnd.PostAsync($"/devices/{azureId}/messages/deviceBound?type={type}", Json(json)).Result.EnsureSuccessStatusCode();
+
+        private static StringContent Json(string json) => new StringContent(json, Encoding.UTF8, "application/json");
 
         #endregion
     }
