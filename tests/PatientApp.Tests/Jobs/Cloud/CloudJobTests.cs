@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -11,11 +12,72 @@ namespace Tests.Jobs.Cloud
 {
     /// <summary>
     /// What the cloud sends the app and the app sends the cloud (J38-J49), run through stubs/AndroidHost against
-    /// stubs/Cloud; the cloud's back end is driven over its HTTP endpoints as stubs/Cloud/FORMATS.md gives them.
+    /// stubs/Cloud, on a fresh phone or on a copy of <see cref="PairedPhone"/>; the cloud's back end is driven over
+    /// its HTTP endpoints as stubs/Cloud/FORMATS.md gives them.
     /// </summary>
     public class CloudJobTests
     {
         private static readonly HttpClient backEnd = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080") };
+
+        [Fact]
+        public void J38_EventsKeptWhileOfflineAreSentSignedWhenBackOnline()
+        {
+            using var phone = PairedPhone.Home();
+            phone.Do("wifi off");
+            phone.Do("tap Home_SendTransmisionButton");
+            phone.Do("tap ManualTransmission_SendButton");
+            phone.WaitFor("Connect to the internet to continue.", 120);
+            var queued = Directory.GetFiles(Path.Combine(phone.Folder, "data", "data", "com.cytebex.crm.ngq.patient", "files", "ToSendToIoTHub"));
+            Assert.NotEmpty(queued);
+            Assert.DoesNotContain(queued, file => File.ReadAllText(file).Contains("encodedContent"));
+            Assert.DoesNotContain("hub: workflowStatus", phone.CloudPrinted());
+            phone.Do("wifi on");
+            phone.WaitForCloud("hub: workflowStatus from " + phone.AzureId() + ", signature valid, Success");
+        }
+
+        [Fact]
+        public void J39_J40_ProfilesAndScriptsAfterSetupAreTakenReceiptedAndShownOnHome()
+        {
+            using var phone = PairedPhone.Home();
+            string azureId = phone.AzureId();
+            Assert.Contains("#Home_SendTransmisionButton", phone.WaitFor("#Home_HelpAndSupportLabel"));
+            // The profiles of setup again, with the patient's own transmissions (profile 260) turned off.
+            Post($"/devices/{azureId}/send/profileUpdate", "{\"260\":{\"workflowState\":false}}");
+            for (int i = 0; i < 5; i++)
+            {
+                phone.WaitForCloud($"hub: profileReceipt from {azureId}, signature valid, Success");
+            }
+            phone.WaitFor("== HomePage");
+            Assert.DoesNotContain("#Home_SendTransmisionButton", phone.WaitFor("#Home_HelpAndSupportLabel"));
+            Post($"/devices/{azureId}/send/scriptUpdate", "");
+            phone.WaitForCloud($"hub: staticScriptReceipt from {azureId}, signature valid, Success");
+        }
+
+        [Fact]
+        public void J45_AHistorySyncIsListedInHistory()
+        {
+            using var phone = PairedPhone.Home();
+            SendToDevice(phone.AzureId(), "historySync", "[{\"id\":\"restored-1\",\"timestamp\":\"2025-03-04T09:30:00+00:00\",\"profileId\":200,\"isSynchedWithAzure\":true,\"status\":\"Successful\"}]");
+            phone.WaitForCloud("Request finished HTTP/1.1 DELETE");
+            phone.Do("tap Home_HistoryButton");
+            phone.WaitFor("March 4, 2025");
+            phone.WaitFor("Scheduled transmission  #History_Text1");
+        }
+
+        [Fact]
+        public void J46_J47_RefreshedCredentialsAreReceiptedAndTheNextSessionBondsAgain()
+        {
+            using var phone = PairedPhone.Home();
+            string azureId = phone.AzureId();
+            Post($"/devices/{azureId}/send/patientAppIdentityRecordRefresh", "");
+            phone.WaitForCloud($"hub: patientAppIdentityRecordRefreshReceipt from {azureId}, signature valid, Success");
+            Post($"/devices/{azureId}/send/relationshipRefresh", "");
+            phone.WaitForCloud($"hub: relationshipRefreshReceipt from {azureId}, signature valid, Success");
+            phone.Do("tap Home_SendTransmisionButton");
+            phone.Do("tap ManualTransmission_SendButton");
+            phone.WaitForCloud($"hub: imdBondingStatus from {azureId}, signature valid, RelationshipRefreshSuccess", 120);
+            phone.WaitFor("Transmission complete  #Transmitting_PrimaryLabel", 120);
+        }
 
         [Fact]
         public void J41_APushFromTheCloudIsShownAsANotification()

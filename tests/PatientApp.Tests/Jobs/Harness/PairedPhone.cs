@@ -20,6 +20,14 @@ namespace Tests.Jobs.Harness
         /// <summary>What the host printed while the phone was set up and paired.</summary>
         public static string Printed => prepared.Value.Printed;
 
+        /// <summary>A copy of the paired phone, started and on Home.</summary>
+        public static PhoneSession Home()
+        {
+            var phone = new PhoneSession(Folder);
+            phone.WaitFor("== HomePage");
+            return phone;
+        }
+
         private static (string, string) Prepare()
         {
             using var phone = new PhoneSession();

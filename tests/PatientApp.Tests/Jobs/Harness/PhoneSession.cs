@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Tests.Jobs.Harness
@@ -113,6 +114,9 @@ namespace Tests.Jobs.Harness
 
         /// <summary>As <see cref="WaitFor"/>, for what the cloud prints (what it received and sent).</summary>
         public string WaitForCloud(string text, int seconds = 30) => WaitAfter(cloudOutput, ref cloudCursor, text, seconds, cloud);
+
+        /// <summary>The phone's id, as the cloud printed it when the phone asked its hub for messages.</summary>
+        public string AzureId() => Regex.Match(WaitForCloud("/messages/deviceBound"), @"/devices/([^/]+)/messages/deviceBound").Groups[1].Value;
 
         /// <summary>Everything the host printed so far.</summary>
         public string Printed()

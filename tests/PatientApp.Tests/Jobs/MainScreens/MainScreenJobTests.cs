@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using System.Text;
-using System.Text.RegularExpressions;
 using Tests.Jobs.Harness;
 using Xunit;
 
@@ -18,9 +17,9 @@ namespace Tests.Jobs.MainScreens
         [Fact]
         public void J23_ADeviceCheckDueAndNotDoneIsRunByConnectNow()
         {
-            using var phone = Home();
+            using var phone = PairedPhone.Home();
             // The clinic makes the scheduled follow-up due at once; in the foreground nothing runs it.
-            backEnd.PostAsync($"/devices/{AzureId(phone)}/send/profileUpdate", Json("{\"200\":{\"eventTime\":{\"eventType\":\"ONESHOT\"}}}")).Result.EnsureSuccessStatusCode();
+            backEnd.PostAsync($"/devices/{phone.AzureId()}/send/profileUpdate", Json("{\"200\":{\"eventTime\":{\"eventType\":\"ONESHOT\"}}}")).Result.EnsureSuccessStatusCode();
             phone.WaitFor("Device check not completed  #Home_PrimaryMessageText");
             phone.Do("tap Home_TryAgainButton");
             phone.WaitFor("Connecting to your heart device  #Home_PrimaryMessageText");
@@ -30,7 +29,7 @@ namespace Tests.Jobs.MainScreens
         [Fact]
         public void J24_J26_AManualTransmissionIsSentAcknowledgedAndListedInHistory()
         {
-            using var phone = Home();
+            using var phone = PairedPhone.Home();
             phone.Do("tap Home_HistoryButton");
             phone.WaitFor("#HistoryNone_Text");
             phone.Do("back");
@@ -50,7 +49,7 @@ namespace Tests.Jobs.MainScreens
         [Fact]
         public void J25_MyDeviceShowsTheBatteryAndTheDeviceOfTheSystemProfile()
         {
-            using var phone = Home();
+            using var phone = PairedPhone.Home();
             phone.Do("tap Home_MyDeviceButton");
             phone.WaitFor("Good  #MyHeartDevice_BatteryStatusLabel");
             phone.WaitFor("Test Monitor  #MyHeartDevice_DeviceNameValueLabel");
@@ -60,7 +59,7 @@ namespace Tests.Jobs.MainScreens
         [Fact]
         public void J27_HelpCallsTheClinicAndSupportAndOpensTheFaqDemoAndTerms()
         {
-            using var phone = Home();
+            using var phone = PairedPhone.Home();
             phone.Do("tap Home_HelpAndSupportButton");
             phone.WaitFor("Local Test Clinic  #HelpLabel_ClinicName");
             phone.Do("tap HelpLabel_ClinicPhoneNumber");
@@ -79,7 +78,7 @@ namespace Tests.Jobs.MainScreens
         [Fact]
         public void J28_ThePatientNotifierAsksToCallTheClinicAndItsAcknowledgementIsRecorded()
         {
-            using var phone = Home();
+            using var phone = PairedPhone.Home();
             phone.Do("implant alert 80");
             phone.WaitFor("== PatientNotifierPage", 120);
             phone.Do("tap PatientNotifier_CallNowButton");
@@ -93,8 +92,8 @@ namespace Tests.Jobs.MainScreens
         [Fact]
         public void J29_ABlockingNoticeCannotBeClosedAndStaysOverARestart()
         {
-            using var phone = Home();
-            string azureId = AzureId(phone);
+            using var phone = PairedPhone.Home();
+            string azureId = phone.AzureId();
             SendToDevice(azureId, "compatibility", "{\"state\":\"block\",\"interval\":0,\"title\":\"Service required\",\"description\":\"No longer supported\"}");
             Assert.DoesNotContain("#Compatibility_CloseButton", phone.WaitFor("#AssistView_NumberLabel"));
             phone.Do("tap AssistView_NumberLabel");
@@ -111,7 +110,7 @@ namespace Tests.Jobs.MainScreens
         [Fact]
         public void J31_TheBannerShowsTheMostImportantWarning()
         {
-            using var phone = Home();
+            using var phone = PairedPhone.Home();
             phone.Do("bluetooth off");
             phone.WaitFor("Turn on Bluetooth so the app can reach your heart device.  #Banner_MainText");
             phone.Do("wifi off");
@@ -121,17 +120,6 @@ namespace Tests.Jobs.MainScreens
         }
 
         #region helpers
-
-        /// <summary>A copy of the paired phone, started and on Home.</summary>
-        private static PhoneSession Home()
-        {
-            var phone = new PhoneSession(PairedPhone.Folder);
-            phone.WaitFor("== HomePage");
-            return phone;
-        }
-
-        /// <summary>The phone's id, as the cloud printed it when the phone asked its hub for messages.</summary>
-        private static string AzureId(PhoneSession phone) => Regex.Match(phone.WaitForCloud("/messages/deviceBound"), @"/devices/([^/]+)/messages/deviceBound").Groups[1].Value;
 
         /// <summary>A cloud-to-device message from the back end, with its type property.</summary>
         private static void SendToDevice(string azureId, string type, string json) =>
