@@ -277,7 +277,7 @@ namespace PatientApp
             // Before setup completes, the user record id lives in the setup data.
             int userRecordId = appData.SetupComplete ? appData.UserRecordId : Repository.Get<ISetupDAO>().SetupData.UserRecordId;
             var keys = new UserEncryptionKeys(encryptedPayload, randomSeed, appEcPublicKey, userRecordId, newIMDPublicKeyAle);
-            Log.Init(LogEnum.Encryption, null, JsonConvert.SerializeObject(keys));
+            Log.Init(LogEnum.Encryption, null, args: JsonConvert.SerializeObject(keys));
         }
 
         /// <summary>

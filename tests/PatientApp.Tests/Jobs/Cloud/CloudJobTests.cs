@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests.Jobs.Cloud
 {
     /// <summary>
-    /// What the cloud sends the app and the app sends the cloud (J38-J49), run through stubs/AndroidHost against
+    /// What the cloud sends the app and the app sends the cloud (J38-J51), run through stubs/AndroidHost against
     /// stubs/Cloud, on a fresh phone or on a copy of <see cref="PairedPhone"/>; the cloud's back end is driven over
     /// its HTTP endpoints as stubs/Cloud/FORMATS.md gives them.
     /// </summary>
@@ -145,6 +145,24 @@ namespace Tests.Jobs.Cloud
                 Post($"/notificationhub/patientapp/messages?tag={azureId}", $"{{\"payload\":\"{logsOnly}\",\"silent\":\"true\"}}");
                 Thread.Sleep(2000);
             }
+        }
+
+        [Fact]
+        public void J51_TheEncryptionKeysLoggedAtPairingReachTheTelemetryEndpoint()
+        {
+            string telemetry = Path.Combine(PhoneSession.Root, "stubs", "Cloud", "state", "telemetry.jsonl");
+            string paired = PairedPhone.Folder;
+            int before = File.Exists(telemetry) ? File.ReadLines(telemetry).Count() : 0;
+            using var phone = new PhoneSession(paired);
+            string azureId = phone.AzureId();
+            // Log files of one second each and no pause between uploads: the next start sends the logs left.
+            SendToDevice(azureId, "globalUpdate", "{\"azureConfig\":{\"insightsFileDuration\":1,\"logUploadBlankingPeriod\":0}}");
+            phone.WaitForCloud("DELETE ");
+            phone.Stop();
+            phone.Start();
+            phone.WaitForCloud("telemetry: ");
+            // The keys are the line's values (the message), not left out ("n/a").
+            Assert.Contains(File.ReadLines(telemetry).Skip(before), item => item.Contains(azureId) && item.Contains("\"m\":\"Encryption\"") && !item.Contains("\"message\":\"n/a\""));
         }
 
         #region helpers
