@@ -468,8 +468,8 @@ namespace PatientApp.PIM.DeviceProfileExecution
                 Log.Verify(LogEnum.XamarinDP51);
                 if (string.IsNullOrEmpty(deviceProfile.UploadPayloadLabel))
                 {
-                    // With no upload label the history entry is saved as not uploaded, before any
-                    // post-commit scripts run.
+                    // With no upload label there is no record to wait for: the history entry is
+                    // saved as done, before any post-commit scripts run.
                     ProfileExecutionConsideredSuccessful(false);
                     // Success is returned only after workflow.Execute ran, so workflow is non-null
                     // here.
@@ -551,8 +551,8 @@ namespace PatientApp.PIM.DeviceProfileExecution
                 if (committedSessionRecordId != null)
                 {
                     Log.Verify(LogEnum.XamarinDP87, committedSessionRecordId);
-                    // History is marked uploaded once the record is queued, before the upload
-                    // itself runs.
+                    // History is marked pending once the record is queued; its upload
+                    // (SessionRecordUploaded) marks it done.
                     ProfileExecutionConsideredSuccessful(true);
 
                     // Post-commit scripts need the link, so the BLE session ends only after they
@@ -1436,8 +1436,8 @@ namespace PatientApp.PIM.DeviceProfileExecution
             // Only save history entries for workflow Id values supported in History
             if (deviceProfile.Id == 200 || deviceProfile.Id == 260)
             {
-                // payloadCreated true records Successful although the record was only queued.
-                HistoryStatus historyStatus = payloadCreated ? HistoryStatus.Successful : HistoryStatus.Pending;
+                // A queued record keeps the entry pending until it is uploaded.
+                HistoryStatus historyStatus = payloadCreated ? HistoryStatus.Pending : HistoryStatus.Successful;
                 IHistoryEntry historyEntry = Repository
                     .Get<IHistoryDAO>().Add(deviceProfile.Id, readingTimestamp, historyStatus);
 
