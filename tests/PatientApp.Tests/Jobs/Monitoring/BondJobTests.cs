@@ -1,6 +1,5 @@
 using System;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using Tests.Jobs.Harness;
 using Xunit;
 
@@ -18,9 +17,8 @@ namespace Tests.Jobs.Monitoring
         [Fact]
         public void J36_J30_AResetFromTheCloudUnpairsThePhoneAndPairNowRestartsSetup()
         {
-            using var phone = new PhoneSession(PairedPhone.Folder);
-            phone.WaitFor("== HomePage");
-            string azureId = Regex.Match(phone.WaitForCloud("/messages/deviceBound"), @"/devices/([^/]+)/messages/deviceBound").Groups[1].Value;
+            using var phone = PairedPhone.Home();
+            string azureId = phone.AzureId();
             phone.Do("background");
             phone.WaitFor("[notification 10000] Monitoring your heart device");
             backEnd.PostAsync($"/devices/{azureId}/send/profileUpdate?clearDataAndReset=true", null).Result.EnsureSuccessStatusCode();
