@@ -22,6 +22,11 @@ namespace Cytebex.Services.Platform.LocalNotification
         private const string ChannelID = "LocalNotifications";
         private const string ChannelName = "Notifications";
 
+        /// <summary>
+        /// The longest wait a System.Threading.Timer takes.
+        /// </summary>
+        private static readonly TimeSpan MaxWait = TimeSpan.FromMilliseconds(uint.MaxValue - 1);
+
         private static Lazy<ILocalNotification> instance = new Lazy<ILocalNotification>(() => new LocalNotification(), LazyThreadSafetyMode.PublicationOnly);
 
         /// <summary>
@@ -44,25 +49,16 @@ namespace Cytebex.Services.Platform.LocalNotification
         /// </summary>
         public void Show(Notification localNotification)
         {
-            var due = localNotification.NotifyTime.HasValue ? localNotification.NotifyTime.Value - DateTime.Now : TimeSpan.Zero;
-            var period = localNotification.Repeating && localNotification.IntervalSeconds.HasValue
-                ? TimeSpan.FromSeconds(localNotification.IntervalSeconds.Value)
-                : Timeout.InfiniteTimeSpan;
-
             lock (scheduled)
             {
                 StopTimer(localNotification.Id);
-                if (due <= TimeSpan.Zero && period == Timeout.InfiniteTimeSpan)
+                if ((localNotification.NotifyTime ?? DateTime.MinValue) <= DateTime.Now && !(localNotification.Repeating && localNotification.IntervalSeconds.HasValue))
                 {
                     Post(localNotification);
                     return;
                 }
 
-                // The lock is held until the timer is stored, so a callback that comes at once still
-                // finds it.
-                Timer timer = null;
-                timer = new Timer(_ => OnDue(localNotification, timer), null, due > TimeSpan.Zero ? due : TimeSpan.Zero, period);
-                scheduled[localNotification.Id] = timer;
+                Arm(localNotification, localNotification.NotifyTime ?? DateTime.Now);
             }
         }
 
@@ -110,17 +106,40 @@ namespace Cytebex.Services.Platform.LocalNotification
 
         #region Private Methods
 
-        private void OnDue(Notification localNotification, Timer timer)
+        /// <summary>
+        /// Waits for the notification's time on a one-shot timer; a time further off than a timer
+        /// takes (about 49 days) is waited for in turns. Called under lock(scheduled).
+        /// </summary>
+        private void Arm(Notification localNotification, DateTime at)
         {
-            if (!localNotification.Repeating)
+            var wait = at - DateTime.Now;
+            // The lock is held until the timer is stored, so a callback that comes at once still
+            // finds it.
+            Timer timer = null;
+            timer = new Timer(_ => OnDue(localNotification, timer, at), null, wait <= TimeSpan.Zero ? TimeSpan.Zero : wait < MaxWait ? wait : MaxWait, Timeout.InfiniteTimeSpan);
+            scheduled[localNotification.Id] = timer;
+        }
+
+        private void OnDue(Notification localNotification, Timer timer, DateTime at)
+        {
+            lock (scheduled)
             {
-                lock (scheduled)
+                // A later Show or a Cancel of the same id has stopped this timer.
+                if (!scheduled.TryGetValue(localNotification.Id, out var current) || current != timer)
                 {
-                    // A later Show of the same id has its own timer, which stays.
-                    if (scheduled.TryGetValue(localNotification.Id, out var current) && current == timer)
-                    {
-                        StopTimer(localNotification.Id);
-                    }
+                    return;
+                }
+
+                StopTimer(localNotification.Id);
+                if (at > DateTime.Now)
+                {
+                    Arm(localNotification, at);
+                    return;
+                }
+
+                if (localNotification.Repeating && localNotification.IntervalSeconds.HasValue)
+                {
+                    Arm(localNotification, at + TimeSpan.FromSeconds(localNotification.IntervalSeconds.Value));
                 }
             }
 
