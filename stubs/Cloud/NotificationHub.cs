@@ -1,8 +1,10 @@
 // Part of the stand-in cloud (stubs/Cloud): the notification hub. A phone's push token registers templates
 // with tags (through WindowsAzure.Messaging.NotificationHub in stubs/Android); a push fills the templates of the
 // registrations that carry its tag, and the phone's push service picks the filled templates up by token.
+// The registrations are kept in state/registrations.json, so they outlast a restart as a hub's do.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -26,7 +28,9 @@ namespace Cloud
             public string[] Tags;
         }
 
-        private static readonly List<Registration> registrations = new List<Registration>();
+        private static readonly string path = Path.Combine(TestPki.StateFolder, "registrations.json");
+        private static readonly JsonSerializerOptions withFields = new JsonSerializerOptions { IncludeFields = true };
+        private static readonly List<Registration> registrations = File.Exists(path) ? JsonSerializer.Deserialize<List<Registration>>(File.ReadAllText(path), withFields) : new List<Registration>();
         private static readonly Dictionary<string, Queue<string>> pending = new Dictionary<string, Queue<string>>();
 
         /// <summary>
@@ -52,6 +56,8 @@ namespace Cloud
             {
                 registrations.RemoveAll(r => r.Token == registration.Token && r.TemplateName == registration.TemplateName);
                 registrations.Add(registration);
+                Directory.CreateDirectory(TestPki.StateFolder);
+                File.WriteAllText(path, JsonSerializer.Serialize(registrations, withFields));
             }
             Console.WriteLine($"push: {hub} registered template {registration.TemplateName} for tags {string.Join(",", registration.Tags)}");
             return Results.Json(new JsonObject { ["registrationId"] = registration.Id });
