@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Tests.Jobs.Harness;
+using static Tests.Jobs.Harness.BackEnd;
 using Xunit;
 
 namespace Tests.Jobs.Cloud
@@ -17,8 +18,6 @@ namespace Tests.Jobs.Cloud
     /// </summary>
     public class CloudJobTests
     {
-        private static readonly HttpClient backEnd = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080") };
-
         [Fact]
         public void J38_EventsKeptWhileOfflineAreSentSignedWhenBackOnline()
         {
@@ -49,7 +48,7 @@ namespace Tests.Jobs.Cloud
             }
             phone.WaitFor("== HomePage");
             Assert.DoesNotContain("#Home_SendTransmisionButton", phone.WaitFor("#Home_HelpAndSupportLabel"));
-            Post($"/devices/{azureId}/send/scriptUpdate", "");
+            Post($"/devices/{azureId}/send/scriptUpdate");
             phone.WaitForCloud($"hub: staticScriptReceipt from {azureId}, signature valid, Success");
         }
 
@@ -69,9 +68,9 @@ namespace Tests.Jobs.Cloud
         {
             using var phone = PairedPhone.Home();
             string azureId = phone.AzureId();
-            Post($"/devices/{azureId}/send/patientAppIdentityRecordRefresh", "");
+            Post($"/devices/{azureId}/send/patientAppIdentityRecordRefresh");
             phone.WaitForCloud($"hub: patientAppIdentityRecordRefreshReceipt from {azureId}, signature valid, Success");
-            Post($"/devices/{azureId}/send/relationshipRefresh", "");
+            Post($"/devices/{azureId}/send/relationshipRefresh");
             phone.WaitForCloud($"hub: relationshipRefreshReceipt from {azureId}, signature valid, Success");
             phone.Do("tap Home_SendTransmisionButton");
             phone.Do("tap ManualTransmission_SendButton");
@@ -173,14 +172,6 @@ namespace Tests.Jobs.Cloud
             var line = phone.WaitForCloud("register: ");
             return line.Substring(line.LastIndexOf("register: ", StringComparison.Ordinal) + 10).Split(' ')[0];
         }
-
-        /// <summary>A cloud-to-device message from the back end, with its type property.</summary>
-        private static void SendToDevice(string azureId, string type, string json) => Post($"/devices/{azureId}/messages/deviceBound?type={type}", json);
-
-        private static void Post(string path, string json) => Send(HttpMethod.Post, path, json);
-
-        private static void Send(HttpMethod method, string path, string json) =>
-            backEnd.Send(new HttpRequestMessage(method, path) { Content = new StringContent(json, Encoding.UTF8, "application/json") }).EnsureSuccessStatusCode();
 
         #endregion
     }

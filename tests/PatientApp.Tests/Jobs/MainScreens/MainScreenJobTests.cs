@@ -1,7 +1,5 @@
-using System;
-using System.Net.Http;
-using System.Text;
 using Tests.Jobs.Harness;
+using static Tests.Jobs.Harness.BackEnd;
 using Xunit;
 
 namespace Tests.Jobs.MainScreens
@@ -12,14 +10,12 @@ namespace Tests.Jobs.MainScreens
     /// </summary>
     public class MainScreenJobTests
     {
-        private static readonly HttpClient backEnd = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080") };
-
         [Fact]
         public void J23_ADeviceCheckDueAndNotDoneIsRunByConnectNow()
         {
             using var phone = PairedPhone.Home();
             // The clinic makes the scheduled follow-up due at once; in the foreground nothing runs it.
-            backEnd.PostAsync($"/devices/{phone.AzureId()}/send/profileUpdate", Json("{\"200\":{\"eventTime\":{\"eventType\":\"ONESHOT\"}}}")).Result.EnsureSuccessStatusCode();
+            Post($"/devices/{phone.AzureId()}/send/profileUpdate", "{\"200\":{\"eventTime\":{\"eventType\":\"ONESHOT\"}}}");
             phone.WaitFor("Device check not completed  #Home_PrimaryMessageText");
             phone.Do("tap Home_TryAgainButton");
             phone.WaitFor("Connecting to your heart device  #Home_PrimaryMessageText");
@@ -118,15 +114,5 @@ namespace Tests.Jobs.MainScreens
             phone.Do("wifi on");
             phone.WaitFor("Turn on Bluetooth so the app can reach your heart device.  #Banner_MainText");
         }
-
-        #region helpers
-
-        /// <summary>A cloud-to-device message from the back end, with its type property.</summary>
-        private static void SendToDevice(string azureId, string type, string json) =>
-            backEnd.PostAsync($"/devices/{azureId}/messages/deviceBound?type={type}", Json(json)).Result.EnsureSuccessStatusCode();
-
-        private static StringContent Json(string json) => new StringContent(json, Encoding.UTF8, "application/json");
-
-        #endregion
     }
 }

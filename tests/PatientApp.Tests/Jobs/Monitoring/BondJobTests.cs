@@ -1,6 +1,5 @@
-using System;
-using System.Net.Http;
 using Tests.Jobs.Harness;
+using static Tests.Jobs.Harness.BackEnd;
 using Xunit;
 
 namespace Tests.Jobs.Monitoring
@@ -12,8 +11,6 @@ namespace Tests.Jobs.Monitoring
     /// </summary>
     public class BondJobTests
     {
-        private static readonly HttpClient backEnd = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080") };
-
         [Fact]
         public void J36_J30_AResetFromTheCloudUnpairsThePhoneAndPairNowRestartsSetup()
         {
@@ -21,7 +18,7 @@ namespace Tests.Jobs.Monitoring
             string azureId = phone.AzureId();
             phone.Do("background");
             phone.WaitFor("[notification 10000] Monitoring your heart device");
-            backEnd.PostAsync($"/devices/{azureId}/send/profileUpdate?clearDataAndReset=true", null).Result.EnsureSuccessStatusCode();
+            Post($"/devices/{azureId}/send/profileUpdate?clearDataAndReset=true");
             phone.WaitForCloud($"hub: imdBondingStatus from {azureId}, signature valid, ServerBondLost");
             phone.WaitFor("[notification 10000 removed]");
             phone.WaitFor("[notification 500] Heart device not paired");

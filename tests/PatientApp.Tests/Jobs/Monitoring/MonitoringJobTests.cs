@@ -1,10 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using Tests.Jobs.Harness;
+using static Tests.Jobs.Harness.BackEnd;
 using Xunit;
 
 namespace Tests.Jobs.Monitoring
@@ -16,8 +15,6 @@ namespace Tests.Jobs.Monitoring
     /// </summary>
     public class MonitoringJobTests
     {
-        private static readonly HttpClient backEnd = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080") };
-
         [Fact]
         public void J33_J34_J35_J37_AFollowUpKeepsItsLocalTimeRunsWhenTheImplantIsSeenAndItsRecordGoesWhenOnline()
         {
@@ -48,7 +45,7 @@ namespace Tests.Jobs.Monitoring
         private static void SendFollowUp(string azureId, DateTimeOffset wallClock)
         {
             var changes = $$"""{"200": {"eventTime": {"eventType": "PERIODIC", "eventSchedule": {"periodic": {"eventTime": {{wallClock.ToUnixTimeSeconds()}}, "eventInterval": 1440} } } } }""";
-            backEnd.PostAsync($"/devices/{azureId}/send/profileUpdate", new StringContent(changes, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            Post($"/devices/{azureId}/send/profileUpdate", changes);
         }
 
         /// <summary>The session record files the phone keeps until their receipt.</summary>
