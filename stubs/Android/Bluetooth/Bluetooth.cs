@@ -82,7 +82,6 @@ namespace Android.Bluetooth
         public const string ExtraState = "android.bluetooth.adapter.extra.STATE";
 
         private readonly Dictionary<string, BluetoothDevice> devices = new Dictionary<string, BluetoothDevice>();
-        private readonly Dictionary<Guid, Guid[]> noServices = new Dictionary<Guid, Guid[]>();
         private readonly LE.BluetoothLeScanner scanner = new LE.BluetoothLeScanner();
         private State state = SystemStore.Get("global/bluetooth_on") == "0" ? State.Off : State.On;
 
