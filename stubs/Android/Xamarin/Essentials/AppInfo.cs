@@ -22,9 +22,7 @@ namespace Xamarin.Essentials
         /// <summary>
         /// The label of the launcher activity.
         /// </summary>
-        public static string Name => AppAssembly.GetTypes()
-            .Select(t => t.GetCustomAttribute<ActivityAttribute>())
-            .FirstOrDefault(a => a != null && a.MainLauncher)?.Label;
+        public static string Name => ContextImpl.Instance.Manifest.Launcher?.GetCustomAttribute<ActivityAttribute>().Label;
 
         /// <summary>
         /// The package name.
