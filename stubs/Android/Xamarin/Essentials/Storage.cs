@@ -39,7 +39,7 @@ namespace Xamarin.Essentials
         private static readonly object sync = new object();
 
         private static string PathOf(string name) =>
-            Path.Combine(Path.GetDirectoryName(FileSystem.AppDataDirectory.TrimEnd('/')), "shared_prefs", name + ".json");
+            Path.Combine(Android.App.ContextImpl.Instance.DataDir, "shared_prefs", name + ".json");
 
         private static Dictionary<string, string> Read(string path) =>
             File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
