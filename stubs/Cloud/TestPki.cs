@@ -114,11 +114,6 @@ namespace Cloud
 
         #region public methods
         /// <summary>
-        /// The CA's public key as the 64-byte point X‖Y.
-        /// </summary>
-        public byte[] CaPublicKey() => RawPublicKey(CaKey);
-
-        /// <summary>
         /// Signs with the CA as Security.VerifySignature checks: ECDSA P-256 over SHA-256 of the
         /// message, DER encoded.
         /// </summary>
@@ -128,11 +123,6 @@ namespace Cloud
         /// Signs with the CA for the binary records: ECDSA P-256 over SHA-256, r‖s (64 bytes).
         /// </summary>
         public byte[] SignRaw(byte[] message) => CaKey.SignData(message, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-
-        /// <summary>
-        /// True when signature (r‖s) is the CA's over message.
-        /// </summary>
-        public bool VerifyRaw(byte[] message, byte[] signature) => CaKey.VerifyData(message, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
 
         /// <summary>
         /// The app's identity credential: its public key X‖Y (64) then the CA's signature r‖s (64)
