@@ -199,12 +199,10 @@ namespace Microsoft.Azure.Devices.Client
             var json = JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             return new Twin
             {
-                DeviceId = deviceId,
                 Version = json.Value<long?>("version") ?? 0,
                 Properties = new TwinProperties
                 {
-                    Desired = new TwinCollection((json["properties"]?["desired"] as JObject) ?? new JObject()),
-                    Reported = new TwinCollection((json["properties"]?["reported"] as JObject) ?? new JObject())
+                    Desired = new TwinCollection((json["properties"]?["desired"] as JObject) ?? new JObject())
                 }
             };
         }
@@ -418,23 +416,18 @@ namespace Microsoft.Azure.Devices.Shared
     public class Twin
     {
         /// <summary>
-        /// The device's id.
-        /// </summary>
-        public string DeviceId { get; set; }
-
-        /// <summary>
         /// Version of the twin, raised by the hub on every change.
         /// </summary>
         public long Version { get; set; }
 
         /// <summary>
-        /// Desired and reported properties.
+        /// Its desired properties.
         /// </summary>
         public TwinProperties Properties { get; set; } = new TwinProperties();
     }
 
     /// <summary>
-    /// The twin's two property sections.
+    /// The twin's desired properties.
     /// </summary>
     public class TwinProperties
     {
@@ -442,11 +435,6 @@ namespace Microsoft.Azure.Devices.Shared
         /// Properties the back end asks for.
         /// </summary>
         public TwinCollection Desired { get; set; } = new TwinCollection();
-
-        /// <summary>
-        /// Properties the device reports.
-        /// </summary>
-        public TwinCollection Reported { get; set; } = new TwinCollection();
     }
 
     /// <summary>
@@ -460,13 +448,6 @@ namespace Microsoft.Azure.Devices.Shared
         /// An empty collection.
         /// </summary>
         public TwinCollection() : this(new JObject())
-        {
-        }
-
-        /// <summary>
-        /// A collection read from JSON text.
-        /// </summary>
-        public TwinCollection(string jsonText) : this(JObject.Parse(jsonText))
         {
         }
 
