@@ -151,7 +151,7 @@ namespace PatientApp.Features.Help {
                 }
                 catch (NumberParseException ex)
                 {
-                    Log.Error(LogEnum.CALL_NUMBER_NOT_VALID, memberName: nameof(TechSupportNumberText), args: new object[] { ex.Message, ex.Message });
+                    Log.Error(LogEnum.CALL_NUMBER_NOT_VALID, memberName: nameof(TechSupportNumberText), args: ex.Message);
                     IsTechSupportTappable = false;
                 }
                 _techSupportNumberText = str;
@@ -259,13 +259,13 @@ namespace PatientApp.Features.Help {
         private void CallTechSupportAction()
         {
             MakePhoneCall(TechSupportNumberText, IsTechSupportTappable);
-            Log.Info(LogEnum.UI_CLICK, memberName: nameof(CallTechSupportAction), args: new object[] { TechSupportNumberText, TechSupportNumberText });
+            Log.Info(LogEnum.UI_CLICK, memberName: nameof(CallTechSupportAction), args: TechSupportNumberText);
         }
 
         private void CallClinicAction()
         {
             MakePhoneCall(ClinicPhoneNumberText, IsClinicNumberTappable);
-            Log.Info(LogEnum.CALL_CLINIC, memberName: nameof(CallClinicAction), args: new object[] { ClinicPhoneNumberText, ClinicPhoneNumberText });
+            Log.Info(LogEnum.CALL_CLINIC, memberName: nameof(CallClinicAction), args: ClinicPhoneNumberText);
         }
 
         /// <summary>
