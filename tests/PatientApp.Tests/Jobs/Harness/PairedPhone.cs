@@ -1,5 +1,5 @@
 // Job-test harness: a phone folder that went through setup and pairing once per test run, for the
-// tests that start from Home (copy it with new PhoneSession(PairedPhone.Folder)).
+// tests that start from Home (a copy of it, started: PairedPhone.Home()).
 using System;
 using System.IO;
 

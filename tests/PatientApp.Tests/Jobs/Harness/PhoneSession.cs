@@ -118,6 +118,20 @@ namespace Tests.Jobs.Harness
         /// <summary>The phone's id, as the cloud printed it when the phone asked its hub for messages.</summary>
         public string AzureId() => Regex.Match(WaitForCloud("/messages/deviceBound"), @"/devices/([^/]+)/messages/deviceBound").Groups[1].Value;
 
+        /// <summary>Waits until the condition holds; after the seconds given, fails with the text.</summary>
+        public static void WaitUntil(Func<bool> condition, int seconds, string failure)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until)
+                {
+                    throw new TimeoutException(failure);
+                }
+                Thread.Sleep(250);
+            }
+        }
+
         /// <summary>Everything the host printed so far.</summary>
         public string Printed()
         {

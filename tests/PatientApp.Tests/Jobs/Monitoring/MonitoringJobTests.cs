@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Tests.Jobs.Harness;
 using static Tests.Jobs.Harness.BackEnd;
 using Xunit;
@@ -27,7 +26,7 @@ namespace Tests.Jobs.Monitoring
             phone.Do("timezone Etc/GMT-2");
             phone.Do("wifi off");
             phone.Do("background");
-            WaitUntil(() => Records(phone).Any(), 120);
+            PhoneSession.WaitUntil(() => Records(phone).Any(), 120, "no session record was kept within 120s");
             phone.Do("foreground");
             phone.WaitFor("Device check successful  #Home_PrimaryMessageText");
             phone.Do("tap Home_HistoryButton");
@@ -51,17 +50,6 @@ namespace Tests.Jobs.Monitoring
         /// <summary>The session record files the phone keeps until their receipt.</summary>
         private static string[] Records(PhoneSession phone) =>
             Directory.GetDirectories(phone.Folder, "sessionRecords", SearchOption.AllDirectories).SelectMany(Directory.GetFiles).ToArray();
-
-        /// <summary>Waits until the condition holds; fails after the seconds given.</summary>
-        private static void WaitUntil(Func<bool> condition, int seconds)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, $"not so within {seconds}s");
-                Thread.Sleep(500);
-            }
-        }
 
         #endregion
     }

@@ -63,8 +63,7 @@ namespace Tests.Jobs.Setup
             Assert.Matches(@"\d{6}  #NavBar_Title", pairing.Substring(0, pairing.IndexOf("== SetupCompletePage")));
 
             // the patient-initiated follow-up profile is among those stored
-            using var phone = new PhoneSession(PairedPhone.Folder);
-            phone.WaitFor("== HomePage");
+            using var phone = PairedPhone.Home();
             phone.WaitFor("#Home_SendTransmisionButton");
         }
 
@@ -74,8 +73,7 @@ namespace Tests.Jobs.Setup
             var printed = PairedPhone.Printed;
             Assert.Contains("== HomePage", printed.Substring(printed.IndexOf("== SetupCompletePage")));
 
-            using var phone = new PhoneSession(PairedPhone.Folder);
-            phone.WaitFor("== HomePage");
+            using var phone = PairedPhone.Home();
         }
 
         private static string AppId(string screen) => Regex.Match(screen, @"(\S+)  #PatientInfo_AppId").Groups[1].Value;

@@ -21,8 +21,7 @@ namespace Tests.Jobs.Start
         [Fact]
         public void J2_MonitoringRunsAsAForegroundServiceWhileTheAppIsAway()
         {
-            using var phone = new PhoneSession(PairedPhone.Folder);
-            phone.WaitFor("== HomePage");
+            using var phone = PairedPhone.Home();
             phone.Do("background");
             phone.WaitFor("[notification 10000] Monitoring your heart device");
             phone.Do("foreground");
@@ -50,8 +49,7 @@ namespace Tests.Jobs.Start
         [Fact]
         public void J5_MonitoringComesBackAfterARebootAndAfterAnUpdate()
         {
-            using var phone = new PhoneSession(PairedPhone.Folder);
-            phone.WaitFor("== HomePage");
+            using var phone = PairedPhone.Home();
             foreach (var broadcast in new[] { "boot", "update" })
             {
                 phone.Stop();

@@ -81,8 +81,7 @@ namespace Tests.Jobs.SystemEvents
         /// <summary>On the paired phone's Home, the switch shows the notification and a banner, and switching back takes both away.</summary>
         private static void SwitchShowsNotificationAndBannerUntilSwitchedBack(string command, string back, int notification)
         {
-            using var phone = new PhoneSession(PairedPhone.Folder);
-            phone.WaitFor("== HomePage");
+            using var phone = PairedPhone.Home();
             phone.Do(command);
             phone.WaitFor($"[notification {notification}]");
             WaitForScreen(phone, screen => screen.Contains("#Banner_MainText"));
@@ -110,15 +109,8 @@ namespace Tests.Jobs.SystemEvents
         }
 
         /// <summary>Waits until the app's log files in the phone folder hold the entry.</summary>
-        private static void WaitForLog(PhoneSession phone, string entry)
-        {
-            var until = DateTime.UtcNow.AddSeconds(30);
-            while (!Directory.GetFiles(phone.Folder, "*", SearchOption.AllDirectories)
-                       .Where(f => f.Contains("ToSendToAppInsight")).Any(f => File.ReadAllText(f).Contains(entry)))
-            {
-                Assert.True(DateTime.UtcNow < until, "not logged: " + entry);
-                Thread.Sleep(250);
-            }
-        }
+        private static void WaitForLog(PhoneSession phone, string entry) =>
+            PhoneSession.WaitUntil(() => Directory.GetFiles(phone.Folder, "*", SearchOption.AllDirectories)
+                .Where(f => f.Contains("ToSendToAppInsight")).Any(f => File.ReadAllText(f).Contains(entry)), 30, "not logged: " + entry);
     }
 }
