@@ -637,8 +637,8 @@ namespace DordaTec
 
         /// <summary>
         /// A disconnect that the user started. The flags are cleared first so that late callbacks
-        /// do not treat the link as still connected, and the device is always told UserAbort.
-        /// userAbort itself is not set here.
+        /// do not treat the link as still connected, and the device is always told UserAbort;
+        /// userAbort is set so that OnDisconnected reports it too, if it comes first.
         /// </summary>
         public CommProxyStatus Disconnect()
         {
@@ -650,6 +650,7 @@ namespace DordaTec
             {
                 driverConnected = false;
                 pairingInitiated = false;
+                userAbort = true;
                 //Disable timer as we are connected
                 if (!isConnectRetryDisabled && performanceRetryTimer.Enabled)
                 {
