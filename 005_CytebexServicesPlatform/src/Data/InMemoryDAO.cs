@@ -8,10 +8,17 @@ namespace Cytebex.Services.Platform.Data
     }
 
     /// <summary>
-    /// Base of the in-memory DAOs: Data starts as a new T and a subclass may drop or replace it.
+    /// Base of the in-memory DAOs: Data starts as a new T and a subclass may drop or replace it;
+    /// once dropped, the next read starts a new T.
     /// </summary>
     public abstract class InMemoryDAO<T> : IInMemoryDAO where T : class, new()
     {
-        protected T Data { get; set; } = new T();
+        private T data;
+
+        protected T Data
+        {
+            get => data ??= new T();
+            set => data = value;
+        }
     }
 }

@@ -17,8 +17,7 @@ namespace PatientApp.Data
         /// <inheritdoc/>
         public void Clear()
         {
-            // Drops the data instead of emptying it, so SetupData reads null until new data is
-            // set.
+            // Drops the data; the next read of SetupData starts a new, empty one.
             Data = null;
         }
     }

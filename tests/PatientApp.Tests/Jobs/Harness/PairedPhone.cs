@@ -32,10 +32,7 @@ namespace Tests.Jobs.Harness
         {
             using var phone = new PhoneSession();
             SetupSteps.ToPairDevice(phone);
-            phone.Do("tap PairDevice_PairNowButton");
-            phone.WaitFor("== SetupCompletePage", 180);
-            phone.Do("tap SetupComplete_DoneButton");
-            phone.WaitFor("== HomePage");
+            SetupSteps.Pair(phone);
             phone.Stop();
 
             var folder = Path.Combine(Path.GetTempPath(), "paired-phone-" + Guid.NewGuid().ToString("N"));

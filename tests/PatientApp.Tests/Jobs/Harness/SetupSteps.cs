@@ -53,6 +53,12 @@ namespace Tests.Jobs.Harness
         public static void ToCodeEntry(PhoneSession phone)
         {
             ToPatientInfo(phone);
+            ToCodeEntryFromPatientInfo(phone);
+        }
+
+        /// <summary>On PatientInfo: identifies the patient and has the code sent by e-mail.</summary>
+        public static void ToCodeEntryFromPatientInfo(PhoneSession phone)
+        {
             Identify(phone);
             phone.WaitFor("== DeliveryMethodPage");
             phone.Do("tap DeliveryMethod_Method1Button");
@@ -63,8 +69,23 @@ namespace Tests.Jobs.Harness
         public static void ToPairDevice(PhoneSession phone)
         {
             ToCodeEntry(phone);
+            EnterCode(phone);
+        }
+
+        /// <summary>On CodeEntry: enters the code sent.</summary>
+        public static void EnterCode(PhoneSession phone)
+        {
             phone.Do("type CodeEntry_ActivationCodeTextField " + LastCodeSent());
             phone.WaitFor("== PairDevicePage");
+        }
+
+        /// <summary>Taps Pair now, waits for Setup complete and taps Done to Home.</summary>
+        public static void Pair(PhoneSession phone)
+        {
+            phone.Do("tap PairDevice_PairNowButton");
+            phone.WaitFor("== SetupCompletePage", 180);
+            phone.Do("tap SetupComplete_DoneButton");
+            phone.WaitFor("== HomePage");
         }
 
         /// <summary>The activation code the cloud last "sent".</summary>

@@ -5,16 +5,18 @@ using Xunit;
 namespace Tests.Jobs.Monitoring
 {
     /// <summary>
-    /// The loss of the bond with the implant (J36) and pairing again after it (J30), run through stubs/AndroidHost
-    /// against stubs/Cloud on a copy of <see cref="PairedPhone"/>; the cloud's back end ends the bond with a signed
+    /// The loss of the bond with the implant (J36) and pairing again after it (J30), in the run of the app that
+    /// paired, through stubs/AndroidHost against stubs/Cloud; the cloud's back end ends the bond with a signed
     /// system profile that asks the phone to clear its data and reset.
     /// </summary>
     public class BondJobTests
     {
         [Fact]
-        public void J36_J30_AResetFromTheCloudUnpairsThePhoneAndPairNowRestartsSetup()
+        public void J36_J30_AResetFromTheCloudUnpairsThePhoneAndPairNowPairsItAgain()
         {
-            using var phone = PairedPhone.Home();
+            using var phone = new PhoneSession();
+            SetupSteps.ToPairDevice(phone);
+            SetupSteps.Pair(phone);
             string azureId = phone.AzureId();
             phone.Do("background");
             phone.WaitFor("[notification 10000] Monitoring your heart device");
@@ -25,6 +27,10 @@ namespace Tests.Jobs.Monitoring
             phone.Do("foreground");
             phone.Do("answer Pair now");
             phone.WaitFor("== PatientInfoPage");
+            SetupSteps.ToCodeEntryFromPatientInfo(phone);
+            SetupSteps.EnterCode(phone);
+            SetupSteps.Pair(phone);
+            phone.WaitForCloud($"hub: imdBondingStatus from {azureId}, signature valid, Success");
         }
     }
 }
