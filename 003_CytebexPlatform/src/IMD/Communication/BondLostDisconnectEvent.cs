@@ -1,4 +1,4 @@
-using Cytebex.Platform.Event;
+using Cytebex.Services.Platform.Event;
 
 namespace Cytebex.Platform.IMD.Communication
 {

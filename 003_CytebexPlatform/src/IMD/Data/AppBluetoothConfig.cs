@@ -1,4 +1,4 @@
-using Cytebex.Platform.IMD.Workflow.Commands;
+using Cytebex.Services.Workflow.Commands;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Xml.Serialization;
