@@ -2,6 +2,7 @@
 // and takes typed commands for the user's taps, typing and the system's buttons.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -27,7 +28,8 @@ namespace AndroidHost
         private const string Help =
             "commands: tap <text|id> | type <text|id> <text> | pick <text|id> <yyyy-mm-dd> | answer <button> | back\n" +
             "          background | foreground | bluetooth|wifi|location|datasaver|powersave on|off | timezone <zone>\n" +
-            "          implant alert <hex> (the implant's alert status: 80 patient notifier) | show | shutdown | quit\n" +
+            "          locale <tag> | implant away|near | implant alert <hex> (the implant's alert status: 80 patient notifier)\n" +
+            "          show | shutdown | quit\n" +
             "          (quote arguments with spaces)";
 
         private static readonly Instrumentation system = new Instrumentation();
@@ -131,8 +133,15 @@ namespace AndroidHost
                     case "timezone" when words.Count > 1:
                         try { Phone.SetTimeZone(words[1]); return "ok"; }
                         catch (TimeZoneNotFoundException) { return "no such time zone: " + words[1]; }
+                    case "locale" when words.Count > 1:
+                        try { Phone.SetLocale(words[1]); return "ok"; }
+                        catch (CultureNotFoundException) { return "no such locale: " + words[1]; }
                     case "shutdown": Phone.ShutDown(); return "ok";
                     case "implant" when words.Count > 2 && words[1] == "alert": implant.AlertStatus = Convert.ToByte(words[2], 16); return "ok";
+                    case "implant" when words.Count > 1 && words[1] == "away": Phone.Peripherals.Remove(implant); return "ok";
+                    case "implant" when words.Count > 1 && words[1] == "near":
+                        if (!Phone.Peripherals.Contains(implant)) Phone.Peripherals.Add(implant);
+                        return "ok";
                     case "show": shown = null; return "";
                     default: return Help;
                 }

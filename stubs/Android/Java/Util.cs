@@ -32,15 +32,16 @@ namespace Java.Util
         public override string ToString() => value.ToString("D");
     }
 
-    /// <summary>java.util.Locale, from the process's culture.</summary>
+    /// <summary>java.util.Locale, from the phone's language setting, else this machine's culture.</summary>
     public sealed class Locale : Java.Lang.Object
     {
         private readonly CultureInfo culture;
 
         private Locale(CultureInfo culture) { this.culture = culture; }
 
-        /// <summary>The phone's language and region.</summary>
-        public static Locale Default => new Locale(CultureInfo.CurrentCulture);
+        /// <summary>The phone's language and region, which the app's own culture does not change.</summary>
+        public static Locale Default =>
+            new Locale(Android.StandIn.SystemStore.Get(Android.StandIn.Phone.LocaleKey) is string tag ? new CultureInfo(tag) : CultureInfo.InstalledUICulture);
 
         /// <summary>As Java writes it, e.g. en_US.</summary>
         public override string ToString() => string.IsNullOrEmpty(culture.Name) ? "en_US" : culture.Name.Replace('-', '_');

@@ -130,9 +130,22 @@ namespace Android.StandIn
             Broadcast(new Intent(ActionTimezoneChanged).PutExtra("time-zone", id));
         }
 
+        /// <summary>
+        /// Sets the phone's language and region (a language tag such as fr-FR), which
+        /// Java.Util.Locale.Default reads; the change is broadcast.
+        /// </summary>
+        public static void SetLocale(string tag)
+        {
+            new System.Globalization.CultureInfo(tag);
+            SystemStore.Set(LocaleKey, tag);
+            Broadcast(new Intent(ActionLocaleChanged));
+        }
+
         /// <summary>Starts shutting the phone down: the apps are told.</summary>
         public static void ShutDown() => Broadcast(new Intent(Intent.ActionShutdown));
 
+        internal const string LocaleKey = "system/system_locales";
+        private const string ActionLocaleChanged = "android.intent.action.LOCALE_CHANGED";
         private const string ActionTimezoneChanged = "android.intent.action.TIMEZONE_CHANGED";
         private const int WifiStateDisabled = 1;
         private const int WifiStateEnabled = 3;

@@ -43,6 +43,21 @@ namespace Tests.Jobs.MainScreens
         }
 
         [Fact]
+        public void J24_WithTheImplantAwayATransmissionFailsAndTryAgainSendsItOnceItIsNear()
+        {
+            using var phone = PairedPhone.Home();
+            phone.Do("implant away");
+            phone.Do("tap Home_SendTransmisionButton");
+            phone.Do("tap ManualTransmission_SendButton");
+            phone.WaitFor("[Try again]  #Transmitting_TryAgainButton", 120);
+            phone.Do("implant near");
+            phone.Do("tap Transmitting_TryAgainButton");
+            phone.WaitFor("Transmission complete  #Transmitting_PrimaryLabel", 120);
+            phone.WaitForCloud("receipt sent");
+            phone.WaitForCloud("hub: sessionRecordReceiptAck");
+        }
+
+        [Fact]
         public void J25_MyDeviceShowsTheBatteryAndTheDeviceOfTheSystemProfile()
         {
             using var phone = PairedPhone.Home();

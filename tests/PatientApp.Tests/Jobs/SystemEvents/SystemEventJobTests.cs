@@ -14,6 +14,21 @@ namespace Tests.Jobs.SystemEvents
     public class SystemEventJobTests
     {
         [Fact]
+        public void J4_J6_ALanguageChangeRegistersThePhoneAgainAndDownloadsTheStringsAgain()
+        {
+            using var phone = PairedPhone.Home();
+            phone.Do("locale fr-FR");
+            phone.WaitForCloud("\"locale\":\"fr_FR\"");
+            phone.WaitForCloud("hub: phoneProfileChange");
+            WaitForLog(phone, "\"m\":\"StringsDownloaded\"");
+            WaitForLog(phone, "\"m\":\"LanguageChanged\"");
+            phone.Do("tap Home_MyDeviceButton");
+            phone.WaitFor("Heart device battery  #MyHeartDevice_BatteryHeaderLabel");
+            phone.Do("back");
+            phone.WaitFor("Your heart device is being monitored.  #Home_SecondaryMessageText");
+        }
+
+        [Fact]
         public void J7_BluetoothOffShowsTheNotificationAndBannerUntilItIsOn() => SwitchShowsNotificationAndBannerUntilSwitchedBack("bluetooth off", "bluetooth on", 247);
 
         [Fact]
