@@ -17,10 +17,11 @@ namespace PatientApp.Droid
         public override void OnCreate()
         {
             base.OnCreate();
-            // CloudUtil, which RegisterAll creates, reads the configuration as it is built.
+            // CloudUtil, which RegisterAll creates, reads the configuration as it is built, and the
+            // DAOs it creates read their data from FileStorage.
             ConfigurationManager.SharedInstance.Load();
-            Dependencies.SharedInstance.RegisterAll();
             FileStorage.SharedInstance.Load(false);
+            Dependencies.SharedInstance.RegisterAll();
             ServiceUtil.Get<ILogging>().AddListener(new AzureLogListener());
             PatientApplication.SharedInstance.OnInitialized();
         }

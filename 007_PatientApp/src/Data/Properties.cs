@@ -1,27 +1,27 @@
 using System;
-using System.IO;
 using System.Threading.Tasks;
 using Cytebex.Services.Platform.Common.Extensions;
 using Cytebex.Services.Platform.Common.Json;
 using Cytebex.Services.Platform.Common.ServiceLocator;
-using Cytebex.Services.Platform.File;
+using Cytebex.Services.Platform.Data;
 using Cytebex.Services.Platform.Logging;
 using Cytebex.Services.Platform.Security;
 using Newtonsoft.Json;
+using PatientApp.Data.Storage;
 
-namespace Cytebex.Services.Platform.Data
+namespace PatientApp.Data
 {
     /// <summary>
-    /// Base of the persistent DAOs. One object of T is kept as JSON in a file named Key in the
-    /// app's data folder, encrypted with the platform key, and read back when the DAO is built;
-    /// IFileSystem and ISecurity must be registered before that.
+    /// Base of the persistent DAOs. One object of T is kept as JSON under Key in FileStorage,
+    /// encrypted with the platform key, and read back when the DAO is built; ISecurity must be
+    /// registered and FileStorage loaded before that.
     /// </summary>
     public abstract class Properties<T> : IPersistantDAO where T : class, new()
     {
         #region Member Variables
 
         /// <summary>
-        /// One platform key serves every DAO file.
+        /// One platform key serves every DAO's entry.
         /// </summary>
         private const string KeyAlias = "AliasProperties";
 
@@ -32,7 +32,7 @@ namespace Cytebex.Services.Platform.Data
         #region Constructor
 
         /// <summary>
-        /// A missing or unreadable file gives a new T.
+        /// A missing or unreadable entry gives a new T.
         /// </summary>
         protected Properties()
         {
@@ -53,15 +53,13 @@ namespace Cytebex.Services.Platform.Data
         /// </summary>
         public T NewObject { get; }
 
-        private string FilePath => Path.Combine(ServiceUtil.Get<IFileSystem>().LocalStorage.FullPath, Key);
-
         #endregion
 
         #region IPersistantDAO
 
         /// <summary>
-        /// Writes the whole object. A failure is logged, not thrown; the file keeps its last
-        /// saved content.
+        /// Writes the whole object. A failure is logged, not thrown; the store's file keeps its
+        /// last saved content.
         /// </summary>
         public void Save()
         {
@@ -69,9 +67,8 @@ namespace Cytebex.Services.Platform.Data
             {
                 try
                 {
-                    var json = JsonConvert.SerializeObject(NewObject);
-                    var encrypted = ServiceUtil.Get<ISecurity>().AesEncrypt(KeyStorage.Platform, KeyAlias, json.Utf8Encode());
-                    ServiceUtil.Get<IFileSystem>().WriteToFile(FilePath, encrypted.EncryptedBytes);
+                    FileStorage.SharedInstance[Key] = Encrypted();
+                    FileStorage.SharedInstance.Save();
                 }
                 catch (Exception e)
                 {
@@ -86,34 +83,36 @@ namespace Cytebex.Services.Platform.Data
         }
 
         /// <summary>
-        /// Writes the object as it stands, so the upgraded app reads it on its first start.
+        /// Stages the object as it stands for FileStorage.MigrateOnUpgrade, so the upgraded app
+        /// reads it on its first start.
         /// </summary>
         public void PrepareForUpgrade()
         {
-            Save();
+            FileStorage.SharedInstance.PrepareForUpgrade(Key, Encrypted());
         }
 
         #endregion
 
         #region Private Methods
 
+        private string Encrypted()
+        {
+            var json = JsonConvert.SerializeObject(NewObject);
+            return ServiceUtil.Get<ISecurity>().AesEncrypt(KeyStorage.Platform, KeyAlias, json.Utf8Encode()).EncryptedBytes.Base64Encode();
+        }
+
         private T Load()
         {
-            var file = ServiceUtil.Get<IFileSystem>().GetFileFromPath(FilePath);
-            if (file == null)
+            var stored = FileStorage.SharedInstance[Key];
+            if (stored == null)
             {
                 return null;
             }
 
             try
             {
-                using (var stream = file.Open(FileAccess.Read))
-                using (var memoryStream = new MemoryStream())
-                {
-                    stream.CopyTo(memoryStream);
-                    var json = ServiceUtil.Get<ISecurity>().AesDecrypt(KeyStorage.Platform, KeyAlias, memoryStream.ToArray()).Utf8Decode();
-                    return JsonConvert.DeserializeObject<T>(json, Serialization.TolerantJsonSerializerSettings);
-                }
+                var json = ServiceUtil.Get<ISecurity>().AesDecrypt(KeyStorage.Platform, KeyAlias, stored.Base64Decode()).Utf8Decode();
+                return JsonConvert.DeserializeObject<T>(json, Serialization.TolerantJsonSerializerSettings);
             }
             catch (Exception e)
             {

@@ -7,12 +7,13 @@ using Cytebex.Services.Platform.File;
 using Cytebex.Services.Platform.Security;
 using Cytebex.Services.Platform.Security.Data;
 using PatientApp.Data;
+using PatientApp.Data.Storage;
 
 namespace Tests.Platform
 {
     /// <summary>
-    /// Registers the platform services that the app's Dependencies registers before its DAOs, with
-    /// the phone's storage and the app's home folder in a folder of the test run.
+    /// Registers the platform services that the app's Dependencies registers before its DAOs, and loads
+    /// FileStorage, with the phone's storage and the app's home folder in a folder of the test run.
     /// </summary>
     internal static class PlatformServices
     {
@@ -30,6 +31,7 @@ namespace Tests.Platform
             Repository.Init(repository);
             repository.Register<IFileSystem>(FileSystem.SharedInstance);
             repository.Register<ISecurity>(Security.SharedInstance);
+            FileStorage.SharedInstance.Load(false);
             repository.Register<ISecurityDAO>(new SecurityDAO());
         }
     }

@@ -1,7 +1,6 @@
 using System.IO;
-using Cytebex.Services.Platform.Common.ServiceLocator;
-using Cytebex.Services.Platform.File;
 using PatientApp.Data;
+using PatientApp.Data.Storage;
 using Xunit;
 
 namespace Tests.Platform
@@ -17,7 +16,7 @@ namespace Tests.Platform
             dao.Save();
 
             Assert.Equal("certificate text", new SecurityDAO().SecurityData.GetCertificate("AliasTest"));
-            var file = Path.Combine(ServiceUtil.Get<IFileSystem>().LocalStorage.FullPath, dao.Key);
+            var file = Path.Combine(FileStorage.StorageDirectoryPath, "storage.dat");
             Assert.DoesNotContain("certificate text", System.IO.File.ReadAllText(file));
         }
     }
