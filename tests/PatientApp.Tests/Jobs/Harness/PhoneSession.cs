@@ -3,7 +3,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -23,6 +25,7 @@ namespace Tests.Jobs.Harness
         private readonly StringBuilder output = new StringBuilder();
         private readonly Process cloud;
         private Process host;
+        private string app = Dll("AndroidHost");
         private int cursor;
         private int cloudCursor;
 
@@ -35,7 +38,7 @@ namespace Tests.Jobs.Harness
             {
                 Copy(copyOf, Folder);
             }
-            cloud = Run("Cloud", "", cloudOutput);
+            cloud = Run(Dll("Cloud"), "", cloudOutput);
             try
             {
                 Wait(cloudOutput, 0, "Now listening on", 30, cloud);
@@ -54,14 +57,19 @@ namespace Tests.Jobs.Harness
         /// <summary>
         /// Starts the host on the phone folder (after <see cref="Stop"/>: a second start of the app), or, with
         /// "boot" or "update", the app's process for that broadcast alone (then "foreground" opens the app).
+        /// With a version, the app built at that version is installed first, as an update, and later starts run it.
         /// </summary>
-        public void Start(string broadcast = null)
+        public void Start(string broadcast = null, string version = null)
         {
+            if (version != null)
+            {
+                app = BuildAt(version);
+            }
             lock (output)
             {
                 cursor = output.Length;
             }
-            host = Run("AndroidHost", "\"" + Folder + "\" " + broadcast, output);
+            host = Run(app, "\"" + Folder + "\" " + broadcast, output);
         }
 
         /// <summary>Types "quit" and waits for the host to end; the phone folder then holds what the app saved.</summary>
@@ -158,6 +166,7 @@ namespace Tests.Jobs.Harness
             try
             {
                 Directory.Delete(Folder, true);
+                Directory.Delete(Folder + "-app", true);
             }
             catch (IOException)
             {
@@ -177,9 +186,38 @@ namespace Tests.Jobs.Harness
 
         #region Processes
 
-        private static Process Run(string project, string arguments, StringBuilder into)
+        private static string Dll(string project) => Path.Combine(Root, "stubs", project, Build, project + ".dll");
+
+        /// <summary>
+        /// Builds stubs/AndroidHost with the app at the version given into a folder beside the phone's, so the
+        /// usual build stays as it is; returns its dll.
+        /// </summary>
+        private string BuildAt(string version)
         {
-            var dll = Path.Combine(Root, "stubs", project, Build, project + ".dll");
+            var configuration = Path.GetFileName(Path.GetDirectoryName(Build));
+            var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
+                $"build stubs/AndroidHost -c {configuration} -p:Version={version} -p:NuGetAudit=false -nodeReuse:false --artifacts-path \"{Folder}-app\"")
+            {
+                WorkingDirectory = Root,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            // Offline, from the packages the tests were restored with: the platform tests move HOME, and with it
+            // the default package folder, to a folder of their own.
+            var assets = JsonDocument.Parse(File.ReadAllText(Path.Combine(Root, "tests", "PatientApp.Tests", "obj", "project.assets.json")));
+            info.Environment["NUGET_PACKAGES"] = assets.RootElement.GetProperty("packageFolders").EnumerateObject().First().Name;
+            var build = Process.Start(info);
+            var printed = build.StandardOutput.ReadToEnd();
+            build.WaitForExit();
+            if (build.ExitCode != 0)
+            {
+                throw new InvalidOperationException("the build at version " + version + " failed:\n" + printed);
+            }
+            return Path.Combine(Folder + "-app", "bin", "AndroidHost", configuration.ToLowerInvariant(), "AndroidHost.dll");
+        }
+
+        private static Process Run(string dll, string arguments, StringBuilder into)
+        {
             var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", $"\"{dll}\" {arguments}")
             {
                 WorkingDirectory = Root,

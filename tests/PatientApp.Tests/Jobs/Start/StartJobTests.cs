@@ -59,6 +59,23 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
+        public void J50_AfterAnUpdateTheDataIsKeptAndTheUpgradeReportedSuccessful()
+        {
+            using var phone = PairedPhone.Home();
+            string azureId = phone.AzureId();
+            BackEnd.SendToDevice(azureId, "historySync", "[{\"id\":\"restored-1\",\"timestamp\":\"2025-03-04T09:30:00+00:00\",\"profileId\":200,\"isSynchedWithAzure\":true,\"status\":\"Successful\"}]");
+            phone.WaitForCloud("Request finished HTTP/1.1 DELETE");
+            phone.Stop();
+            phone.Start("update", "1.1.0");
+            phone.Do("foreground");
+            phone.WaitFor("== HomePage");
+            Assert.Matches("\"appVer\":\"1.1.0\".*\"lastSuccessfulAppUpgrade\":\"2", phone.WaitForCloud($"register: {azureId}"));
+            phone.WaitForCloud($"hub: phoneProfileChange from {azureId}, signature valid, AppSwUpgradeSuccess");
+            phone.Do("tap Home_HistoryButton");
+            phone.WaitFor("March 4, 2025");
+        }
+
+        [Fact]
         public void J6_ScreensShowTheWordsOfTheCloudsStrings()
         {
             using var phone = new PhoneSession();
