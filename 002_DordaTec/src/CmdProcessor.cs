@@ -54,7 +54,7 @@ namespace DordaTec
         /// <summary>
         /// cmdThread
         /// </summary>
-        private static Thread cmdThread = new Thread(Run);
+        private static Thread cmdThread = new Thread(Run) { IsBackground = true };
 
         /// <summary>
         /// QueueCmd
