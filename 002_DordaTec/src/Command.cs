@@ -80,10 +80,10 @@ namespace DordaTec
 
                 lock (m_cmdLock)
                 {
-                    // Waits up to CmdTimeoutPeriod (30 000 ms). A response set between the check
-                    // above and this lock is missed the same way, and the call then returns the
-                    // timeout status.
-                    Monitor.Wait(m_cmdLock, CmdTimeoutPeriod);
+                    // Waits up to CmdTimeoutPeriod (30 000 ms). The flag is checked again under the
+                    // lock, so a response set between the check above and this lock is returned at once.
+                    if (!m_responseReady)
+                        Monitor.Wait(m_cmdLock, CmdTimeoutPeriod);
                 }
 
                 // After a timeout the command is marked ready with SystemTimeout, so later calls
@@ -244,6 +244,7 @@ namespace DordaTec
         /// </summary>
         private static CommProxyStatus m_ackStatus;
         private static readonly object m_ackStatusLock = new object();
+        private static bool m_ackPending;
 
         public Channel m_channel;
         public BleCommProtocol m_protocol;
@@ -298,9 +299,13 @@ namespace DordaTec
             m_keyType = key;
             m_size = size;
 
-            // Building a new command resets the shared ack status, even while another command's
+            // Building a new command resets the shared ack status, unless another command's
             // frames are still waiting on it.
-            m_ackStatus = CommProxyStatus.Success;
+            lock (m_ackStatusLock)
+            {
+                if (!m_ackPending)
+                    m_ackStatus = CommProxyStatus.Success;
+            }
         }
 
         /// <summary>
@@ -455,7 +460,11 @@ namespace DordaTec
                 m_bleFrame = BleFrameParser.createBleFrame(m_protocol, fragment, m_encrypted, m_keyType);
                 // The ack status is cleared before sending, so an ack arriving while the frame is
                 // in flight is seen by the check below and not lost.
-                m_ackStatus = CommProxyStatus.Unknown;
+                lock (m_ackStatusLock)
+                {
+                    m_ackStatus = CommProxyStatus.Unknown;
+                    m_ackPending = true;
+                }
 
                 // transmit the packet including encryption.
                 status = executeTransmitData(m_bleFrame);
@@ -470,6 +479,7 @@ namespace DordaTec
                 // ack.
                 if (DeviceManagerInternal.disconnectResyncInProgress)
                 {
+                    lock (m_ackStatusLock) { m_ackPending = false; }
                     return status;
                 }
 
@@ -548,6 +558,7 @@ namespace DordaTec
                 }
             }
 
+            lock (m_ackStatusLock) { m_ackPending = false; }
             return status;
         }
 
