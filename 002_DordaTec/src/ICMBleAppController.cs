@@ -531,6 +531,7 @@ namespace DordaTec
             activationStep = 0;
             currentActivationStep = 0;
             currentRetryCount = 0;
+            prevProgress = 0;
             stateMachine.ProcessEvent(ControllerStateEvents.DownLoadStart_Event);
 
             result = CommProxyStatus.Success;
