@@ -13,6 +13,7 @@ namespace DordaTec
         private static object padlock = new object();
         private static ICMBleAppControllerStateMachine instance = null;
         private static ControllerStates m_ControllerState;
+        private static ControllerStates m_PrevControllerState;
         private DeviceManagerInternal deviceManagerInternal = DeviceManagerInternal.Instance;
         /// <summary>
         /// Event values at or above this count are rejected. The enum order must keep the handled
@@ -65,6 +66,7 @@ namespace DordaTec
             }
 
             m_ControllerState = nextState;
+            m_PrevControllerState = previousState;
 
             BLECommProxyTrace.TraceInfo("ICMBleAppControllerStateMachine.ProcessEvent[" + eventId + "] currentState[" + prevState + "] previousState[" + previousState + "]", TraceListener.SecurityEventType.Invalid);
 
@@ -108,9 +110,10 @@ namespace DordaTec
             }
 
             // In Aborting, DownloadComplete keeps the state unchanged, so nextState equals
-            // previousState. This whole condition is therefore never true.
-            if ((nextState != previousState) && (eventId == ControllerStateEvents.DownloadComplete_Event) && (nextState == ControllerStates.Aborting_State))
+            // previousState. The aborted update then ends and the machine returns to Idle.
+            if ((eventId == ControllerStateEvents.DownloadComplete_Event) && (nextState == ControllerStates.Aborting_State))
             {
+                m_ControllerState = ControllerStates.Idle_State;
                 ICMBleAppController.aFWDownloadTimer.Enabled = false;
                 ICMBleAppController.aFWDownloadTimer.Stop();
                 DeviceManagerInternal.Instance.onFailedToUpdateFwApp(CommProxyStatus.UserAbort);
@@ -286,8 +289,9 @@ namespace DordaTec
         }
 
         /// <summary>
-        /// Runs after m_ControllerState has been updated, so these checks use the new state. For
-        /// example, a start response moves to WaitBlockHeaderResp and then sends block data.
+        /// Runs after m_ControllerState has been updated, so these checks use m_PrevControllerState,
+        /// the state before the event. For example, a start response moves to WaitBlockHeaderResp
+        /// and then sends the block header.
         /// </summary>
         void ActionOnEvent(ControllerStateEvents e)
         {
@@ -295,7 +299,7 @@ namespace DordaTec
             {
                 case ControllerStateEvents.DownLoadStart_Event:
                     {
-                        if (m_ControllerState == ControllerStates.Idle_State)
+                        if (m_PrevControllerState == ControllerStates.Idle_State)
                         {
                             trans_0_0_1();
                         }
@@ -307,19 +311,19 @@ namespace DordaTec
                         // Seen here only when BufferAddr_Event has kept the state in
                         // WaitDownLoadStartResp. A later start response then sends the block
                         // header.
-                        if (m_ControllerState == ControllerStates.WaitDownLoadStartResp_State)
+                        if (m_PrevControllerState == ControllerStates.WaitDownLoadStartResp_State)
                         {
                             trans_1_3_2();
                         }
-                        else if (m_ControllerState == ControllerStates.WaitBlockHeaderResp_State)
+                        else if (m_PrevControllerState == ControllerStates.WaitBlockHeaderResp_State)
                         {
                             trans_2_3_3();
                         }
-                        else if (m_ControllerState == ControllerStates.WaitBlockDataResp_State)
+                        else if (m_PrevControllerState == ControllerStates.WaitBlockDataResp_State)
                         {
                             trans_3_3_3();
                         }
-                        else if (m_ControllerState == ControllerStates.Activating_State)
+                        else if (m_PrevControllerState == ControllerStates.Activating_State)
                         {
                             // Activation responses keep the state in Activating, and each one
                             // sends the next step.
@@ -330,7 +334,7 @@ namespace DordaTec
 
                 case ControllerStateEvents.DownloadComplete_Event:
                     {
-                        if (m_ControllerState == ControllerStates.WaitBlockDataResp_State)
+                        if (m_PrevControllerState == ControllerStates.WaitBlockDataResp_State)
                         {
                             trans_3_4_4();
                         }
@@ -339,9 +343,9 @@ namespace DordaTec
 
                 case ControllerStateEvents.Abort_Event:
                     {
-                        // The state has already become Aborting, so this check is always false.
-                        // trans_abort is never reached through Abort_Event.
-                        if (m_ControllerState != ControllerStates.Aborting_State)
+                        // Only an abort of an update that is running and not yet aborting
+                        // calls the abort routine.
+                        if ((m_PrevControllerState != ControllerStates.Aborting_State) && (m_PrevControllerState != ControllerStates.Idle_State))
                         {
                             trans_abort();
                         }
