@@ -37,8 +37,8 @@ namespace DordaTec
         /// </summary>
         static int MaxFWImageSize = 262144;
         /// <summary>
-        /// This starts at the maximum size and is never set from the file length here. Header and
-        /// data parsing therefore walk the full 262144 bytes whatever file was read.
+        /// This starts at the maximum size and is set to the file length when a file replaces the
+        /// buffer. Header and data parsing walk that many bytes.
         /// </summary>
         int m_firmwareImageSize = MaxFWImageSize;
         static int EncryptIvPacketSize = 16;
@@ -65,7 +65,7 @@ namespace DordaTec
         int m_block_size = 0;
         /// <summary>
         /// Read cursor into firmwareImageData, shared by header and data parsing. It only moves
-        /// forward.
+        /// forward until the next download start.
         /// </summary>
         int m_read_byte_size = 0;
         /// <summary>
@@ -127,6 +127,7 @@ namespace DordaTec
             if (File.ReadAllBytes(filePath).Length < MaxFWImageSize)
             {
                 firmwareImageData = File.ReadAllBytes(filePath);
+                m_firmwareImageSize = firmwareImageData.Length;
             }
 
             return status;
@@ -396,8 +397,10 @@ namespace DordaTec
                 return status;
             }
 
-            // Clears the block counter so the first header's size accumulates from zero.
+            // Clears the block counter so the first header's size accumulates from zero, and
+            // rewinds the read cursor to the start of the image.
             m_block_size = 0;
+            m_read_byte_size = 0;
 
             status = DeviceManagerInternal.bleCommProtocol(BleCommProtocol.FirmwareDownload, cmdDwnldStart,
                 cmdDwnldStart.Length, Constants.DontWaitForResponse, Channel.Secure, Constants.CheckState,
