@@ -132,11 +132,14 @@ namespace DordaTec
         /// </summary>
         public void reset(DeviceEntryInternal pDevice)
         {
-            m_isBonded = false;
-            m_isIdentitySet = false;
-            m_secInfoVersion = 0;
-            m_pDeviceEntry = pDevice;
-            m_ConnectionState = NGQConnectionState.NGQDisconnected;
+            lock (fsmLock)
+            {
+                m_isBonded = false;
+                m_isIdentitySet = false;
+                m_secInfoVersion = 0;
+                m_pDeviceEntry = pDevice;
+                m_ConnectionState = NGQConnectionState.NGQDisconnected;
+            }
         }
 
 
@@ -224,6 +227,8 @@ namespace DordaTec
 
         #endregion transition handlers
         private static bool m_isConnParamsAccepted = false;
+        // Serialises event processing between timer callbacks and frame check-ins
+        private static readonly object fsmLock = new object();
         /// <summary>
         /// The new state is stored before the action runs. An action that calls processEvent again
         /// is therefore judged against the new state, as in conn-params-accepted leading directly
@@ -231,37 +236,40 @@ namespace DordaTec
         /// </summary>
         private static void processEvent(NGQConnectionStateEvent eventId)
         {
-            var currState = (int)m_ConnectionState;
-            var prevState = currState;
-            var currEvent = (int)eventId;
-            var nextState = stateTransitionTbl[currEvent, currState];
-
-            dT? action = null;
-
-            // After a disconnect clears the device entry, every event is dropped until reset binds
-            // a device again.
-            if (m_pDeviceEntry == null)
+            lock (fsmLock)
             {
-                return;
-            }
-            // An event that does not apply in the current state is only traced. State and timers
-            // stay as they were.
-            if (nextState == INV)
-            {
-                BLECommProxyTrace.TraceDebug("(NGQCFSM).processEvent: Invalid State Transition [" + m_ConnectionState.ToString() + "] via event[" + eventId.ToString() + "]", TraceListener.SecurityEventType.Invalid);
-                return;
-            }
+                var currState = (int)m_ConnectionState;
+                var prevState = currState;
+                var currEvent = (int)eventId;
+                var nextState = stateTransitionTbl[currEvent, currState];
 
-            BLECommProxyTrace.TraceDebug("(NGQCFSM).processEvent: State Transition [" + ((NGQConnectionState)prevState).ToString() + "] via event [" + eventId.ToString() + "] to [" + ((NGQConnectionState)nextState).ToString() + "]", TraceListener.SecurityEventType.Invalid);
+                dT? action = null;
 
-            // Next state becomes current state
-            m_ConnectionState = (NGQConnectionState)nextState;
+                // After a disconnect clears the device entry, every event is dropped until reset binds
+                // a device again.
+                if (m_pDeviceEntry == null)
+                {
+                    return;
+                }
+                // An event that does not apply in the current state is only traced. State and timers
+                // stay as they were.
+                if (nextState == INV)
+                {
+                    BLECommProxyTrace.TraceDebug("(NGQCFSM).processEvent: Invalid State Transition [" + m_ConnectionState.ToString() + "] via event[" + eventId.ToString() + "]", TraceListener.SecurityEventType.Invalid);
+                    return;
+                }
 
-            // The lookup uses prevState, the state the event arrived in, not the state just
-            // entered.
-            if ((action = stateTransitionActTbl[currEvent, prevState]) != null)
-            {
-                action();
+                BLECommProxyTrace.TraceDebug("(NGQCFSM).processEvent: State Transition [" + ((NGQConnectionState)prevState).ToString() + "] via event [" + eventId.ToString() + "] to [" + ((NGQConnectionState)nextState).ToString() + "]", TraceListener.SecurityEventType.Invalid);
+
+                // Next state becomes current state
+                m_ConnectionState = (NGQConnectionState)nextState;
+
+                // The lookup uses prevState, the state the event arrived in, not the state just
+                // entered.
+                if ((action = stateTransitionActTbl[currEvent, prevState]) != null)
+                {
+                    action();
+                }
             }
         }
         /// <summary>
