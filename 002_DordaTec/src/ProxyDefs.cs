@@ -95,7 +95,7 @@ namespace DordaTec
             int index = in_len - 1;
             // The leftover quotient decides whether out_len digits held the whole value. A false
             // result means they did not.
-            if (input[index] >= 36)
+            if (input[index] > 0)
             {
                 return false;
             }
