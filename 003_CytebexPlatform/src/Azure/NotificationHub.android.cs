@@ -64,10 +64,20 @@ namespace Cytebex.Platform.Azure
                         // the service answers.
                         azureNotificationClient.DeleteRegistrationAsync(regId).GetAwaiter().GetResult();
                     }
+
+                    if (isNGQ2)
+                    {
+                        SystemData.RegIds = null;
+                    }
+                    else
+                    {
+                        SystemData.NGQ1RegIds = null;
+                    }
+                    ServiceUtil.Get<ISystemDAO>().Save();
                 }
 
-                // With null or empty templates, the method logs an error and returns false. It
-                // does not save the stored id list.
+                // With null or empty templates, the method logs an error and returns false. The
+                // stored id list is left empty.
                 if (templates != null && templates.Length > 0)
                 {
                     foreach (var template in templates)
@@ -106,7 +116,7 @@ namespace Cytebex.Platform.Azure
                     }
 
                     // Saved only after every template has registered. If an exception occurs
-                    // partway, the stored list is left unchanged.
+                    // partway, the stored list stays empty.
                     ServiceUtil.Get<ISystemDAO>().Save();
                     // The listen connection string is logged as "***" so it does not appear in
                     // logs.
