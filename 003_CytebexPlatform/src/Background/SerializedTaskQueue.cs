@@ -30,6 +30,7 @@ namespace Cytebex.Platform.Background
         public void Dispose()
         {
             this.isDisposed = true;
+            this.threadPoolExecutor.Shutdown();
             this.threadPoolExecutor.Dispose();
         }
     }

@@ -83,8 +83,8 @@ namespace Java.Util.Concurrent
     /// <summary>
     /// Runs submitted work on up to corePoolSize threads, in the queue's order. The threads start
     /// with the first submissions and wait for more; a task that throws ends only that task, as
-    /// its Future would hold the exception. Disposing the peer lets the threads finish what is
-    /// queued and end.
+    /// its Future would hold the exception. Shutdown lets the threads finish what is queued and
+    /// end.
     /// </summary>
     public class ThreadPoolExecutor : Java.Lang.Object
     {
@@ -128,8 +128,8 @@ namespace Java.Util.Concurrent
             }
         }
 
-        /// <inheritdoc/>
-        protected override void Dispose(bool disposing) => queue.Items.CompleteAdding();
+        /// <summary>Takes no new tasks; the threads run what is queued and end.</summary>
+        public void Shutdown() => queue.Items.CompleteAdding();
     }
 }
 
