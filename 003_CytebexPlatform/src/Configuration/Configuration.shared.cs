@@ -290,7 +290,10 @@ namespace Cytebex.Platform.Configuration
                 case NetworkAccess.ConstrainedInternet:
                 default:
                     tmpConnectivityStatus = ConnectivityStatus.None;
-                    cancelationTokenSource?.Cancel();      //reset and stop the destinationReachablity process forcefully
+                    lock (this)
+                    {
+                        cancelationTokenSource?.Cancel();      //reset and stop the destinationReachablity process forcefully
+                    }
                     break;
                 case NetworkAccess.Internet:
                     if (CheckInternetReachable() == false)
@@ -325,6 +328,7 @@ namespace Cytebex.Platform.Configuration
         private bool CheckInternetReachable()
         {
             bool wasCheckInProgress = false;
+            CancellationTokenSource cts = null;
 
             lock (this)
             {
@@ -336,6 +340,7 @@ namespace Cytebex.Platform.Configuration
                 else
                 {
                     _internetCheckInProgress = true;
+                    cancelationTokenSource = cts = new CancellationTokenSource();
                 }
             }
 
@@ -344,16 +349,15 @@ namespace Cytebex.Platform.Configuration
             {
                 TaskUtil.FireAndForget(() =>
                 {
-                    cancelationTokenSource = new CancellationTokenSource();
                     try
                     {
                         Log.Info(LogEnum.P0256);
 
                         //just in case we have missed the connactivity change event since the InitialConnectionStatus
                         ServiceUtil.Get<IEvent>().Subscribe<ConnectivityStatusChangedEvent, ConnectivityStatusChangedEventArgs>(OnConnectivityStatusChangedEvent);
-                        var result = ServiceUtil.Get<IWeb>().PingAsync(HttpMethod.Get, cancelationTokenSource.Token).GetAwaiter().GetResult();
+                        var result = ServiceUtil.Get<IWeb>().PingAsync(HttpMethod.Get, cts.Token).GetAwaiter().GetResult();
                         //we still need to check since we could've heard back from the Internetreachability call (or a connectivity change) at this point
-                        if (!cancelationTokenSource.IsCancellationRequested)
+                        if (!cts.IsCancellationRequested)
                         {
                             //check if you have internet reachability
                             ConnectivityStatus reachabilityStatus = ConnectivityStatus.None;
@@ -365,22 +369,30 @@ namespace Cytebex.Platform.Configuration
                             Log.Info(LogEnum.P0257, reachabilityStatus);
 
                             //don't fire the event if our status hasn't changed
-                            if (reachabilityStatus != _lastKnownConnectivityStatus)
+                            bool statusChanged = false;
+                            lock (this)
                             {
-                                _lastKnownConnectivityStatus = reachabilityStatus;
-                                ConnectivityStatusChanged.SafeInvoke(this, new ConnectivityStatusChangedEventArgs(_lastKnownConnectivityStatus, ConnectionProfiles));
+                                if (!cts.IsCancellationRequested && reachabilityStatus != _lastKnownConnectivityStatus)
+                                {
+                                    _lastKnownConnectivityStatus = reachabilityStatus;
+                                    statusChanged = true;
+                                }
+                            }
+                            if (statusChanged)
+                            {
+                                ConnectivityStatusChanged.SafeInvoke(this, new ConnectivityStatusChangedEventArgs(reachabilityStatus, ConnectionProfiles));
                             }
                         }
                     }
                     finally
                     {
-                        cancelationTokenSource.Dispose();
-                        cancelationTokenSource = null;
                         ServiceUtil.Get<IEvent>().Unsubscribe<ConnectivityStatusChangedEvent, ConnectivityStatusChangedEventArgs>(OnConnectivityStatusChangedEvent);
                         lock (this)
                         {
+                            cancelationTokenSource = null;
                             _internetCheckInProgress = false;
                         }
+                        cts.Dispose();
                     }
 
                 }, null, nameof(CheckInternetReachable));
