@@ -214,16 +214,16 @@ namespace Cytebex.Platform.IMD.Communication
         {
             if (ServiceUtil.Get<IConfiguration>().IsiOS)
             {
-                // A fresh source is created for every disconnect callback; a second disconnect
-                // before the first finishes replaces the field, and the earlier wait relies on the
-                // nulling inside the task.
-                disconnectBackgroundSafeTaskCompletionSource = new TaskCompletionSource<bool>();
+                // A source is created only when none is pending; a second disconnect before the
+                // first finishes shares the pending source, and each task waits on its own copy.
+                var source = new TaskCompletionSource<bool>();
+                source = Interlocked.CompareExchange(ref disconnectBackgroundSafeTaskCompletionSource, source, null) ?? source;
 
                 ServiceUtil.Get<IBackground>().PerformBackgroundSafeTask((Action)(() =>
                 {
                     {
-                        Task.WaitAll(disconnectBackgroundSafeTaskCompletionSource.Task);
-                        disconnectBackgroundSafeTaskCompletionSource = null;
+                        Task.WaitAll(source.Task);
+                        Interlocked.CompareExchange(ref disconnectBackgroundSafeTaskCompletionSource, null, source);
                     }
                 }));
             }
@@ -939,7 +939,7 @@ namespace Cytebex.Platform.IMD.Communication
             {
                 // Releases the background-safe task created in Disconnected on iOS, which waits
                 // for this handling to end.
-                disconnectBackgroundSafeTaskCompletionSource?.TrySetResult(true);
+                Interlocked.Exchange(ref disconnectBackgroundSafeTaskCompletionSource, null)?.TrySetResult(true);
             }
         }
 
