@@ -88,9 +88,12 @@ namespace Cytebex.Platform.IMD.Communication
             double bytesPerMs = (double)numberOfBtyes / (double)elapsedTimeMs;
             System.Threading.Interlocked.Increment(ref writeSuccessCount);
             System.Threading.Interlocked.Add(ref totalBytesWritten, numberOfBtyes);
-            // The speed lists are not guarded by a lock here, so reads and writes from several
-            // threads may add at the same time.
-            writeSpeeds.Add(bytesPerMs);
+            // The speed lists are guarded by the same lock as the snapshot, so reads and writes
+            // from several threads may add at the same time.
+            lock (this)
+            {
+                writeSpeeds.Add(bytesPerMs);
+            }
             Log.Debug(LogEnum.S0183, null, "OnWriteCompleted", "C:\\Users\\devuser\\Documents\\GitHub\\pa_x\\platform\\IMD\\Shared\\Communication\\PerformanceMonitor.cs", 88, new object[]
             {
                 numberOfBtyes,
@@ -126,7 +129,10 @@ namespace Cytebex.Platform.IMD.Communication
             double bytesPerMs = (double)numberOfBtyes / (double)elapsedTimeMs;
             System.Threading.Interlocked.Increment(ref readSuccessCount);
             System.Threading.Interlocked.Add(ref totalBytesRead, numberOfBtyes);
-            readSpeeds.Add(bytesPerMs);
+            lock (this)
+            {
+                readSpeeds.Add(bytesPerMs);
+            }
             Log.Info(LogEnum.S0184, null, "OnReadCompleted", "C:\\Users\\devuser\\Documents\\GitHub\\pa_x\\platform\\IMD\\Shared\\Communication\\PerformanceMonitor.cs", 124, new object[]
             {
                 numberOfBtyes,
@@ -148,11 +154,11 @@ namespace Cytebex.Platform.IMD.Communication
             {
                 lock (this)
                 {
-                    // The lists are passed as they are, so the snapshot can see speeds added after
+                    // The lists are copied, so the snapshot does not see speeds added after
                     // it was taken.
                     return new PerformanceData(connectStart, sessionStartTime, sessionEndTime,
                         telemetryBreaks, writeSuccessCount, writeFailureCount, readSuccessCount, readFailureCount,
-                        totalBytesWritten, totalBytesRead, writeSpeeds, readSpeeds);
+                        totalBytesWritten, totalBytesRead, new List<double>(writeSpeeds), new List<double>(readSpeeds));
                 }
             }
         }
