@@ -15,9 +15,9 @@ namespace Cytebex.Platform.IMD
         {
             get
             {
-                // Reports false on Android versions below 12 (API S) regardless of what has been
-                // granted, because BluetoothScan exists only from that level.
-                return Build.VERSION.SdkInt >= BuildVersionCodes.S &&
+                // Reports true on Android versions below 12 (API S), because BluetoothScan
+                // exists only from that level and there is nothing to grant.
+                return Build.VERSION.SdkInt < BuildVersionCodes.S ||
                     ServiceUtil.Get<IPermissions>().CheckStatus(AppPermission.BluetoothScan) == PermissionStatus.Granted;
             }
         }
