@@ -221,8 +221,8 @@ namespace Cytebex.Platform.IMD.Workflow
         public bool Cleared { get; private set; }
 
         /// <summary>
-        /// The lists are appended to and never cleared, so running Execute twice on one Workflow
-        /// duplicates the scripts. A repeated script id makes Dictionary.Add throw
+        /// The lists are cleared on each call, so running Execute twice on one Workflow does not
+        /// duplicate the scripts. A repeated script id makes Dictionary.Add throw
         /// ArgumentException, which the filter below does not catch.
         /// </summary>
         private void PreprocessScripts(IEnumerable<DeviceInteractionScript> deviceInteractionScripts)
@@ -232,6 +232,8 @@ namespace Cytebex.Platform.IMD.Workflow
                 DeviceInteractionScripts = deviceInteractionScripts;
 
                 DimScriptsExecutionStatus.ScriptExecutionStatus = new Dictionary<string, bool>();
+                interrogationScripts.Clear();
+                commitScripts.Clear();
 
                 bool separateScripts = false;
                 foreach (DeviceInteractionScript deviceInteractionScipt in deviceInteractionScripts)
