@@ -111,7 +111,7 @@ namespace Cytebex.Platform.Logging.Shared
         public static string decodeLogEnum(this string logEnumString, object[] Args)
         {
             LogEnum logEnum;
-            if (Enum.TryParse(logEnumString, out logEnum))
+            if (Enum.TryParse(logEnumString, out logEnum) && Enum.IsDefined(typeof(LogEnum), logEnum))
             {
                 string logval = GetValueAsDescription(logEnum);
                 try
