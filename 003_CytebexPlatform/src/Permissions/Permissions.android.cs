@@ -224,16 +224,15 @@ namespace Cytebex.Platform.Permissions
                     {
                         requestCode = RequestCodeLocationAlways;
 #pragma warning disable XA0001 // Find issues with Android API usage
-                        // Unlike CheckStatus, this is a separate if, so on SDK 30+ the else branch
-                        // also runs and coarse and fine location are asked for alongside
-                        // background.
+                        // As in CheckStatus, SDK 30+ asks for background location alone, since it
+                        // cannot be requested together with foreground location there.
                         if ((int)Android.OS.Build.VERSION.SdkInt > 29)
 #pragma warning restore XA0001 // Find issues with Android API usage
                         {
                             permissionsToRequest.Add(Android.Manifest.Permission.AccessBackgroundLocation);
                         }
 #pragma warning disable XA0001 // Find issues with Android API usage
-                        if (Android.OS.Build.VERSION.SdkInt == Android.OS.BuildVersionCodes.Q)
+                        else if (Android.OS.Build.VERSION.SdkInt == Android.OS.BuildVersionCodes.Q)
 #pragma warning restore XA0001 // Find issues with Android API usage
                         {
                             // Q needed to add both, ACCESS_FINE_LOCATION and ACCESS_BACKGROUND_LOCATION
