@@ -212,9 +212,11 @@ namespace Cytebex.Platform.Security
         {
             Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters privDet =
                 RetreiveOrGenerateEcKeyPair(alias).Private as Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters;
-            // BigInteger.ToByteArray is signed, so the result may have a leading zero byte or be
-            // shorter than 32 bytes.
-            return privDet.D.ToByteArray();
+            // The scalar is returned unsigned and left-padded to the byte length of the curve order.
+            var d = privDet.D.ToByteArrayUnsigned();
+            var raw = new byte[(privDet.Parameters.N.BitLength + 7) / 8];
+            Array.Copy(d, 0, raw, raw.Length - d.Length, d.Length);
+            return raw;
         }
 
         public string EcRawPublicKey(string alias)
