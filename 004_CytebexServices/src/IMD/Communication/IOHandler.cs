@@ -125,7 +125,7 @@ namespace Cytebex.Services.IMD.Communication
                         // Monitor.Wait returns false when the time runs out. A pulse from
                         // FailedToWrite or from setting AbortRequested returns true but leaves
                         // writeStatus different, so it falls through to the failure path.
-                        var timeout = Monitor.Wait(writeLock, defaultWriteTimeout);
+                        var timeout = writeStatus != CommProxyStatus.Unknown || Monitor.Wait(writeLock, defaultWriteTimeout);
                         // DataWritten reuses INITIATING_DATA_WRITE as its success marker, so this
                         // equality means the write completed.
                         if (writeStatus == CommProxyStatus.Success)
