@@ -233,9 +233,10 @@ namespace Cytebex.Services.Workflow
             {
                 DeviceInteractionScripts = deviceInteractionScripts;
 
-                // The status map is rebuilt on each call, but the read and post-commit lists are
-                // not cleared. A second Execute on the same instance appends to them.
+                // The status map and the read and post-commit lists are rebuilt on each call.
                 DimScriptsExecutionStatus.ScriptExecutionStatus = new Dictionary<string, bool>();
+                interrogationScripts.Clear();
+                commitScripts.Clear();
 
                 bool postCommit = false;
                 foreach (DeviceInteractionScript script in deviceInteractionScripts)
