@@ -287,7 +287,7 @@ namespace Cytebex.Services.Platform.Azure
 
                     if (properties != null)
                     {
-                        OnDeviceTwinUpdated.Invoke(this, new TwinUpdateEventArgs(properties));
+                        OnDeviceTwinUpdated?.Invoke(this, new TwinUpdateEventArgs(properties));
                     }
                 }
                 else
