@@ -49,6 +49,7 @@ namespace Cytebex.Services.Platform.Background
         public void Dispose()
         {
             this.isDisposed = true;
+            this.threadPoolExecutor.Shutdown();
             this.threadPoolExecutor.Dispose();
         }
 
