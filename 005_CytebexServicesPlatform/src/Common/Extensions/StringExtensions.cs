@@ -179,7 +179,9 @@ public static class StringExtensions
         }
         else // Remove String between last space and end => Jan 30, Tuesday => Jan 30
         {
-            formattedDate = formattedDate.Substring(0, formattedDate.LastIndexOf(' '));
+            var lastSpace = formattedDate.LastIndexOf(' ');
+            if (lastSpace < 0) return formattedDate;
+            formattedDate = formattedDate.Substring(0, lastSpace);
             // Drops a separator comma left behind after the day name is cut.
             if (formattedDate.Last() == ',')
             {
