@@ -27,11 +27,12 @@ public static class TaskExtensions
     {
         return task.ContinueWith(t =>
                       {
+                          if (!t.IsFaulted) return t.GetAwaiter().GetResult();
                           Log.Error(LogEnum.P0390, t?.Exception?.Flatten(), "ContinueWithExceptionLogging", "C:\\Users\\devuser\\Documents\\GitHub\\platformservices\\Cytebex.Services.Platform\\Common\\Shared\\Extensions\\TaskExtensions.cs", 30, t?.Exception?.Flatten()?.Message);
                           // A faulted task yields default(T) instead of rethrowing. A successful
-                          // one gives a canceled continuation.
+                          // one passes its result through.
                           return default(T);
-                      }, TaskContinuationOptions.OnlyOnFaulted);
+                      }, TaskContinuationOptions.None);
     }
 
     /// <summary>   The given action will be executed when the task falls into the Faulted state. </summary>
@@ -57,9 +58,10 @@ public static class TaskExtensions
     {
         return task.ContinueWith(t =>
         {
+            if (!t.IsFaulted) return t.GetAwaiter().GetResult();
             Log.Error(LogEnum.P0390, task?.Exception?.Flatten(), "ContinueWithExceptionHandling", "C:\\Users\\devuser\\Documents\\GitHub\\platformservices\\Cytebex.Services.Platform\\Common\\Shared\\Extensions\\TaskExtensions.cs", 56, task?.Exception?.Flatten()?.Message);
             // The callback supplies the replacement result. Without one, default(T) is returned.
             return onException == null ? default : onException.Invoke();
-        }, TaskContinuationOptions.OnlyOnFaulted);
+        }, TaskContinuationOptions.None);
     }
 }
