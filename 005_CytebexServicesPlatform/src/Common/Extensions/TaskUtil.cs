@@ -40,9 +40,8 @@ namespace Cytebex.Services.Platform.Common.Extensions
         }
 
         /// <summary>
-        /// The returned task is not awaited inside the Task.Run body, so the finish log is written
-        /// once the synchronous part returns, and faults after the first await do not reach the
-        /// exception logging continuation.
+        /// The returned task is awaited inside the Task.Run body, so the finish log is written
+        /// once the function completes, and its faults reach the exception logging continuation.
         /// </summary>
         public static void FireAndForget(Func<Task> function, string name = null, [CallerMemberName] string memberName = "")
         {
@@ -50,14 +49,14 @@ namespace Cytebex.Services.Platform.Common.Extensions
             ThreadPool.GetAvailableThreads(out MaxWorkerThreads, out IOCompletionThreads);
             Log.Debug(LogEnum.P0284, null, args: new object[] { name ?? memberName, MaxWorkerThreads });
 
-            Task.Run(() =>
+            Task.Run(async () =>
             {
                 Log.Debug(LogEnum.P0285, null, args: new object[] { name ?? memberName });
 
                 try
                 {
-                    // Only the synchronous part of the function runs before the finally block.
-                    function();
+                    // The whole function completes before the finally block.
+                    await function();
                 }
                 finally
                 {
@@ -93,8 +92,8 @@ namespace Cytebex.Services.Platform.Common.Extensions
         }
 
         /// <summary>
-        /// As with the Func&lt;Task&gt; overload, the inner task is neither awaited nor observed
-        /// here.
+        /// As with the Func&lt;Task&gt; overload, the inner task is awaited and its faults are
+        /// observed here.
         /// </summary>
         public static void FireAndForget<T>(Func<Task<T>> function, string name = null, [CallerMemberName] string memberName = "")
         {
@@ -102,13 +101,13 @@ namespace Cytebex.Services.Platform.Common.Extensions
             ThreadPool.GetAvailableThreads(out MaxWorkerThreads, out IOCompletionThreads);
             Log.Debug(LogEnum.P0284, null, args: new object[] { name ?? memberName, MaxWorkerThreads });
 
-            Task.Run(() =>
+            Task.Run(async () =>
             {
                 Log.Debug(LogEnum.P0285, null, args: new object[] { name ?? memberName });
 
                 try
                 {
-                    function();
+                    await function();
                 }
                 finally
                 {
