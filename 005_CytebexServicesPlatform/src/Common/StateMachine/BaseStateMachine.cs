@@ -199,7 +199,7 @@ public abstract class BaseStateMachine : IDisposable
                     var transitionFound = false;
                     if (transitionList != null)
                     {
-                        DebugLog($"Current state: {CurrentState.Name}, Available transitions: {transitionList.Count} ");
+                        DebugLog($"Current state: {CurrentState?.Name}, Available transitions: {transitionList.Count} ");
 
                         foreach (var transition in transitionList)
                         {
@@ -216,12 +216,12 @@ public abstract class BaseStateMachine : IDisposable
                                     transitionFound = true;
                                     PreviousState = CurrentState;
                                     CurrentState = transition.ToState;
-                                    Log.Debug(LogEnum.P0206, null, "OnEvent", GetType().Name, 257, PreviousState.Name, CurrentState.Name, transitionEvent);
-                                    Log.Verify(LogEnum.P0057, null, "OnEvent", "C:\\Users\\devuser\\Documents\\GitHub\\platformservices\\Cytebex.Services.Platform\\Common\\Shared\\StateMachine\\BaseStateMachine.cs", 258, PreviousState.Name, CurrentState.Name, transitionEvent);
+                                    Log.Debug(LogEnum.P0206, null, "OnEvent", GetType().Name, 257, PreviousState?.Name, CurrentState?.Name, transitionEvent);
+                                    Log.Verify(LogEnum.P0057, null, "OnEvent", "C:\\Users\\devuser\\Documents\\GitHub\\platformservices\\Cytebex.Services.Platform\\Common\\Shared\\StateMachine\\BaseStateMachine.cs", 258, PreviousState?.Name, CurrentState?.Name, transitionEvent);
                                     StateChanged.SafeInvoke(this, new StateChangedEventArgs(transitionEvent, PreviousState, CurrentState));
                                     // The handler runs while the lock is held, so an OnEvent it
                                     // raises waits until this handler returns.
-                                    transition.ToState.StateHandler(new Context(transitionEvent, PreviousState, CurrentState, data));
+                                    transition.ToState?.StateHandler?.Invoke(new Context(transitionEvent, PreviousState, CurrentState, data));
                                     // Contains uses State.Equals, so an equal State instance
                                     // counts as terminal.
                                     if (terminalStates != null && terminalStates.Contains(transition.ToState))
