@@ -34,7 +34,7 @@ public class State
 
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return HashCode.Combine(Name == null ? 0 : StringComparer.InvariantCulture.GetHashCode(Name), StateHandler);
     }
 
     /// <summary>
