@@ -77,7 +77,7 @@ namespace Cytebex.Services.Platform.Logging.Shared
             // ignored.
             var success = Enum.TryParse(logEnumString, out logEnum);
 
-            if (!success)
+            if (!success || !Enum.IsDefined(typeof(LogEnum), logEnum))
             {
                 return logEnumString;
             }
