@@ -217,15 +217,15 @@ namespace Cytebex.Services.Platform.Permissions
                         requestedPermissions.Add("android.permission.ACCESS_BACKGROUND_LOCATION");
 
                     // On API 29 the background permission is requested together with coarse and
-                    // fine. On every other level coarse and fine are added, which means API 30 and
-                    // later asks for background, coarse and fine in one call.
+                    // fine. Below API 29 coarse and fine are added, while API 30 and later asks
+                    // for the background permission alone.
                     if (Build.VERSION.SdkInt == BuildVersionCodes.Q)
                     {
                         requestedPermissions.Add(Manifest.Permission.AccessCoarseLocation);
                         requestedPermissions.Add(Manifest.Permission.AccessFineLocation);
                         requestedPermissions.Add(Manifest.Permission.AccessBackgroundLocation);
                     }
-                    else
+                    else if ((int)Build.VERSION.SdkInt < 29)
                     {
                         requestedPermissions.Add(Manifest.Permission.AccessCoarseLocation);
                         requestedPermissions.Add(Manifest.Permission.AccessFineLocation);
