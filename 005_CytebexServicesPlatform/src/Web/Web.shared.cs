@@ -179,9 +179,15 @@ namespace Cytebex.Services.Platform.Web
                 if (cancellationToken.IsCancellationRequested) {
                     break;
                 }
-                // Thread.Sleep blocks the calling thread for the full delay and does not wake on
-                // cancellation; the token is only checked again on the next pass.
-                Thread.Sleep(delay);
+                // The wait does not block a thread and ends early when the token is cancelled.
+                try
+                {
+                    await Task.Delay(delay, cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
 
                 // Exponential backoff capped at maxDelay. With a 1000 ms start and the 1-minute
                 // default, waits go 1, 2, 4, 8, 16, 32 s, then 60 s from then on.
@@ -410,11 +416,11 @@ namespace Cytebex.Services.Platform.Web
                 {
                     string returnValue = await msgContent.ReadAsStringAsync().ConfigureAwait(false);
                     Log.Info(LogEnum.P0051, null, "ProcessSuccessfulResponse", "C:\\Users\\devuser\\Documents\\GitHub\\platformservices\\Cytebex.Services.Platform\\Web\\Web.shared.cs", 388, new object[] { returnValue });
-                    // Parsing into a JObject first means only a top-level JSON object is accepted;
-                    // an array or bare value throws here, and that exception is not among the
-                    // types ExecuteAsync catches.
-                    var jsonObject = JObject.Parse(returnValue);
-                    T responseObject = JsonConvert.DeserializeObject<T>(jsonObject.ToString(), new JsonSerializerSettings
+                    // Parsing into a JToken first accepts an object or an array; an empty
+                    // body gives a null value. Malformed JSON throws here, and that exception is
+                    // not among the types ExecuteAsync catches.
+                    var jsonObject = string.IsNullOrWhiteSpace(returnValue) ? null : JToken.Parse(returnValue);
+                    T responseObject = JsonConvert.DeserializeObject<T>(jsonObject?.ToString() ?? string.Empty, new JsonSerializerSettings
                     {
                         NullValueHandling = NullValueHandling.Ignore,
                         MissingMemberHandling = MissingMemberHandling.Ignore,
