@@ -179,7 +179,10 @@ namespace PatientApp
 
             IPreferences preferences = Container.Resolve<IPreferences>();
             UserSettings userSettings = await preferences.GetUserSettings();
-            await updateMerlinNotificationService.CancelNotificationAsync(Int32.Parse(userSettings.AccountId));
+            if (Int32.TryParse(userSettings.AccountId, out int accountId))
+            {
+                await updateMerlinNotificationService.CancelNotificationAsync(accountId);
+            }
         }
     }
 }
