@@ -48,7 +48,7 @@ namespace PatientApp.Data
         {
             lock (this)
             {
-                return NewObject.Values;
+                return new List<IProfileData>(NewObject.Values);
             }
         }
 
