@@ -78,9 +78,12 @@ namespace PatientApp.Data.Storage
                 }
 
                 string value;
-                if (!properties.TryGetValue(key, out value))
+                lock (this)
                 {
-                    return null;
+                    if (!properties.TryGetValue(key, out value))
+                    {
+                        return null;
+                    }
                 }
 
                 return value;
@@ -326,10 +329,10 @@ namespace PatientApp.Data.Storage
         }
 
        /// <summary>
-       /// Copies every legacy file and overwrites same-named files. The copies succeed only if the
-       /// new folder already exists. One successful copy counts as success, and the legacy folder
-       /// is then deleted even if other copies failed. If nothing copied, including an empty legacy
-       /// folder, all paths switch to the legacy folder.
+       /// Copies every legacy file into the new folder, creating it if needed, and overwrites
+       /// same-named files. Success needs every copy to succeed, and only then is the legacy folder
+       /// deleted. If any copy fails or nothing copied, including an empty legacy folder, all paths
+       /// switch to the legacy folder.
        /// </summary>
        private bool RelocateLocalStorage()
         {
@@ -344,12 +347,15 @@ namespace PatientApp.Data.Storage
 
                 try
                 {
+                    Directory.CreateDirectory(StorageDirectoryPath);
                     file.CopyTo(newFilePath, true);
                     result = true;
                 }
                 catch (Exception e)
                 {
                     InitLog += "Failed to copy " + file.Name + " due to " + e.Message + " > ";
+                    result = false;
+                    break;
                 }
             }
 
