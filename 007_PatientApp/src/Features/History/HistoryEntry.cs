@@ -47,10 +47,10 @@ namespace PatientApp.Features.History
         {
             get
             {
-                // Enum.Parse is case-sensitive here and throws on a null or unrecognised
+                // Enum.TryParse is case-sensitive here and fails on a null or unrecognised
                 // StatusValue. Any name or number it accepts is returned as is, so a numeric
                 // string can yield an undefined value.
-                if (Enum.Parse(typeof(HistoryStatus), this.StatusValue) is HistoryStatus hsv)
+                if (Enum.TryParse(this.StatusValue, out HistoryStatus hsv))
                 {
                     return hsv;
                 }
