@@ -71,7 +71,7 @@ namespace PatientApp.Features.Home
                 HomePage homePage = bindable as HomePage;
                 bool hasSendTransmissionButton = (bool)newValue;
 
-                // NavigationButtonGrid is null until the first change, so there is nothing to
+                // NavigationButtonGrid is null until the first grid is built, so there is nothing to
                 // remove then. Later changes take the old grid out first, so the stack layout
                 // never holds more than one navigation grid.
                 if (homePage.NavigationButtonGrid != null)
@@ -91,6 +91,12 @@ namespace PatientApp.Features.Home
         public HomePage()
         {
             this.InitializeComponent();
+
+            if (this.NavigationButtonGrid == null)
+            {
+                this.NavigationButtonGrid = this.CreateGrid(this.HasSendTransmissionButton);
+                this.navButtonStackLayout.Children.Add(this.NavigationButtonGrid);
+            }
         }
         /// <summary>
         /// Holds the grid currently inside navButtonStackLayout, so the next change can remove it.
