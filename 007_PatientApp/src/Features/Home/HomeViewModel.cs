@@ -193,9 +193,10 @@ namespace PatientApp.Features.Home
         {
             this.pim = ServiceUtil.Get<IPIM>();
             // Can-execute reads ConnectNowButtonEnabled. Prism re-queries it whenever
-            // ConnectNowButtonVisible raises a change.
+            // ConnectNowButtonVisible or ConnectNowButtonEnabled raises a change.
             this.ConnectNowCommand = new DelegateCommand(this.ConnectNow, () => this.ConnectNowButtonEnabled)
-                .ObservesProperty(() => this.ConnectNowButtonVisible);
+                .ObservesProperty(() => this.ConnectNowButtonVisible)
+                .ObservesProperty(() => this.ConnectNowButtonEnabled);
             this.SendTransmissionCommand = new DelegateCommand(this.NavigateToManualTransmissionAsync, () => this.ConnectNowButtonEnabled)
                 .ObservesCanExecute(() => this.CanNavigate);
             // Each navigation command is gated by CanNavigate. The handlers clear it while
