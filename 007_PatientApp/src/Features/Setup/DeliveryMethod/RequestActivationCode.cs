@@ -83,6 +83,10 @@ namespace PatientApp.Features.Setup.DeliveryMethod
 			{
 				//Request canceled,continue back to previous page...
 			}
+			catch (Exception exception)
+			{
+				Log.Error(LogEnum.DeliveryMethod_epp_us_pa_764, exception);
+			}
 			finally
 			{
 				cancellationTokenSource.Dispose();
