@@ -14,6 +14,10 @@ namespace PatientApp.Features.Setup.PairDevice
     {
         private CircleImage animatedCircleImage;
 
+        private int animationGeneration;
+
+        private bool resumeAnimation;
+
         public PairDevicePage()
         {
             InitializeComponent();
@@ -28,6 +32,23 @@ namespace PatientApp.Features.Setup.PairDevice
         {
             // Returning true consumes the back press, so this screen cannot be left this way.
             return true;
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            if (resumeAnimation)
+            {
+                resumeAnimation = false;
+                StartBLEAnimation();
+            }
+        }
+
+        protected override void OnDisappearing()
+        {
+            resumeAnimation = animatedCircleImage != null && !PairNowButton.IsVisible;
+            animationGeneration++;
+            base.OnDisappearing();
         }
 
         private void StartBLEAnimation()
@@ -55,6 +76,8 @@ namespace PatientApp.Features.Setup.PairDevice
             }
             
 
+            var generation = ++animationGeneration;
+
             Action animate = () =>
                              {
                                  var animating = true;
@@ -72,9 +95,9 @@ namespace PatientApp.Features.Setup.PairDevice
                                                                         animatedCircleImage.Scale = 1;
                                                                         animatedCircleImage.Opacity = 0.8;
                                                                         // True when the button is hidden, which keeps the
-                                                                        // loop running; showing the button again ends it
-                                                                        // after the current pulse.
-                                                                        animationFinished.SetResult(!PairNowButton.IsVisible);
+                                                                        // loop running; showing the button again or leaving
+                                                                        // the page ends it after the current pulse.
+                                                                        animationFinished.SetResult(!PairNowButton.IsVisible && generation == animationGeneration);
                                                                     });
 
                                      Thread.Sleep(100);
