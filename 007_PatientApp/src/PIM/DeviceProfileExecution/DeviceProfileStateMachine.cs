@@ -415,7 +415,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
             }
             else
             {
-                Log.Error(LogEnum.XamarinDP101, deviceProfile.ScriptToExecute.SequenceName, deviceProfile.Name);
+                Log.Error(LogEnum.XamarinDP101, deviceProfile.ScriptToExecute?.SequenceName, deviceProfile.Name);
                 OnEvent(E_Failed, DeviceProfileFailureReason.ScriptLoadingError);
             }
         }
