@@ -330,7 +330,7 @@ namespace PatientApp.PIM
                 var dimScript = JsonConvert.DeserializeObject<DeviceInteractionScript>(dimScriptProfile.ProfilePayload, SerializerSettings);
                 return dimScript;
             }
-            catch (JsonException e)
+            catch (Exception e)
             {
                 Log.Error(LogEnum.PIM, e, "PerformProfileSync: profileId={0}: ValidateDimScriptProfile FAILED", profileData.Id);
             }
@@ -524,8 +524,7 @@ namespace PatientApp.PIM
 
         /// <summary>
         /// Returns -1 when the content can't be parsed or holds no payload. Ids other than 100 and
-        /// 200 to 299 are read as script profiles. Only JsonException is caught here; other
-        /// failures reach the caller.
+        /// 200 to 299 are read as script profiles.
         /// </summary>
         private int ExtractContentVersion(ProfileData profileData, bool validate = true)
         {
@@ -564,7 +563,7 @@ namespace PatientApp.PIM
                     }
                 }
             }
-            catch (JsonException)
+            catch (Exception)
             {
             }
 
@@ -695,9 +694,12 @@ namespace PatientApp.PIM
 
                     Log.Verify(LogEnum.PIM, "UpdateDeviceInteractionScripts: contentVersion={0}, dimVersion={1}", contentVersion, dimVersion);
 
-                    foreach (var deviceScript in staticDeviceScripts.Scripts.Values)
+                    if (staticDeviceScripts.Scripts != null)
                     {
-                        Repository.Get<IScriptDAO>().AddScript(deviceScript);
+                        foreach (var deviceScript in staticDeviceScripts.Scripts.Values)
+                        {
+                            Repository.Get<IScriptDAO>().AddScript(deviceScript);
+                        }
                     }
 
                     Repository.Get<IPimDAO>().PimData.ScriptSequenceMap = staticDeviceScripts.SequenceMap;
@@ -1830,9 +1832,8 @@ namespace PatientApp.PIM
                     var scheduledEventDate = DateTimeOffset.FromUnixTimeSeconds(earliestScheduledTime).LocalDateTime;
 
                     var alarmDate = scheduledEventDate.AddSeconds(notification.IntervalSeconds.Value);
-                    // ComplianceNotificationDelay must be above zero for this loop to end when the
-                    // first alarm is already past.
-                    while (alarmDate < now)
+                    // The alarm is only advanced when ComplianceNotificationDelay is above zero.
+                    while (alarmDate < now && notification.IntervalSeconds.Value > 0)
                     {
                         alarmDate = alarmDate.AddSeconds(notification.IntervalSeconds.Value);
                     }
@@ -1961,7 +1962,7 @@ namespace PatientApp.PIM
             SystemProfile systemProfile = this.SystemProfile;
             // Opens the delay window only when none is active and the count has reached
             // RetryCount; the count then restarts at zero.
-            if (pimData.AttemptDelayTimestamp == null && systemProfile != null && pimData.AttemptCount >= systemProfile.BackgroundConnectionAttemptIntervalControl.RetryCount)
+            if (pimData.AttemptDelayTimestamp == null && systemProfile?.BackgroundConnectionAttemptIntervalControl != null && pimData.AttemptCount >= systemProfile.BackgroundConnectionAttemptIntervalControl.RetryCount)
             {
                 DateTimeOffset newTimestamp = DateTimeOffset.UtcNow;
                 pimData.AttemptDelayTimestamp = newTimestamp;
