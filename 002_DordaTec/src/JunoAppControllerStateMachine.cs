@@ -34,6 +34,7 @@ namespace DordaTec
         /// Static and never set here, so it begins at the enum's default value.
         /// </summary>
         static ControllerStates m_ControllerState;
+        static ControllerStates m_PrevControllerState;
 
         public bool IsUpdateInProgress()
         {
@@ -64,6 +65,7 @@ namespace DordaTec
             }
 
             m_ControllerState = newState;
+            m_PrevControllerState = origState;
 
             BLECommProxyTrace.TraceInfo("JunoAppControllerStateMachine.ProcessEvent["
                 + eventId.ToString() + "] currentState[" + origState.ToString() + "] previousState["
@@ -260,38 +262,37 @@ namespace DordaTec
         }
 
         /// <summary>
-        /// Runs after m_ControllerState has been updated, so each check tests the new state.
-        /// Transition names appear to read as old-state_event_new-state.
+        /// Runs after m_ControllerState has been updated, so each check tests m_PrevControllerState,
+        /// the state before the event. Transition names read as old-state_event_new-state.
         /// </summary>
         void ActionOnEvent(ControllerStateEvents eventId)
         {
             switch (eventId)
             {
                 case ControllerStateEvents.DownLoadStart_Event:
-                    if (m_ControllerState == ControllerStates.Idle_State)
+                    if (m_PrevControllerState == ControllerStates.Idle_State)
                         trans_0_0_1();
                     break;
 
                 case ControllerStateEvents.ReceiveCommandResp_Event:
-                    // The new state WaitBlockHeaderResp is reached only from
-                    // WaitDownLoadStartResp, so this starts the first header.
-                    if (m_ControllerState == ControllerStates.WaitDownLoadStartResp_State)
+                    // A response to the download start sends the first header.
+                    if (m_PrevControllerState == ControllerStates.WaitDownLoadStartResp_State)
                         trans_1_3_2();
-                    else if (m_ControllerState == ControllerStates.WaitBlockHeaderResp_State)
+                    else if (m_PrevControllerState == ControllerStates.WaitBlockHeaderResp_State)
                         trans_2_3_3();
-                    else if (m_ControllerState == ControllerStates.WaitBlockDataResp_State)
+                    else if (m_PrevControllerState == ControllerStates.WaitBlockDataResp_State)
                         trans_3_3_3();
-                    else if (m_ControllerState == ControllerStates.Activating_State)
+                    else if (m_PrevControllerState == ControllerStates.Activating_State)
                         trans_4_3_4();
                     break;
 
                 case ControllerStateEvents.DownloadComplete_Event:
-                    if (m_ControllerState == ControllerStates.WaitBlockDataResp_State)
+                    if (m_PrevControllerState == ControllerStates.WaitBlockDataResp_State)
                         trans_3_4_4();
                     break;
 
                 case ControllerStateEvents.Abort_Event:
-                    if (m_ControllerState != ControllerStates.Aborting_State)
+                    if (m_PrevControllerState != ControllerStates.Aborting_State && m_PrevControllerState != ControllerStates.Idle_State)
                         trans_abort();
                     break;
             }
