@@ -50,6 +50,8 @@ namespace DordaTec
         /// m_isConnParamsAccepted guards against multiple nested requests.
         /// </summary>
         private static bool m_isConnParamsAccepted = false;
+        // Serialises event processing between timer callbacks and frame check-ins
+        private static readonly object fsmLock = new object();
 
         /// <summary>
         /// received current security information type
@@ -223,34 +225,37 @@ namespace DordaTec
         /// <param name="eventId">Event</param>
         private static void processEvent(ConnectionStateEvent eventId)
         {
-            int entrstate = (int)ConnectionState;
-            int exitstate = (int)ConnectionState;
-            int evt = (int)eventId;
-            int testState = stateTransitionTbl[evt, entrstate];
-            dT action = null; 
-
-            // With no device entry, every event is dropped, including after trans_disc until reset
-            // supplies a new device.
-            if (m_deviceEntry == null)
-                return;
-
-            if (testState == INV)
+            lock (fsmLock)
             {
-                BLECommProxyTrace.TraceDebug("(CFSM).processEvent: Invalid State Transition [" + ConnectionState.ToString() + "] via event[" + eventId.ToString() + "]",TraceListener.SecurityEventType.Invalid);
-                return;
-            }
-            // else need to convert back to enum rep since testState was cast to int for comparisons
-            BLECommProxyTrace.TraceDebug("(CFSM).processEvent: State Transition [" + ((ConnectionState)exitstate).ToString() + "] via event [" + eventId.ToString() + "] to [" + ((ConnectionState)testState).ToString() + "]",TraceListener.SecurityEventType.Invalid);
-            // The new state is set before the action runs, so an action that raises another event
-            // is checked against the new state. Example: Authenticated plus BleAuthorization sets
-            // Authorized, and the action may then raise BleConnParamsConfirm from Authorized.
-            ConnectionState = (ConnectionState)testState;
+                int entrstate = (int)ConnectionState;
+                int exitstate = (int)ConnectionState;
+                int evt = (int)eventId;
+                int testState = stateTransitionTbl[evt, entrstate];
+                dT action = null; 
 
-            // The action is looked up by the old state, so it describes the edge taken and not the
-            // state entered.
-            if ((action = stateTransitionActTbl[evt, exitstate]) != null)
-            {
-                action();
+                // With no device entry, every event is dropped, including after trans_disc until reset
+                // supplies a new device.
+                if (m_deviceEntry == null)
+                    return;
+
+                if (testState == INV)
+                {
+                    BLECommProxyTrace.TraceDebug("(CFSM).processEvent: Invalid State Transition [" + ConnectionState.ToString() + "] via event[" + eventId.ToString() + "]",TraceListener.SecurityEventType.Invalid);
+                    return;
+                }
+                // else need to convert back to enum rep since testState was cast to int for comparisons
+                BLECommProxyTrace.TraceDebug("(CFSM).processEvent: State Transition [" + ((ConnectionState)exitstate).ToString() + "] via event [" + eventId.ToString() + "] to [" + ((ConnectionState)testState).ToString() + "]",TraceListener.SecurityEventType.Invalid);
+                // The new state is set before the action runs, so an action that raises another event
+                // is checked against the new state. Example: Authenticated plus BleAuthorization sets
+                // Authorized, and the action may then raise BleConnParamsConfirm from Authorized.
+                ConnectionState = (ConnectionState)testState;
+
+                // The action is looked up by the old state, so it describes the edge taken and not the
+                // state entered.
+                if ((action = stateTransitionActTbl[evt, exitstate]) != null)
+                {
+                    action();
+                }
             }
 
             return; // success
