@@ -66,7 +66,7 @@ namespace PatientApp.Features.Shared
                             // clock time. For example, with a window of 08:00, a time of 10:00 now
                             // and an interval of 86400, the first candidate of today at 08:00 is
                             // past, so it becomes tomorrow at 08:00.
-                            while (notifyTime < DateTime.Now)
+                            while (notifyTime < DateTime.Now && notification.IntervalSeconds > 0)
                             {
                                 notifyTime = notifyTime.AddSeconds((double)notification.IntervalSeconds);
                                 notifyTime = notifyTime.Date.Add(window);
