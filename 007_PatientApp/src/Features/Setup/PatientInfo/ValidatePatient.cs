@@ -102,6 +102,10 @@ namespace PatientApp.Features.Setup.PatientInfo
             {
                 // Cancellation request from user. Should be a no-op
             }
+            catch (Exception e)
+            {
+                Log.Error(LogEnum.System, exception: e);
+            }
             finally
             {
                 cancellationTokenSource?.Dispose();
