@@ -41,25 +41,25 @@ namespace PatientApp.Features.Setup.CodeEntry
             string activationCode = parameters.ActivationCode;
             string operatingSystem = phoneData.Os;
 
-            HeaderPayload headerPayload = new HeaderPayload
-            {
-                AppModelNumber = phoneData.AppModel,
-                AppVersion = phoneData.AppVer,
-                AzureId = azureData.AzureId,
-                Manufacturer = phoneData.Make,
-                OSName = phoneData.Os,
-                PublicKey = ServiceUtil.Get<Cytebex.Services.Platform.Security.ISecurity>().KeyPairPkcs10("AliasAppEcKeyPair"),
-                PublicToken = remoteConfigData.ServerEnvironmentData.PublicToken,
-                RegistrationCode = activationCode,
-                Locale = phoneData.Locale
-            };
-
             // Each call gets its own source. After the finally block it is null, so Cancel then
             // does nothing.
             cancellationTokenSource = new CancellationTokenSource();
 
             try
             {
+                HeaderPayload headerPayload = new HeaderPayload
+                {
+                    AppModelNumber = phoneData.AppModel,
+                    AppVersion = phoneData.AppVer,
+                    AzureId = azureData.AzureId,
+                    Manufacturer = phoneData.Make,
+                    OSName = phoneData.Os,
+                    PublicKey = ServiceUtil.Get<Cytebex.Services.Platform.Security.ISecurity>().KeyPairPkcs10("AliasAppEcKeyPair"),
+                    PublicToken = remoteConfigData.ServerEnvironmentData.PublicToken,
+                    RegistrationCode = activationCode,
+                    Locale = phoneData.Locale
+                };
+
                 WebResponse<ValidateResponse> validation = await client.ValidatePatient<ValidateResponse>(
                     serialNumber,
                     dob,
