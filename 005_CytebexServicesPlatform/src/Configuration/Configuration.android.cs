@@ -283,7 +283,10 @@ namespace Cytebex.Services.Platform.Configuration
                     status = ConnectivityStatus.None;
                     // Losing the network cancels an in-flight ping so its late result cannot
                     // overwrite None.
-                    cancelationTokenSource?.Cancel();
+                    lock (this)
+                    {
+                        cancelationTokenSource?.Cancel();
+                    }
                     break;
             }
 
@@ -325,6 +328,7 @@ namespace Cytebex.Services.Platform.Configuration
                 else
                 {
                     _internetCheckInProgress = true;
+                    cancelationTokenSource = new CancellationTokenSource();
                 }
             }
 
@@ -332,9 +336,6 @@ namespace Cytebex.Services.Platform.Configuration
             {
                 TaskUtil.FireAndForget(() =>
                 {
-                    // Created inside the background task, so a cancel from the connectivity
-                    // handler issued before this line runs finds null and has no effect.
-                    cancelationTokenSource = new CancellationTokenSource();
                     try
                     {
                         Log.Info(LogEnum.P0256, null, nameof(CheckInternetReachable));
@@ -380,11 +381,11 @@ namespace Cytebex.Services.Platform.Configuration
                         // Cleanup order matters. The flag is cleared last, so a new check cannot
                         // start until this one has fully unsubscribed and dropped its token
                         // source.
-                        cancelationTokenSource.Dispose();
-                        cancelationTokenSource = null;
                         ServiceUtil.Get<IEvent>().Unsubscribe<ConnectivityStatusChangedEvent, ConnectivityStatusChangedEventArgs>(OnConnectivityStatusChangedEvent);
                         lock (this)
                         {
+                            cancelationTokenSource.Dispose();
+                            cancelationTokenSource = null;
                             _internetCheckInProgress = false;
                         }
                     }
