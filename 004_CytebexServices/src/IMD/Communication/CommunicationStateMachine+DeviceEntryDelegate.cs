@@ -121,13 +121,16 @@ namespace Cytebex.Services.IMD.Communication
         if (ServiceUtil.Get<Platform.Configuration.IConfiguration>().IsiOS)
         {
             // The Disconnect call from DordaTec is async, make sure that iOS does not suspend the app while there are any pending backups
-            disconnectBackgroundSafeTaskCompletionSource = new TaskCompletionSource<bool>();
+            // A second disconnect before the first finishes shares the pending source, and each
+            // task waits on its own copy.
+            var source = new TaskCompletionSource<bool>();
+            source = System.Threading.Interlocked.CompareExchange(ref disconnectBackgroundSafeTaskCompletionSource, source, null) ?? source;
             // On iOS the background task blocks until StateAction_Disconnected completes the
             // source, keeping the app alive for the whole disconnect sequence.
             ServiceUtil.Get<Platform.Background.IBackground>().PerformBackgroundSafeTask(() =>
             {
-                Task.WaitAll(disconnectBackgroundSafeTaskCompletionSource.Task);
-                disconnectBackgroundSafeTaskCompletionSource = null;
+                Task.WaitAll(source.Task);
+                System.Threading.Interlocked.CompareExchange(ref disconnectBackgroundSafeTaskCompletionSource, null, source);
             });
         }
 

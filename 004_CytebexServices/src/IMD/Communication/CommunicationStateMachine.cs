@@ -527,7 +527,7 @@ namespace Cytebex.Services.IMD.Communication
             // the whole disconnect sequence.
             if (ServiceUtil.Get<IConfiguration>().IsiOS)
             {
-                disconnectBackgroundSafeTaskCompletionSource?.TrySetResult(true);
+                Interlocked.Exchange(ref disconnectBackgroundSafeTaskCompletionSource, null)?.TrySetResult(true);
             }
         }
 
