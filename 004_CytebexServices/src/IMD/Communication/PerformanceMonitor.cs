@@ -109,9 +109,11 @@ namespace Cytebex.Services.IMD.Communication
             var resultingValueDouble = (double)numberOfBtyes / writeDuration;
             Interlocked.Increment(ref writeSuccessCount);
             Interlocked.Add(ref totalBytesWritten, numberOfBtyes);
-            // writeSpeeds is appended outside the lock, while the PerformanceData getter hands the
-            // same list out under the lock.
-            writeSpeeds.Add(resultingValueDouble);
+            // writeSpeeds is appended under the same lock as the PerformanceData getter.
+            lock (this)
+            {
+                writeSpeeds.Add(resultingValueDouble);
+            }
 
             Log.Debug(LogEnum.DEBUG_COMMUNICATION_PERFORMANCE_DATA_WRITE_COMPLETED, args: new object[] { numberOfBtyes, writeDuration, resultingValueDouble.ToString("0.###", CultureInfo.InvariantCulture) });
         }
@@ -154,7 +156,10 @@ namespace Cytebex.Services.IMD.Communication
 
             Interlocked.Increment(ref readSuccessCount);
             Interlocked.Add(ref totalBytesRead, numberOfBtyes);
-            readSpeeds.Add(readSpeed);
+            lock (this)
+            {
+                readSpeeds.Add(readSpeed);
+            }
 
             Log.Info(LogEnum.INFO_COMMUNICATION_PERFORMANCE_DATA_READ_COMPLETED, args: new object[] { numberOfBtyes, readDuration, readSpeed.ToString("0.###", CultureInfo.InvariantCulture) });
         }
