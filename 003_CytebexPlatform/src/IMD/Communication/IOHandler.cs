@@ -108,7 +108,7 @@ namespace Cytebex.Platform.IMD.Communication
                     {
                         // Wait returns false on timeout, but writeStatus is checked first so a
                         // confirmation that landed just as the wait ended still counts as success.
-                        bool success = System.Threading.Monitor.Wait(writeLock, defaultWriteTimeout);
+                        bool success = writeStatus != CommProxyStatus.Pending || System.Threading.Monitor.Wait(writeLock, defaultWriteTimeout);
                         if (writeStatus == CommProxyStatus.Success)
                         {
                             Log.Info(LogEnum.S0069, null, "Write", "C:\\Users\\devuser\\Documents\\GitHub\\pa_x\\platform\\IMD\\Shared\\Communication\\IOHandler.cs", 120, Array.Empty<object>());
