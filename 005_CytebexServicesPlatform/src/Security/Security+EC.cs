@@ -168,9 +168,8 @@ namespace Cytebex.Services.Platform.Security
 			// Generate EC key pair
 			var keyPair = RetreiveOrGenerateEcKeyPair(alias);
 			var priv = keyPair.Private as Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters;
-			// ToByteArray is signed, so a leading zero byte can appear and the length is not
-			// always 32.
-			return priv.D.ToByteArray();
+			// The scalar is returned unsigned and left-padded to the byte length of the curve order.
+			return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray((priv.Parameters.N.BitLength + 7) / 8, priv.D);
 		}
 
 		/// <summary>
