@@ -42,14 +42,22 @@ namespace Tests.Jobs.Cloud
             Assert.Contains("#Home_SendTransmisionButton", phone.WaitFor("#Home_HelpAndSupportLabel"));
             // The profiles of setup again, with the patient's own transmissions (profile 260) turned off.
             Post($"/devices/{azureId}/send/profileUpdate", "{\"260\":{\"workflowState\":false}}");
-            for (int i = 0; i < 5; i++)
-            {
-                phone.WaitForCloud($"hub: profileReceipt from {azureId}, signature valid, Success");
-            }
+            Receipted();
             phone.WaitFor("== HomePage");
             Assert.DoesNotContain("#Home_SendTransmisionButton", phone.WaitFor("#Home_HelpAndSupportLabel"));
+            // A reminder delay of zero, with the follow-up due later today, is taken and receipted too.
+            Post($"/devices/{azureId}/send/profileUpdate", $$"""{"100": {"complianceNotificationDelay": 0}, "200": {"eventTime": {"eventType": "PERIODIC", "eventSchedule": {"periodic": {"eventTime": {{DateTimeOffset.UtcNow.AddMinutes(2).ToUnixTimeSeconds()}}, "eventInterval": 1440} } } } }""");
+            Receipted();
             Post($"/devices/{azureId}/send/scriptUpdate");
             phone.WaitForCloud($"hub: staticScriptReceipt from {azureId}, signature valid, Success");
+
+            void Receipted()
+            {
+                for (int i = 0; i < 5; i++)
+                {
+                    phone.WaitForCloud($"hub: profileReceipt from {azureId}, signature valid, Success");
+                }
+            }
         }
 
         [Fact]
