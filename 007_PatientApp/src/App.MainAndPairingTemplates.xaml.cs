@@ -9,7 +9,7 @@ namespace PatientApp
 
     public partial class App : Prism.Unity.PrismApplication
     {
-        private View CreateNavigationTemplateContent ()
+        private View CreateMainPageTemplateContent ()
         {
             var grid = new Grid
             {
@@ -99,7 +99,7 @@ namespace PatientApp
         }
 
         /// <summary>Builds the shared page frame: navigation bar, page content, progress mask and warning banner.</summary>
-        internal object LoadNavigationTemplate()
+        internal object LoadPairingPageTemplate()
         {
             var imageSourceConverter = new FFImageLoading.Forms.ImageSourceConverter();
 

@@ -9,7 +9,7 @@ namespace PatientApp {
         /// content. Every resource key read here must exist in the app resources, or the lookup
         /// throws when the template is built.
         /// </summary>
-        private object LoadDataTemplate() {
+        private object LoadNavigationTemplate() {
             var __DataTemplateRoot1 = new Grid() {RowSpacing = 0, ColumnSpacing = 0};
             (__DataTemplateRoot1 as Grid).BackgroundColor = (Color)Resources["Navigation_Background"];
             (__DataTemplateRoot1 as Grid).FlowDirection = Device.FlowDirection;

@@ -4,7 +4,7 @@ using Xamarin.Forms;
 namespace PatientApp {
     public partial class App : PrismApplication {
 
-        private sealed partial class m {
+        private sealed partial class OverlapNavigationTemplateLoader {
 
             /// <summary>
             /// Builds the control template shared by every page: a three-row grid with a 60-unit

@@ -125,7 +125,7 @@ namespace PatientApp {
 
             #pragma warning disable 0612, 0618
             global::Xamarin.Forms.ControlTemplate mainPageTemplate = new global::Xamarin.Forms.ControlTemplate();
-            ((global::Xamarin.Forms.Internals.IDataTemplate)mainPageTemplate).LoadTemplate = new global::PatientApp.App.h() {
+            ((global::Xamarin.Forms.Internals.IDataTemplate)mainPageTemplate).LoadTemplate = new global::PatientApp.App.MainPageTemplateLoader() {
                 parentValues = new object[]{mainPageTemplate, resources, this},
                 root = this
             }
@@ -133,7 +133,7 @@ namespace PatientApp {
             resources.Add("MainPageTemplate", mainPageTemplate);
 
             global::Xamarin.Forms.ControlTemplate pairingPageTemplate = new global::Xamarin.Forms.ControlTemplate();
-            ((global::Xamarin.Forms.Internals.IDataTemplate)pairingPageTemplate).LoadTemplate = new global::PatientApp.App.j() {
+            ((global::Xamarin.Forms.Internals.IDataTemplate)pairingPageTemplate).LoadTemplate = new global::PatientApp.App.PairingPageTemplateLoader() {
                 parentValues = new object[]{pairingPageTemplate, resources, this},
                 root = this
             }
@@ -141,7 +141,7 @@ namespace PatientApp {
             resources.Add("PairingPageTemplate", pairingPageTemplate);
 
             global::Xamarin.Forms.ControlTemplate contentOnlyTemplate = new global::Xamarin.Forms.ControlTemplate();
-            ((global::Xamarin.Forms.Internals.IDataTemplate)contentOnlyTemplate).LoadTemplate = new global::PatientApp.App.k() {
+            ((global::Xamarin.Forms.Internals.IDataTemplate)contentOnlyTemplate).LoadTemplate = new global::PatientApp.App.ContentOnlyTemplateLoader() {
                 parentValues = new object[]{contentOnlyTemplate, resources, this},
                 root = this
             }
@@ -149,7 +149,7 @@ namespace PatientApp {
             resources.Add("ContentOnlyTemplate", contentOnlyTemplate);
 
             global::Xamarin.Forms.ControlTemplate navigationTemplate = new global::Xamarin.Forms.ControlTemplate();
-            ((global::Xamarin.Forms.Internals.IDataTemplate)navigationTemplate).LoadTemplate = new global::PatientApp.App.l() {
+            ((global::Xamarin.Forms.Internals.IDataTemplate)navigationTemplate).LoadTemplate = new global::PatientApp.App.NavigationTemplateLoader() {
                 parentValues = new object[]{navigationTemplate, resources, this},
                 root = this
             }
@@ -157,7 +157,7 @@ namespace PatientApp {
             resources.Add("NavigationTemplate", navigationTemplate);
 
             global::Xamarin.Forms.ControlTemplate overlapNavigationTemplate = new global::Xamarin.Forms.ControlTemplate();
-            ((global::Xamarin.Forms.Internals.IDataTemplate)overlapNavigationTemplate).LoadTemplate = new global::PatientApp.App.m() {
+            ((global::Xamarin.Forms.Internals.IDataTemplate)overlapNavigationTemplate).LoadTemplate = new global::PatientApp.App.OverlapNavigationTemplateLoader() {
                 parentValues = new object[]{overlapNavigationTemplate, resources, this},
                 root = this
             }

@@ -2,35 +2,35 @@ namespace PatientApp
 {
     public partial class App : Prism.Unity.PrismApplication
     {
-        // The template loaders that InitializeComponent (App.2) gives its control templates. Each
-        // builds its template's content from the App piece that holds the body: MainPageTemplate
-        // from App.3, PairingPageTemplate from App.3's LoadNavigationTemplate, ContentOnlyTemplate
-        // from Xamarin.Forms.Runtime.Xaml.cs, NavigationTemplate from App.5 and
-        // OverlapNavigationTemplate from App.6 (m).
+        // The template loaders that InitializeComponent (App.Resources) gives its control templates.
+        // Each builds its template's content from the App piece that holds the body:
+        // MainPageTemplate and PairingPageTemplate from App.MainAndPairingTemplates,
+        // ContentOnlyTemplate from App.ContentOnlyTemplate, NavigationTemplate from
+        // App.NavigationTemplate and OverlapNavigationTemplate from App.OverlapNavigationTemplate.
 
-        private sealed class h
+        private sealed class MainPageTemplateLoader
         {
             internal object[] parentValues;
             internal App root;
 
             internal object LoadDataTemplate()
             {
-                return root.CreateNavigationTemplateContent();
+                return root.CreateMainPageTemplateContent();
             }
         }
 
-        private sealed class j
+        private sealed class PairingPageTemplateLoader
         {
             internal object[] parentValues;
             internal App root;
 
             internal object LoadDataTemplate()
             {
-                return root.LoadNavigationTemplate();
+                return root.LoadPairingPageTemplate();
             }
         }
 
-        private sealed class k
+        private sealed class ContentOnlyTemplateLoader
         {
             internal object[] parentValues;
             internal App root;
@@ -41,18 +41,18 @@ namespace PatientApp
             }
         }
 
-        private sealed class l
+        private sealed class NavigationTemplateLoader
         {
             internal object[] parentValues;
             internal App root;
 
             internal object LoadDataTemplate()
             {
-                return root.LoadDataTemplate();
+                return root.LoadNavigationTemplate();
             }
         }
 
-        private sealed partial class m
+        private sealed partial class OverlapNavigationTemplateLoader
         {
             internal object[] parentValues;
             internal App root;
