@@ -12,14 +12,14 @@ using Xunit;
 namespace Tests.Jobs.Cloud
 {
     /// <summary>
-    /// What the cloud sends the app and the app sends the cloud (J38-J51), run through stubs/AndroidHost against
+    /// What the cloud sends the app and the app sends the cloud, run through stubs/AndroidHost against
     /// stubs/Cloud, on a fresh phone or on a copy of <see cref="PairedPhone"/>; the cloud's back end is driven over
     /// its HTTP endpoints as stubs/Cloud/FORMATS.md gives them.
     /// </summary>
     public class CloudJobTests
     {
         [Fact]
-        public void J38_EventsKeptWhileOfflineAreSentSignedWhenBackOnline()
+        public void EventsKeptWhileOfflineAreSentSignedWhenBackOnline()
         {
             using var phone = PairedPhone.Home();
             phone.Do("wifi off");
@@ -35,7 +35,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J39_J40_ProfilesAndScriptsAfterSetupAreTakenReceiptedAndShownOnHome()
+        public void ProfilesAndScriptsAfterSetupAreTakenReceiptedAndShownOnHome()
         {
             using var phone = PairedPhone.Home();
             string azureId = phone.AzureId();
@@ -61,7 +61,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J45_AHistorySyncIsListedInHistory()
+        public void AHistorySyncIsListedInHistory()
         {
             using var phone = PairedPhone.Home();
             SendToDevice(phone.AzureId(), "historySync", "[{\"id\":\"restored-1\",\"timestamp\":\"2025-03-04T09:30:00+00:00\",\"profileId\":200,\"isSynchedWithAzure\":true,\"status\":\"Successful\"}]");
@@ -72,7 +72,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J46_J47_RefreshedCredentialsAreReceiptedAndTheNextSessionBondsAgain()
+        public void RefreshedCredentialsAreReceiptedAndTheNextSessionBondsAgain()
         {
             using var phone = PairedPhone.Home();
             string azureId = phone.AzureId();
@@ -87,7 +87,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J41_APushFromTheCloudIsShownAsANotification()
+        public void APushFromTheCloudIsShownAsANotification()
         {
             using var phone = new PhoneSession();
             string azureId = Registered(phone);
@@ -97,7 +97,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J42_TheTwinAndAGlobalUpdateChangeTheRemoteConfiguration()
+        public void TheTwinAndAGlobalUpdateChangeTheRemoteConfiguration()
         {
             using var phone = new PhoneSession();
             string azureId = Registered(phone);
@@ -108,7 +108,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J43_ACompatibilityNoticeIsNotifiedAndShown()
+        public void ACompatibilityNoticeIsNotifiedAndShown()
         {
             using var phone = new PhoneSession();
             SendToDevice(Registered(phone), "compatibility", "{\"state\":\"warn\",\"interval\":7,\"title\":\"Update available\",\"description\":\"Please update the app\"}");
@@ -117,7 +117,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J44_UpdatedTermsAreToBeAcceptedAgain()
+        public void UpdatedTermsAreToBeAcceptedAgain()
         {
             using var phone = new PhoneSession();
             string azureId = Registered(phone);
@@ -128,7 +128,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J48_AClosedCompatibilityWarningIsRemindedAfterItsInterval()
+        public void AClosedCompatibilityWarningIsRemindedAfterItsInterval()
         {
             using var phone = new PhoneSession();
             SendToDevice(Registered(phone), "compatibility", "{\"state\":\"warn\",\"interval\":0,\"title\":\"Update available\",\"description\":\"Please update the app\"}");
@@ -138,7 +138,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J49_APushForLogsSendsTheLogsToTheTelemetryEndpoint()
+        public void APushForLogsSendsTheLogsToTheTelemetryEndpoint()
         {
             using var phone = new PhoneSession();
             string azureId = Registered(phone);
@@ -155,7 +155,7 @@ namespace Tests.Jobs.Cloud
         }
 
         [Fact]
-        public void J51_TheEncryptionKeysLoggedAtPairingReachTheTelemetryEndpoint()
+        public void TheEncryptionKeysLoggedAtPairingReachTheTelemetryEndpoint()
         {
             string telemetry = Path.Combine(PhoneSession.Root, "stubs", "Cloud", "state", "telemetry.jsonl");
             string paired = PairedPhone.Folder;

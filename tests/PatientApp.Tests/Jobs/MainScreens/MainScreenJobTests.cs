@@ -5,13 +5,13 @@ using Xunit;
 namespace Tests.Jobs.MainScreens
 {
     /// <summary>
-    /// The main screens of a paired phone (J23-J31), run through stubs/AndroidHost against stubs/Cloud with
+    /// The main screens of a paired phone, run through stubs/AndroidHost against stubs/Cloud with
     /// stubs/Implant in range, each on a copy of <see cref="PairedPhone"/>.
     /// </summary>
     public class MainScreenJobTests
     {
         [Fact]
-        public void J23_ADeviceCheckDueAndNotDoneIsRunByConnectNow()
+        public void ADeviceCheckDueAndNotDoneIsRunByConnectNow()
         {
             using var phone = PairedPhone.Home();
             // The clinic makes the scheduled follow-up due at once; in the foreground nothing runs it.
@@ -23,7 +23,7 @@ namespace Tests.Jobs.MainScreens
         }
 
         [Fact]
-        public void J24_J26_AManualTransmissionIsSentAcknowledgedAndListedInHistory()
+        public void AManualTransmissionIsSentAcknowledgedAndListedInHistory()
         {
             using var phone = PairedPhone.Home();
             phone.Do("tap Home_HistoryButton");
@@ -43,7 +43,7 @@ namespace Tests.Jobs.MainScreens
         }
 
         [Fact]
-        public void J24_WithTheImplantAwayATransmissionFailsAndTryAgainSendsItOnceItIsNear()
+        public void WithTheImplantAwayATransmissionFailsAndTryAgainSendsItOnceItIsNear()
         {
             using var phone = PairedPhone.Home();
             phone.Do("implant away");
@@ -58,7 +58,7 @@ namespace Tests.Jobs.MainScreens
         }
 
         [Fact]
-        public void J25_MyDeviceShowsTheBatteryAndTheDeviceOfTheSystemProfile()
+        public void MyDeviceShowsTheBatteryAndTheDeviceOfTheSystemProfile()
         {
             using var phone = PairedPhone.Home();
             phone.Do("tap Home_MyDeviceButton");
@@ -68,7 +68,7 @@ namespace Tests.Jobs.MainScreens
         }
 
         [Fact]
-        public void J27_HelpCallsTheClinicAndSupportAndOpensTheFaqDemoAndTerms()
+        public void HelpCallsTheClinicAndSupportAndOpensTheFaqDemoAndTerms()
         {
             using var phone = PairedPhone.Home();
             phone.Do("tap Home_HelpAndSupportButton");
@@ -87,7 +87,7 @@ namespace Tests.Jobs.MainScreens
         }
 
         [Fact]
-        public void J28_ThePatientNotifierAsksToCallTheClinicAndItsAcknowledgementIsRecorded()
+        public void ThePatientNotifierAsksToCallTheClinicAndItsAcknowledgementIsRecorded()
         {
             using var phone = PairedPhone.Home();
             phone.Do("implant alert 80");
@@ -101,7 +101,7 @@ namespace Tests.Jobs.MainScreens
         }
 
         [Fact]
-        public void J29_ABlockingNoticeCannotBeClosedAndStaysOverARestart()
+        public void ABlockingNoticeCannotBeClosedAndStaysOverARestart()
         {
             using var phone = PairedPhone.Home();
             string azureId = phone.AzureId();
@@ -119,7 +119,7 @@ namespace Tests.Jobs.MainScreens
         }
 
         [Fact]
-        public void J31_TheBannerShowsTheMostImportantWarning()
+        public void TheBannerShowsTheMostImportantWarning()
         {
             using var phone = PairedPhone.Home();
             phone.Do("bluetooth off");

@@ -5,14 +5,14 @@ using Xunit;
 namespace Tests.Jobs.Monitoring
 {
     /// <summary>
-    /// The loss of the bond with the implant (J36) and pairing again after it (J30), in the run of the app that
+    /// The loss of the bond with the implant and pairing again after it, in the run of the app that
     /// paired, through stubs/AndroidHost against stubs/Cloud; the cloud's back end ends the bond with a signed
     /// system profile that asks the phone to clear its data and reset.
     /// </summary>
     public class BondJobTests
     {
         [Fact]
-        public void J36_J30_AResetFromTheCloudUnpairsThePhoneAndPairNowPairsItAgain()
+        public void AResetFromTheCloudUnpairsThePhoneAndPairNowPairsItAgain()
         {
             using var phone = new PhoneSession();
             SetupSteps.ToPairDevice(phone);

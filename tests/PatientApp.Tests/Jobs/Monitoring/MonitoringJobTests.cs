@@ -8,14 +8,14 @@ using Xunit;
 namespace Tests.Jobs.Monitoring
 {
     /// <summary>
-    /// Monitoring on a paired phone (J33-J35, J37): the app scans for the implant while set up and runs
+    /// Monitoring on a paired phone: the app scans for the implant while set up and runs
     /// the due profiles when it is seen, run through stubs/AndroidHost against stubs/Cloud with
     /// stubs/Implant in range, on a copy of <see cref="PairedPhone"/>.
     /// </summary>
     public class MonitoringJobTests
     {
         [Fact]
-        public void J33_J34_J35_J37_AFollowUpKeepsItsLocalTimeRunsWhenTheImplantIsSeenAndItsRecordGoesWhenOnline()
+        public void AFollowUpKeepsItsLocalTimeRunsWhenTheImplantIsSeenAndItsRecordGoesWhenOnline()
         {
             using var phone = PairedPhone.Home();
             phone.Do("timezone Etc/UTC");

@@ -8,7 +8,7 @@ namespace Tests.Jobs.Setup
     public class SetupJobTests
     {
         [Fact]
-        public void J4_ThePhoneRegistersOnceAndTakesTheRemoteConfiguration()
+        public void ThePhoneRegistersOnceAndTakesTheRemoteConfiguration()
         {
             using var phone = new PhoneSession();
             SetupSteps.ToPatientInfo(phone);
@@ -24,7 +24,7 @@ namespace Tests.Jobs.Setup
         }
 
         [Fact]
-        public void J18_ThePatientIsIdentifiedOnlyAsTheRecordsHoldThem()
+        public void ThePatientIsIdentifiedOnlyAsTheRecordsHoldThem()
         {
             using var phone = new PhoneSession();
             SetupSteps.ToPatientInfo(phone);
@@ -35,7 +35,7 @@ namespace Tests.Jobs.Setup
         }
 
         [Fact]
-        public void J19_TheCodeGoesToTheContactChosen()
+        public void TheCodeGoesToTheContactChosen()
         {
             using var phone = new PhoneSession();
             SetupSteps.ToCodeEntry(phone);
@@ -44,7 +44,7 @@ namespace Tests.Jobs.Setup
         }
 
         [Fact]
-        public void J20_OnlyTheCodeSentLeadsToPairing()
+        public void OnlyTheCodeSentLeadsToPairing()
         {
             using var phone = new PhoneSession();
             SetupSteps.ToCodeEntry(phone);
@@ -56,7 +56,7 @@ namespace Tests.Jobs.Setup
         }
 
         [Fact]
-        public void J21_PairingShowsThePasskeyAndEndsInTheProfilesAndScriptsArriving()
+        public void PairingShowsThePasskeyAndEndsInTheProfilesAndScriptsArriving()
         {
             var printed = PairedPhone.Printed;
             var pairing = printed.Substring(printed.IndexOf("== PairDevicePage"));
@@ -68,7 +68,7 @@ namespace Tests.Jobs.Setup
         }
 
         [Fact]
-        public void J22_DoneLeadsHomeAndTheAppStartsThereFromThenOn()
+        public void DoneLeadsHomeAndTheAppStartsThereFromThenOn()
         {
             var printed = PairedPhone.Printed;
             Assert.Contains("== HomePage", printed.Substring(printed.IndexOf("== SetupCompletePage")));

@@ -10,7 +10,7 @@ namespace Tests.Jobs.Start
     public class StartJobTests
     {
         [Fact]
-        public void J1_FreshInstallShowsTermsOverGettingStarted()
+        public void FreshInstallShowsTermsOverGettingStarted()
         {
             using var phone = new PhoneSession();
             phone.WaitFor("== TermsPage");
@@ -19,7 +19,7 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
-        public void J2_MonitoringRunsAsAForegroundServiceWhileTheAppIsAway()
+        public void MonitoringRunsAsAForegroundServiceWhileTheAppIsAway()
         {
             using var phone = PairedPhone.Home();
             phone.Do("background");
@@ -29,7 +29,7 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
-        public void J3_LeavingDuringATransmissionAsksToKeepTheAppOpenAndTheTransitionsAreReported()
+        public void LeavingDuringATransmissionAsksToKeepTheAppOpenAndTheTransitionsAreReported()
         {
             using var phone = new PhoneSession(PairedPhone.Folder);
             phone.Do("tap Home_SendTransmisionButton");
@@ -47,7 +47,7 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
-        public void J5_MonitoringComesBackAfterARebootAndAfterAnUpdate()
+        public void MonitoringComesBackAfterARebootAndAfterAnUpdate()
         {
             using var phone = PairedPhone.Home();
             foreach (var broadcast in new[] { "boot", "update" })
@@ -59,7 +59,7 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
-        public void J50_AfterAnUpdateTheDataIsKeptAndTheUpgradeReportedSuccessful()
+        public void AfterAnUpdateTheDataIsKeptAndTheUpgradeReportedSuccessful()
         {
             using var phone = PairedPhone.Home();
             string azureId = phone.AzureId();
@@ -76,7 +76,7 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
-        public void J6_ScreensShowTheWordsOfTheCloudsStrings()
+        public void ScreensShowTheWordsOfTheCloudsStrings()
         {
             using var phone = new PhoneSession();
             phone.Do("answer OK");
@@ -85,7 +85,7 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
-        public void J13_AProvisionedPhoneReportsItsIdentifierOnceThePhoneStateMayBeRead()
+        public void AProvisionedPhoneReportsItsIdentifierOnceThePhoneStateMayBeRead()
         {
             var provisioned = Path.Combine(Path.GetTempPath(), "provisioned-" + Guid.NewGuid().ToString("N"));
             var downloads = Directory.CreateDirectory(Path.Combine(provisioned, "storage", "emulated", "0", "Download"));
@@ -99,7 +99,7 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
-        public void J15_TermsAreShownAcceptedOnceAndReported()
+        public void TermsAreShownAcceptedOnceAndReported()
         {
             using var phone = new PhoneSession();
             phone.Do("answer OK");
@@ -115,7 +115,7 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
-        public void J16_ViewDemoShowsTheDemoPage()
+        public void ViewDemoShowsTheDemoPage()
         {
             using var phone = new PhoneSession();
             phone.Do("answer OK");
@@ -125,7 +125,7 @@ namespace Tests.Jobs.Start
         }
 
         [Fact]
-        public void J17_SetUpNowOpensPatientInfoOnceBluetoothIsAllowed()
+        public void SetUpNowOpensPatientInfoOnceBluetoothIsAllowed()
         {
             using var phone = new PhoneSession();
             phone.Do("answer OK");

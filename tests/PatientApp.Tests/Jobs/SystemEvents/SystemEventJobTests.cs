@@ -14,7 +14,7 @@ namespace Tests.Jobs.SystemEvents
     public class SystemEventJobTests
     {
         [Fact]
-        public void J4_J6_ALanguageChangeRegistersThePhoneAgainAndDownloadsTheStringsAgain()
+        public void ALanguageChangeRegistersThePhoneAgainAndDownloadsTheStringsAgain()
         {
             using var phone = PairedPhone.Home();
             phone.Do("locale fr-FR");
@@ -29,10 +29,10 @@ namespace Tests.Jobs.SystemEvents
         }
 
         [Fact]
-        public void J7_BluetoothOffShowsTheNotificationAndBannerUntilItIsOn() => SwitchShowsNotificationAndBannerUntilSwitchedBack("bluetooth off", "bluetooth on", 247);
+        public void BluetoothOffShowsTheNotificationAndBannerUntilItIsOn() => SwitchShowsNotificationAndBannerUntilSwitchedBack("bluetooth off", "bluetooth on", 247);
 
         [Fact]
-        public void J8_LocationSwitchReachesTheReceiverWhichChecksThePermission()
+        public void LocationSwitchReachesTheReceiverWhichChecksThePermission()
         {
             using var phone = new PhoneSession();
             phone.WaitFor("== TermsPage");
@@ -42,10 +42,10 @@ namespace Tests.Jobs.SystemEvents
         }
 
         [Fact]
-        public void J9_DataSaverShowsTheNotificationAndHomeBannerUntilItIsOff() => SwitchShowsNotificationAndBannerUntilSwitchedBack("datasaver on", "datasaver off", 335);
+        public void DataSaverShowsTheNotificationAndHomeBannerUntilItIsOff() => SwitchShowsNotificationAndBannerUntilSwitchedBack("datasaver on", "datasaver off", 335);
 
         [Fact]
-        public void J10_WifiPowerSavingAndTimeZoneChangesAreLogged()
+        public void WifiPowerSavingAndTimeZoneChangesAreLogged()
         {
             using var phone = new PhoneSession();
             phone.WaitFor("== TermsPage");
@@ -58,7 +58,7 @@ namespace Tests.Jobs.SystemEvents
         }
 
         [Fact]
-        public void J11_BluetoothPermissionsDeniedAreAskedAgainAndGateSetup()
+        public void BluetoothPermissionsDeniedAreAskedAgainAndGateSetup()
         {
             using var phone = new PhoneSession();
             phone.WaitFor("[alert]");
@@ -77,7 +77,7 @@ namespace Tests.Jobs.SystemEvents
         }
 
         [Fact]
-        public void J12_BatteryExemptionIsAskedAtFirstStartAndAgainAfterThePermissions()
+        public void BatteryExemptionIsAskedAtFirstStartAndAgainAfterThePermissions()
         {
             using var phone = new PhoneSession();
             phone.WaitFor("[opens android.settings.REQUEST_IGNORE_BATTERY_OPTIMIZATIONS package:com.cytebex.crm.ngq.patient]");
@@ -91,7 +91,7 @@ namespace Tests.Jobs.SystemEvents
         }
 
         [Fact]
-        public void J14_WithoutInternetTheNotificationAndBannerShowUntilItIsBack() => SwitchShowsNotificationAndBannerUntilSwitchedBack("wifi off", "wifi on", 338);
+        public void WithoutInternetTheNotificationAndBannerShowUntilItIsBack() => SwitchShowsNotificationAndBannerUntilSwitchedBack("wifi off", "wifi on", 338);
 
         /// <summary>On the paired phone's Home, the switch shows the notification and a banner, and switching back takes both away.</summary>
         private static void SwitchShowsNotificationAndBannerUntilSwitchedBack(string command, string back, int notification)
