@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Azure.Devices.Client (not served here): the members that
-// 005_CytebexServicesPlatform/src/Azure/IoTHub.shared.cs calls, speaking HTTP to the IoT hub of stubs/Cloud
+// Cytebex.Services.Platform/Azure/IoTHub.shared.cs calls, speaking HTTP to the IoT hub of stubs/Cloud
 // named by the connection string's HostName (for example HostName=127.0.0.1:5080).
 using System;
 using System.Collections.Generic;

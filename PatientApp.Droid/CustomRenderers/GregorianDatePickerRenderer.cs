@@ -2,12 +2,12 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using Android.Content;
 using Android.Widget;
-using PatientApp.Driod.CustomRenderers;
+using PatientApp.Droid.CustomRenderers;
 using Xamarin.Forms.Platform.Android;
 
 [assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.DatePicker), typeof(GregorianDatePickerRenderer))]
 
-namespace PatientApp.Driod.CustomRenderers
+namespace PatientApp.Droid.CustomRenderers
 {
     [ExcludeFromCodeCoverage] // exclude this class because it is pure view and nothing to test.
     public class GregorianDatePickerRenderer : DatePickerRenderer
