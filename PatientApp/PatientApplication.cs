@@ -1120,7 +1120,7 @@ namespace PatientApp
                 Log.Info(LogEnum.PatientNotifierTriggered);
 
                 // Retrieve Verification Profile
-                var verificationProfile = ServiceUtil.Get<IPIM>().GetProfile<DeviceProfile>(280);
+                var verificationProfile = ServiceUtil.Get<IPIM>().GetProfile<DeviceProfile>(ProfileType.DualPatientNotifier);
 
                 return verificationProfile;
             }

@@ -76,7 +76,7 @@ namespace PatientApp.PIM
         /// null when the profile is not stored or fails to parse, and code that reads it several
         /// times pays for each parse.
         /// </summary>
-        public SystemProfile SystemProfile => ServiceUtil.Get<IPIM>()?.GetProfile<SystemProfile>(100);
+        public SystemProfile SystemProfile => ServiceUtil.Get<IPIM>()?.GetProfile<SystemProfile>(ProfileType.System);
 
         #region PIM Initialization
 
@@ -246,7 +246,7 @@ namespace PatientApp.PIM
                         continue;
                     }
 
-                    if (p.Id == 100)
+                    if (p.Id == ProfileType.System)
                     {
                         systemProfile = ValidateSystemProfile(p);
                         if (systemProfile == null)
@@ -460,8 +460,8 @@ namespace PatientApp.PIM
             // rebuilt with the new delay only when profile 200 or 210 is enabled.
             if ((this.SystemProfile?.ComplianceNotificationDelay ?? -1) != systemProfile.ComplianceNotificationDelay)
             {
-                var scheduledFollowup = GetProfile<DeviceProfile>(200);
-                var scheduledDeviceCheck = GetProfile<DeviceProfile>(210);
+                var scheduledFollowup = GetProfile<DeviceProfile>(ProfileType.ScheduledFollowUp);
+                var scheduledDeviceCheck = GetProfile<DeviceProfile>(ProfileType.ScheduledDeviceCheck);
                 if (scheduledFollowup?.WorkflowState == true || scheduledDeviceCheck?.WorkflowState == true)
                 {
                     ScheduleDeviceConnectionProblemNotification();
@@ -496,7 +496,7 @@ namespace PatientApp.PIM
             }
 
             // Schedule notification
-            if (deviceProfile.Id == 210 || deviceProfile.Id == 200)
+            if (deviceProfile.Id == ProfileType.ScheduledDeviceCheck || deviceProfile.Id == ProfileType.ScheduledFollowUp)
             {
                 if (deviceProfile.WorkflowState && !this.pimData.DeviceConnectionProblemNotificationScheduled)
                 {
@@ -508,7 +508,7 @@ namespace PatientApp.PIM
                 }
                 else
                 {
-                    var otherProfile = deviceProfile.Id == 210 ? GetProfile<DeviceProfile>(200) : GetProfile<DeviceProfile>(210);
+                    var otherProfile = deviceProfile.Id == ProfileType.ScheduledDeviceCheck ? GetProfile<DeviceProfile>(ProfileType.ScheduledFollowUp) : GetProfile<DeviceProfile>(ProfileType.ScheduledDeviceCheck);
 
                     if (!deviceProfile.WorkflowState && otherProfile?.WorkflowState != true)
                     {
@@ -533,7 +533,7 @@ namespace PatientApp.PIM
 
             try
             {
-                if (profileData.Id == 100)
+                if (profileData.Id == ProfileType.System)
                 {
                     var profileObject = JsonConvert.DeserializeObject<SystemProfile>(profileData.Content, settings);
                     if (profileObject != null)
@@ -765,7 +765,7 @@ namespace PatientApp.PIM
             {
                 Log.Verify(LogEnum.PIM, "UpdateProfile: profileId={0}: SAVED: {1}", profile.Id, profile.Content);
 
-                if (profile.Id == 100)
+                if (profile.Id == ProfileType.System)
                 {
                     var systemProfile = JsonConvert.DeserializeObject<SystemProfile>(profile.Content, SerializerSettings);
                     if (systemProfile != null)
@@ -777,8 +777,8 @@ namespace PatientApp.PIM
                         // does not stop it.
                         if ((this.SystemProfile?.ComplianceNotificationDelay ?? -1) != systemProfile.ComplianceNotificationDelay)
                         {
-                            var scheduledFollowup = GetProfile<DeviceProfile>(200);
-                            var scheduledDeviceCheck = GetProfile<DeviceProfile>(210);
+                            var scheduledFollowup = GetProfile<DeviceProfile>(ProfileType.ScheduledFollowUp);
+                            var scheduledDeviceCheck = GetProfile<DeviceProfile>(ProfileType.ScheduledDeviceCheck);
                             if (scheduledFollowup?.WorkflowState == true || scheduledDeviceCheck?.WorkflowState == true)
                             {
                                 ScheduleDeviceConnectionProblemNotification();
@@ -795,7 +795,7 @@ namespace PatientApp.PIM
                         Log.Info(LogEnum.PIM, "UpdateProfile: invalid system: content={0}", profile.Content);
                     }
                 }
-                else if (profile.Id == 840)
+                else if (profile.Id == ProfileType.DirectAlertScript)
                 {
                     var profileObject = JsonConvert.DeserializeObject<DIMScriptProfile>(profile.Content, SerializerSettings);
                     profileObject.Id = profile.Id;
@@ -832,7 +832,7 @@ namespace PatientApp.PIM
                         }
                     }
 
-                    if (deviceProfile.Id == 210 || deviceProfile.Id == 200)
+                    if (deviceProfile.Id == ProfileType.ScheduledDeviceCheck || deviceProfile.Id == ProfileType.ScheduledFollowUp)
                     {
                         if (deviceProfile.WorkflowState && !this.pimData.DeviceConnectionProblemNotificationScheduled)
                         {
@@ -843,7 +843,7 @@ namespace PatientApp.PIM
                         }
                         else
                         {
-                            var otherProfile = deviceProfile.Id == 210 ? GetProfile<DeviceProfile>(200) : GetProfile<DeviceProfile>(210);
+                            var otherProfile = deviceProfile.Id == ProfileType.ScheduledDeviceCheck ? GetProfile<DeviceProfile>(ProfileType.ScheduledFollowUp) : GetProfile<DeviceProfile>(ProfileType.ScheduledDeviceCheck);
 
                             if (!deviceProfile.WorkflowState && otherProfile?.WorkflowState != true)
                             {
@@ -1316,7 +1316,7 @@ namespace PatientApp.PIM
 
                 // A success on 200 or 210 records the interaction and always leads to a reminder
                 // rebuild in the finally block.
-                if (profile.Id == 200 || profile.Id == 210)
+                if (profile.Id == ProfileType.ScheduledFollowUp || profile.Id == ProfileType.ScheduledDeviceCheck)
                 {
                     pimData.MostRecentSuccessfulDeviceInteractionTimestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     pimData.MostRecentDeviceInteractionStatus = true;
@@ -1369,7 +1369,7 @@ namespace PatientApp.PIM
                     if (rescheduledFinishedPayload)
                     {
                         Log.Info(LogEnum.PIM, "ProfileExecutionSuccessful: SKIPPING RESCDHEDULING: profile WAS already rescheduled");
-                        if (profile.Id == 200 || profile.Id == 210)
+                        if (profile.Id == ProfileType.ScheduledFollowUp || profile.Id == ProfileType.ScheduledDeviceCheck)
                         {
                             resetNotification = true;
                         }
@@ -1383,7 +1383,7 @@ namespace PatientApp.PIM
                         {
                             Log.Info(LogEnum.PIM, "ProfileExecutionSuccessful: Payload {0} periodic, scheduling with new workflow data", profile.Id);
                             returnValue = ScheduleEvent(rescheduleData);
-                            if (returnValue && (profile.Id == 200 || profile.Id == 210))
+                            if (returnValue && (profile.Id == ProfileType.ScheduledFollowUp || profile.Id == ProfileType.ScheduledDeviceCheck))
                             {
                                 resetNotification = true;
                             }
@@ -1415,7 +1415,7 @@ namespace PatientApp.PIM
 
                 // The old reminder is cancelled first. When resetNotification is set, it is then
                 // rebuilt from the updated event times.
-                if (profile.Id == 200 || profile.Id == 210)
+                if (profile.Id == ProfileType.ScheduledFollowUp || profile.Id == ProfileType.ScheduledDeviceCheck)
                 {
                     CancelDeviceConnectionProblemNotification();
                 }
@@ -1445,7 +1445,7 @@ namespace PatientApp.PIM
         {
             // A failed 200 or 210 marks the last interaction as unsuccessful. The throttle below
             // is evaluated for user-initiated failures too.
-            if (profile.Id == 200 || profile.Id == 210)
+            if (profile.Id == ProfileType.ScheduledFollowUp || profile.Id == ProfileType.ScheduledDeviceCheck)
             {
                 this.pimData.MostRecentDeviceInteractionStatus = false;
             }
@@ -1591,7 +1591,7 @@ namespace PatientApp.PIM
                     pimEventDAO.Add(pimEvent);
                     hasUpdatedEvents = true;
 
-                    if (pimEvent.Id == 210 || pimEvent.Id == 200)
+                    if (pimEvent.Id == ProfileType.ScheduledDeviceCheck || pimEvent.Id == ProfileType.ScheduledFollowUp)
                     {
                         hasUpdatedNotifications = true;
                     }
@@ -1644,7 +1644,7 @@ namespace PatientApp.PIM
         {
             get
             {
-                var profile = GetProfile<DeviceProfile>(200);
+                var profile = GetProfile<DeviceProfile>(ProfileType.ScheduledFollowUp);
                 return profile?.WorkflowState == true ? true : false;
             }
         }
@@ -1653,7 +1653,7 @@ namespace PatientApp.PIM
         {
             get
             {
-                var profile = GetProfile<DeviceProfile>(210);
+                var profile = GetProfile<DeviceProfile>(ProfileType.ScheduledDeviceCheck);
                 return profile?.WorkflowState == true ? true : false;
             }
         }
@@ -1662,7 +1662,7 @@ namespace PatientApp.PIM
         {
             get
             {
-                var profile = GetProfile<DeviceProfile>(260);
+                var profile = GetProfile<DeviceProfile>(ProfileType.PatientInitiatedFollowUp);
                 return profile?.WorkflowState == true ? true : false;
             }
         }
@@ -1677,7 +1677,7 @@ namespace PatientApp.PIM
                 foreach (var e in allEvents)
                 {
                     GetProfile<DeviceProfile>(e.Id);
-                    if (e.Id == 200)
+                    if (e.Id == ProfileType.ScheduledFollowUp)
                     {
                         if (e.Scheduled > 0)
                         {
@@ -1687,7 +1687,7 @@ namespace PatientApp.PIM
                     }
                 }
 
-                var profile = GetProfile<DeviceProfile>(200);
+                var profile = GetProfile<DeviceProfile>(ProfileType.ScheduledFollowUp);
                 if (profile != null)
                 {
                     var profileScheduled = ExtractEventData(profile)?.Scheduled;
@@ -1706,12 +1706,12 @@ namespace PatientApp.PIM
             {
                 // True when an event for 200 or 210 is due now, whether or not it is retrying.
                 var events = new List<IPIMEventData>();
-                var eventOnDemandFollowup = pimEventDAO.Get(200);
+                var eventOnDemandFollowup = pimEventDAO.Get(ProfileType.ScheduledFollowUp);
                 if (eventOnDemandFollowup != null)
                 {
                     events.Add(eventOnDemandFollowup);
                 }
-                var eventDirectUpload = pimEventDAO.Get(210);
+                var eventDirectUpload = pimEventDAO.Get(ProfileType.ScheduledDeviceCheck);
                 if (eventDirectUpload != null)
                 {
                     events.Add(eventDirectUpload);
@@ -1776,12 +1776,12 @@ namespace PatientApp.PIM
             foreach (var e in scheduledEvents)
             {
                 var profile = GetProfile<DeviceProfile>(e.Id);
-                if (e.Id == 200)
+                if (e.Id == ProfileType.ScheduledFollowUp)
                 {
                     scheduledFollowupScheduled = e.Scheduled;
                     scheduledFollowupRetry = e.Retry;
                 }
-                else if (e.Id == 210)
+                else if (e.Id == ProfileType.ScheduledDeviceCheck)
                 {
                     scheduledDeviceCheckScheduled = e.Scheduled;
                     scheduledDeviceCheckRetry = e.Retry;
@@ -1823,7 +1823,7 @@ namespace PatientApp.PIM
 
             if (earliestScheduledTime > 0)
             {
-                var systemProfile = GetProfile<SystemProfile>(100);
+                var systemProfile = GetProfile<SystemProfile>(ProfileType.System);
                 if (systemProfile != null)
                 {
                     var now = DateTime.Now;
@@ -1980,20 +1980,20 @@ namespace PatientApp.PIM
         {
             switch (id)
             {
-                case 100: return "SystemProfile";
-                case 200: return "ScheduledFollowupProfile";
-                case 210: return "ScheduledDeviceCheckProfile";
-                case 220: return "UnscheduledFollowUpProfile";
-                case 230: return "DirectAlertsProgrammingProfile";
-                case 240: return "ParameterSyncProfile";
-                case 250: return "ClinicianInitiatedFollowUpProfile";
-                case 260: return "PatientInitiatedFollowUpProfile";
-                case 270: return "DevMedProfile";
-                case 280: return "DualPatientNotifierProfile";
-                case 300: return "MaintenanceProfile";
-                case 310: return "HeartBeatProfile";
-                case 330: return "ClinicProfile";
-                case 340: return "NotificationProfile";
+                case ProfileType.System: return "SystemProfile";
+                case ProfileType.ScheduledFollowUp: return "ScheduledFollowupProfile";
+                case ProfileType.ScheduledDeviceCheck: return "ScheduledDeviceCheckProfile";
+                case ProfileType.UnscheduledFollowUp: return "UnscheduledFollowUpProfile";
+                case ProfileType.DirectAlertsProgramming: return "DirectAlertsProgrammingProfile";
+                case ProfileType.ParameterSync: return "ParameterSyncProfile";
+                case ProfileType.ClinicianInitiatedFollowUp: return "ClinicianInitiatedFollowUpProfile";
+                case ProfileType.PatientInitiatedFollowUp: return "PatientInitiatedFollowUpProfile";
+                case ProfileType.DevMed: return "DevMedProfile";
+                case ProfileType.DualPatientNotifier: return "DualPatientNotifierProfile";
+                case ProfileType.Maintenance: return "MaintenanceProfile";
+                case ProfileType.HeartBeat: return "HeartBeatProfile";
+                case ProfileType.Clinic: return "ClinicProfile";
+                case ProfileType.Notification: return "NotificationProfile";
             }
             return "UnknownProfile";
         }
@@ -2028,7 +2028,7 @@ namespace PatientApp.PIM
         public void OnWorkflowSuccess(SuccessArgs successArgs)
         {
             var pim = ServiceUtil.Get<IPIM>();
-            if (successArgs.ProfileId != 260 && (!ServiceUtil.Get<IConfiguration>().IsInBackground))
+            if (successArgs.ProfileId != ProfileType.PatientInitiatedFollowUp && (!ServiceUtil.Get<IConfiguration>().IsInBackground))
             {
                 var nextDue = pim.RetrieveDueProfile();
                 if (nextDue != null)

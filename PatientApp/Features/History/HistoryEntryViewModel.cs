@@ -1,3 +1,5 @@
+using PatientApp.PIM.Profiles;
+
 namespace PatientApp.Features.History
 {
     using Cytebex.Services.Platform.Common.Extensions;
@@ -63,16 +65,16 @@ namespace PatientApp.Features.History
             string image = "";
             switch (profileId)
             {
-                case 200:   // ble-auto
+                case ProfileType.ScheduledFollowUp:   // ble-auto
                     image = HistoryImageAuto;
                     break;
 
-                case 220:   // ble-pat : predefined patient-initiated transmission
-                case 260:   // cell-wifi-pat : patient uses a patient link to transfer data
+                case ProfileType.UnscheduledFollowUp:   // ble-pat : predefined patient-initiated transmission
+                case ProfileType.PatientInitiatedFollowUp:   // cell-wifi-pat : patient uses a patient link to transfer data
                     image = HistoryImageDate;
                     break;
 
-                case 280:   // cell-wifi-nx : user session initiated from TandemConnect
+                case ProfileType.DualPatientNotifier:   // cell-wifi-nx : user session initiated from TandemConnect
                     image = HistoryImageBell;
                     break;
             }
@@ -87,7 +89,7 @@ namespace PatientApp.Features.History
             string[] text = new string[2]; // headlinetext, transmissionpendingtext
             switch (profileId)
             {
-                case 200:   // ble-auto
+                case ProfileType.ScheduledFollowUp:   // ble-auto
                     text[0] = "label.history_text1_scheduled".Localize();
                     if (status == HistoryStatus.Pending)
                     {
@@ -97,8 +99,8 @@ namespace PatientApp.Features.History
 
                     break;
 
-                case 220:   // ble-pat : predefined patient-initiated transmission
-                case 260:  // Patient uses a patient link to transfer data
+                case ProfileType.UnscheduledFollowUp:   // ble-pat : predefined patient-initiated transmission
+                case ProfileType.PatientInitiatedFollowUp:  // Patient uses a patient link to transfer data
                     text[0] = "label.history_text1_patient_initiated".Localize();
                     if (status == HistoryStatus.Pending)
                     {
@@ -108,7 +110,7 @@ namespace PatientApp.Features.History
 
                     break;
 
-                case 280:   // cell-wifi-nx : user session initiated from TandemConnect
+                case ProfileType.DualPatientNotifier:   // cell-wifi-nx : user session initiated from TandemConnect
                     text[0] = "label.history_text1_PN".Localize();
                     break;
             }

@@ -475,7 +475,7 @@ namespace PatientApp.Features.ManualTransmission
             TaskUtil.FireAndForget(() =>
             {
                 ConfigurationService.PreventScreenLocking();
-                var deviceProfile = pimService.GetProfile<DeviceProfile>(260);
+                var deviceProfile = pimService.GetProfile<DeviceProfile>(ProfileType.PatientInitiatedFollowUp);
                 // Passes this instance as the progress listener, so OnConnected, OnDataRead,
                 // OnSuccess and OnFailure report this run.
                 var started = pimService.ExecuteDeviceProfile(deviceProfile, null, true, this);

@@ -668,7 +668,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
 
             // Only profile 260 uploads synchronously and passes its real result. Every other
             // profile reports true at once while the upload runs on another task.
-            if (deviceProfile.Id == 260)
+            if (deviceProfile.Id == ProfileType.PatientInitiatedFollowUp)
             {
                 uploadResult = cloudServices.UploadSessionRecord(recordIdToUpload);
             }
@@ -903,13 +903,13 @@ namespace PatientApp.PIM.DeviceProfileExecution
                         // state, we can consider the profile execution complete.
                         ConsiderSuccessfulServiceAppDetected();
                     }
-                    else if (deviceProfile.Id == 210 &&
+                    else if (deviceProfile.Id == ProfileType.ScheduledDeviceCheck &&
                         !secureAdvertisedData.RemoteCareAlertTriggered)
                     {
                         Log.Info(LogEnum.XamarinDPB4);
                         DeviceCheckConsideredSuccessful();
                     }
-                    else if (deviceProfile.Id == 280 &&
+                    else if (deviceProfile.Id == ProfileType.DualPatientNotifier &&
                         !secureAdvertisedData.PatientNotifierTriggered)
                     {
                         Log.Info(LogEnum.XamarinDPB3);
@@ -1136,7 +1136,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
             // The scan timeout setting is in seconds; for example, 30 becomes 30000 ms. With
             // AutoReset false the timer fires once.
             foregroundScanTimeoutTimer.Interval = TimeSpan.FromSeconds(
-                pimServices.GetProfile<SystemProfile>(100).ForegroundDeviceScanTimeout).TotalMilliseconds;
+                pimServices.GetProfile<SystemProfile>(ProfileType.System).ForegroundDeviceScanTimeout).TotalMilliseconds;
             foregroundScanTimeoutTimer.Elapsed += (sender, e) =>
             {
                 Log.Error(LogEnum.XamarinDP6A);
@@ -1152,7 +1152,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
 
             // Profile 210 with no alert succeeds here, before exclusion criteria are checked and
             // without connecting.
-            if (deviceProfile.Id == 210 && !nonSecureAdvertisedData.RemoteCareAlertTriggered)
+            if (deviceProfile.Id == ProfileType.ScheduledDeviceCheck && !nonSecureAdvertisedData.RemoteCareAlertTriggered)
             {
                 DeviceCheckConsideredSuccessful();
                 return;
@@ -1165,7 +1165,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
             Log.Info(LogEnum.XamarinDP0C, exclusionCriteriaResult);
 
             // Log RC cooldown for investigation.
-            if (deviceProfile.Id == 210)
+            if (deviceProfile.Id == ProfileType.ScheduledDeviceCheck)
             {
                 Log.Info(LogEnum.XamarinDPC1);
             }
@@ -1434,7 +1434,7 @@ namespace PatientApp.PIM.DeviceProfileExecution
         private void RecordHistoryEntry(bool payloadCreated)
         {
             // Only save history entries for workflow Id values supported in History
-            if (deviceProfile.Id == 200 || deviceProfile.Id == 260)
+            if (deviceProfile.Id == ProfileType.ScheduledFollowUp || deviceProfile.Id == ProfileType.PatientInitiatedFollowUp)
             {
                 // A queued record keeps the entry pending until it is uploaded.
                 HistoryStatus historyStatus = payloadCreated ? HistoryStatus.Pending : HistoryStatus.Successful;
