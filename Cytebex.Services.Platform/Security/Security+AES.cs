@@ -160,7 +160,7 @@ namespace Cytebex.Services.Platform.Security
 				// alias cannot be recovered.
 				if (result == null)
 				{
-					result = GenerateAesKey(256);
+					result = GenerateAesKey(Constants.DefaultAesKeyBitSize);
 					Xamarin.Essentials.SecureStorage.SetAsync(alias, result.Base64Encode()).GetAwaiter().GetResult();
 				}
 			}
@@ -184,7 +184,7 @@ namespace Cytebex.Services.Platform.Security
 
 				if (result == null)
 				{
-					result = GenerateAesKey(256);
+					result = GenerateAesKey(Constants.DefaultAesKeyBitSize);
 					SaveKeyInDAO(alias, result.Base64Encode());
 				}
 			}
@@ -232,7 +232,7 @@ namespace Cytebex.Services.Platform.Security
 		/// <returns>A result containing the ciphertext of the provided data and the randomly generated AES key.</returns>
 		private OneTimeEncryptionResult AesEncryptOneTimeUse(byte[] data)
 		{
-			byte[] key = GenerateAesKey(256);
+			byte[] key = GenerateAesKey(Constants.DefaultAesKeyBitSize);
 			EncryptionResult aesResult = AesEncrypt(data, key);
 			// The caller must keep this key; it is stored nowhere else.
 			return new OneTimeEncryptionResult(aesResult.EncryptedBytes, key);
@@ -269,7 +269,7 @@ namespace Cytebex.Services.Platform.Security
 			if (iv == null)
 			{
 				// 96 bits gives a 12-byte IV, the same size the decrypt side reads by default.
-				iv = GenerateAesIV(96);
+				iv = GenerateAesIV(Constants.DefaultAesIVBitSize);
 			}
 
 			try
@@ -278,7 +278,7 @@ namespace Cytebex.Services.Platform.Security
 				var cipher = new GcmBlockCipher(new AesEngine());
 				// 128 is the tag length in bits, so the output carries a 16-byte tag after the
 				// ciphertext.
-				var parameters = new AeadParameters(new KeyParameter(key), 128, iv, nonSecretPayload);
+				var parameters = new AeadParameters(new KeyParameter(key), Constants.DefaultAesMacBitSize, iv, nonSecretPayload);
 
 				//Initializes the cipher with the specified parameters.
 				cipher.Init(true, parameters);
@@ -321,7 +321,7 @@ namespace Cytebex.Services.Platform.Security
 		/// <param name="ivSize"></param>
 		/// <param name="nonSecretPayloadLength"></param>
 		/// <returns></returns>
-		private byte[] AesDecrypt(byte[] encryptedMessage, byte[] key, byte[] iv = null, int ivSize = 96, int nonSecretPayloadLength = 0)
+		private byte[] AesDecrypt(byte[] encryptedMessage, byte[] key, byte[] iv = null, int ivSize = Constants.DefaultAesIVBitSize, int nonSecretPayloadLength = 0)
 		{
 			if (key == null || !IsValidAesKeyLength(key.Length * 8))
 			{
@@ -351,7 +351,7 @@ namespace Cytebex.Services.Platform.Security
 				{
 					//Using the BounceCastle Advanced Encryption Standard (AES) engine
 					var cipher = new GcmBlockCipher(new AesEngine());
-					var parameters = new AeadParameters(new KeyParameter(key), 128, iv, nonSecretPayload);
+					var parameters = new AeadParameters(new KeyParameter(key), Constants.DefaultAesMacBitSize, iv, nonSecretPayload);
 
 					//Initializes the cipher with the specified parameters.
 					cipher.Init(false, parameters);

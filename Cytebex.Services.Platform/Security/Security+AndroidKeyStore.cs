@@ -89,7 +89,7 @@ namespace Cytebex.Services.Platform.Security
 					KeyStorePurpose.Encrypt | KeyStorePurpose.Decrypt)
 				.SetBlockModes(new string[] { "GCM" })
 				.SetEncryptionPaddings(new string[] { "NoPadding" })
-				.SetKeySize(256)
+				.SetKeySize(Constants.DefaultAesKeyBitSize)
 				.SetRandomizedEncryptionRequired(false);
 
 			keyGenerator.Init(builder.Build());

@@ -64,7 +64,7 @@ namespace Cytebex.Services.Platform.Security
 		{
 			// 32 random bytes are mixed into the key, so each call gets a fresh relationship key;
 			// the caller must pass this seed to EcDecrypt.
-			var randomSeed = GenerateEcRandomSeed(32);
+			var randomSeed = GenerateEcRandomSeed(Constants.EcRandomSeedSize);
 			var ecRelationshipKey = GenerateEcRelationshipKey(privateKeyAlias, publicKeyAlias, randomSeed);
 
 			var dataArrays = new byte[data.Length][];
@@ -75,7 +75,7 @@ namespace Cytebex.Services.Platform.Security
 				var iv = GenerateEcIV(12 * 8);
 				var kp = new KeyParameter(ecRelationshipKey);
 				// No associated data is used, so the decrypt side also passes null.
-				var cipherParameters = new AeadParameters(kp, 128, iv, null);
+				var cipherParameters = new AeadParameters(kp, Constants.EcMacBitSize, iv, null);
 
 				var engine = new AesEngine();
 				var gcm = new GcmBlockCipher(engine);
@@ -105,7 +105,7 @@ namespace Cytebex.Services.Platform.Security
 			// Assumes the layout from EcEncrypt: the first 12 bytes are the IV.
 			Array.Copy(encryptedData, 0, iv, 0, 12);
 			var kp = new KeyParameter(ecRelationshipKey);
-			var cipherParameters = new AeadParameters(kp, 128, iv, null);
+			var cipherParameters = new AeadParameters(kp, Constants.EcMacBitSize, iv, null);
 
 			// Decrypt cipher text
 			var engine = new AesEngine();
