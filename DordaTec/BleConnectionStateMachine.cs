@@ -117,39 +117,39 @@ namespace DordaTec
         /// <summary>
         /// state transition action
         /// </summary>
-        private delegate void dT();
+        private delegate void TransitionAction();
 
         /// <summary>
         /// define all action call
         /// </summary>
-        private static dT trans_0_0_1 = trans_disconnected_connected_connected;
-        private static dT trans_1_1_2 = trans_connected_communication_role;
+        private static TransitionAction trans_0_0_1 = trans_disconnected_connected_connected;
+        private static TransitionAction trans_1_1_2 = trans_connected_communication_role;
 
-        private static dT trans_2_2_3 = trans_role_nonsecure_nosecure;
-        private static dT trans_2_3_3 = trans_role_authentication_authenticated;
+        private static TransitionAction trans_2_2_3 = trans_role_nonsecure_nosecure;
+        private static TransitionAction trans_2_3_3 = trans_role_authentication_authenticated;
 
-        private static dT trans_3_3_4 = trans_nonsecure_authentication_authenticated;
+        private static TransitionAction trans_3_3_4 = trans_nonsecure_authentication_authenticated;
 
-        private static dT trans_4_3_3 = trans_authenticated_authentication_authenticated;
-        private static dT trans_4_4_5 = trans_authenticated_authorization_authorized;
+        private static TransitionAction trans_4_3_3 = trans_authenticated_authentication_authenticated;
+        private static TransitionAction trans_4_4_5 = trans_authenticated_authorization_authorized;
         
-        private static dT trans_1_5_5 = trans_disc;     // from disconnection_in_progress direct to exit state
-        private static dT trans_2_5_5 = trans_disc;
-        private static dT trans_3_5_5 = trans_disc;
-        private static dT trans_4_5_5 = trans_disc;
-        private static dT trans_5_5_5 = trans_disc;
-        private static dT trans_6_5_5 = trans_disc;
+        private static TransitionAction trans_1_5_5 = trans_disc;     // from disconnection_in_progress direct to exit state
+        private static TransitionAction trans_2_5_5 = trans_disc;
+        private static TransitionAction trans_3_5_5 = trans_disc;
+        private static TransitionAction trans_4_5_5 = trans_disc;
+        private static TransitionAction trans_5_5_5 = trans_disc;
+        private static TransitionAction trans_6_5_5 = trans_disc;
 
-        private static dT trans_2_6_2 = trans_role_deviceinfo_role;
+        private static TransitionAction trans_2_6_2 = trans_role_deviceinfo_role;
 
-        private static dT trans_5_7_5 = trans_authorized_connparamsupdate_authorized;
-        private static dT trans_5_8_6 = trans_authorized_connparamsconfirm_cauthorized;
-        private static dT trans_5_9_5 = trans_authorized_connparamstimeout_authorized;
+        private static TransitionAction trans_5_7_5 = trans_authorized_connparamsupdate_authorized;
+        private static TransitionAction trans_5_8_6 = trans_authorized_connparamsconfirm_cauthorized;
+        private static TransitionAction trans_5_9_5 = trans_authorized_connparamstimeout_authorized;
 
         /// <summary>
         /// state transition action table
         /// </summary>
-        private static dT[,] stateTransitionActTbl = new dT[,]
+        private static TransitionAction[,] stateTransitionActTbl = new TransitionAction[,]
         { {trans_0_0_1, null, null, null, null, null, null},
           {null, trans_1_1_2, null, null, null, null, null},
           {null, null, trans_2_2_3, null, null, null, null},
@@ -231,7 +231,7 @@ namespace DordaTec
                 int exitstate = (int)ConnectionState;
                 int evt = (int)eventId;
                 int testState = stateTransitionTbl[evt, entrstate];
-                dT action = null; 
+                TransitionAction action = null; 
 
                 // With no device entry, every event is dropped, including after trans_disc until reset
                 // supplies a new device.

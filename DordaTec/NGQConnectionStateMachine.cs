@@ -145,7 +145,7 @@ namespace DordaTec
 
         #region transition handlers
 
-        private delegate void dT();
+        private delegate void TransitionAction();
 
         /// <summary>
         /// These values are the column indexes of the tables below and are cast to
@@ -186,31 +186,31 @@ namespace DordaTec
         /// Names read trans_&lt;fromState&gt;_&lt;event&gt;_&lt;toState&gt; and give the table cell
         /// each handler is placed in.
         /// </summary>
-        private static dT trans_0_0_1 = trans_disconnected_connected_connected;
-        private static dT trans_1_1_2 = trans_connected_nonsecure_nosecure;
-        private static dT trans_3_3_4 = trans_bonded_sessionkey_sessioninit;
-        private static dT trans_1_4_5 = trans_agentready_sessionconnected_sessionconnected;
-        private static dT trans_0_4_5 = trans_agentready_sessionconnected_sessionconnected;
-        private static dT trans_4_4_5 = trans_sessioninit_sessionconnected_sessionconnected;
-        private static dT trans_5_5_6 = trans_sessionconnected_securityinfo_secureconnected;
-        private static dT trans_1_6_0 = trans_disc;
-        private static dT trans_2_6_0 = trans_disc;
-        private static dT trans_3_6_0 = trans_disc;
-        private static dT trans_4_6_0 = trans_disc;
-        private static dT trans_5_6_0 = trans_disc;
-        private static dT trans_6_6_0 = trans_disc;
-        private static dT trans_7_6_0 = trans_disc;
-        private static dT trans_8_6_0 = trans_disc;
-        private static dT trans_0_1_1 = trans_agentrready;
-        private static dT trans_1_7_1 = trans_agentrready;
-        private static dT trans_6_8_7 = trans_secured_connparamsconfirm_csecured;
-        private static dT trans_6_9_6 = trans_secured_connparamstimeout_secured;
-        private static dT trans_6_9_7 = trans_secured_connparamstimeout_secured;
-        private static dT trans_7_10_8 = trans_secured_osbonded_bcsecured;
-        private static dT trans_7_11_8 = trans_secured_osbondedtimeout_bcsecured;
+        private static TransitionAction trans_0_0_1 = trans_disconnected_connected_connected;
+        private static TransitionAction trans_1_1_2 = trans_connected_nonsecure_nosecure;
+        private static TransitionAction trans_3_3_4 = trans_bonded_sessionkey_sessioninit;
+        private static TransitionAction trans_1_4_5 = trans_agentready_sessionconnected_sessionconnected;
+        private static TransitionAction trans_0_4_5 = trans_agentready_sessionconnected_sessionconnected;
+        private static TransitionAction trans_4_4_5 = trans_sessioninit_sessionconnected_sessionconnected;
+        private static TransitionAction trans_5_5_6 = trans_sessionconnected_securityinfo_secureconnected;
+        private static TransitionAction trans_1_6_0 = trans_disc;
+        private static TransitionAction trans_2_6_0 = trans_disc;
+        private static TransitionAction trans_3_6_0 = trans_disc;
+        private static TransitionAction trans_4_6_0 = trans_disc;
+        private static TransitionAction trans_5_6_0 = trans_disc;
+        private static TransitionAction trans_6_6_0 = trans_disc;
+        private static TransitionAction trans_7_6_0 = trans_disc;
+        private static TransitionAction trans_8_6_0 = trans_disc;
+        private static TransitionAction trans_0_1_1 = trans_agentrready;
+        private static TransitionAction trans_1_7_1 = trans_agentrready;
+        private static TransitionAction trans_6_8_7 = trans_secured_connparamsconfirm_csecured;
+        private static TransitionAction trans_6_9_6 = trans_secured_connparamstimeout_secured;
+        private static TransitionAction trans_6_9_7 = trans_secured_connparamstimeout_secured;
+        private static TransitionAction trans_7_10_8 = trans_secured_osbonded_bcsecured;
+        private static TransitionAction trans_7_11_8 = trans_secured_osbondedtimeout_bcsecured;
 
         // Table with action to be taken on state transition
-        private static readonly dT[,] stateTransitionActTbl = {
+        private static readonly TransitionAction[,] stateTransitionActTbl = {
             { trans_0_0_1, trans_0_1_1, null, null, null, null, null, null, null } ,
             { null, trans_1_1_2, null, null, null, null, null, null, null } ,
             { null, null, null, null, null, null, null, null, null } ,
@@ -243,7 +243,7 @@ namespace DordaTec
                 var currEvent = (int)eventId;
                 var nextState = stateTransitionTbl[currEvent, currState];
 
-                dT? action = null;
+                TransitionAction? action = null;
 
                 // After a disconnect clears the device entry, every event is dropped until reset binds
                 // a device again.
