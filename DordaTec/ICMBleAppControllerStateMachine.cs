@@ -13,7 +13,6 @@ namespace DordaTec
         private static object padlock = new object();
         private static ICMBleAppControllerStateMachine instance = null;
         private static ControllerStates m_ControllerState;
-        private static ControllerStates m_PrevControllerState;
         private DeviceManagerInternal deviceManagerInternal = DeviceManagerInternal.Instance;
         /// <summary>
         /// Event values at or above this count are rejected. The enum order must keep the handled
@@ -66,7 +65,6 @@ namespace DordaTec
             }
 
             m_ControllerState = nextState;
-            m_PrevControllerState = previousState;
 
             BLECommProxyTrace.TraceInfo("ICMBleAppControllerStateMachine.ProcessEvent[" + eventId + "] currentState[" + prevState + "] previousState[" + previousState + "]", TraceListener.SecurityEventType.Invalid);
 
@@ -74,7 +72,7 @@ namespace DordaTec
             // then trip a timeout meant for the old step.
             ICMBleAppController.aFWDownloadTimer.Enabled = false;
             ICMBleAppController.aFWDownloadTimer.Stop();
-            ActionOnEvent(eventId);
+            ActionOnEvent(eventId, previousState);
 
 
             if (m_ControllerState != ControllerStates.Idle_State)
@@ -289,17 +287,17 @@ namespace DordaTec
         }
 
         /// <summary>
-        /// Runs after m_ControllerState has been updated, so these checks use m_PrevControllerState,
+        /// Runs after m_ControllerState has been updated, so these checks use previousState,
         /// the state before the event. For example, a start response moves to WaitBlockHeaderResp
         /// and then sends the block header.
         /// </summary>
-        void ActionOnEvent(ControllerStateEvents e)
+        void ActionOnEvent(ControllerStateEvents e, ControllerStates previousState)
         {
             switch (e)
             {
                 case ControllerStateEvents.DownLoadStart_Event:
                     {
-                        if (m_PrevControllerState == ControllerStates.Idle_State)
+                        if (previousState == ControllerStates.Idle_State)
                         {
                             trans_0_0_1();
                         }
@@ -311,19 +309,19 @@ namespace DordaTec
                         // Seen here only when BufferAddr_Event has kept the state in
                         // WaitDownLoadStartResp. A later start response then sends the block
                         // header.
-                        if (m_PrevControllerState == ControllerStates.WaitDownLoadStartResp_State)
+                        if (previousState == ControllerStates.WaitDownLoadStartResp_State)
                         {
                             trans_1_3_2();
                         }
-                        else if (m_PrevControllerState == ControllerStates.WaitBlockHeaderResp_State)
+                        else if (previousState == ControllerStates.WaitBlockHeaderResp_State)
                         {
                             trans_2_3_3();
                         }
-                        else if (m_PrevControllerState == ControllerStates.WaitBlockDataResp_State)
+                        else if (previousState == ControllerStates.WaitBlockDataResp_State)
                         {
                             trans_3_3_3();
                         }
-                        else if (m_PrevControllerState == ControllerStates.Activating_State)
+                        else if (previousState == ControllerStates.Activating_State)
                         {
                             // Activation responses keep the state in Activating, and each one
                             // sends the next step.
@@ -334,7 +332,7 @@ namespace DordaTec
 
                 case ControllerStateEvents.DownloadComplete_Event:
                     {
-                        if (m_PrevControllerState == ControllerStates.WaitBlockDataResp_State)
+                        if (previousState == ControllerStates.WaitBlockDataResp_State)
                         {
                             trans_3_4_4();
                         }
@@ -345,7 +343,7 @@ namespace DordaTec
                     {
                         // Only an abort of an update that is running and not yet aborting
                         // calls the abort routine.
-                        if ((m_PrevControllerState != ControllerStates.Aborting_State) && (m_PrevControllerState != ControllerStates.Idle_State))
+                        if ((previousState != ControllerStates.Aborting_State) && (previousState != ControllerStates.Idle_State))
                         {
                             trans_abort();
                         }

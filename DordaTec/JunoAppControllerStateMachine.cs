@@ -34,7 +34,6 @@ namespace DordaTec
         /// Static and never set here, so it begins at the enum's default value.
         /// </summary>
         static ControllerStates m_ControllerState;
-        static ControllerStates m_PrevControllerState;
 
         public bool IsUpdateInProgress()
         {
@@ -65,7 +64,6 @@ namespace DordaTec
             }
 
             m_ControllerState = newState;
-            m_PrevControllerState = origState;
 
             BLECommProxyTrace.TraceInfo("JunoAppControllerStateMachine.ProcessEvent["
                 + eventId.ToString() + "] currentState[" + origState.ToString() + "] previousState["
@@ -77,7 +75,7 @@ namespace DordaTec
             JunoAppController.aFWDownloadTimer.Enabled = false;
             JunoAppController.aFWDownloadTimer.Stop();
 
-            ActionOnEvent(eventId);
+            ActionOnEvent(eventId, origState);
 
             if (m_ControllerState != ControllerStates.Idle_State)
             {
@@ -262,37 +260,37 @@ namespace DordaTec
         }
 
         /// <summary>
-        /// Runs after m_ControllerState has been updated, so each check tests m_PrevControllerState,
+        /// Runs after m_ControllerState has been updated, so each check tests previousState,
         /// the state before the event. Transition names read as old-state_event_new-state.
         /// </summary>
-        void ActionOnEvent(ControllerStateEvents eventId)
+        void ActionOnEvent(ControllerStateEvents eventId, ControllerStates previousState)
         {
             switch (eventId)
             {
                 case ControllerStateEvents.DownLoadStart_Event:
-                    if (m_PrevControllerState == ControllerStates.Idle_State)
+                    if (previousState == ControllerStates.Idle_State)
                         trans_0_0_1();
                     break;
 
                 case ControllerStateEvents.ReceiveCommandResp_Event:
                     // A response to the download start sends the first header.
-                    if (m_PrevControllerState == ControllerStates.WaitDownLoadStartResp_State)
+                    if (previousState == ControllerStates.WaitDownLoadStartResp_State)
                         trans_1_3_2();
-                    else if (m_PrevControllerState == ControllerStates.WaitBlockHeaderResp_State)
+                    else if (previousState == ControllerStates.WaitBlockHeaderResp_State)
                         trans_2_3_3();
-                    else if (m_PrevControllerState == ControllerStates.WaitBlockDataResp_State)
+                    else if (previousState == ControllerStates.WaitBlockDataResp_State)
                         trans_3_3_3();
-                    else if (m_PrevControllerState == ControllerStates.Activating_State)
+                    else if (previousState == ControllerStates.Activating_State)
                         trans_4_3_4();
                     break;
 
                 case ControllerStateEvents.DownloadComplete_Event:
-                    if (m_PrevControllerState == ControllerStates.WaitBlockDataResp_State)
+                    if (previousState == ControllerStates.WaitBlockDataResp_State)
                         trans_3_4_4();
                     break;
 
                 case ControllerStateEvents.Abort_Event:
-                    if (m_PrevControllerState != ControllerStates.Aborting_State && m_PrevControllerState != ControllerStates.Idle_State)
+                    if (previousState != ControllerStates.Aborting_State && previousState != ControllerStates.Idle_State)
                         trans_abort();
                     break;
             }
