@@ -16,8 +16,6 @@ namespace PatientApp.Features.Setup.PairDevice
 
         private int animationGeneration;
 
-        private bool resumeAnimation;
-
         public PairDevicePage()
         {
             InitializeComponent();
@@ -37,16 +35,15 @@ namespace PatientApp.Features.Setup.PairDevice
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            if (resumeAnimation)
+            // A pairing still in progress animates again when the page comes back.
+            if (animatedCircleImage != null && !PairNowButton.IsVisible)
             {
-                resumeAnimation = false;
                 StartBLEAnimation();
             }
         }
 
         protected override void OnDisappearing()
         {
-            resumeAnimation = animatedCircleImage != null && !PairNowButton.IsVisible;
             animationGeneration++;
             base.OnDisappearing();
         }
