@@ -213,10 +213,7 @@ namespace Cytebex.Platform.Security
             Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters privDet =
                 RetreiveOrGenerateEcKeyPair(alias).Private as Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters;
             // The scalar is returned unsigned and left-padded to the byte length of the curve order.
-            var d = privDet.D.ToByteArrayUnsigned();
-            var raw = new byte[(privDet.Parameters.N.BitLength + 7) / 8];
-            Array.Copy(d, 0, raw, raw.Length - d.Length, d.Length);
-            return raw;
+            return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray((privDet.Parameters.N.BitLength + 7) / 8, privDet.D);
         }
 
         public string EcRawPublicKey(string alias)
