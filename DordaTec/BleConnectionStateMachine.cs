@@ -100,7 +100,7 @@ namespace DordaTec
         /// 6       *   *   R   N   E   A   *   *
         /// 7       *   *   R   N   E   A   CA  *
         /// 8       *   *   R   N   E   A   CA  *
-        /// 9       *   *   *   *   *   A   *   *
+        /// 9       *   *   *   *   *   CA  *   *
         /// 10Inv   *   *   *   *   *   *   *   *
         /// </summary>
         private static int[,] stateTransitionTbl = new int[,] {  {CONT, INV, INV, INV, INV, INV,  INV},
@@ -112,7 +112,7 @@ namespace DordaTec
                                                              {INV, INV, ROLE, NSEC, ENCR, AUTH, INV},
                                                              {INV, INV, ROLE, NSEC, ENCR, AUTH, CAUTH},
                                                              {INV, INV, ROLE, NSEC, ENCR, CAUTH, CAUTH},
-                                                             {INV, INV, INV, INV, INV, AUTH, INV}};
+                                                             {INV, INV, INV, INV, INV, CAUTH, INV}};
 
         /// <summary>
         /// state transition action
@@ -144,7 +144,7 @@ namespace DordaTec
 
         private static TransitionAction trans_5_7_5 = trans_authorized_connparamsupdate_authorized;
         private static TransitionAction trans_5_8_6 = trans_authorized_connparamsconfirm_cauthorized;
-        private static TransitionAction trans_5_9_5 = trans_authorized_connparamstimeout_authorized;
+        private static TransitionAction trans_5_9_6 = trans_authorized_connparamstimeout_authorized;
 
         /// <summary>
         /// state transition action table
@@ -159,7 +159,7 @@ namespace DordaTec
           {  null, null, trans_2_6_2, null, null, null, null},
           {  null, null, null, null,     null, trans_5_7_5, null},
           {  null, null, null, null,     null, trans_5_8_6, null},
-          {  null, null, null, null,     null, trans_5_9_5, null}
+          {  null, null, null, null,     null, trans_5_9_6, null}
         };
 
         /// <summary>
