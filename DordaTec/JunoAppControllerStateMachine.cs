@@ -110,10 +110,10 @@ namespace DordaTec
                 }
             }
 
-            // DownloadComplete only ever leads to Activating or Invalid, so this UserAbort report
-            // is never reached.
+            // A user abort that moves an update into Aborting is reported as UserAbort, after the
+            // failure that SendDownloadAbort's DownloadError has reported.
             if (newState != origState
-                && eventId == ControllerStateEvents.DownloadComplete_Event
+                && eventId == ControllerStateEvents.Abort_Event
                 && newState == ControllerStates.Aborting_State)
             {
                 JunoAppController.aFWDownloadTimer.Enabled = false;
